@@ -1,0 +1,29 @@
+namespace HosFees.BusinessLogic
+{
+    /// <summary>
+    /// Business wrapper over the unit data adapter; it holds one unit entity that callers fill or
+    /// read through the dmdonvi property.
+    /// </summary>
+    public class DmDonVi
+    {
+        protected HosFees.DataAccess.Adapters.DmDonVi objDmDonViAdapter = new HosFees.DataAccess.Adapters.DmDonVi();
+        protected HosFees.DataAccess.Entities.DmDonVi objDmDonVi = new HosFees.DataAccess.Entities.DmDonVi();
+        public System.Data.DataTable GetDonVi(string filter)
+        {
+            // The filter string is passed upcast to object, so it goes to the adapter's object
+            // overload unchanged.
+            return objDmDonViAdapter.GetDonVi((object)filter);
+        }
+        public HosFees.DataAccess.Entities.DmDonVi dmdonvi
+        {
+            get
+            {
+                return objDmDonVi;
+            }
+            set
+            {
+                objDmDonVi = value;
+            }
+        }
+    }
+}

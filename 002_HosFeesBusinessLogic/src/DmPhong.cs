@@ -1,0 +1,29 @@
+namespace HosFees.BusinessLogic
+{
+    /// <summary>
+    /// Business wrapper over the room data adapter; it holds one room entity that callers read or
+    /// replace through the dmphong property.
+    /// </summary>
+    public class DmPhong
+    {
+        protected HosFees.DataAccess.Adapters.DmPhong objDmPhongAdapter = new HosFees.DataAccess.Adapters.DmPhong();
+        protected HosFees.DataAccess.Entities.DmPhong objDmPhong = new HosFees.DataAccess.Entities.DmPhong();
+        public System.Data.DataTable GetPhong(string filter)
+        {
+            // The filter is upcast to object so the adapter's object overload receives it
+            // unchanged.
+            return objDmPhongAdapter.GetPhong((object)filter);
+        }
+        public HosFees.DataAccess.Entities.DmPhong dmphong
+        {
+            get
+            {
+                return objDmPhong;
+            }
+            set
+            {
+                objDmPhong = value;
+            }
+        }
+    }
+}

@@ -1,0 +1,46 @@
+using System.Data;
+using Npgsql;
+using NpgsqlTypes;
+using PELBETOR.Common;
+using PELBETOR.Common.Gas;
+using LibraryApp;
+using HosFees.DataAccess.Entities;
+
+namespace HosFees.DataAccess.Adapters
+{
+    /// <summary>
+    /// Looks up a unit by its code.
+    /// </summary>
+    public class DmDonVi
+    {
+        private NpgsqlConnection conn = ClsConnection.conn;
+        private NpgsqlCommand cmd;
+        private NpgsqlDataAdapter da;
+        private DataTable dt;
+
+        public DataTable GetDonVi(object filter)
+        {
+            // The filter must be a string or null, because any other type makes the cast throw.
+            string strfilter = (string)filter;
+            this.dt = new System.Data.DataTable();
+            try
+            {
+                string strSql = " SELECT madv, tendv   FROM current.dmdonvi  WHERE madv = :madv ";
+
+                cmd = new NpgsqlCommand(strSql, conn);
+                cmd.Parameters.Add(new NpgsqlParameter("madv", NpgsqlTypes.NpgsqlDbType.Varchar)).Value = strfilter;
+
+                da = new NpgsqlDataAdapter();
+                da.SelectCommand = cmd;
+                da.Fill(this.dt);
+            }
+            catch (NpgsqlException ex)
+            {
+                // Rethrowing with "throw ex" resets the stack trace to this method.
+                throw ex;
+            }
+
+            return this.dt;
+        }
+    }
+}
