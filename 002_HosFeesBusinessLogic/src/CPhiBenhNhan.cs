@@ -6,19 +6,13 @@ using System.Diagnostics;
 using System.Linq;
 using Npgsql;
 using NpgsqlTypes;
-using OTH;
 using OTH.Adapter.Common;
 using OTH.Common;
 using OTH.Common.Gas;
-using OTH.Entity.Object;
-using OTH.Entity.Param;
-using OTH.Model;
 using HosFees.BusinessLogic;
 using HosFees.DataAccess;
 using HosFees.DataAccess.Entities;
 using HosFees.DataAccess.Adapters;
-using OTH.Entity;
-using OTH.Entity.Enum;
 using OTH.ClsPostgres;
 
 namespace HosFees.BusinessLogic
@@ -626,7 +620,7 @@ namespace HosFees.BusinessLogic
                     // For the listed mabvbh codes, the serial instead follows the highest sobl
                     // already saved for this book and symbol.
                     if ("60152|70072".forceContains(HisSystemObj.mabvbh)) {
-                        var spglitem = CmdPgSQL.GetString("SELECT MAX(sobl) FROM current.thuchi WHERE quyen={0} AND khct={1}"
+                        var spglitem = Postgres.GetString("SELECT MAX(sobl) FROM current.thuchi WHERE quyen={0} AND khct={1}"
                             .toVFormat(
                                 objCPhiBenhNhan.Themsoct.Quyen.toPgVAR(),
                                 objCPhiBenhNhan.Themsoct.KyHieu.toPgVAR()

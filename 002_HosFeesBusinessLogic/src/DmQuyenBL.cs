@@ -1,6 +1,5 @@
 using HosFees.DataAccess.Adapters;
 using HosFees.DataAccess.Entities;
-using OTH.Entity;
 namespace HosFees.BusinessLogic
 {
     /// <summary>

@@ -1,8 +1,5 @@
 using System;
 using System.Data;
-using OTH.Entity.Misa;
-using OTH.Adapter;
-using OTH.Entity;
 namespace HosFees.BusinessLogic
 {
     /// <summary>

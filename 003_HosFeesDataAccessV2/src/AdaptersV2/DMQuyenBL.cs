@@ -2,7 +2,6 @@ using System;
 using LibraryApp;
 using System.Data;
 using Npgsql;
-using OTHConvert;
 
 namespace HosFees.DataAccessV2.AdaptersV2 
 {

@@ -1,7 +1,6 @@
 using Npgsql;
 using NpgsqlTypes;
 using LibraryApp;
-using OTHConvert;
 
 namespace HosFees.DataAccessV2.AdaptersV2
 {

@@ -1,8 +1,7 @@
-using HosFees.DataAccessV2.IEntityV2;
+using HosFees.DataAccess;
 using LibraryApp;
 using Npgsql;
 using NpgsqlTypes;
-using OTHAdapter;
 using System;
 using System.IO;
 

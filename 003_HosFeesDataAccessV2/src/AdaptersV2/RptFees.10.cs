@@ -1,4 +1,3 @@
-using OTH.Entity.Output;
 using System;
 using System.Collections;
 using System.Collections.Generic;

@@ -10,7 +10,6 @@ using OTH.Entity.Enum;
 using OTH.Adapter;
 using LibraryApp;
 using OTH.XForms;
-using OTH.Adapter.Authentication;
 using HosFees.DataAccess;
 using OTH.XControl;
 using OTH.Common;

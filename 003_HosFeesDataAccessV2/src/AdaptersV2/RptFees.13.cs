@@ -1,10 +1,5 @@
-using HIS.Entity.Fees.FeesV2;
-using OTH.Entity.Memmory;
 using OTH.Entity.Enum;
 using OTH.Entity;
-using OTH.Language;
-using OTH.Win;
-using OTH.Common.other;
 using LibraryApp;
 
 using System;

@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.Data;
 using System.Linq;
 using HosFees.DataAccess.Entities;
-using HosFees.DataAccess.Interface;
 using OTH.Common;
 
 namespace HosFees.DataAccessV2.AdaptersV2

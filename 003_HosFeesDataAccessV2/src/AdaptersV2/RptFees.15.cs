@@ -5,9 +5,7 @@ using System.Collections.Generic;
 using System.Data;
 using System.Linq;
 using HosFees.DataAccess.Entities;
-using PELBETOR.Common;
-using PELBETOR.Entity;
-using PELBETOR.Adapter;
+using OTH.Common;
 
 namespace HosFees.DataAccessV2.AdaptersV2
 {

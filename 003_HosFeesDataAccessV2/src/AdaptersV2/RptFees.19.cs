@@ -7,13 +7,10 @@ using Npgsql;
 using OTH.Adapter;
 using OTH.Adapter.Common;
 using OTH.Common;
-using OTH.Common.DAL;
 using OTH;
 using OTH.Entity.HosFees.Reports;
 using OTH.Common.Gas;
-using OTH.Entity.DstNQ;
 using HosFees.DataAccess.Entities;
-using OTH.Entity.TaiChinh;
 
 namespace HosFees.DataAccessV2.AdaptersV2
 {

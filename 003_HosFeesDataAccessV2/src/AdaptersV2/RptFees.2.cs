@@ -2,20 +2,18 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Data;
-using PELBETOR.Common;
+using OTH.Common;
 using LibraryApp;
-using PELBETOR.Entity;
+using OTH.Entity;
 using Npgsql;
 using System.Collections.Concurrent;
-using PELBETOR.Adapter;
-using PELBETOR.Adapter.Common;
-using PELBETOR.Adapter.HOSSytem;
-using PELBETOR.Adapter.HosFees.Reports;
-using PELBETOR.XControl;
+using OTH.Adapter;
+using OTH.Adapter.Common;
+using OTH.Adapter.HosFees.Reports;
+using OTH.XControl;
 using System.Linq;
-using PELBETOR.Entity.Common;
-using PELBETOR.Common.Entity;
-using PELBETOR.XForms.HosFees;
+using OTH.Entity.Common;
+using OTH.XForms.HosFees;
 
 namespace HosFees.DataAccessV2.AdaptersV2
 {
@@ -312,28 +310,28 @@ namespace HosFees.DataAccessV2.AdaptersV2
                             lstTamUng.ForEachIfNotNull(r =>
                             {
                                 ELogin eLogin = new ELogin();
-                                eLogin.hosfeesbc.vTheHien = PELBETOR.Entity.Enum.HosFees.Reports.TongHopDV.v_TheHien.TuBienLai;
-                                eLogin.hosfeesbc.vLoaiKCB = PELBETOR.Entity.Enum.Hos.v_LoaiKCB.TatCa;
-                                eLogin.hosfeesbc.vLoaiTongHop = PELBETOR.Entity.Enum.HosFees.Reports.TongHopDV.v_LoaiTongHop.ChiTiet;
-                                eLogin.hosfeesbc.vLoaiKCB = PELBETOR.Entity.Enum.Hos.v_LoaiKCB.TatCa;
-                                eLogin.hosfeesbc.vCoTDvTN = PELBETOR.Entity.Enum.HosFees.Reports.TongHopDV.v_CoTDvTN.Co;
+                                eLogin.hosfeesbc.vTheHien = OTH.Entity.Enum.HosFees.Reports.TongHopDV.v_TheHien.TuBienLai;
+                                eLogin.hosfeesbc.vLoaiKCB = OTH.Entity.Enum.Hos.v_LoaiKCB.TatCa;
+                                eLogin.hosfeesbc.vLoaiTongHop = OTH.Entity.Enum.HosFees.Reports.TongHopDV.v_LoaiTongHop.ChiTiet;
+                                eLogin.hosfeesbc.vLoaiKCB = OTH.Entity.Enum.Hos.v_LoaiKCB.TatCa;
+                                eLogin.hosfeesbc.vCoTDvTN = OTH.Entity.Enum.HosFees.Reports.TongHopDV.v_CoTDvTN.Co;
 
                                 ATongHopDV tongHop = new ATongHopDV(eLogin);
                                 // The receipt row is looked up again by its oid so the summary is
                                 // limited to this one receipt.
-                                PELBETOR.Entity.current.thuchi et = new PELBETOR.Entity.current.thuchi() { Oid = r["oid"].toInt64() };
+                                OTH.Entity.current.thuchi et = new OTH.Entity.current.thuchi() { Oid = r["oid"].toInt64() };
 
                                 tongHop.loadData(et, true, false);
                                 if (tongHop.lstData.Any())
                                 {
                                     var dMiengiamthatthu = r["miengiamthatthu"].toDecimal();
                                     var dThucthu = r["thucthu"].toDecimal();
-                                    DataTable dtBL = tongHop.lstBienLai.CastToList<PELBETOR.Entity.HosFees.Reports.TongHopDV.TongHop>().LINQToDataTable();
+                                    DataTable dtBL = tongHop.lstBienLai.CastToList<OTH.Entity.HosFees.Reports.TongHopDV.TongHop>().LINQToDataTable();
                                     // thucthu_thuong becomes the receipt's summed Tong, floored at
                                     // zero. The remainder of thucthu is the service part. For
                                     // example, thucthu 500 and Tong 320 give a service part of
                                     // 180.
-                                    r["thucthu_thuong"] = tongHop.lstBienLai.CastToList<PELBETOR.Entity.HosFees.Reports.TongHopDV.TongHop>().Sum(x => x.Tong);
+                                    r["thucthu_thuong"] = tongHop.lstBienLai.CastToList<OTH.Entity.HosFees.Reports.TongHopDV.TongHop>().Sum(x => x.Tong);
                                     if (r["thucthu_thuong"].toDecimal() < 0)
                                         r["thucthu_thuong"] = 0;
                                     r["thucthu_dichvu"] = dThucthu - r["thucthu_thuong"].toDecimal();

@@ -12,7 +12,6 @@ using OTH.Common;
 using HosFees.DataAccessV2;
 //----
 using LibraryApp;
-using LibraryApp.AdaptersV2;
 using System.Collections;
 #endregion
 

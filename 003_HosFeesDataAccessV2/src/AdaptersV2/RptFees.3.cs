@@ -41,15 +41,15 @@ namespace HosFees.DataAccessV2.AdaptersV2
                 sql += "           AND   tc.taikhoan = '" + Postgres.toSQL(rptFees.BienLai.MaNV) + "' ";
             }
             sql += "               AND   tc.loai IN ('pt','ttu','pttd','ttd') ";
-            if (rptFees.BienLai.LoaiBL == LibraryApp.BienLai.v_LoaiBL.BienLai)
+            if (rptFees.BienLai.LoaiBL == DataAccessV2.BienLai.v_LoaiBL.BienLai)
             {
                 sql += "           AND  coalesce(tc.loaibldv,0) = 0 ";
             }
-            else if (rptFees.BienLai.LoaiBL == LibraryApp.BienLai.v_LoaiBL.HoaDon)
+            else if (rptFees.BienLai.LoaiBL == DataAccessV2.BienLai.v_LoaiBL.HoaDon)
             {
                 sql += "           AND  coalesce(tc.loaibldv,0) = 1 ";
             }
-            else if (rptFees.BienLai.LoaiBL == LibraryApp.BienLai.v_LoaiBL.PhieuThuNB)
+            else if (rptFees.BienLai.LoaiBL == DataAccessV2.BienLai.v_LoaiBL.PhieuThuNB)
             {
                 sql += "           AND coalesce(tc.loaibldv,0) = 5 ";
             }
@@ -322,15 +322,15 @@ namespace HosFees.DataAccessV2.AdaptersV2
             sql += "  AND      tc.khct != '' ";
 
             // Other NhaThuoc values add no filter on nhathuoc.
-            if (rptFees.BienLai.NhaThuoc == LibraryApp.BienLai.v_NhaThuoc.TatCa)
+            if (rptFees.BienLai.NhaThuoc == DataAccessV2.BienLai.v_NhaThuoc.TatCa)
             {
                 sql += " AND COALESCE(tc.nhathuoc,0) IN (0,1) ";
             }
-            else if (rptFees.BienLai.NhaThuoc == LibraryApp.BienLai.v_NhaThuoc.VienPhi)
+            else if (rptFees.BienLai.NhaThuoc == DataAccessV2.BienLai.v_NhaThuoc.VienPhi)
             {
                 sql += " AND COALESCE(tc.nhathuoc,0) = 0 ";
             }
-            else if (rptFees.BienLai.NhaThuoc == LibraryApp.BienLai.v_NhaThuoc.NhaThuoc)
+            else if (rptFees.BienLai.NhaThuoc == DataAccessV2.BienLai.v_NhaThuoc.NhaThuoc)
             {
                 sql += " AND (COALESCE(tc.nhathuoc,0) = 1 OR COALESCE(tc.thucthu_dichvunt,0) > 0) ";
             }

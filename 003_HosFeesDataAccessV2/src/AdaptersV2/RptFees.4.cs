@@ -5,10 +5,7 @@ namespace HosFees.DataAccessV2.AdaptersV2
     using System.Data;
     using System.Data.SqlClient;
     using Npgsql;
-    using OTH.Entity.Generic;
-    using OTH.Adapters;
     using OTH.Common;
-    using OTH.Entities;
     using NpgsqlTypes;
     using HosFees.DataAccessV2;
     using LibraryApp;

@@ -2,7 +2,6 @@ using System;
 using System.Data;
 using System.Collections;
 using OTH.Common;
-using HosFees.DataAccessV2.RptEntityV2;
 using HosFees.DataAccess;
 using Npgsql;
 using NpgsqlTypes;
@@ -10,16 +9,8 @@ using LibraryApp;
 
 namespace HosFees.DataAccessV2.AdaptersV2
 {
-    public class RptFees
+    public partial class RptFees
     {
-        private NpgsqlCommand cmd;
-        private NpgsqlDataAdapter da;
-        private DataTable dt;
-        private DataSet ds;
-        private string sql;
-        private NpgsqlConnection conn;
-
-        private HosFees.DataAccessV2.RptFees rptFees;
 
         #region Miễn Giảm, Thất Thu
         /// <summary>
@@ -27,7 +18,7 @@ namespace HosFees.DataAccessV2.AdaptersV2
         /// the inpatient setting and the period from the entity, which must be a RptFees of the
         /// DataAccessV2 namespace, or the cast throws.
         /// </summary>
-        public DataSet BKMienGiamThatThu(OTH.Entity.IEntity entity)
+        public DataSet BKMienGiamThatThu(HosFees.DataAccess.IEntity entity)
         {
             // The entity is kept in a field, so the remaining steps of this call read their
             // conditions from it.

@@ -16,7 +16,7 @@ namespace HosFees.DataAccessV2.AdaptersV2
     /// <summary>
     /// Summary description for RptFees.
     /// </summary>	
-    public class RptFees
+    public partial class RptFees
     {
         private NpgsqlCommand cmd;
         private NpgsqlDataAdapter da;
@@ -48,7 +48,7 @@ namespace HosFees.DataAccessV2.AdaptersV2
 
             try
             {
-                DataTable dataTable = OTH.ClsPostgres.CmdPgSQL.GetDataTable("SELECT tents, giatri FROM current.system");
+                DataTable dataTable = Postgres.GetDataTable("SELECT tents, giatri FROM current.system");
                 if (dataTable.Rows.Count > 0)
                 {
                     for (int i = 0; i < dataTable.Rows.Count; i++)

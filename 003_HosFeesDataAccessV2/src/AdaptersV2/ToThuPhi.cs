@@ -9,8 +9,6 @@ namespace HosFees.DataAccessV2.AdaptersV2
     using Npgsql;
     using NpgsqlTypes;
     using Ctrl;
-    using OTHForms;
-    using JalroZo.HIS.Adapter;
     using LibraryApp;
     using HosFees.DataAccessV2;
     #endregion

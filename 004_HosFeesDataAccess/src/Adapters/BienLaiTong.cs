@@ -4,8 +4,6 @@ using System;
 using System.Data;
 using Npgsql;
 using NpgsqlTypes;
-using CodeUtil;
-using CodeUtil.BaseClass;
 using LibraryApp;
 
 #endregion

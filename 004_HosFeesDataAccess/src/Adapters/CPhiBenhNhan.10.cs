@@ -3,11 +3,11 @@ using System.Collections.Generic;
 using System.Data;
 using Npgsql;
 using NpgsqlTypes;
-using PELBETOR.Common;
-using PELBETOR.Common.Gas;
+using OTH.Common;
+using OTH.Common.Gas;
 using LibraryApp;
 using HosFees.DataAccess.Entities;
-using PELBETOR.Entity;
+using OTH.Entity;
 
 namespace HosFees.DataAccess.Adapters
 {
@@ -16,7 +16,7 @@ namespace HosFees.DataAccess.Adapters
         private NpgsqlConnection conn = ClsConnection.conn;
         Entities.CPhiBenhNhan cphibenhnhan = new Entities.CPhiBenhNhan();
         FilterCondition filterCon = new FilterCondition();
-        PELBETOR.Entity.HosFees.EOptionFees optionFees = null;
+        OTH.Entity.HosFees.EOptionFees optionFees = null;
 
         #region Thanh toán
         /// <summary>
@@ -340,7 +340,7 @@ namespace HosFees.DataAccess.Adapters
                 {
                     // The difference amount is negated so that the stored difference is reduced by
                     // the same amount.
-                    PELBETOR.XForms.HosFees.callForm.UpdateThatThuChenhLech(cphibenhnhan.Mabn, cphibenhnhan.Makb, cphibenhnhan.Maba, cphibenhnhan.ChungTuV2.ThatThuChenhLech * -PELBETOR.Common.ClsExtensionMethods.toDecimal(1), "");
+                    OTH.XForms.HosFees.callForm.UpdateThatThuChenhLech(cphibenhnhan.Mabn, cphibenhnhan.Makb, cphibenhnhan.Maba, cphibenhnhan.ChungTuV2.ThatThuChenhLech * -OTH.Common.ClsExtensionMethods.toDecimal(1), "");
                 }
             }
             catch (Exception ex)

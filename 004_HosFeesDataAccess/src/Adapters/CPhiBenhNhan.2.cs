@@ -9,13 +9,8 @@ using Npgsql;
 using System.Collections.Generic;
 using OTH.ClsPostgres;
 using OTH.Common;
-using OTH.Common.Factory;
 using OTH.Common.Gas;
 using OTH.Entity;
-using OTH.Common.Defines;
-using OTH.Entity.ModelsView;
-using OTH.ClsLibrary;
-using HosFees.DataAccess.ClsLibrary_Med;
 using System.Text.RegularExpressions;
 
 namespace HosFees.DataAccess.Adapters

@@ -7,13 +7,11 @@ using HosFees.DataAccess.Entities;
 using OTH.Adapter.Common;
 using OTH.ClsPostgres;
 using OTH.Common;
-using OTH.Common.ClassList;
 using OTH.Common.Gas;
 using OTH;
 using OTH.XForms;
 using System.Data.Common;
 using LibraryApp;
-using OTH.Entity.Common;
 using System.Linq;
 
 namespace HosFees.DataAccess.Adapters

@@ -7,7 +7,6 @@ namespace HosFees.DataAccess.Adapters
     using OTH.ClsPostgres;
     using OTH.Common;
     using OTH.Common.Gas;
-    using PreMonth;
     using System;
     using System.Collections;
     using System.Data;
@@ -440,7 +439,7 @@ namespace HosFees.DataAccess.Adapters
                 sql += " WHERE     loaidv = 1 ";
                 sql += " ORDER BY  madv ";
 
-                return CmdPgSQL.GetDataTable(sql);
+                return Postgres.GetDataTable(sql);
             }
             catch (Exception ex)
             {

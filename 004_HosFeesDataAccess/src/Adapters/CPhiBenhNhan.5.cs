@@ -1,7 +1,5 @@
 using HosFees.DataAccess.Entities;
 using HosFees.DataAccess.Entities.Enum;
-using HosFees.DataAccess.LibraryAPI;
-using HosFees.DataAccess.Service;
 using Npgsql;
 using NpgsqlTypes;
 using OTH;
@@ -409,8 +407,8 @@ namespace HosFees.DataAccess.Adapters
 
         public DateTime GetDateTimeSys()
         {
-            // This returns the date held by CmdPgSQL, not the local clock.
-            return CmdPgSQL.DATESYS;
+            // This returns the date held by Postgres.DATESYS, not the local clock.
+            return Postgres.DATESYS;
         }
         
         /// <summary>

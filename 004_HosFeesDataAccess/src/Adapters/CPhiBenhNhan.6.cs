@@ -5,15 +5,11 @@ using Npgsql;
 using System.Diagnostics;
 using OTH.Common;
 using OTH.Common.Gas;
-using OTH.Common.Extensions.String;
-using OTH.Common.Extensions.DataRow;
 
 using OTH.Entity;
 using HosFees.DataAccess.Entities;
-using HosFees.DataAccess.Reports.KCB;
 using PreMonth;
 using System.Linq;
-using HosFees.DataAccess.Common;
 
 namespace HosFees.DataAccess.Adapters
 {

@@ -2,12 +2,10 @@ using System;
 using Npgsql;
 using NpgsqlTypes;
 using HosFees.DataAccess.Entities;
-using CELib;
 using OTH.Common.Gas;
 using OTH.Adapter;
 using OTH.Common;
 using System.Linq;
-using HosFees.DataAccess.Common;
 using System.Diagnostics;
 
 namespace HosFees.DataAccess.Adapters

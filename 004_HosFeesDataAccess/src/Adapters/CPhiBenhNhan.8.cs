@@ -3,7 +3,6 @@ using Npgsql;
 using NpgsqlTypes;
 using OTH.Entity;
 using OTH.Adapter;
-using OTH.Entity.Gas;
 using OTH.Common.Gas;
 
 namespace HosFees.DataAccess.Adapters

@@ -6,18 +6,13 @@ using System.Data.OleDb;
 using System.Diagnostics;
 using OTH.ClsPostgres;
 using OTH.Common;
-using OTH.FrmSupport;
 using HosFees.DataAccess.Entities;
 using System.Collections;
 using System.Data.Common;
-using OTH.Entity.HIS;
 using OTH.Entity.current;
 using OTH.Adapter;
-using OTH.Adapter.HIS;
-using OTH.Adapter.current;
 using OTH.Entity;
 using OTH.Entity.HosFees;
-using OTH.Details;
 using PreMonth;
 using Npgsql;
 using OTH.Common.Gas;
@@ -61,7 +56,7 @@ namespace HosFees.DataAccess.Adapters
                     sSQL = @" SELECT * FROM    INFORMATION_SCHEMA.COLUMNS ";
                     try
                     {
-                        _dtColumns = CmdPgSQL.GetDataTable(sSQL);
+                        _dtColumns = Postgres.GetDataTable(sSQL);
 
                     }
                     catch (Exception ex)
@@ -167,7 +162,7 @@ namespace HosFees.DataAccess.Adapters
                     sql += "   AND     nt.maba = " + maba.toPgVAR() + " ";
                 }
 
-                DataTable dtTemp = CmdPgSQL.GetDataTable(sql);
+                DataTable dtTemp = Postgres.GetDataTable(sql);
                 // Only the first row is used. When nothing matches, the hashtable comes back empty
                 // rather than null.
                 if (dtTemp.IsRowCountGreater0())
@@ -198,7 +193,7 @@ namespace HosFees.DataAccess.Adapters
             {
                 Hashtable hashtable = new Hashtable();
 
-                DataTable dtTemp = CmdPgSQL.GetDataTable("SELECT tents,giatri FROM current.system");
+                DataTable dtTemp = Postgres.GetDataTable("SELECT tents,giatri FROM current.system");
 
                 if (dtTemp.IsRowCountGreater0())
                 {
@@ -295,7 +290,7 @@ namespace HosFees.DataAccess.Adapters
                 sql += "   AND     tc.xoa = 0 ";
                 if (!cphibenhnhan.bChiTiet) { sql += "   " + a; }
                 sql += " ORDER BY  ngayct, soct ";
-                return CmdPgSQL.GetDataTable(sql);
+                return Postgres.GetDataTable(sql);
             }
             catch (Exception ex)
             {

@@ -6,7 +6,6 @@ using Npgsql;
 
 using HosFees.DataAccess.Entities;
 using LibraryApp;
-using PELBETOR.Utils;
 using PreMonth;
 
 namespace HosFees.DataAccess.Adapters

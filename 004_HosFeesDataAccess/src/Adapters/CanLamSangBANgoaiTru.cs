@@ -21,7 +21,7 @@ namespace HosFees.DataAccess.Adapters
         NpgsqlCommand cmd;
         NpgsqlDataAdapter da;
         DataTable dt;
-        CanLamSang cls;
+        Entities.CanLamSang cls;
 
         /// <summary>
         /// Lists the billable tests for one outpatient record and patient that sit on receipt soct,
@@ -239,7 +239,7 @@ namespace HosFees.DataAccess.Adapters
             string soctcu = (string) filter1;
             string loaixncu = (string) filter2;
             int noitru = (int) filter3;
-            this.cls = (CanLamSang) entity;
+            this.cls = (Entities.CanLamSang) entity;
             // Rows already marked deleted (xoa <> 0) keep their receipt link; zero matching rows
             // is not an error and still commits.
             String sql = " UPDATE current.chidinhcls "

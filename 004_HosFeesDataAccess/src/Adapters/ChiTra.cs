@@ -365,9 +365,9 @@ sqlserver_thangkt +
         AND     nt.ravien <> 0
         AND     nt.tienhotro > 1
  ";
-                // This runs through CmdPgSQL rather than the class's conn/cmd fields, and the year
+                // This runs through Postgres rather than the class's conn/cmd fields, and the year
                 // and month are placed in the SQL text through toPgVAR.
-                return CmdPgSQL.GetDataTable(sql);
+                return Postgres.GetDataTable(sql);
             }
             catch (NpgsqlException ex)
             {

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using Npgsql;
 using System.Data;
-using OTH.Data_Access_Layer.Interfaces;
 using LibraryApp;
 using OTH.Common;
 
@@ -68,49 +67,49 @@ namespace HosFees.DataAccess.Adapters
                 " :thucthu_tienich " +
                 " )";
             cmd = new NpgsqlCommand(comm, conn);
-            cmd.Parameters.Add(new NpgsqlParameter("soct", NpgsqlTypes.NpgsqlDbType.Varchar)).Value = chungtu.Soct;
+            cmd.Parameters.Add(new NpgsqlParameter("soct", NpgsqlTypes.NpgsqlDbType.Varchar)).Value = chungtu.SoCT;
             cmd.Parameters.Add(new NpgsqlParameter("loai", NpgsqlTypes.NpgsqlDbType.Varchar)).Value = chungtu.Loai;
-            cmd.Parameters.Add(new NpgsqlParameter("khct", NpgsqlTypes.NpgsqlDbType.Varchar)).Value = chungtu.Khct;
-            cmd.Parameters.Add(new NpgsqlParameter("ngayct", NpgsqlTypes.NpgsqlDbType.Timestamp)).Value = chungtu.Ngayct;
+            cmd.Parameters.Add(new NpgsqlParameter("khct", NpgsqlTypes.NpgsqlDbType.Varchar)).Value = chungtu.KHCT;
+            cmd.Parameters.Add(new NpgsqlParameter("ngayct", NpgsqlTypes.NpgsqlDbType.Timestamp)).Value = chungtu.NgayCT;
             cmd.Parameters.Add(new NpgsqlParameter("quyen", NpgsqlTypes.NpgsqlDbType.Varchar)).Value = chungtu.Quyen;
-            cmd.Parameters.Add(new NpgsqlParameter("sobl", NpgsqlTypes.NpgsqlDbType.Varchar)).Value = chungtu.Sobl;
-            cmd.Parameters.Add(new NpgsqlParameter("mabn", NpgsqlTypes.NpgsqlDbType.Varchar)).Value = chungtu.Mabn;
-            cmd.Parameters.Add(new NpgsqlParameter("makb", NpgsqlTypes.NpgsqlDbType.Varchar)).Value = chungtu.Makb;
-            cmd.Parameters.Add(new NpgsqlParameter("madt", NpgsqlTypes.NpgsqlDbType.Varchar)).Value = chungtu.Madt;
-            cmd.Parameters.Add(new NpgsqlParameter("noitru", NpgsqlTypes.NpgsqlDbType.Numeric)).Value = chungtu.Noitru;
-            cmd.Parameters.Add(new NpgsqlParameter("madv", NpgsqlTypes.NpgsqlDbType.Varchar)).Value = chungtu.Madv;
-            cmd.Parameters.Add(new NpgsqlParameter("maphong", NpgsqlTypes.NpgsqlDbType.Varchar)).Value = chungtu.Maphong;
-            cmd.Parameters.Add(new NpgsqlParameter("lydo", NpgsqlTypes.NpgsqlDbType.Varchar)).Value = chungtu.Lydo;
-            cmd.Parameters.Add(new NpgsqlParameter("nguoigiao", NpgsqlTypes.NpgsqlDbType.Varchar)).Value = chungtu.Nguoigiao;
-            cmd.Parameters.Add(new NpgsqlParameter("nguoinhan", NpgsqlTypes.NpgsqlDbType.Varchar)).Value = chungtu.Nguoinhan;
-            cmd.Parameters.Add(new NpgsqlParameter("tongtien", NpgsqlTypes.NpgsqlDbType.Numeric)).Value = chungtu.Tongtien;
-            cmd.Parameters.Add(new NpgsqlParameter("ptthu", NpgsqlTypes.NpgsqlDbType.Numeric)).Value = chungtu.Ptthu;
-            cmd.Parameters.Add(new NpgsqlParameter("thucthu", NpgsqlTypes.NpgsqlDbType.Numeric)).Value = chungtu.Thucthu;
-            cmd.Parameters.Add(new NpgsqlParameter("thucthuct", NpgsqlTypes.NpgsqlDbType.Numeric)).Value = chungtu.Thucthuct;
-            cmd.Parameters.Add(new NpgsqlParameter("taikhoan", NpgsqlTypes.NpgsqlDbType.Varchar)).Value = chungtu.Taikhoan;
-            cmd.Parameters.Add(new NpgsqlParameter("tenmay", NpgsqlTypes.NpgsqlDbType.Varchar)).Value = chungtu.Tenmay;
-            cmd.Parameters.Add(new NpgsqlParameter("thangkt", NpgsqlTypes.NpgsqlDbType.Varchar)).Value = chungtu.Thangkt;
-            cmd.Parameters.Add(new NpgsqlParameter("namkt", NpgsqlTypes.NpgsqlDbType.Varchar)).Value = chungtu.Namkt;
+            cmd.Parameters.Add(new NpgsqlParameter("sobl", NpgsqlTypes.NpgsqlDbType.Varchar)).Value = chungtu.SoBL;
+            cmd.Parameters.Add(new NpgsqlParameter("mabn", NpgsqlTypes.NpgsqlDbType.Varchar)).Value = chungtu.MaBN;
+            cmd.Parameters.Add(new NpgsqlParameter("makb", NpgsqlTypes.NpgsqlDbType.Varchar)).Value = chungtu.MaKB;
+            cmd.Parameters.Add(new NpgsqlParameter("madt", NpgsqlTypes.NpgsqlDbType.Varchar)).Value = chungtu.MaDT;
+            cmd.Parameters.Add(new NpgsqlParameter("noitru", NpgsqlTypes.NpgsqlDbType.Numeric)).Value = chungtu.NoiTru;
+            cmd.Parameters.Add(new NpgsqlParameter("madv", NpgsqlTypes.NpgsqlDbType.Varchar)).Value = chungtu.MaDV;
+            cmd.Parameters.Add(new NpgsqlParameter("maphong", NpgsqlTypes.NpgsqlDbType.Varchar)).Value = chungtu.MaPhong;
+            cmd.Parameters.Add(new NpgsqlParameter("lydo", NpgsqlTypes.NpgsqlDbType.Varchar)).Value = chungtu.LyDo;
+            cmd.Parameters.Add(new NpgsqlParameter("nguoigiao", NpgsqlTypes.NpgsqlDbType.Varchar)).Value = chungtu.NguoiGiao;
+            cmd.Parameters.Add(new NpgsqlParameter("nguoinhan", NpgsqlTypes.NpgsqlDbType.Varchar)).Value = chungtu.NguoiNhan;
+            cmd.Parameters.Add(new NpgsqlParameter("tongtien", NpgsqlTypes.NpgsqlDbType.Numeric)).Value = chungtu.TongTien;
+            cmd.Parameters.Add(new NpgsqlParameter("ptthu", NpgsqlTypes.NpgsqlDbType.Numeric)).Value = chungtu.PTThu;
+            cmd.Parameters.Add(new NpgsqlParameter("thucthu", NpgsqlTypes.NpgsqlDbType.Numeric)).Value = chungtu.ThucThu;
+            cmd.Parameters.Add(new NpgsqlParameter("thucthuct", NpgsqlTypes.NpgsqlDbType.Numeric)).Value = chungtu.ThucThuCT;
+            cmd.Parameters.Add(new NpgsqlParameter("taikhoan", NpgsqlTypes.NpgsqlDbType.Varchar)).Value = chungtu.TaiKhoan;
+            cmd.Parameters.Add(new NpgsqlParameter("tenmay", NpgsqlTypes.NpgsqlDbType.Varchar)).Value = chungtu.TenMay;
+            cmd.Parameters.Add(new NpgsqlParameter("thangkt", NpgsqlTypes.NpgsqlDbType.Varchar)).Value = chungtu.ThangKT;
+            cmd.Parameters.Add(new NpgsqlParameter("namkt", NpgsqlTypes.NpgsqlDbType.Varchar)).Value = chungtu.NamKT;
             cmd.Parameters.Add(new NpgsqlParameter("xoa", NpgsqlTypes.NpgsqlDbType.Numeric)).Value = chungtu.Xoa;
             // The address written is DiaChiDVBN when it is non-empty, otherwise Diachi.
-            cmd.Parameters.Add(new NpgsqlParameter("diachi", NpgsqlTypes.NpgsqlDbType.Varchar)).Value = chungtu.DiaChiDVBN.IsEmpty() ? chungtu.Diachi : chungtu.DiaChiDVBN;
-            cmd.Parameters.Add(new NpgsqlParameter("masothue", NpgsqlTypes.NpgsqlDbType.Varchar)).Value = chungtu.Masothue;
-            cmd.Parameters.Add(new NpgsqlParameter("tendonvibn", NpgsqlTypes.NpgsqlDbType.Varchar)).Value = chungtu.Tendonvibn;
+            cmd.Parameters.Add(new NpgsqlParameter("diachi", NpgsqlTypes.NpgsqlDbType.Varchar)).Value = chungtu.DiaChiDVBN.IsEmpty() ? chungtu.DiaChi : chungtu.DiaChiDVBN;
+            cmd.Parameters.Add(new NpgsqlParameter("masothue", NpgsqlTypes.NpgsqlDbType.Varchar)).Value = chungtu.MaSoThue;
+            cmd.Parameters.Add(new NpgsqlParameter("tendonvibn", NpgsqlTypes.NpgsqlDbType.Varchar)).Value = chungtu.TenDonViBN;
             cmd.Parameters.Add(new NpgsqlParameter("hinhthucthanhtoan", NpgsqlTypes.NpgsqlDbType.Varchar)).Value = chungtu.HinhThucThanhToan;
-            cmd.Parameters.Add(new NpgsqlParameter("phienban", NpgsqlTypes.NpgsqlDbType.Varchar)).Value = chungtu.Phienban;
-            cmd.Parameters.Add(new NpgsqlParameter("miengiam", NpgsqlTypes.NpgsqlDbType.Numeric)).Value = chungtu.Miengiam;
-            cmd.Parameters.Add(new NpgsqlParameter("thatthu", NpgsqlTypes.NpgsqlDbType.Numeric)).Value = chungtu.Thatthu;
-            cmd.Parameters.Add(new NpgsqlParameter("tamung", NpgsqlTypes.NpgsqlDbType.Numeric)).Value = chungtu.Tamung;
+            cmd.Parameters.Add(new NpgsqlParameter("phienban", NpgsqlTypes.NpgsqlDbType.Varchar)).Value = chungtu.PhienBan;
+            cmd.Parameters.Add(new NpgsqlParameter("miengiam", NpgsqlTypes.NpgsqlDbType.Numeric)).Value = chungtu.MienGiam;
+            cmd.Parameters.Add(new NpgsqlParameter("thatthu", NpgsqlTypes.NpgsqlDbType.Numeric)).Value = chungtu.ThatThu;
+            cmd.Parameters.Add(new NpgsqlParameter("tamung", NpgsqlTypes.NpgsqlDbType.Numeric)).Value = chungtu.TamUng;
             cmd.Parameters.Add(new NpgsqlParameter("tuoi", NpgsqlTypes.NpgsqlDbType.Numeric)).Value = chungtu.Tuoi;
-            cmd.Parameters.Add(new NpgsqlParameter("dvttuoi", NpgsqlTypes.NpgsqlDbType.Numeric)).Value = chungtu.Dvttuoi;
-            cmd.Parameters.Add(new NpgsqlParameter("psptthu", NpgsqlTypes.NpgsqlDbType.Numeric)).Value = chungtu.Psptthu;
-            cmd.Parameters.Add(new NpgsqlParameter("psvanchuyen", NpgsqlTypes.NpgsqlDbType.Numeric)).Value = chungtu.Psvanchuyen;
-            cmd.Parameters.Add(new NpgsqlParameter("dain", NpgsqlTypes.NpgsqlDbType.Numeric)).Value = chungtu.Dain;
-            cmd.Parameters.Add(new NpgsqlParameter("thucthubh", NpgsqlTypes.NpgsqlDbType.Numeric)).Value = chungtu.Thucthubh;
-            cmd.Parameters.Add(new NpgsqlParameter("thucthutp", NpgsqlTypes.NpgsqlDbType.Numeric)).Value = chungtu.Thucthutp;
-            cmd.Parameters.Add(new NpgsqlParameter("thuesuat", NpgsqlTypes.NpgsqlDbType.Numeric)).Value = chungtu.Thuesuat;
+            cmd.Parameters.Add(new NpgsqlParameter("dvttuoi", NpgsqlTypes.NpgsqlDbType.Numeric)).Value = chungtu.DVTTuoi;
+            cmd.Parameters.Add(new NpgsqlParameter("psptthu", NpgsqlTypes.NpgsqlDbType.Numeric)).Value = chungtu.PSPTThu;
+            cmd.Parameters.Add(new NpgsqlParameter("psvanchuyen", NpgsqlTypes.NpgsqlDbType.Numeric)).Value = chungtu.PSVanChuyen;
+            cmd.Parameters.Add(new NpgsqlParameter("dain", NpgsqlTypes.NpgsqlDbType.Numeric)).Value = chungtu.DaIn;
+            cmd.Parameters.Add(new NpgsqlParameter("thucthubh", NpgsqlTypes.NpgsqlDbType.Numeric)).Value = chungtu.ThucThuBH;
+            cmd.Parameters.Add(new NpgsqlParameter("thucthutp", NpgsqlTypes.NpgsqlDbType.Numeric)).Value = chungtu.ThucThuTP;
+            cmd.Parameters.Add(new NpgsqlParameter("thuesuat", NpgsqlTypes.NpgsqlDbType.Numeric)).Value = chungtu.ThueSuat;
             cmd.Parameters.Add(new NpgsqlParameter("nhathuoc", NpgsqlTypes.NpgsqlDbType.Numeric)).Value = chungtu.NhaThuoc;
-            cmd.Parameters.Add(new NpgsqlParameter(loKhamChuaBenh, NpgsqlTypes.NpgsqlDbType.Numeric)).Value = chungtu.ThucThu_DichVuNt;
+            cmd.Parameters.Add(new NpgsqlParameter(loKhamChuaBenh, NpgsqlTypes.NpgsqlDbType.Numeric)).Value = chungtu.ThucThu_DichVuNT;
             cmd.Parameters.Add(new NpgsqlParameter("thucthu_thuong", NpgsqlTypes.NpgsqlDbType.Numeric)).Value = chungtu.ThucThu_Thuong;
             cmd.Parameters.Add(new NpgsqlParameter("thucthu_dichvu", NpgsqlTypes.NpgsqlDbType.Numeric)).Value = chungtu.ThucThu_DichVu;
 
@@ -120,7 +119,7 @@ namespace HosFees.DataAccess.Adapters
             cmd.Parameters.Add(new NpgsqlParameter("hddt_soluong", NpgsqlTypes.NpgsqlDbType.Numeric)).Value = chungtu.hddt_soluong;
             cmd.Parameters.Add(new NpgsqlParameter("hddt_dvt", NpgsqlTypes.NpgsqlDbType.Varchar)).Value = chungtu.hddt_dvt;
 
-            cmd.Parameters.Add(new NpgsqlParameter("thucthu_tienich", NpgsqlTypes.NpgsqlDbType.Numeric)).Value = chungtu.Thucthu_tienich;
+            cmd.Parameters.Add(new NpgsqlParameter("thucthu_tienich", NpgsqlTypes.NpgsqlDbType.Numeric)).Value = chungtu.ThucThu_TienIch;
             cmd.Transaction = trans;
 
             try
@@ -148,54 +147,54 @@ namespace HosFees.DataAccess.Adapters
             string loKhamChuaBenh = "thucthu_dichvunt";
             string comm = " INSERT INTO current.thuchi(soct, loai, khct, ngayct, quyen, sobl,  mabn, makb, madt, noitru, madv, maphong,  lydo, nguoigiao, nguoinhan, tongtien, ptthu, thucthu, thucthuct,  taikhoan, tenmay, thangkt, namkt, xoa, diachi, masothue, tendonvibn, phienban,  miengiam, thatthu, tuoi, dvttuoi, psptthu, psvanchuyen, dain, thucthubh, thucthutp,  thuesuat, hinhthucthanhtoan," + loKhamChuaBenh + ",  hddt_dvt,  hddt_dongia,  hddt_soluong,  thucthu_tienich ) VALUES(:soct, :loai, :khct, :ngayct, :quyen, :sobl,  :mabn, :makb, :madt, :noitru, :madv, :maphong,  :lydo, :nguoigiao, :nguoinhan, :tongtien, :ptthu, :thucthu, :thucthuct,  :taikhoan, :tenmay, :thangkt, :namkt, :xoa,  :diachi, :masothue, :tendonvibn, :phienban,  :miengiam, :thatthu, :tuoi, :dvttuoi, :psptthu, :psvanchuyen, :dain,  :thucthubh, :thucthutp, :thuesuat, :hinhthucthanhtoan,:" + loKhamChuaBenh + ",  :hddt_dvt,  :hddt_dongia,  :hddt_soluong,  :thucthu_tienich  )";
             cmd = new NpgsqlCommand(comm, conn);
-            cmd.Parameters.Add(new NpgsqlParameter("soct", NpgsqlTypes.NpgsqlDbType.Varchar)).Value = chungtu.Soct;
+            cmd.Parameters.Add(new NpgsqlParameter("soct", NpgsqlTypes.NpgsqlDbType.Varchar)).Value = chungtu.SoCT;
             cmd.Parameters.Add(new NpgsqlParameter("loai", NpgsqlTypes.NpgsqlDbType.Varchar)).Value = chungtu.Loai;
-            cmd.Parameters.Add(new NpgsqlParameter("khct", NpgsqlTypes.NpgsqlDbType.Varchar)).Value = chungtu.Khct;
-            cmd.Parameters.Add(new NpgsqlParameter("ngayct", NpgsqlTypes.NpgsqlDbType.Timestamp)).Value = chungtu.Ngayct;
+            cmd.Parameters.Add(new NpgsqlParameter("khct", NpgsqlTypes.NpgsqlDbType.Varchar)).Value = chungtu.KHCT;
+            cmd.Parameters.Add(new NpgsqlParameter("ngayct", NpgsqlTypes.NpgsqlDbType.Timestamp)).Value = chungtu.NgayCT;
             cmd.Parameters.Add(new NpgsqlParameter("quyen", NpgsqlTypes.NpgsqlDbType.Varchar)).Value = chungtu.Quyen;
-            cmd.Parameters.Add(new NpgsqlParameter("sobl", NpgsqlTypes.NpgsqlDbType.Varchar)).Value = chungtu.Sobl;
-            cmd.Parameters.Add(new NpgsqlParameter("mabn", NpgsqlTypes.NpgsqlDbType.Varchar)).Value = chungtu.Mabn;
-            cmd.Parameters.Add(new NpgsqlParameter("makb", NpgsqlTypes.NpgsqlDbType.Varchar)).Value = chungtu.Makb;
-            cmd.Parameters.Add(new NpgsqlParameter("madt", NpgsqlTypes.NpgsqlDbType.Varchar)).Value = chungtu.Madt;
-            cmd.Parameters.Add(new NpgsqlParameter("noitru", NpgsqlTypes.NpgsqlDbType.Numeric)).Value = chungtu.Noitru;
-            cmd.Parameters.Add(new NpgsqlParameter("madv", NpgsqlTypes.NpgsqlDbType.Varchar)).Value = chungtu.Madv;
-            cmd.Parameters.Add(new NpgsqlParameter("maphong", NpgsqlTypes.NpgsqlDbType.Varchar)).Value = chungtu.Maphong;
-            cmd.Parameters.Add(new NpgsqlParameter("lydo", NpgsqlTypes.NpgsqlDbType.Varchar)).Value = chungtu.Lydo;
-            cmd.Parameters.Add(new NpgsqlParameter("nguoigiao", NpgsqlTypes.NpgsqlDbType.Varchar)).Value = chungtu.Nguoigiao;
-            cmd.Parameters.Add(new NpgsqlParameter("nguoinhan", NpgsqlTypes.NpgsqlDbType.Varchar)).Value = chungtu.Nguoinhan;
-            cmd.Parameters.Add(new NpgsqlParameter("tongtien", NpgsqlTypes.NpgsqlDbType.Numeric)).Value = chungtu.Tongtien;
-            cmd.Parameters.Add(new NpgsqlParameter("ptthu", NpgsqlTypes.NpgsqlDbType.Numeric)).Value = chungtu.Ptthu;
-            cmd.Parameters.Add(new NpgsqlParameter("thucthu", NpgsqlTypes.NpgsqlDbType.Numeric)).Value = chungtu.Thucthu;
-            cmd.Parameters.Add(new NpgsqlParameter("thucthuct", NpgsqlTypes.NpgsqlDbType.Numeric)).Value = chungtu.Thucthuct;
-            cmd.Parameters.Add(new NpgsqlParameter("taikhoan", NpgsqlTypes.NpgsqlDbType.Varchar)).Value = chungtu.Taikhoan;
-            cmd.Parameters.Add(new NpgsqlParameter("tenmay", NpgsqlTypes.NpgsqlDbType.Varchar)).Value = chungtu.Tenmay;
-            cmd.Parameters.Add(new NpgsqlParameter("thangkt", NpgsqlTypes.NpgsqlDbType.Varchar)).Value = chungtu.Thangkt;
-            cmd.Parameters.Add(new NpgsqlParameter("namkt", NpgsqlTypes.NpgsqlDbType.Varchar)).Value = chungtu.Namkt;
+            cmd.Parameters.Add(new NpgsqlParameter("sobl", NpgsqlTypes.NpgsqlDbType.Varchar)).Value = chungtu.SoBL;
+            cmd.Parameters.Add(new NpgsqlParameter("mabn", NpgsqlTypes.NpgsqlDbType.Varchar)).Value = chungtu.MaBN;
+            cmd.Parameters.Add(new NpgsqlParameter("makb", NpgsqlTypes.NpgsqlDbType.Varchar)).Value = chungtu.MaKB;
+            cmd.Parameters.Add(new NpgsqlParameter("madt", NpgsqlTypes.NpgsqlDbType.Varchar)).Value = chungtu.MaDT;
+            cmd.Parameters.Add(new NpgsqlParameter("noitru", NpgsqlTypes.NpgsqlDbType.Numeric)).Value = chungtu.NoiTru;
+            cmd.Parameters.Add(new NpgsqlParameter("madv", NpgsqlTypes.NpgsqlDbType.Varchar)).Value = chungtu.MaDV;
+            cmd.Parameters.Add(new NpgsqlParameter("maphong", NpgsqlTypes.NpgsqlDbType.Varchar)).Value = chungtu.MaPhong;
+            cmd.Parameters.Add(new NpgsqlParameter("lydo", NpgsqlTypes.NpgsqlDbType.Varchar)).Value = chungtu.LyDo;
+            cmd.Parameters.Add(new NpgsqlParameter("nguoigiao", NpgsqlTypes.NpgsqlDbType.Varchar)).Value = chungtu.NguoiGiao;
+            cmd.Parameters.Add(new NpgsqlParameter("nguoinhan", NpgsqlTypes.NpgsqlDbType.Varchar)).Value = chungtu.NguoiNhan;
+            cmd.Parameters.Add(new NpgsqlParameter("tongtien", NpgsqlTypes.NpgsqlDbType.Numeric)).Value = chungtu.TongTien;
+            cmd.Parameters.Add(new NpgsqlParameter("ptthu", NpgsqlTypes.NpgsqlDbType.Numeric)).Value = chungtu.PTThu;
+            cmd.Parameters.Add(new NpgsqlParameter("thucthu", NpgsqlTypes.NpgsqlDbType.Numeric)).Value = chungtu.ThucThu;
+            cmd.Parameters.Add(new NpgsqlParameter("thucthuct", NpgsqlTypes.NpgsqlDbType.Numeric)).Value = chungtu.ThucThuCT;
+            cmd.Parameters.Add(new NpgsqlParameter("taikhoan", NpgsqlTypes.NpgsqlDbType.Varchar)).Value = chungtu.TaiKhoan;
+            cmd.Parameters.Add(new NpgsqlParameter("tenmay", NpgsqlTypes.NpgsqlDbType.Varchar)).Value = chungtu.TenMay;
+            cmd.Parameters.Add(new NpgsqlParameter("thangkt", NpgsqlTypes.NpgsqlDbType.Varchar)).Value = chungtu.ThangKT;
+            cmd.Parameters.Add(new NpgsqlParameter("namkt", NpgsqlTypes.NpgsqlDbType.Varchar)).Value = chungtu.NamKT;
             cmd.Parameters.Add(new NpgsqlParameter("xoa", NpgsqlTypes.NpgsqlDbType.Numeric)).Value = chungtu.Xoa;
             // This overload prefers Diachi and falls back to DiaChiDVBN, which is the reverse
             // order of the other Insert.
-            cmd.Parameters.Add(new NpgsqlParameter("diachi", NpgsqlTypes.NpgsqlDbType.Varchar)).Value = chungtu.Diachi.IsEmpty() ? chungtu.DiaChiDVBN : chungtu.Diachi;
-            cmd.Parameters.Add(new NpgsqlParameter("masothue", NpgsqlTypes.NpgsqlDbType.Varchar)).Value = chungtu.Masothue;
-            cmd.Parameters.Add(new NpgsqlParameter("tendonvibn", NpgsqlTypes.NpgsqlDbType.Varchar)).Value = chungtu.Tendonvibn;
+            cmd.Parameters.Add(new NpgsqlParameter("diachi", NpgsqlTypes.NpgsqlDbType.Varchar)).Value = chungtu.DiaChi.IsEmpty() ? chungtu.DiaChiDVBN : chungtu.DiaChi;
+            cmd.Parameters.Add(new NpgsqlParameter("masothue", NpgsqlTypes.NpgsqlDbType.Varchar)).Value = chungtu.MaSoThue;
+            cmd.Parameters.Add(new NpgsqlParameter("tendonvibn", NpgsqlTypes.NpgsqlDbType.Varchar)).Value = chungtu.TenDonViBN;
             cmd.Parameters.Add(new NpgsqlParameter("hinhthucthanhtoan", NpgsqlTypes.NpgsqlDbType.Varchar)).Value = chungtu.HinhThucThanhToan;
-            cmd.Parameters.Add(new NpgsqlParameter("phienban", NpgsqlTypes.NpgsqlDbType.Varchar)).Value = chungtu.Phienban;
-            cmd.Parameters.Add(new NpgsqlParameter("miengiam", NpgsqlTypes.NpgsqlDbType.Numeric)).Value = chungtu.Miengiam;
-            cmd.Parameters.Add(new NpgsqlParameter("thatthu", NpgsqlTypes.NpgsqlDbType.Numeric)).Value = chungtu.Thatthu;
+            cmd.Parameters.Add(new NpgsqlParameter("phienban", NpgsqlTypes.NpgsqlDbType.Varchar)).Value = chungtu.PhienBan;
+            cmd.Parameters.Add(new NpgsqlParameter("miengiam", NpgsqlTypes.NpgsqlDbType.Numeric)).Value = chungtu.MienGiam;
+            cmd.Parameters.Add(new NpgsqlParameter("thatthu", NpgsqlTypes.NpgsqlDbType.Numeric)).Value = chungtu.ThatThu;
             cmd.Parameters.Add(new NpgsqlParameter("tuoi", NpgsqlTypes.NpgsqlDbType.Numeric)).Value = chungtu.Tuoi;
-            cmd.Parameters.Add(new NpgsqlParameter("dvttuoi", NpgsqlTypes.NpgsqlDbType.Numeric)).Value = chungtu.Dvttuoi;
-            cmd.Parameters.Add(new NpgsqlParameter("psptthu", NpgsqlTypes.NpgsqlDbType.Numeric)).Value = chungtu.Psptthu;
-            cmd.Parameters.Add(new NpgsqlParameter("psvanchuyen", NpgsqlTypes.NpgsqlDbType.Numeric)).Value = chungtu.Psvanchuyen;
-            cmd.Parameters.Add(new NpgsqlParameter("dain", NpgsqlTypes.NpgsqlDbType.Numeric)).Value = chungtu.Dain;
-            cmd.Parameters.Add(new NpgsqlParameter("thucthubh", NpgsqlTypes.NpgsqlDbType.Numeric)).Value = chungtu.Thucthubh;
-            cmd.Parameters.Add(new NpgsqlParameter("thucthutp", NpgsqlTypes.NpgsqlDbType.Numeric)).Value = chungtu.Thucthutp;
-            cmd.Parameters.Add(new NpgsqlParameter("thuesuat", NpgsqlTypes.NpgsqlDbType.Numeric)).Value = chungtu.Thuesuat;
-            cmd.Parameters.Add(new NpgsqlParameter(loKhamChuaBenh, NpgsqlTypes.NpgsqlDbType.Numeric)).Value = chungtu.ThucThu_DichVuNt;
+            cmd.Parameters.Add(new NpgsqlParameter("dvttuoi", NpgsqlTypes.NpgsqlDbType.Numeric)).Value = chungtu.DVTTuoi;
+            cmd.Parameters.Add(new NpgsqlParameter("psptthu", NpgsqlTypes.NpgsqlDbType.Numeric)).Value = chungtu.PSPTThu;
+            cmd.Parameters.Add(new NpgsqlParameter("psvanchuyen", NpgsqlTypes.NpgsqlDbType.Numeric)).Value = chungtu.PSVanChuyen;
+            cmd.Parameters.Add(new NpgsqlParameter("dain", NpgsqlTypes.NpgsqlDbType.Numeric)).Value = chungtu.DaIn;
+            cmd.Parameters.Add(new NpgsqlParameter("thucthubh", NpgsqlTypes.NpgsqlDbType.Numeric)).Value = chungtu.ThucThuBH;
+            cmd.Parameters.Add(new NpgsqlParameter("thucthutp", NpgsqlTypes.NpgsqlDbType.Numeric)).Value = chungtu.ThucThuTP;
+            cmd.Parameters.Add(new NpgsqlParameter("thuesuat", NpgsqlTypes.NpgsqlDbType.Numeric)).Value = chungtu.ThueSuat;
+            cmd.Parameters.Add(new NpgsqlParameter(loKhamChuaBenh, NpgsqlTypes.NpgsqlDbType.Numeric)).Value = chungtu.ThucThu_DichVuNT;
 
             cmd.Parameters.Add(new NpgsqlParameter("hddt_dongia", NpgsqlTypes.NpgsqlDbType.Numeric)).Value = chungtu.hddt_dongia;
             cmd.Parameters.Add(new NpgsqlParameter("hddt_soluong", NpgsqlTypes.NpgsqlDbType.Numeric)).Value = chungtu.hddt_soluong;
             cmd.Parameters.Add(new NpgsqlParameter("hddt_dvt", NpgsqlTypes.NpgsqlDbType.Varchar)).Value = chungtu.hddt_dvt;
 
-            cmd.Parameters.Add(new NpgsqlParameter("thucthu_tienich", NpgsqlTypes.NpgsqlDbType.Numeric)).Value = chungtu.Thucthu_tienich;
+            cmd.Parameters.Add(new NpgsqlParameter("thucthu_tienich", NpgsqlTypes.NpgsqlDbType.Numeric)).Value = chungtu.ThucThu_TienIch;
             cmd.Transaction = pTrans;
             try
             {
@@ -220,7 +219,7 @@ namespace HosFees.DataAccess.Adapters
 
             // The account is overwritten only when Taikhoan is not the empty string. A null
             // Taikhoan is not equal to "", so it still takes the branch and writes taikhoan.
-            if (chungtu.Taikhoan == "")
+            if (chungtu.TaiKhoan == "")
             {
                 comm1 = "";
             }
@@ -235,16 +234,16 @@ namespace HosFees.DataAccess.Adapters
                 "   AND loai = :loai " +
                 "   AND mabn = :mabn ";
                 cmd = new NpgsqlCommand(comm, conn);
-            cmd.Parameters.Add(new NpgsqlParameter("ngayxoa", NpgsqlTypes.NpgsqlDbType.Timestamp)).Value = chungtu.Ngayxoa;
-            cmd.Parameters.Add(new NpgsqlParameter("soct", NpgsqlTypes.NpgsqlDbType.Varchar)).Value = chungtu.Soct;
-            cmd.Parameters.Add(new NpgsqlParameter("makb", NpgsqlTypes.NpgsqlDbType.Varchar)).Value = chungtu.Makb;
-            cmd.Parameters.Add(new NpgsqlParameter("mabn", NpgsqlTypes.NpgsqlDbType.Varchar)).Value = chungtu.Mabn;
+            cmd.Parameters.Add(new NpgsqlParameter("ngayxoa", NpgsqlTypes.NpgsqlDbType.Timestamp)).Value = chungtu.NgayXoa;
+            cmd.Parameters.Add(new NpgsqlParameter("soct", NpgsqlTypes.NpgsqlDbType.Varchar)).Value = chungtu.SoCT;
+            cmd.Parameters.Add(new NpgsqlParameter("makb", NpgsqlTypes.NpgsqlDbType.Varchar)).Value = chungtu.MaKB;
+            cmd.Parameters.Add(new NpgsqlParameter("mabn", NpgsqlTypes.NpgsqlDbType.Varchar)).Value = chungtu.MaBN;
             cmd.Parameters.Add(new NpgsqlParameter("loai", NpgsqlTypes.NpgsqlDbType.Varchar)).Value = chungtu.Loai;
             // The taikhoan parameter is bound only when the SET clause names it. The SQL and the
             // parameter list must stay in step.
             if (comm1 != "")
             {
-                cmd.Parameters.Add(new NpgsqlParameter("taikhoan", NpgsqlTypes.NpgsqlDbType.Varchar)).Value = chungtu.Taikhoan;
+                cmd.Parameters.Add(new NpgsqlParameter("taikhoan", NpgsqlTypes.NpgsqlDbType.Varchar)).Value = chungtu.TaiKhoan;
             }
 
             cmd.Transaction = trans;
@@ -276,12 +275,12 @@ namespace HosFees.DataAccess.Adapters
                 "   AND loai = :loai " +
                 "   AND mabn = :mabn ";
             cmd = new NpgsqlCommand(strSql, conn);
-            cmd.Parameters.Add(new NpgsqlParameter("ngayxoa", NpgsqlTypes.NpgsqlDbType.Timestamp)).Value = chungtu.Ngayxoa;
-            cmd.Parameters.Add(new NpgsqlParameter("soct", NpgsqlTypes.NpgsqlDbType.Varchar)).Value = chungtu.Soct;
-            cmd.Parameters.Add(new NpgsqlParameter("makb", NpgsqlTypes.NpgsqlDbType.Varchar)).Value = chungtu.Makb;
-            cmd.Parameters.Add(new NpgsqlParameter("mabn", NpgsqlTypes.NpgsqlDbType.Varchar)).Value = chungtu.Mabn;
+            cmd.Parameters.Add(new NpgsqlParameter("ngayxoa", NpgsqlTypes.NpgsqlDbType.Timestamp)).Value = chungtu.NgayXoa;
+            cmd.Parameters.Add(new NpgsqlParameter("soct", NpgsqlTypes.NpgsqlDbType.Varchar)).Value = chungtu.SoCT;
+            cmd.Parameters.Add(new NpgsqlParameter("makb", NpgsqlTypes.NpgsqlDbType.Varchar)).Value = chungtu.MaKB;
+            cmd.Parameters.Add(new NpgsqlParameter("mabn", NpgsqlTypes.NpgsqlDbType.Varchar)).Value = chungtu.MaBN;
             cmd.Parameters.Add(new NpgsqlParameter("loai", NpgsqlTypes.NpgsqlDbType.Varchar)).Value = chungtu.Loai;
-            cmd.Parameters.Add(new NpgsqlParameter("phienban", NpgsqlTypes.NpgsqlDbType.Varchar)).Value = chungtu.Phienban;
+            cmd.Parameters.Add(new NpgsqlParameter("phienban", NpgsqlTypes.NpgsqlDbType.Varchar)).Value = chungtu.PhienBan;
 
             cmd.Transaction = transs;
 
@@ -323,39 +322,39 @@ namespace HosFees.DataAccess.Adapters
                 " AND loai = :loai AND thangkt = :thangkt";
             cmd = new NpgsqlCommand(comm, conn);
             cmd.Parameters.Add(new NpgsqlParameter("quyen", NpgsqlTypes.NpgsqlDbType.Varchar)).Value = chungtu.Quyen;
-            cmd.Parameters.Add(new NpgsqlParameter("khct", NpgsqlTypes.NpgsqlDbType.Varchar)).Value = chungtu.Khct;
-            cmd.Parameters.Add(new NpgsqlParameter("sobl", NpgsqlTypes.NpgsqlDbType.Varchar)).Value = chungtu.Sobl;
-            cmd.Parameters.Add(new NpgsqlParameter("lydo", NpgsqlTypes.NpgsqlDbType.Varchar)).Value = chungtu.Lydo;
-            cmd.Parameters.Add(new NpgsqlParameter("nguoigiao", NpgsqlTypes.NpgsqlDbType.Varchar)).Value = chungtu.Nguoigiao;
-            cmd.Parameters.Add(new NpgsqlParameter("nguoinhan", NpgsqlTypes.NpgsqlDbType.Varchar)).Value = chungtu.Nguoinhan;
-            cmd.Parameters.Add(new NpgsqlParameter("tongtien", NpgsqlTypes.NpgsqlDbType.Numeric)).Value = chungtu.Tongtien;
-            cmd.Parameters.Add(new NpgsqlParameter("ptthu", NpgsqlTypes.NpgsqlDbType.Numeric)).Value = chungtu.Ptthu;
-            cmd.Parameters.Add(new NpgsqlParameter("thucthu", NpgsqlTypes.NpgsqlDbType.Numeric)).Value = chungtu.Thucthu;
-            cmd.Parameters.Add(new NpgsqlParameter("thucthuct", NpgsqlTypes.NpgsqlDbType.Numeric)).Value = chungtu.Thucthuct;
-            cmd.Parameters.Add(new NpgsqlParameter("taikhoan", NpgsqlTypes.NpgsqlDbType.Varchar)).Value = chungtu.Taikhoan;
-            cmd.Parameters.Add(new NpgsqlParameter("tenmay", NpgsqlTypes.NpgsqlDbType.Varchar)).Value = chungtu.Tenmay;
-            cmd.Parameters.Add(new NpgsqlParameter("soct", NpgsqlTypes.NpgsqlDbType.Varchar)).Value = chungtu.Soct;
-            cmd.Parameters.Add(new NpgsqlParameter("makb", NpgsqlTypes.NpgsqlDbType.Varchar)).Value = chungtu.Makb;
+            cmd.Parameters.Add(new NpgsqlParameter("khct", NpgsqlTypes.NpgsqlDbType.Varchar)).Value = chungtu.KHCT;
+            cmd.Parameters.Add(new NpgsqlParameter("sobl", NpgsqlTypes.NpgsqlDbType.Varchar)).Value = chungtu.SoBL;
+            cmd.Parameters.Add(new NpgsqlParameter("lydo", NpgsqlTypes.NpgsqlDbType.Varchar)).Value = chungtu.LyDo;
+            cmd.Parameters.Add(new NpgsqlParameter("nguoigiao", NpgsqlTypes.NpgsqlDbType.Varchar)).Value = chungtu.NguoiGiao;
+            cmd.Parameters.Add(new NpgsqlParameter("nguoinhan", NpgsqlTypes.NpgsqlDbType.Varchar)).Value = chungtu.NguoiNhan;
+            cmd.Parameters.Add(new NpgsqlParameter("tongtien", NpgsqlTypes.NpgsqlDbType.Numeric)).Value = chungtu.TongTien;
+            cmd.Parameters.Add(new NpgsqlParameter("ptthu", NpgsqlTypes.NpgsqlDbType.Numeric)).Value = chungtu.PTThu;
+            cmd.Parameters.Add(new NpgsqlParameter("thucthu", NpgsqlTypes.NpgsqlDbType.Numeric)).Value = chungtu.ThucThu;
+            cmd.Parameters.Add(new NpgsqlParameter("thucthuct", NpgsqlTypes.NpgsqlDbType.Numeric)).Value = chungtu.ThucThuCT;
+            cmd.Parameters.Add(new NpgsqlParameter("taikhoan", NpgsqlTypes.NpgsqlDbType.Varchar)).Value = chungtu.TaiKhoan;
+            cmd.Parameters.Add(new NpgsqlParameter("tenmay", NpgsqlTypes.NpgsqlDbType.Varchar)).Value = chungtu.TenMay;
+            cmd.Parameters.Add(new NpgsqlParameter("soct", NpgsqlTypes.NpgsqlDbType.Varchar)).Value = chungtu.SoCT;
+            cmd.Parameters.Add(new NpgsqlParameter("makb", NpgsqlTypes.NpgsqlDbType.Varchar)).Value = chungtu.MaKB;
             cmd.Parameters.Add(new NpgsqlParameter("loai", NpgsqlTypes.NpgsqlDbType.Varchar)).Value = chungtu.Loai;
-            cmd.Parameters.Add(new NpgsqlParameter("thangkt", NpgsqlTypes.NpgsqlDbType.Varchar)).Value = chungtu.Thangkt;
-            cmd.Parameters.Add(new NpgsqlParameter("diachi", NpgsqlTypes.NpgsqlDbType.Varchar)).Value = chungtu.Diachi;
-            cmd.Parameters.Add(new NpgsqlParameter("masothue", NpgsqlTypes.NpgsqlDbType.Varchar)).Value = chungtu.Masothue;
-            cmd.Parameters.Add(new NpgsqlParameter("tendonvibn", NpgsqlTypes.NpgsqlDbType.Varchar)).Value = chungtu.Tendonvibn;
-            cmd.Parameters.Add(new NpgsqlParameter("phienban", NpgsqlTypes.NpgsqlDbType.Varchar)).Value = chungtu.Phienban;
-            cmd.Parameters.Add(new NpgsqlParameter("miengiam", NpgsqlTypes.NpgsqlDbType.Numeric)).Value = chungtu.Miengiam;
-            cmd.Parameters.Add(new NpgsqlParameter("thatthu", NpgsqlTypes.NpgsqlDbType.Numeric)).Value = chungtu.Thatthu;
+            cmd.Parameters.Add(new NpgsqlParameter("thangkt", NpgsqlTypes.NpgsqlDbType.Varchar)).Value = chungtu.ThangKT;
+            cmd.Parameters.Add(new NpgsqlParameter("diachi", NpgsqlTypes.NpgsqlDbType.Varchar)).Value = chungtu.DiaChi;
+            cmd.Parameters.Add(new NpgsqlParameter("masothue", NpgsqlTypes.NpgsqlDbType.Varchar)).Value = chungtu.MaSoThue;
+            cmd.Parameters.Add(new NpgsqlParameter("tendonvibn", NpgsqlTypes.NpgsqlDbType.Varchar)).Value = chungtu.TenDonViBN;
+            cmd.Parameters.Add(new NpgsqlParameter("phienban", NpgsqlTypes.NpgsqlDbType.Varchar)).Value = chungtu.PhienBan;
+            cmd.Parameters.Add(new NpgsqlParameter("miengiam", NpgsqlTypes.NpgsqlDbType.Numeric)).Value = chungtu.MienGiam;
+            cmd.Parameters.Add(new NpgsqlParameter("thatthu", NpgsqlTypes.NpgsqlDbType.Numeric)).Value = chungtu.ThatThu;
             cmd.Parameters.Add(new NpgsqlParameter("tuoi", NpgsqlTypes.NpgsqlDbType.Numeric)).Value = chungtu.Tuoi;
-            cmd.Parameters.Add(new NpgsqlParameter("dvttuoi", NpgsqlTypes.NpgsqlDbType.Numeric)).Value = chungtu.Dvttuoi;
-            cmd.Parameters.Add(new NpgsqlParameter("psptthu", NpgsqlTypes.NpgsqlDbType.Numeric)).Value = chungtu.Psptthu;
-            cmd.Parameters.Add(new NpgsqlParameter("psvanchuyen", NpgsqlTypes.NpgsqlDbType.Numeric)).Value = chungtu.Psvanchuyen;
-            cmd.Parameters.Add(new NpgsqlParameter("dain", NpgsqlTypes.NpgsqlDbType.Numeric)).Value = chungtu.Dain;
-            cmd.Parameters.Add(new NpgsqlParameter("thucthubh", NpgsqlTypes.NpgsqlDbType.Numeric)).Value = chungtu.Thucthubh;
-            cmd.Parameters.Add(new NpgsqlParameter("thucthutp", NpgsqlTypes.NpgsqlDbType.Numeric)).Value = chungtu.Thucthutp;
-            cmd.Parameters.Add(new NpgsqlParameter("thuesuat", NpgsqlTypes.NpgsqlDbType.Numeric)).Value = chungtu.Thuesuat;
-            cmd.Parameters.Add(new NpgsqlParameter("tendonvibn", NpgsqlTypes.NpgsqlDbType.Varchar)).Value = chungtu.Tendonvibn;
-            cmd.Parameters.Add(new NpgsqlParameter("diachi", NpgsqlTypes.NpgsqlDbType.Varchar)).Value = chungtu.DiaChiDVBN.IsEmpty() ? chungtu.Diachi : chungtu.DiaChiDVBN;
+            cmd.Parameters.Add(new NpgsqlParameter("dvttuoi", NpgsqlTypes.NpgsqlDbType.Numeric)).Value = chungtu.DVTTuoi;
+            cmd.Parameters.Add(new NpgsqlParameter("psptthu", NpgsqlTypes.NpgsqlDbType.Numeric)).Value = chungtu.PSPTThu;
+            cmd.Parameters.Add(new NpgsqlParameter("psvanchuyen", NpgsqlTypes.NpgsqlDbType.Numeric)).Value = chungtu.PSVanChuyen;
+            cmd.Parameters.Add(new NpgsqlParameter("dain", NpgsqlTypes.NpgsqlDbType.Numeric)).Value = chungtu.DaIn;
+            cmd.Parameters.Add(new NpgsqlParameter("thucthubh", NpgsqlTypes.NpgsqlDbType.Numeric)).Value = chungtu.ThucThuBH;
+            cmd.Parameters.Add(new NpgsqlParameter("thucthutp", NpgsqlTypes.NpgsqlDbType.Numeric)).Value = chungtu.ThucThuTP;
+            cmd.Parameters.Add(new NpgsqlParameter("thuesuat", NpgsqlTypes.NpgsqlDbType.Numeric)).Value = chungtu.ThueSuat;
+            cmd.Parameters.Add(new NpgsqlParameter("tendonvibn", NpgsqlTypes.NpgsqlDbType.Varchar)).Value = chungtu.TenDonViBN;
+            cmd.Parameters.Add(new NpgsqlParameter("diachi", NpgsqlTypes.NpgsqlDbType.Varchar)).Value = chungtu.DiaChiDVBN.IsEmpty() ? chungtu.DiaChi : chungtu.DiaChiDVBN;
             cmd.Parameters.Add(new NpgsqlParameter("hinhthucthanhtoan", NpgsqlTypes.NpgsqlDbType.Varchar)).Value = chungtu.HinhThucThanhToan;
-            cmd.Parameters.Add(new NpgsqlParameter(loKhamChuaBenh, NpgsqlTypes.NpgsqlDbType.Numeric)).Value = chungtu.ThucThu_DichVuNt;
+            cmd.Parameters.Add(new NpgsqlParameter(loKhamChuaBenh, NpgsqlTypes.NpgsqlDbType.Numeric)).Value = chungtu.ThucThu_DichVuNT;
             cmd.Transaction = trans;
 
             try
@@ -397,40 +396,40 @@ namespace HosFees.DataAccess.Adapters
                 " AND loai = :loai AND thangkt = :thangkt";
             cmd = new NpgsqlCommand(comm, conn);
             cmd.Parameters.Add(new NpgsqlParameter("quyen", NpgsqlTypes.NpgsqlDbType.Varchar)).Value = chungtu.Quyen;
-            cmd.Parameters.Add(new NpgsqlParameter("khct", NpgsqlTypes.NpgsqlDbType.Varchar)).Value = chungtu.Khct;
-            cmd.Parameters.Add(new NpgsqlParameter("sobl", NpgsqlTypes.NpgsqlDbType.Varchar)).Value = chungtu.Sobl;
-            cmd.Parameters.Add(new NpgsqlParameter("lydo", NpgsqlTypes.NpgsqlDbType.Varchar)).Value = chungtu.Lydo;
-            cmd.Parameters.Add(new NpgsqlParameter("nguoigiao", NpgsqlTypes.NpgsqlDbType.Varchar)).Value = chungtu.Nguoigiao;
-            cmd.Parameters.Add(new NpgsqlParameter("nguoinhan", NpgsqlTypes.NpgsqlDbType.Varchar)).Value = chungtu.Nguoinhan;
-            cmd.Parameters.Add(new NpgsqlParameter("tongtien", NpgsqlTypes.NpgsqlDbType.Numeric)).Value = chungtu.Tongtien;
-            cmd.Parameters.Add(new NpgsqlParameter("ptthu", NpgsqlTypes.NpgsqlDbType.Numeric)).Value = chungtu.Ptthu;
-            cmd.Parameters.Add(new NpgsqlParameter("thucthu", NpgsqlTypes.NpgsqlDbType.Numeric)).Value = chungtu.Thucthu;
-            cmd.Parameters.Add(new NpgsqlParameter("thucthuct", NpgsqlTypes.NpgsqlDbType.Numeric)).Value = chungtu.Thucthuct;
-            cmd.Parameters.Add(new NpgsqlParameter("taikhoan", NpgsqlTypes.NpgsqlDbType.Varchar)).Value = chungtu.Taikhoan;
-            cmd.Parameters.Add(new NpgsqlParameter("tenmay", NpgsqlTypes.NpgsqlDbType.Varchar)).Value = chungtu.Tenmay;
-            cmd.Parameters.Add(new NpgsqlParameter("soct", NpgsqlTypes.NpgsqlDbType.Varchar)).Value = chungtu.Soct;
-            cmd.Parameters.Add(new NpgsqlParameter("makb", NpgsqlTypes.NpgsqlDbType.Varchar)).Value = chungtu.Makb;
-            cmd.Parameters.Add(new NpgsqlParameter("mabn", NpgsqlTypes.NpgsqlDbType.Varchar)).Value = chungtu.Mabn;
+            cmd.Parameters.Add(new NpgsqlParameter("khct", NpgsqlTypes.NpgsqlDbType.Varchar)).Value = chungtu.KHCT;
+            cmd.Parameters.Add(new NpgsqlParameter("sobl", NpgsqlTypes.NpgsqlDbType.Varchar)).Value = chungtu.SoBL;
+            cmd.Parameters.Add(new NpgsqlParameter("lydo", NpgsqlTypes.NpgsqlDbType.Varchar)).Value = chungtu.LyDo;
+            cmd.Parameters.Add(new NpgsqlParameter("nguoigiao", NpgsqlTypes.NpgsqlDbType.Varchar)).Value = chungtu.NguoiGiao;
+            cmd.Parameters.Add(new NpgsqlParameter("nguoinhan", NpgsqlTypes.NpgsqlDbType.Varchar)).Value = chungtu.NguoiNhan;
+            cmd.Parameters.Add(new NpgsqlParameter("tongtien", NpgsqlTypes.NpgsqlDbType.Numeric)).Value = chungtu.TongTien;
+            cmd.Parameters.Add(new NpgsqlParameter("ptthu", NpgsqlTypes.NpgsqlDbType.Numeric)).Value = chungtu.PTThu;
+            cmd.Parameters.Add(new NpgsqlParameter("thucthu", NpgsqlTypes.NpgsqlDbType.Numeric)).Value = chungtu.ThucThu;
+            cmd.Parameters.Add(new NpgsqlParameter("thucthuct", NpgsqlTypes.NpgsqlDbType.Numeric)).Value = chungtu.ThucThuCT;
+            cmd.Parameters.Add(new NpgsqlParameter("taikhoan", NpgsqlTypes.NpgsqlDbType.Varchar)).Value = chungtu.TaiKhoan;
+            cmd.Parameters.Add(new NpgsqlParameter("tenmay", NpgsqlTypes.NpgsqlDbType.Varchar)).Value = chungtu.TenMay;
+            cmd.Parameters.Add(new NpgsqlParameter("soct", NpgsqlTypes.NpgsqlDbType.Varchar)).Value = chungtu.SoCT;
+            cmd.Parameters.Add(new NpgsqlParameter("makb", NpgsqlTypes.NpgsqlDbType.Varchar)).Value = chungtu.MaKB;
+            cmd.Parameters.Add(new NpgsqlParameter("mabn", NpgsqlTypes.NpgsqlDbType.Varchar)).Value = chungtu.MaBN;
             cmd.Parameters.Add(new NpgsqlParameter("loai", NpgsqlTypes.NpgsqlDbType.Varchar)).Value = chungtu.Loai;
-            cmd.Parameters.Add(new NpgsqlParameter("thangkt", NpgsqlTypes.NpgsqlDbType.Varchar)).Value = chungtu.Thangkt;
-            cmd.Parameters.Add(new NpgsqlParameter("diachi", NpgsqlTypes.NpgsqlDbType.Varchar)).Value = chungtu.Diachi;
-            cmd.Parameters.Add(new NpgsqlParameter("masothue", NpgsqlTypes.NpgsqlDbType.Varchar)).Value = chungtu.Masothue;
-            cmd.Parameters.Add(new NpgsqlParameter("tendonvibn", NpgsqlTypes.NpgsqlDbType.Varchar)).Value = chungtu.Tendonvibn;
-            cmd.Parameters.Add(new NpgsqlParameter("phienban", NpgsqlTypes.NpgsqlDbType.Varchar)).Value = chungtu.Phienban;
-            cmd.Parameters.Add(new NpgsqlParameter("miengiam", NpgsqlTypes.NpgsqlDbType.Numeric)).Value = chungtu.Miengiam;
-            cmd.Parameters.Add(new NpgsqlParameter("thatthu", NpgsqlTypes.NpgsqlDbType.Numeric)).Value = chungtu.Thatthu;
+            cmd.Parameters.Add(new NpgsqlParameter("thangkt", NpgsqlTypes.NpgsqlDbType.Varchar)).Value = chungtu.ThangKT;
+            cmd.Parameters.Add(new NpgsqlParameter("diachi", NpgsqlTypes.NpgsqlDbType.Varchar)).Value = chungtu.DiaChi;
+            cmd.Parameters.Add(new NpgsqlParameter("masothue", NpgsqlTypes.NpgsqlDbType.Varchar)).Value = chungtu.MaSoThue;
+            cmd.Parameters.Add(new NpgsqlParameter("tendonvibn", NpgsqlTypes.NpgsqlDbType.Varchar)).Value = chungtu.TenDonViBN;
+            cmd.Parameters.Add(new NpgsqlParameter("phienban", NpgsqlTypes.NpgsqlDbType.Varchar)).Value = chungtu.PhienBan;
+            cmd.Parameters.Add(new NpgsqlParameter("miengiam", NpgsqlTypes.NpgsqlDbType.Numeric)).Value = chungtu.MienGiam;
+            cmd.Parameters.Add(new NpgsqlParameter("thatthu", NpgsqlTypes.NpgsqlDbType.Numeric)).Value = chungtu.ThatThu;
             cmd.Parameters.Add(new NpgsqlParameter("tuoi", NpgsqlTypes.NpgsqlDbType.Numeric)).Value = chungtu.Tuoi;
-            cmd.Parameters.Add(new NpgsqlParameter("dvttuoi", NpgsqlTypes.NpgsqlDbType.Numeric)).Value = chungtu.Dvttuoi;
-            cmd.Parameters.Add(new NpgsqlParameter("psptthu", NpgsqlTypes.NpgsqlDbType.Numeric)).Value = chungtu.Psptthu;
-            cmd.Parameters.Add(new NpgsqlParameter("psvanchuyen", NpgsqlTypes.NpgsqlDbType.Numeric)).Value = chungtu.Psvanchuyen;
-            cmd.Parameters.Add(new NpgsqlParameter("dain", NpgsqlTypes.NpgsqlDbType.Numeric)).Value = chungtu.Dain;
-            cmd.Parameters.Add(new NpgsqlParameter("thucthubh", NpgsqlTypes.NpgsqlDbType.Numeric)).Value = chungtu.Thucthubh;
-            cmd.Parameters.Add(new NpgsqlParameter("thucthutp", NpgsqlTypes.NpgsqlDbType.Numeric)).Value = chungtu.Thucthutp;
-            cmd.Parameters.Add(new NpgsqlParameter("thuesuat", NpgsqlTypes.NpgsqlDbType.Numeric)).Value = chungtu.Thuesuat;
-            cmd.Parameters.Add(new NpgsqlParameter("tendonvibn", NpgsqlTypes.NpgsqlDbType.Varchar)).Value = chungtu.Tendonvibn;
-            cmd.Parameters.Add(new NpgsqlParameter("diachi", NpgsqlTypes.NpgsqlDbType.Varchar)).Value = chungtu.DiaChiDVBN.IsEmpty() ? chungtu.Diachi : chungtu.DiaChiDVBN;
+            cmd.Parameters.Add(new NpgsqlParameter("dvttuoi", NpgsqlTypes.NpgsqlDbType.Numeric)).Value = chungtu.DVTTuoi;
+            cmd.Parameters.Add(new NpgsqlParameter("psptthu", NpgsqlTypes.NpgsqlDbType.Numeric)).Value = chungtu.PSPTThu;
+            cmd.Parameters.Add(new NpgsqlParameter("psvanchuyen", NpgsqlTypes.NpgsqlDbType.Numeric)).Value = chungtu.PSVanChuyen;
+            cmd.Parameters.Add(new NpgsqlParameter("dain", NpgsqlTypes.NpgsqlDbType.Numeric)).Value = chungtu.DaIn;
+            cmd.Parameters.Add(new NpgsqlParameter("thucthubh", NpgsqlTypes.NpgsqlDbType.Numeric)).Value = chungtu.ThucThuBH;
+            cmd.Parameters.Add(new NpgsqlParameter("thucthutp", NpgsqlTypes.NpgsqlDbType.Numeric)).Value = chungtu.ThucThuTP;
+            cmd.Parameters.Add(new NpgsqlParameter("thuesuat", NpgsqlTypes.NpgsqlDbType.Numeric)).Value = chungtu.ThueSuat;
+            cmd.Parameters.Add(new NpgsqlParameter("tendonvibn", NpgsqlTypes.NpgsqlDbType.Varchar)).Value = chungtu.TenDonViBN;
+            cmd.Parameters.Add(new NpgsqlParameter("diachi", NpgsqlTypes.NpgsqlDbType.Varchar)).Value = chungtu.DiaChiDVBN.IsEmpty() ? chungtu.DiaChi : chungtu.DiaChiDVBN;
             cmd.Parameters.Add(new NpgsqlParameter("hinhthucthanhtoan", NpgsqlTypes.NpgsqlDbType.Varchar)).Value = chungtu.HinhThucThanhToan;
-            cmd.Parameters.Add(new NpgsqlParameter(loKhamChuaBenh, NpgsqlTypes.NpgsqlDbType.Numeric)).Value = chungtu.ThucThu_DichVuNt;
+            cmd.Parameters.Add(new NpgsqlParameter(loKhamChuaBenh, NpgsqlTypes.NpgsqlDbType.Numeric)).Value = chungtu.ThucThu_DichVuNT;
             cmd.Transaction = pTrans;
 
             try
@@ -476,43 +475,43 @@ namespace HosFees.DataAccess.Adapters
 
             cmd = new NpgsqlCommand(comm, conn);
             cmd.Parameters.Add(new NpgsqlParameter("quyen", NpgsqlTypes.NpgsqlDbType.Varchar)).Value = chungtu.Quyen;
-            cmd.Parameters.Add(new NpgsqlParameter("khct", NpgsqlTypes.NpgsqlDbType.Varchar)).Value = chungtu.Khct;
-            cmd.Parameters.Add(new NpgsqlParameter("sobl", NpgsqlTypes.NpgsqlDbType.Varchar)).Value = chungtu.Sobl;
-            cmd.Parameters.Add(new NpgsqlParameter("lydo", NpgsqlTypes.NpgsqlDbType.Varchar)).Value = chungtu.Lydo;
-            cmd.Parameters.Add(new NpgsqlParameter("nguoigiao", NpgsqlTypes.NpgsqlDbType.Varchar)).Value = chungtu.Nguoigiao;
-            cmd.Parameters.Add(new NpgsqlParameter("nguoinhan", NpgsqlTypes.NpgsqlDbType.Varchar)).Value = chungtu.Nguoinhan;
-            cmd.Parameters.Add(new NpgsqlParameter("tongtien", NpgsqlTypes.NpgsqlDbType.Numeric)).Value = chungtu.Tongtien;
-            cmd.Parameters.Add(new NpgsqlParameter("ptthu", NpgsqlTypes.NpgsqlDbType.Numeric)).Value = chungtu.Ptthu;
-            cmd.Parameters.Add(new NpgsqlParameter("thucthu", NpgsqlTypes.NpgsqlDbType.Numeric)).Value = chungtu.Thucthu;
-            cmd.Parameters.Add(new NpgsqlParameter("thucthuct", NpgsqlTypes.NpgsqlDbType.Numeric)).Value = chungtu.Thucthuct;
-            cmd.Parameters.Add(new NpgsqlParameter("taikhoan", NpgsqlTypes.NpgsqlDbType.Varchar)).Value = chungtu.Taikhoan;
-            cmd.Parameters.Add(new NpgsqlParameter("tenmay", NpgsqlTypes.NpgsqlDbType.Varchar)).Value = chungtu.Tenmay;
-            cmd.Parameters.Add(new NpgsqlParameter("soct", NpgsqlTypes.NpgsqlDbType.Varchar)).Value = chungtu.Soct;
-            cmd.Parameters.Add(new NpgsqlParameter("makb", NpgsqlTypes.NpgsqlDbType.Varchar)).Value = chungtu.Makb;
+            cmd.Parameters.Add(new NpgsqlParameter("khct", NpgsqlTypes.NpgsqlDbType.Varchar)).Value = chungtu.KHCT;
+            cmd.Parameters.Add(new NpgsqlParameter("sobl", NpgsqlTypes.NpgsqlDbType.Varchar)).Value = chungtu.SoBL;
+            cmd.Parameters.Add(new NpgsqlParameter("lydo", NpgsqlTypes.NpgsqlDbType.Varchar)).Value = chungtu.LyDo;
+            cmd.Parameters.Add(new NpgsqlParameter("nguoigiao", NpgsqlTypes.NpgsqlDbType.Varchar)).Value = chungtu.NguoiGiao;
+            cmd.Parameters.Add(new NpgsqlParameter("nguoinhan", NpgsqlTypes.NpgsqlDbType.Varchar)).Value = chungtu.NguoiNhan;
+            cmd.Parameters.Add(new NpgsqlParameter("tongtien", NpgsqlTypes.NpgsqlDbType.Numeric)).Value = chungtu.TongTien;
+            cmd.Parameters.Add(new NpgsqlParameter("ptthu", NpgsqlTypes.NpgsqlDbType.Numeric)).Value = chungtu.PTThu;
+            cmd.Parameters.Add(new NpgsqlParameter("thucthu", NpgsqlTypes.NpgsqlDbType.Numeric)).Value = chungtu.ThucThu;
+            cmd.Parameters.Add(new NpgsqlParameter("thucthuct", NpgsqlTypes.NpgsqlDbType.Numeric)).Value = chungtu.ThucThuCT;
+            cmd.Parameters.Add(new NpgsqlParameter("taikhoan", NpgsqlTypes.NpgsqlDbType.Varchar)).Value = chungtu.TaiKhoan;
+            cmd.Parameters.Add(new NpgsqlParameter("tenmay", NpgsqlTypes.NpgsqlDbType.Varchar)).Value = chungtu.TenMay;
+            cmd.Parameters.Add(new NpgsqlParameter("soct", NpgsqlTypes.NpgsqlDbType.Varchar)).Value = chungtu.SoCT;
+            cmd.Parameters.Add(new NpgsqlParameter("makb", NpgsqlTypes.NpgsqlDbType.Varchar)).Value = chungtu.MaKB;
             cmd.Parameters.Add(new NpgsqlParameter("loai", NpgsqlTypes.NpgsqlDbType.Varchar)).Value = chungtu.Loai;
-            cmd.Parameters.Add(new NpgsqlParameter("thangkt", NpgsqlTypes.NpgsqlDbType.Varchar)).Value = chungtu.Thangkt;
-            cmd.Parameters.Add(new NpgsqlParameter("noitru", NpgsqlTypes.NpgsqlDbType.Numeric)).Value = chungtu.Noitru;
-            cmd.Parameters.Add(new NpgsqlParameter("diachi", NpgsqlTypes.NpgsqlDbType.Varchar)).Value = chungtu.Diachi;
-            cmd.Parameters.Add(new NpgsqlParameter("masothue", NpgsqlTypes.NpgsqlDbType.Varchar)).Value = chungtu.Masothue;
-            cmd.Parameters.Add(new NpgsqlParameter("tendonvibn", NpgsqlTypes.NpgsqlDbType.Varchar)).Value = chungtu.Tendonvibn;
-            cmd.Parameters.Add(new NpgsqlParameter("phienban", NpgsqlTypes.NpgsqlDbType.Varchar)).Value = chungtu.Phienban;
-            cmd.Parameters.Add(new NpgsqlParameter("miengiam", NpgsqlTypes.NpgsqlDbType.Numeric)).Value = chungtu.Miengiam;
-            cmd.Parameters.Add(new NpgsqlParameter("thatthu", NpgsqlTypes.NpgsqlDbType.Numeric)).Value = chungtu.Thatthu;
+            cmd.Parameters.Add(new NpgsqlParameter("thangkt", NpgsqlTypes.NpgsqlDbType.Varchar)).Value = chungtu.ThangKT;
+            cmd.Parameters.Add(new NpgsqlParameter("noitru", NpgsqlTypes.NpgsqlDbType.Numeric)).Value = chungtu.NoiTru;
+            cmd.Parameters.Add(new NpgsqlParameter("diachi", NpgsqlTypes.NpgsqlDbType.Varchar)).Value = chungtu.DiaChi;
+            cmd.Parameters.Add(new NpgsqlParameter("masothue", NpgsqlTypes.NpgsqlDbType.Varchar)).Value = chungtu.MaSoThue;
+            cmd.Parameters.Add(new NpgsqlParameter("tendonvibn", NpgsqlTypes.NpgsqlDbType.Varchar)).Value = chungtu.TenDonViBN;
+            cmd.Parameters.Add(new NpgsqlParameter("phienban", NpgsqlTypes.NpgsqlDbType.Varchar)).Value = chungtu.PhienBan;
+            cmd.Parameters.Add(new NpgsqlParameter("miengiam", NpgsqlTypes.NpgsqlDbType.Numeric)).Value = chungtu.MienGiam;
+            cmd.Parameters.Add(new NpgsqlParameter("thatthu", NpgsqlTypes.NpgsqlDbType.Numeric)).Value = chungtu.ThatThu;
             cmd.Parameters.Add(new NpgsqlParameter("tuoi", NpgsqlTypes.NpgsqlDbType.Numeric)).Value = chungtu.Tuoi;
-            cmd.Parameters.Add(new NpgsqlParameter("dvttuoi", NpgsqlTypes.NpgsqlDbType.Numeric)).Value = chungtu.Dvttuoi;
-            cmd.Parameters.Add(new NpgsqlParameter("psptthu", NpgsqlTypes.NpgsqlDbType.Numeric)).Value = chungtu.Psptthu;
-            cmd.Parameters.Add(new NpgsqlParameter("psvanchuyen", NpgsqlTypes.NpgsqlDbType.Numeric)).Value = chungtu.Psvanchuyen;
-            cmd.Parameters.Add(new NpgsqlParameter("dain", NpgsqlTypes.NpgsqlDbType.Numeric)).Value = chungtu.Dain;
-            cmd.Parameters.Add(new NpgsqlParameter("thucthubh", NpgsqlTypes.NpgsqlDbType.Numeric)).Value = chungtu.Thucthubh;
-            cmd.Parameters.Add(new NpgsqlParameter("thucthutp", NpgsqlTypes.NpgsqlDbType.Numeric)).Value = chungtu.Thucthutp;
-            cmd.Parameters.Add(new NpgsqlParameter("thuesuat", NpgsqlTypes.NpgsqlDbType.Numeric)).Value = chungtu.Thuesuat;
+            cmd.Parameters.Add(new NpgsqlParameter("dvttuoi", NpgsqlTypes.NpgsqlDbType.Numeric)).Value = chungtu.DVTTuoi;
+            cmd.Parameters.Add(new NpgsqlParameter("psptthu", NpgsqlTypes.NpgsqlDbType.Numeric)).Value = chungtu.PSPTThu;
+            cmd.Parameters.Add(new NpgsqlParameter("psvanchuyen", NpgsqlTypes.NpgsqlDbType.Numeric)).Value = chungtu.PSVanChuyen;
+            cmd.Parameters.Add(new NpgsqlParameter("dain", NpgsqlTypes.NpgsqlDbType.Numeric)).Value = chungtu.DaIn;
+            cmd.Parameters.Add(new NpgsqlParameter("thucthubh", NpgsqlTypes.NpgsqlDbType.Numeric)).Value = chungtu.ThucThuBH;
+            cmd.Parameters.Add(new NpgsqlParameter("thucthutp", NpgsqlTypes.NpgsqlDbType.Numeric)).Value = chungtu.ThucThuTP;
+            cmd.Parameters.Add(new NpgsqlParameter("thuesuat", NpgsqlTypes.NpgsqlDbType.Numeric)).Value = chungtu.ThueSuat;
             cmd.Parameters.Add(new NpgsqlParameter("nhathuoc", NpgsqlTypes.NpgsqlDbType.Numeric)).Value = chungtu.NhaThuoc;
-            cmd.Parameters.Add(new NpgsqlParameter(loKhamChuaBenh, NpgsqlTypes.NpgsqlDbType.Numeric)).Value = chungtu.ThucThu_DichVuNt;
+            cmd.Parameters.Add(new NpgsqlParameter(loKhamChuaBenh, NpgsqlTypes.NpgsqlDbType.Numeric)).Value = chungtu.ThucThu_DichVuNT;
             cmd.Parameters.Add(new NpgsqlParameter(loaiKhachHang, NpgsqlTypes.NpgsqlDbType.Numeric)).Value = chungtu.LoaiKH.toDecimalForce0();
             cmd.Parameters.Add(new NpgsqlParameter("hddt_dvt", NpgsqlTypes.NpgsqlDbType.Varchar)).Value = chungtu.hddt_dvt;
             cmd.Parameters.Add(new NpgsqlParameter("hddt_dongia", NpgsqlTypes.NpgsqlDbType.Numeric)).Value = chungtu.hddt_dongia;
             cmd.Parameters.Add(new NpgsqlParameter("hddt_soluong", NpgsqlTypes.NpgsqlDbType.Numeric)).Value = chungtu.hddt_soluong;
-            cmd.Parameters.Add(new NpgsqlParameter("thucthu_tienich", NpgsqlTypes.NpgsqlDbType.Numeric)).Value = chungtu.Thucthu_tienich;
+            cmd.Parameters.Add(new NpgsqlParameter("thucthu_tienich", NpgsqlTypes.NpgsqlDbType.Numeric)).Value = chungtu.ThucThu_TienIch;
             cmd.Transaction = trans;
 
             try
@@ -684,10 +683,10 @@ namespace HosFees.DataAccess.Adapters
                 " AND loai = :loai " +
                 " --AND thangkt = :thangkt";
             cmd = new NpgsqlCommand(comm, conn);
-            cmd.Parameters.Add(new NpgsqlParameter("soct", NpgsqlTypes.NpgsqlDbType.Varchar)).Value = chungtu.Soct;
-            cmd.Parameters.Add(new NpgsqlParameter("makb", NpgsqlTypes.NpgsqlDbType.Varchar)).Value = chungtu.Makb;
+            cmd.Parameters.Add(new NpgsqlParameter("soct", NpgsqlTypes.NpgsqlDbType.Varchar)).Value = chungtu.SoCT;
+            cmd.Parameters.Add(new NpgsqlParameter("makb", NpgsqlTypes.NpgsqlDbType.Varchar)).Value = chungtu.MaKB;
             cmd.Parameters.Add(new NpgsqlParameter("loai", NpgsqlTypes.NpgsqlDbType.Varchar)).Value = chungtu.Loai;
-            cmd.Parameters.Add(new NpgsqlParameter("thangkt", NpgsqlTypes.NpgsqlDbType.Varchar)).Value = chungtu.Thangkt;
+            cmd.Parameters.Add(new NpgsqlParameter("thangkt", NpgsqlTypes.NpgsqlDbType.Varchar)).Value = chungtu.ThangKT;
             cmd.Transaction = trans;
 
             try

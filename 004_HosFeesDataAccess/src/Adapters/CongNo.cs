@@ -2,7 +2,6 @@ using Npgsql;
 using NpgsqlTypes;
 using System.Data;
 using LibraryApp;
-using HosFees.DataAccess.Interfaces;
 using HosFees.DataAccess.Entities;
 
 namespace HosFees.DataAccess.Adapters

@@ -1,8 +1,6 @@
 using System.Data;
 using Npgsql;
 using NpgsqlTypes;
-using PELBETOR.Common;
-using PELBETOR.Common.Gas;
 using LibraryApp;
 using HosFees.DataAccess.Entities;
 

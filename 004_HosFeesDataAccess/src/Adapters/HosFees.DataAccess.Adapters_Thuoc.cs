@@ -5,7 +5,6 @@ using System.Data;
 
 
 using HosFees.DataAccess.Entities;
-using HosFees.DataAccess.Entities.MemberData;
 
 using PreMonth;
 using LibraryApp;

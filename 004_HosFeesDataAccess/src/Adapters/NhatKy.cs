@@ -4,7 +4,6 @@ using System.Data;
 using Npgsql;
 using NpgsqlTypes;
 using LibraryApp;
-using lib.Common;
 
 namespace HosFees.DataAccess.Adapters
 {

@@ -3,8 +3,6 @@ using System.Data;
 using System.Linq.Expressions;
 using Npgsql;
 using NpgsqlTypes;
-using HosFees.DataAccess.Modules;
-using HosFees.Entity.DAOImp;
 
 namespace HosFees.DataAccess.Adapters
 {

@@ -2,7 +2,6 @@ namespace HosFees.DataAccess.Adapters
 {
     using System.Data;
     using Npgsql;
-    using Entity;
     using NpgsqlTypes;
     using System;
     using LibraryApp;

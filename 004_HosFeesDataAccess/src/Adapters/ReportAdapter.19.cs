@@ -2,14 +2,12 @@ using System;
 using System.Data;
 using Npgsql;
 using LibraryApp;
-using OTHAdapter.Adapters.Hosfees;
 using NpgsqlTypes;
 using System.Data.Common;
 using System.Windows.Forms;
 using System.Runtime.Remoting.Metadata.W3cXsd2001;
 using NPoco;
 using OTH.Common;
-using OTH.Entity.Hosfees;
 
 namespace HosFees.DataAccess.Adapters
 {

@@ -1,24 +1,9 @@
-using HosFees.Entities.ConstantString;
-using HosFees.Entities.ConstantObjectRight;
-using HosFees.Entities.ConstantNameProcedureExstentions;
-using HosFees.Entities.ConstantFisNo;
-using HosFees.Entities.ConstantTagName;
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Data;
 using System.Data.SqlClient;
 using Npgsql;
-using HosFees.Entities.Hos_HosName;
-using HosFees.Entities.ConstantLoaiBenhAn;
-using HosFees.Entities.ConstantDataNotFound;
-using HosFees.Entities.ConstantThamSoHISLink;
-using HosFees.Entities.ConstantLoaiBaoCao;
-using HosFees.Entities.ConstantYesOrNo;
-using HosFees.Entities.ConstantGioiTinh;
-using HosFees.Entities.ConstantGroup;
-using HosFees.Entities.ConstantLoaiGiaDichVu;
-using HosFees.Entities.Helper;
 
 namespace HosFees.DataAccess.Adapters
 {

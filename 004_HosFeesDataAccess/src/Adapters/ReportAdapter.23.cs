@@ -11,21 +11,16 @@ using System.Data;
 using System.Data.SqlClient;
 using System.Globalization;
 using System.Linq;
-using HosFees.DataAccess.Entity;
 
 namespace HosFees.DataAccess.Adapters
 {
-    public class ReportAdapter
+    public partial class ReportAdapter
     {
         /// <summary>
         /// The connection is shared through ClsConnection. This class only passes it to the
         /// commands it builds and never opens or closes it.
         /// </summary>
         NpgsqlConnection conn = ClsConnection.conn;
-        NpgsqlCommand cmd;
-        NpgsqlDataAdapter da;
-        DataSet ds;
-        DataTable dt;      
         /// <summary>
         /// Lists deleted entries (xoa = 1) whose deletion date falls in the given date range and
         /// whose accounting month and year match. An empty taikhoan means every account. Any other

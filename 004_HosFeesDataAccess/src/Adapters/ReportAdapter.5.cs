@@ -1,11 +1,8 @@
 using System;
 using System.Data;
 using Npgsql;
-using HosFees.Entity;
 using NpgsqlTypes;
 using System.Data.SqlClient;
-using OTHConnectString.Adapter;
-using LibraryApp.CommonFunc;
 
 namespace HosFees.DataAccess.Adapters
 {

@@ -1,7 +1,6 @@
 using HosFees.DataAccess.Entities;
 using Npgsql;
-using PELBETOR.Common;
-using PELBETOR.XForms;
+using OTH.Common;
 using System;
 using System.Data;
 using System.Linq;

@@ -7,14 +7,9 @@ using Npgsql;
 
 namespace  HosFees.DataAccess.Adapters
 {
-public class ReportAdapter
+public partial class ReportAdapter
 {
  #region "Private Property"
-    NpgsqlCommand cmd;
-    NpgsqlDataAdapter da;
-    DataSet ds;
-    DataTable dt; 
-   DataTable dtTemp;
 
     #endregion
     
@@ -22,7 +17,6 @@ public class ReportAdapter
    {
    }
 
-   NpgsqlConnection conn;
    #region RptBangKeBLTheoNhanVienTheoNgay
    public DataSet RptBangKeBLTheoNhanVienTheoNgay(string manv, DateTime ngaybd , DateTime ngaykt, bool bBienLaiThuTuDo, int iNoiTru, string thangkt, string namkt, int iLoaiBienLai)
    {

@@ -7,7 +7,6 @@ using OTH.Common;
 using OTH.Entity;
 using System.Data;
 using System.Data.SqlClient;
-using HosFees.DataAccess.Entity;
 
 namespace HosFees.DataAccess.Adapters
 {

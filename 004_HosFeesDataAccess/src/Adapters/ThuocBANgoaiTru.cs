@@ -2,7 +2,6 @@ using System;
 using System.Windows.Forms;
 using System.Data;
 using LibraryApp;
-using PELBETOR.Entity;
 using Npgsql;
 
 namespace HosFees.DataAccess.Adapters

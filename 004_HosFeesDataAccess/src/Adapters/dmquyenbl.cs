@@ -230,7 +230,7 @@ namespace HosFees.DataAccess.Adapters
                     sql += "  WHERE COALESCE(sudung,0) = 0 ";
                 sql += " GROUP BY bl.kyhieu, bl.quyen, bl.tuso, bl.denso, tong, bl.loai, COALESCE(bl.sudung,0),COALESCE(bl.thuesuathddt,-1) ";
                 sql += "  ORDER BY kyhieu, quyen ";
-                return OTH.ClsPostgres.CmdPgSQL.GetDataTable(sql);
+                return Postgres.GetDataTable(sql);
             }
             catch (Exception ex)
             {

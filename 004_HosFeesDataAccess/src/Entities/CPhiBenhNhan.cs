@@ -590,7 +590,7 @@ namespace HosFees.DataAccess.Entities
             get
             {
                 // Falls back to the default label when the setting is missing or empty.
-                string sv = OTH.Model.HOSSytem.GetThamSo("lydothu_tiento_chiphiDichVu");
+                string sv = OTH.Common.HOSSytem.GetThamSo("lydothu_tiento_chiphiDichVu");
                 if ((sv ?? "") == "")
                     return "Chi phí dịch vụ";
                 else

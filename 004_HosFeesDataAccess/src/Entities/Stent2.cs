@@ -120,7 +120,7 @@ namespace HosFees.DataAccess.Entities
                     + "       AND dt.bhyt IN (1,2) "
                     + "       AND COALESCE(hh.stent,0)=2 "
                     + "     ";
-                DataTable dt = OTH.ClsPostgres.CmdPgSQL.GetDataTable(sql1);
+                DataTable dt = Postgres.GetDataTable(sql1);
                 // With no matching rows CalStent2 is skipped, so dtStent2 and the route stay
                 // unchanged.
                 if (dt.IsRowCountGreater0())
