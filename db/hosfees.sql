@@ -43,7 +43,8 @@ CREATE TABLE current.thuchi (sobl varchar, mabn varchar, taikhoan varchar, xoa n
   loaikh numeric, thucthu_tienich numeric, chuyenptluu varchar, khct_hddt varchar, lydo_dichvu varchar,
   lydo_thuong varchar, mgdongchitracls numeric, mienchitra numeric, mienchitra_bh2 numeric, nammp varchar,
   ngaymp timestamp, oid bigserial, pay_payid varchar, quyen_hddt varchar, sobl_hddt varchar, tachhd_ps numeric,
-  thangmp varchar, thucthu_dongchitracls numeric, thucthu_pay numeric);
+  thangmp varchar, thucthu_dongchitracls numeric, thucthu_pay numeric,
+  thatthuchenhlech numeric, matracuu_hddt varchar, taikhoanthue varchar);
 CREATE TABLE current.chungtu (mabn varchar, makh varchar, dathu numeric, xoa numeric, loaixn varchar, ngayhd timestamp,
   ghino numeric, thangkt varchar, tenkhbl varchar, diachibl varchar, toatutruc numeric, noitru numeric, tuoibl numeric,
   dvttuoibl numeric, gioitinhbl numeric, loaitoa numeric, madv varchar, sohd varchar, taikham numeric);

@@ -10,19 +10,18 @@ namespace HosFees.Example
     /// </summary>
     public static class Program
     {
-        public static int Main(string[] args)
+        public static int Main()
         {
             Console.WriteLine("HosFees on " + LibraryApp.ClsConnection.conn.Database);
-            string code = args.Length > 0 ? args[0] : "";
-            Print("Rooms (DmPhong.GetPhong)", new DmPhong().GetPhong(code));
-            Print("Units (DmDonVi.GetDonVi)", new DmDonVi().GetDonVi(code));
-            Print("Patient categories (DoiTuong.GetDoiTuong)", new DoiTuong().GetDoiTuong(code));
-            Print("Hospital grades (DmLoaiBv.GetLoaiBv)", new DmLoaiBv().GetLoaiBv(code));
+            Print("Rooms (DmPhong.GetPhong)", new DmPhong().GetPhong("P01"));
+            Print("Units (DmDonVi.GetDonVi)", new DmDonVi().GetDonVi("K01"));
+            Print("Patient categories (DoiTuong.GetDoiTuong)", new DoiTuong().GetDoiTuong("TP"));
+            Print("Hospital grades (DmLoaiBv.GetLoaiBv)", new DmLoaiBv().GetLoaiBv("P01"));
             Print("Service types (DmLoaiCLS.GetLoaiCLS)", new DmLoaiCLS().GetLoaiCLS());
             Print("Services (DmCLS.GetCLS)", new DmCLS().GetCLS(1));
             Print("Service bundles (DmBo.GetDmBo)", new DmBo().GetDmBo().Tables[0]);
-            Print("Letters (ChuCai.GetChuCai)", new ChuCai().GetChuCai(code, 0));
             Print("Journal (NhatKy.GetNhatKy)", new NhatKy().GetNhatKy());
+            Print("Report filter: treating units (Report.GetDonVi)", new Report().GetDonVi());
             return 0;
         }
 

@@ -360,7 +360,7 @@ namespace HosFees.DataAccess.Adapters
                         + " WHERE makb = :makb";
             cmd = new NpgsqlCommand(_sql, conn);
             cmd.Parameters.Add(new NpgsqlParameter("tienck", NpgsqlTypes.NpgsqlDbType.Numeric)).Value = tienck;
-            cmd.Parameters.Add(new NpgsqlParameter("tienskb", NpgsqlTypes.NpgsqlDbType.Varchar)).Value = tienskb;
+            cmd.Parameters.Add(new NpgsqlParameter("tienskb", NpgsqlTypes.NpgsqlDbType.Numeric)).Value = tienskb;
             cmd.Parameters.Add(new NpgsqlParameter("makb", NpgsqlTypes.NpgsqlDbType.Varchar)).Value = makb;
             cmd.Transaction = trans;
             try

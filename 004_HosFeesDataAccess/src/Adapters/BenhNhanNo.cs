@@ -281,7 +281,7 @@ namespace HosFees.DataAccess.Adapters
             cmd.Parameters.Add(new NpgsqlParameter("namkt", NpgsqlTypes.NpgsqlDbType.Varchar)).Value = namkt;
             // ptthanhtoan is used only by the tuyen 1 psno branch of the inpatient half: round(bh
             // total * ptthanhtoan / 100, 0).
-            cmd.Parameters.Add(new NpgsqlParameter("ptthanhtoan", NpgsqlTypes.NpgsqlDbType.Varchar)).Value = ptthanhtoan;
+            cmd.Parameters.Add(new NpgsqlParameter("ptthanhtoan", NpgsqlTypes.NpgsqlDbType.Numeric)).Value = ptthanhtoan;
 
 
             da.SelectCommand = cmd;
