@@ -32,7 +32,7 @@ CREATE TABLE current.nhatky (taikhoan varchar(50), ngaygio timestamp, tenmay var
 -- oid (also in chidinhcls, pshdxn): row id the reports copy as psoid; PG 12+ has no system oid.
 CREATE TABLE current.thuchi (sobl varchar, mabn varchar, taikhoan varchar, xoa numeric, soctbltong varchar,
   quyen varchar, soct varchar, makb varchar, thucthuct numeric, psdabaocao varchar, madt varchar, loai varchar,
-  khct varchar, thangkt varchar, loaibldv numeric, nhathuoc numeric, solanin numeric, lydo varchar, madv varchar,
+  khct varchar, thangkt varchar, loaibldv numeric, nhathuoc numeric, solanin numeric DEFAULT 0, lydo varchar, madv varchar,
   ngayct timestamp, thucthu numeric, noitru numeric, dabctonghop numeric, psmato varchar, ngayxoa timestamp,
   dain numeric, nguoigiao varchar, namkt varchar, maphong varchar, nguoinhan varchar, phienban varchar, ptthu numeric,
   thuesuat numeric, diachi varchar, tongtien numeric, miengiam numeric, thucthu_dichvunt numeric, tuoi numeric,
@@ -44,7 +44,8 @@ CREATE TABLE current.thuchi (sobl varchar, mabn varchar, taikhoan varchar, xoa n
   lydo_thuong varchar, mgdongchitracls numeric, mienchitra numeric, mienchitra_bh2 numeric, nammp varchar,
   ngaymp timestamp, oid bigserial, pay_payid varchar, quyen_hddt varchar, sobl_hddt varchar, tachhd_ps numeric,
   thangmp varchar, thucthu_dongchitracls numeric, thucthu_pay numeric,
-  thatthuchenhlech numeric, matracuu_hddt varchar, taikhoanthue varchar);
+  thatthuchenhlech numeric, matracuu_hddt varchar, taikhoanthue varchar,
+  lydo_dichvunt varchar, nguonkhac numeric, hddt_thaythe numeric, cccd varchar, qhns varchar, synchddt numeric, sobl_hddt_old varchar);
 CREATE TABLE current.chungtu (mabn varchar, makh varchar, dathu numeric, xoa numeric, loaixn varchar, ngayhd timestamp,
   ghino numeric, thangkt varchar, tenkhbl varchar, diachibl varchar, toatutruc numeric, noitru numeric, tuoibl numeric,
   dvttuoibl numeric, gioitinhbl numeric, loaitoa numeric, madv varchar, sohd varchar, taikham numeric);

@@ -34,12 +34,16 @@ namespace HosFees.BusinessLogic
             return objBANgoaiTruAdapter.KetToan(maba, tuyen, ngaylv);
         }
         /// <summary>
-        /// Always sends this instance's own drug entity, which nothing here ever fills, so the
-        /// adapter receives a freshly constructed one.
+        /// Sends this instance's own drug entity (set it through thuoc: Soctvp and Makh).
         /// </summary>
         public void UpdateThuocNoi(object condition, DateTime ngaylv)
         {
             this.objBANgoaiTruAdapter.UpdateNoi(objThuoc, condition, ngaylv);
+        }
+        public Entities.Thuoc thuoc
+        {
+            get { return objThuoc; }
+            set { objThuoc = value; }
         }
     }
 

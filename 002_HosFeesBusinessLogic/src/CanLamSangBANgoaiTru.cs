@@ -36,6 +36,12 @@ namespace HosFees.BusinessLogic
             this.objCanLamSangBANgoaiTruAdapter.DeleteBANgoaiTru(objCanLamSang, filter1, filter2, filter3, ngaylv);
         }
 
+        public Entities.CanLamSang canlamsang
+        {
+            get { return objCanLamSang; }
+            set { objCanLamSang = value; }
+        }
+
         public DataTable GetCLSBANgoaiTruHangNgay(string makb, string soct, DateTime ngaylv)
         {
             return this.objCanLamSangBANgoaiTruAdapter.GetCLSBANgoaiTruHangNgay(makb, soct, ngaylv);

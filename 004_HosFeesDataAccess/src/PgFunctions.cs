@@ -1248,7 +1248,7 @@ namespace HosFees.DataAccess
                 NpgsqlCommand mycom = new NpgsqlCommand(strcm, bsConn);
                 for (int i = 0; i < fieldNames.Length; i++)
                 {
-                    mycom.Parameters.Add(fieldNames[i], fieldTypes[i]).Value = values[i];
+                    mycom.Parameters.Add(fieldNames[i], fieldTypes[i]).Value = values[i] ?? DBNull.Value;
                 }
                 mycom.Transaction = pTrans;
                 mycom.ExecuteNonQuery();

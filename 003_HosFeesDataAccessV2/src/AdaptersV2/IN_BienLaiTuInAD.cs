@@ -100,9 +100,8 @@ namespace HosFees.DataAccessV2.AdaptersV2
                     sql += "           module = :module, ";
                     sql += "           loai = :loai, ";
                     sql += "           noid = :noid ";
-                    // The update matches on reports alone, so every row with that report name,
-                    // shared or per machine, receives the new oid and values.
-                    sql += " WHERE     reports = :reports";
+                    // The update matches the row found above, by its report name and old oid.
+                    sql += " WHERE     reports = :reports AND noid = :noid_old";
                 }
 
                 IN_BienLaiTuIn.rptCon.TacVuNK = "Cập nhật biên lai tự in";
@@ -119,6 +118,7 @@ namespace HosFees.DataAccessV2.AdaptersV2
                 cmd.Parameters.Add("module", NpgsqlDbType.Varchar).Value = IN_BienLaiTuIn.Module;
                 cmd.Parameters.Add("loai", NpgsqlDbType.Varchar).Value = IN_BienLaiTuIn.Loai;
                 cmd.Parameters.Add("noid", NpgsqlDbType.Numeric).Value = oid;
+                cmd.Parameters.Add("noid_old", NpgsqlDbType.Numeric).Value = Ctrl.Number.ToDecimal(noid);
 
                 cmd.Transaction = trans;
                 cmd.ExecuteNonQuery();

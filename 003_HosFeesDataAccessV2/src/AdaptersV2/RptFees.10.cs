@@ -249,7 +249,7 @@ namespace HosFees.DataAccessV2.AdaptersV2
                     // positive price difference.
                     sVPSQL += $"     AND     (cd.toacon IN (0,2) OR (cd.toacon = 1 AND dt.bhyt IN (0,4)) OR (cd.toacon = 1 AND dt.bhyt IN (1,2) AND cd.bhyt = 0) OR (cd.toacon = 1 AND dt.bhyt IN (1,2) AND cd.bhyt = 1 AND cd.chenhlech > 0))";
                     sVPSQL += callForm.GetSQLInTenmayPhanKhu(rptFees.xPhankhu, "tc.", true);
-                    sVPSQL += GetSQLVPNhathuoc(rptFees, "tc2");
+                    sVPSQL += GetSQLVPNhathuoc(rptFees, "tc");
                     if (rptFees.rptCondition.LoaiBC == RptCondition.v_LoaiBC.Thang)
                     {
                         sVPSQL += $"     AND     tc.ngayct::date >= :ngaybd ";

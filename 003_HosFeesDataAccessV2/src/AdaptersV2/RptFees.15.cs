@@ -319,7 +319,7 @@ namespace HosFees.DataAccessV2.AdaptersV2
                 }).Select(grp => grp.First()).CopyToDataTable();
             else
                 dt = dsBC.Tables["rptcongno"].DefaultView.ToTable(true, "mabn", "soid", "hoten", "ngayvv", "ngayrv",
-                    "tendt", "tendv", "tuoibn", "ptdathu", "tuyen", "tienthu", "tamung", "thucthu",
+                    "tendt", "tendv", "tuoibn", "ptdathu", "tuyen", "tienthu", "mienchitra", "tamung", "thucthu",
                     "miengiam", "thatthu", "hoanung");
 
             // These are filled from the hash tables below, keyed on "<mabn>__<soid>".

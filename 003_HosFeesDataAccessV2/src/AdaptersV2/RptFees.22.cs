@@ -636,13 +636,13 @@ namespace HosFees.DataAccessV2.AdaptersV2
         }
         /// <summary>
         /// Updates the description of every current.system row with this name. It runs only when
-        /// the name is not in htThamSo.
+        /// the name is in htThamSo.
         /// </summary>
         public void CapNhatDienGiaiThamSoHT(IEntity entity)
         {
             rptFees = (HosFees.DataAccessV2.RptFees)entity;
 
-            if (!rptFees.htThamSo.ContainsKey(rptFees.SystemHT.TenTS))
+            if (rptFees.htThamSo.ContainsKey(rptFees.SystemHT.TenTS))
             {
                 #region "Sửa"
 
@@ -668,14 +668,14 @@ namespace HosFees.DataAccessV2.AdaptersV2
             }
         }
         /// <summary>
-        /// Deletes every current.system row with this name. It runs only when the name is not in
+        /// Deletes every current.system row with this name. It runs only when the name is in
         /// htThamSo.
         /// </summary>
         public void XoaThamSoHT(IEntity entity)
         {
             rptFees = (HosFees.DataAccessV2.RptFees)entity;
 
-            if (!rptFees.htThamSo.ContainsKey(rptFees.SystemHT.TenTS))
+            if (rptFees.htThamSo.ContainsKey(rptFees.SystemHT.TenTS))
             {
                 #region "Xóa"
 

@@ -607,10 +607,8 @@ namespace HosFees.DataAccessV2.AdaptersV2
 
 			try
 			{
-				// ExecuteScalar gives DBNull when there are no rows. Prefixing "0" turns that into
-				// "0", and for a value like "12.5" gives "012.5", which still parses to the same
-				// number.
-				s = Convert.ToDecimal("0" + cmd.ExecuteScalar());
+				// ExecuteScalar gives DBNull when there are no rows, which counts as 0.
+				s = Number.ToDecimal(cmd.ExecuteScalar());
 			}
 			catch (Exception Ex)
 			{

@@ -15,15 +15,14 @@ namespace HosFees.DataAccessV2.AdaptersV2
     public partial class RptFees
     {
         /// <summary>
-        /// Builds an integer parameter from text. Text that does not parse becomes DBNull, so a
+        /// Builds a text parameter for a month or year column. A null text becomes DBNull, so a
         /// condition like "tc.thangkt = :thangkt_0" matches no row for that entry rather than
         /// failing.
         /// </summary>
         private static Npgsql.NpgsqlParameter ThangKTParameter(string name, string value)
         {
-            int number;
-            Npgsql.NpgsqlParameter param = new Npgsql.NpgsqlParameter(name, NpgsqlDbType.Integer);
-            param.Value = int.TryParse(value, out number) ? (object)number : DBNull.Value;
+            Npgsql.NpgsqlParameter param = new Npgsql.NpgsqlParameter(name, NpgsqlDbType.Varchar);
+            param.Value = (object)value ?? DBNull.Value;
             return param;
         }
 
@@ -157,9 +156,9 @@ namespace HosFees.DataAccessV2.AdaptersV2
             // All fixed parameters are attached whether or not the built SQL refers to them.
             cmd.Parameters.Add(new Npgsql.NpgsqlParameter("ngaybd", NpgsqlDbType.Date)).Value = rptFees.rptCondition.NgayBD;
             cmd.Parameters.Add(new Npgsql.NpgsqlParameter("ngaykt", NpgsqlDbType.Date)).Value = rptFees.rptCondition.NgayKT;
-            cmd.Parameters.Add(new Npgsql.NpgsqlParameter("thangkt", NpgsqlDbType.Integer)).Value = rptFees.rptCondition.ThangKT;
-            cmd.Parameters.Add(new Npgsql.NpgsqlParameter("namkt", NpgsqlDbType.Integer)).Value = rptFees.rptCondition.NamKT;
-            cmd.Parameters.Add(new Npgsql.NpgsqlParameter("manv", NpgsqlDbType.Integer)).Value = rptFees.BienLai.MaNV;
+            cmd.Parameters.Add(new Npgsql.NpgsqlParameter("thangkt", NpgsqlDbType.Varchar)).Value = rptFees.rptCondition.ThangKT;
+            cmd.Parameters.Add(new Npgsql.NpgsqlParameter("namkt", NpgsqlDbType.Varchar)).Value = rptFees.rptCondition.NamKT;
+            cmd.Parameters.Add(new Npgsql.NpgsqlParameter("manv", NpgsqlDbType.Varchar)).Value = rptFees.BienLai.MaNV;
             // The per-month parameters must be added after the command exists. Their names match
             // the placeholders emitted in the loop above.
             foreach (Npgsql.NpgsqlParameter param in lstThangKT)
@@ -285,9 +284,9 @@ namespace HosFees.DataAccessV2.AdaptersV2
 
             cmd.Parameters.Add(new Npgsql.NpgsqlParameter("ngaybd", NpgsqlDbType.Date)).Value = rptFees.rptCondition.NgayBD;
             cmd.Parameters.Add(new Npgsql.NpgsqlParameter("ngaykt", NpgsqlDbType.Date)).Value = rptFees.rptCondition.NgayKT;
-            cmd.Parameters.Add(new Npgsql.NpgsqlParameter("thangkt", NpgsqlDbType.Integer)).Value = rptFees.rptCondition.ThangKT;
-            cmd.Parameters.Add(new Npgsql.NpgsqlParameter("namkt", NpgsqlDbType.Integer)).Value = rptFees.rptCondition.NamKT;
-            cmd.Parameters.Add(new Npgsql.NpgsqlParameter("manv", NpgsqlDbType.Integer)).Value = rptFees.BienLai.MaNV;
+            cmd.Parameters.Add(new Npgsql.NpgsqlParameter("thangkt", NpgsqlDbType.Varchar)).Value = rptFees.rptCondition.ThangKT;
+            cmd.Parameters.Add(new Npgsql.NpgsqlParameter("namkt", NpgsqlDbType.Varchar)).Value = rptFees.rptCondition.NamKT;
+            cmd.Parameters.Add(new Npgsql.NpgsqlParameter("manv", NpgsqlDbType.Varchar)).Value = rptFees.BienLai.MaNV;
             ((Npgsql.NpgsqlDataAdapter)da).SelectCommand = (Npgsql.NpgsqlCommand)cmd;
             try
             {
@@ -400,8 +399,8 @@ namespace HosFees.DataAccessV2.AdaptersV2
 
             cmd.Parameters.Add(new Npgsql.NpgsqlParameter("ngaybd", NpgsqlDbType.Date)).Value = rptFees.rptCondition.NgayBD;
             cmd.Parameters.Add(new Npgsql.NpgsqlParameter("ngaykt", NpgsqlDbType.Date)).Value = rptFees.rptCondition.NgayKT;
-            cmd.Parameters.Add(new Npgsql.NpgsqlParameter("thangkt", NpgsqlDbType.Integer)).Value = rptFees.rptCondition.ThangKT;
-            cmd.Parameters.Add(new Npgsql.NpgsqlParameter("namkt", NpgsqlDbType.Integer)).Value = rptFees.rptCondition.NamKT;
+            cmd.Parameters.Add(new Npgsql.NpgsqlParameter("thangkt", NpgsqlDbType.Varchar)).Value = rptFees.rptCondition.ThangKT;
+            cmd.Parameters.Add(new Npgsql.NpgsqlParameter("namkt", NpgsqlDbType.Varchar)).Value = rptFees.rptCondition.NamKT;
             foreach (Npgsql.NpgsqlParameter param in lstThangKT)
             {
                 cmd.Parameters.Add(param);
@@ -501,8 +500,8 @@ namespace HosFees.DataAccessV2.AdaptersV2
 
             cmd.Parameters.Add(new Npgsql.NpgsqlParameter("ngaybd", NpgsqlDbType.Date)).Value = rptFees.rptCondition.NgayBD;
             cmd.Parameters.Add(new Npgsql.NpgsqlParameter("ngaykt", NpgsqlDbType.Date)).Value = rptFees.rptCondition.NgayKT;
-            cmd.Parameters.Add(new Npgsql.NpgsqlParameter("thangkt", NpgsqlDbType.Integer)).Value = rptFees.rptCondition.ThangKT;
-            cmd.Parameters.Add(new Npgsql.NpgsqlParameter("namkt", NpgsqlDbType.Integer)).Value = rptFees.rptCondition.NamKT;
+            cmd.Parameters.Add(new Npgsql.NpgsqlParameter("thangkt", NpgsqlDbType.Varchar)).Value = rptFees.rptCondition.ThangKT;
+            cmd.Parameters.Add(new Npgsql.NpgsqlParameter("namkt", NpgsqlDbType.Varchar)).Value = rptFees.rptCondition.NamKT;
             foreach (Npgsql.NpgsqlParameter param in lstThangKT)
             {
                 cmd.Parameters.Add(param);

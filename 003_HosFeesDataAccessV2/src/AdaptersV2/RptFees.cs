@@ -214,6 +214,9 @@ namespace HosFees.DataAccessV2.AdaptersV2
                 sql += " FOR EACH ROW EXECUTE PROCEDURE reports.create_partition_and_insert_thangkt() ; ";
                 sql += " ";
             }
+            // The reports tables are made now, so the column lists read below find them on a first run too.
+            new NpgsqlCommand(sql, conn).ExecuteNonQuery();
+            sql = "";
             sql += " CREATE OR REPLACE FUNCTION reports.bctonghopthuchi ( ";
             sql += "  	mabn varchar, ";
             sql += "  	makb varchar ";

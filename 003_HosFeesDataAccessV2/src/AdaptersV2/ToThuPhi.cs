@@ -138,13 +138,15 @@ namespace HosFees.DataAccessV2.AdaptersV2
 
             // The audit-log SQL is appended to the same command, so the change and its log entry
             // commit or roll back together.
+            this.GhiNhatKy.TaiKhoanLV = dmToThuPhi.TaiKhoanLV;
+            this.GhiNhatKy.TenMay = dmToThuPhi.TenMay;
             sql += this.GhiNhatKy.GetSQLNhatKy;
 
             //Khoi tao command
             cmd = new NpgsqlCommand(sql, conn);
             cmd.Parameters.Add(new NpgsqlParameter("ttpmato", NpgsqlDbType.Varchar)).Value = dmToThuPhi.TTPMaTo;
             cmd.Parameters.Add(new NpgsqlParameter("ttpdiengiai", NpgsqlDbType.Varchar)).Value = dmToThuPhi.TTPDienGiai;
-            cmd.Parameters.Add(new NpgsqlParameter("ttpquydauky", NpgsqlDbType.Double)).Value = dmToThuPhi.TTPQuyDauKy;
+            cmd.Parameters.Add(new NpgsqlParameter("ttpquydauky", NpgsqlDbType.Numeric)).Value = dmToThuPhi.TTPQuyDauKy;
             cmd.Transaction = trans;
 
             try
@@ -183,6 +185,8 @@ namespace HosFees.DataAccessV2.AdaptersV2
             this.GhiNhatKy.NoiDung = "Mã tổ thu phí [" + dmToThuPhi.TTPMaTo + "]";
             this.GhiNhatKy.NoiDung = this.GhiNhatKy.NoiDung + " - " + dmToThuPhi.TTPDienGiai;
 
+            this.GhiNhatKy.TaiKhoanLV = dmToThuPhi.TaiKhoanLV;
+            this.GhiNhatKy.TenMay = dmToThuPhi.TenMay;
             sql += this.GhiNhatKy.GetSQLNhatKy;
 
             cmd = new NpgsqlCommand(sql, conn);
@@ -224,12 +228,14 @@ namespace HosFees.DataAccessV2.AdaptersV2
             // This overwrites the text set just above, so only NhatKyChinh is logged for an edit.
             this.GhiNhatKy.NoiDung = dmToThuPhi.NhatKyChinh;
 
+            this.GhiNhatKy.TaiKhoanLV = dmToThuPhi.TaiKhoanLV;
+            this.GhiNhatKy.TenMay = dmToThuPhi.TenMay;
             sql += this.GhiNhatKy.GetSQLNhatKy;
 
             cmd = new NpgsqlCommand(sql, conn);
             cmd.Parameters.Add(new NpgsqlParameter("ttpmato", NpgsqlDbType.Varchar)).Value = dmToThuPhi.TTPMaTo;
             cmd.Parameters.Add(new NpgsqlParameter("ttpdiengiai", NpgsqlDbType.Varchar)).Value = dmToThuPhi.TTPDienGiai;
-            cmd.Parameters.Add(new NpgsqlParameter("ttpquydauky", NpgsqlDbType.Double)).Value = dmToThuPhi.TTPQuyDauKy;
+            cmd.Parameters.Add(new NpgsqlParameter("ttpquydauky", NpgsqlDbType.Numeric)).Value = dmToThuPhi.TTPQuyDauKy;
             cmd.Transaction = trans;
 
             try
@@ -337,7 +343,7 @@ namespace HosFees.DataAccessV2.AdaptersV2
             // claimed yet. A non-empty pSoct lists the lines belonging to that report.
             if (pSoct == "")
             {
-                cmd.Parameters.Add(new NpgsqlParameter("pSoct", NpgsqlDbType.Varchar)).Value = 0;
+                cmd.Parameters.Add(new NpgsqlParameter("pSoct", NpgsqlDbType.Varchar)).Value = "0";
             }
             else
             {
@@ -401,10 +407,10 @@ namespace HosFees.DataAccessV2.AdaptersV2
             sql = "";
             // The opening balance is the closing balance (ttptongcon) of the team's latest report
             // by creation time. When the team has no report yet, the ttpquydauky set in the team
-            // list is used instead. Soft-deleted reports are not excluded.
+            // list is used instead. Soft-deleted reports are left out.
             sql += " SELECT    ttptongcon ";
             sql += " FROM      current.pstothuphi ";
-            sql += " WHERE     ttpmato = :mato ";
+            sql += " WHERE     ttpmato = :mato AND ttpxoa = 0 ";
             sql += " ORDER BY  ttpngaylap DESC LIMIT 1";
             cmd = new NpgsqlCommand(sql, conn);
             cmd.Parameters.Add(new NpgsqlParameter("mato", NpgsqlDbType.Varchar)).Value = pMaTo;
@@ -530,12 +536,12 @@ namespace HosFees.DataAccessV2.AdaptersV2
             cmd.Parameters.Add(new NpgsqlParameter("pTTPsoct", NpgsqlDbType.Varchar)).Value = bcToThuPhi.TTPSoCT;
             cmd.Parameters.Add(new NpgsqlParameter("pTTPtaikhoan", NpgsqlDbType.Varchar)).Value = bcToThuPhi.TTPTaiKhoan;
             cmd.Parameters.Add(new NpgsqlParameter("pTTPngaylap", NpgsqlDbType.Date)).Value = bcToThuPhi.TTPNgayLap;
-            cmd.Parameters.Add(new NpgsqlParameter("pTTPquydauky", NpgsqlDbType.Double)).Value = bcToThuPhi.TTPQuyDauKy;
-            cmd.Parameters.Add(new NpgsqlParameter("pTTPtongthucthu", NpgsqlDbType.Double)).Value = bcToThuPhi.TTPTongThucThu;
-            cmd.Parameters.Add(new NpgsqlParameter("pTTPtongcon", NpgsqlDbType.Double)).Value = bcToThuPhi.TTPTongCon;
-            cmd.Parameters.Add(new NpgsqlParameter("pTTPtongchi", NpgsqlDbType.Double)).Value = bcToThuPhi.TTPTongChi;
-            cmd.Parameters.Add(new NpgsqlParameter("pTTPtongnop", NpgsqlDbType.Double)).Value = bcToThuPhi.TTPTongNop;
-            cmd.Parameters.Add(new NpgsqlParameter("pTTPquycuoiky", NpgsqlDbType.Double)).Value = bcToThuPhi.TTPQuyCuoiKy;
+            cmd.Parameters.Add(new NpgsqlParameter("pTTPquydauky", NpgsqlDbType.Numeric)).Value = bcToThuPhi.TTPQuyDauKy;
+            cmd.Parameters.Add(new NpgsqlParameter("pTTPtongthucthu", NpgsqlDbType.Numeric)).Value = bcToThuPhi.TTPTongThucThu;
+            cmd.Parameters.Add(new NpgsqlParameter("pTTPtongcon", NpgsqlDbType.Numeric)).Value = bcToThuPhi.TTPTongCon;
+            cmd.Parameters.Add(new NpgsqlParameter("pTTPtongchi", NpgsqlDbType.Numeric)).Value = bcToThuPhi.TTPTongChi;
+            cmd.Parameters.Add(new NpgsqlParameter("pTTPtongnop", NpgsqlDbType.Numeric)).Value = bcToThuPhi.TTPTongNop;
+            cmd.Parameters.Add(new NpgsqlParameter("pTTPquycuoiky", NpgsqlDbType.Numeric)).Value = bcToThuPhi.TTPQuyCuoiKy;
             cmd.Parameters.Add(new NpgsqlParameter("pTTPchitietnop", NpgsqlDbType.Varchar)).Value = bcToThuPhi.TTPChiTietNop;
             cmd.Parameters.Add(new NpgsqlParameter("pTTPthangkt", NpgsqlDbType.Varchar)).Value = bcToThuPhi.TTPThangKT;
             cmd.Parameters.Add(new NpgsqlParameter("pTTPnamkt", NpgsqlDbType.Varchar)).Value = bcToThuPhi.TTPNamKT;

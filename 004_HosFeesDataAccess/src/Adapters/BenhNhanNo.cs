@@ -53,7 +53,7 @@ namespace HosFees.DataAccess.Adapters
             cmd.Parameters.Add(new NpgsqlParameter("ngaylv", NpgsqlTypes.NpgsqlDbType.Date)).Value = ngaylv;
             cmd.Parameters.Add(new NpgsqlParameter("thangkt", NpgsqlTypes.NpgsqlDbType.Varchar)).Value = thangkt;
             cmd.Parameters.Add(new NpgsqlParameter("namkt", NpgsqlTypes.NpgsqlDbType.Varchar)).Value = namkt;
-            cmd.Parameters.Add(new NpgsqlParameter("ptthanhtoan", NpgsqlTypes.NpgsqlDbType.Varchar)).Value = ptthanhtoan;
+            cmd.Parameters.Add(new NpgsqlParameter("ptthanhtoan", NpgsqlTypes.NpgsqlDbType.Numeric)).Value = ptthanhtoan;
 
             da.SelectCommand = cmd;
 

@@ -162,10 +162,10 @@ namespace HosFees.DataAccess.Adapters
                 // down to nothing leaves no stale dates.
                 cmd.Parameters.Add(new NpgsqlParameter("thangmg", NpgsqlTypes.NpgsqlDbType.Varchar)).Value = cphibenhnhan.CNMienGiam.MienGiam == 0 ? "" : cphibenhnhan.Thangkt;
                 cmd.Parameters.Add(new NpgsqlParameter("nammg", NpgsqlTypes.NpgsqlDbType.Varchar)).Value = cphibenhnhan.CNMienGiam.MienGiam == 0 ? "" : cphibenhnhan.Namkt;
-                cmd.Parameters.Add(new NpgsqlParameter("ngaymg", NpgsqlTypes.NpgsqlDbType.Timestamp)).Value = cphibenhnhan.CNMienGiam.MienGiam == 0 ? null : (DateTime?)cphibenhnhan.NgaySYS;
+                cmd.Parameters.Add(new NpgsqlParameter("ngaymg", NpgsqlTypes.NpgsqlDbType.Timestamp)).Value = (object)(cphibenhnhan.CNMienGiam.MienGiam == 0 ? null : (DateTime?)cphibenhnhan.NgaySYS) ?? DBNull.Value;
                 cmd.Parameters.Add(new NpgsqlParameter("thangtt", NpgsqlTypes.NpgsqlDbType.Varchar)).Value = cphibenhnhan.CNMienGiam.ThatThu == 0 ? "" : cphibenhnhan.Thangkt;
                 cmd.Parameters.Add(new NpgsqlParameter("namtt", NpgsqlTypes.NpgsqlDbType.Varchar)).Value = cphibenhnhan.CNMienGiam.ThatThu == 0 ? "" : cphibenhnhan.Namkt;
-                cmd.Parameters.Add(new NpgsqlParameter("ngaytt", NpgsqlTypes.NpgsqlDbType.Timestamp)).Value = cphibenhnhan.CNMienGiam.ThatThu == 0 ? null : (DateTime?)cphibenhnhan.NgaySYS;
+                cmd.Parameters.Add(new NpgsqlParameter("ngaytt", NpgsqlTypes.NpgsqlDbType.Timestamp)).Value = (object)(cphibenhnhan.CNMienGiam.ThatThu == 0 ? null : (DateTime?)cphibenhnhan.NgaySYS) ?? DBNull.Value;
                 cmd.Parameters.Add(new NpgsqlParameter("taikhoanmg", NpgsqlTypes.NpgsqlDbType.Varchar)).Value = cphibenhnhan.CNMienGiam.MienGiam == 0 ? "" : cphibenhnhan.CNMienGiam.TaiKhoanMG;
                 cmd.Parameters.Add(new NpgsqlParameter("taikhoantt", NpgsqlTypes.NpgsqlDbType.Varchar)).Value = cphibenhnhan.CNMienGiam.ThatThu == 0 ? "" : cphibenhnhan.CNMienGiam.TaiKhoanTT;
                 cmd.Parameters.Add(new NpgsqlParameter("ghichumg", NpgsqlTypes.NpgsqlDbType.Varchar)).Value = cphibenhnhan.CNMienGiam.GhiChuMG;
@@ -432,7 +432,7 @@ namespace HosFees.DataAccess.Adapters
                     trans = conn.BeginTransaction(IsolationLevel.Serializable);
                     CapNhatSoCT(cphibenhnhan, trans);
                     //Lấy Lại số CT sau khi đã EditStart, trong trường hợp nhiều quầy lấy số chứng từ giống nhau.
-                    cphibenhnhan.ChungTuV2.SoCT = cphibenhnhan.Loai.ToUpper() + cphibenhnhan.Namkt.Remove(0, 2) + "." +
+                    cphibenhnhan.ChungTuV2.SoCT = (cphibenhnhan.Loai.ToUpper() == "PC" ? "HU" : "TU") + cphibenhnhan.Namkt.Remove(0, 2) + "." +
                         ((Convert.ToDecimal(GetSTTSoCT(cphibenhnhan)) - 1).ToString().PadLeft(5, '0')) + "/" + cphibenhnhan.Thangkt;
                     // The advance is inserted after the counter is taken, so it carries the
                     // rebuilt number. The other branch inserts first and bumps the counter

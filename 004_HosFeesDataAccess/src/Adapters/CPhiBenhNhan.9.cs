@@ -465,7 +465,7 @@ namespace HosFees.DataAccess.Adapters
                 command.Parameters.Add(new NpgsqlParameter("dathu", NpgsqlTypes.NpgsqlDbType.Numeric)).Value = 0;
                 command.Parameters.Add(new NpgsqlParameter("soctvp", NpgsqlTypes.NpgsqlDbType.Varchar)).Value = "";
                 // On reset the voucher number becomes an empty string and the date becomes null.
-                command.Parameters.Add(new NpgsqlParameter("ngayct", NpgsqlTypes.NpgsqlDbType.Timestamp)).Value = null;
+                command.Parameters.Add(new NpgsqlParameter("ngayct", NpgsqlTypes.NpgsqlDbType.Timestamp)).Value = DBNull.Value;
             }
 
             command.Transaction = trans;

@@ -166,7 +166,7 @@ namespace HosFees.DataAccess.Adapters
             // The balance row is created only when no row matches the key. COALESCE makes a stored
             // null key equal to an empty string, or to 0 for noitru, so such rows still count as a
             // match.
-            str += " INSERT INTO current.congnotu (mabn, makb, maba, noitru) ";
+            str += " INSERT INTO current.congnotu (mabn, makb, maba, noitru, tuoi, dvttuoi) ";
             str += " SELECT :mabn, :makb, :maba, :noitru, :tuoi, :dvttuoi ";
             str += " WHERE NOT EXISTS ( ";
             str += "   SELECT  mabn, makb, maba FROM current.congnotu ";

@@ -2032,9 +2032,9 @@ SET soctvp = '', loaixn = '',
                             cmd.Parameters.Add(new NpgsqlParameter("ngayxoa", NpgsqlTypes.NpgsqlDbType.Date)).Value = cls.Ngaykcb;
                             cmd.Parameters.Add(new NpgsqlParameter("mabn", NpgsqlTypes.NpgsqlDbType.Varchar)).Value = cls.Mabn;
                             cmd.Parameters.Add(new NpgsqlParameter("makb", NpgsqlTypes.NpgsqlDbType.Varchar)).Value = cls.Makb;
-                            cmd.Parameters.Add(new NpgsqlParameter("day", NpgsqlTypes.NpgsqlDbType.Varchar)).Value = Convert.ToDateTime(dr["ngaykcb"]).Day.ToString() ?? "";
-                            cmd.Parameters.Add(new NpgsqlParameter("month", NpgsqlTypes.NpgsqlDbType.Varchar)).Value = Convert.ToDateTime(dr["ngaykcb"]).Month.ToString() ?? "";
-                            cmd.Parameters.Add(new NpgsqlParameter("year", NpgsqlTypes.NpgsqlDbType.Varchar)).Value = Convert.ToDateTime(dr["ngaykcb"]).Year.ToString() ?? "";
+                            cmd.Parameters.Add(new NpgsqlParameter("day", NpgsqlTypes.NpgsqlDbType.Integer)).Value = Convert.ToDateTime(dr["ngaykcb"]).Day;
+                            cmd.Parameters.Add(new NpgsqlParameter("month", NpgsqlTypes.NpgsqlDbType.Integer)).Value = Convert.ToDateTime(dr["ngaykcb"]).Month;
+                            cmd.Parameters.Add(new NpgsqlParameter("year", NpgsqlTypes.NpgsqlDbType.Integer)).Value = Convert.ToDateTime(dr["ngaykcb"]).Year;
                             cmd.Parameters.Add(new NpgsqlParameter("macls", NpgsqlTypes.NpgsqlDbType.Varchar)).Value = dr["macls"]?.ToString() ?? "";
                             cmd.ExecuteScalar();
                             
@@ -2211,7 +2211,7 @@ SET soctvp = '', loaixn = '',
         /// <returns></returns>
         public DataTable GetCLSNoiTrungIDTheoTyGia(string mabn, string makb, string maba, string soct, DateTime ngaylv)
         {
-            // Foreign-currency variant. The dmkhocls join here uses ls.kho, not dmls.kho.
+            // Foreign-currency variant.
             dt = new DataTable();
             da = new NpgsqlDataAdapter();
             string sqlStr = @" SELECT ls.macls, dmls.tencls, dmls.dvt, dmls.kho, COALESCE(ls.ktcao,0) as ktcao, 
@@ -2230,7 +2230,7 @@ SET soctvp = '', loaixn = '',
          + " FROM current.chidinhcls ls "
          + "      LEFT JOIN current.dmcls dmls ON ls.macls = dmls.macls "
          + "      LEFT JOIN current.dmdoituong dt ON ls.madt = dt.madt "
-         + "      LEFT JOIN current.dmkhocls kho ON ls.kho = kho.kho "
+         + "      LEFT JOIN current.dmkhocls kho ON dmls.kho = kho.kho "
          + @" WHERE ls.maba = :maba 
        AND ls.mabn = :mabn 
        AND COALESCE(ls.soctvp,'') = :soct 
@@ -2273,7 +2273,7 @@ SET soctvp = '', loaixn = '',
         /// <returns></returns>
         public DataTable GetCLSNoiTrungIDTheoTyGiaChungTuDichVu(string mabn, string makb, string maba, string soct, DateTime ngaylv)
         {
-            // Foreign-currency variant that selects by soctvphd, with the same ls.kho join.
+            // Foreign-currency variant that selects by soctvphd.
             dt = new DataTable();
             da = new NpgsqlDataAdapter();
             string sqlStr = @" SELECT ls.macls, dmls.tencls, dmls.dvt, dmls.kho, COALESCE(ls.ktcao,0) as ktcao, 
@@ -2292,7 +2292,7 @@ SET soctvp = '', loaixn = '',
          + " FROM current.chidinhcls ls "
          + "      LEFT JOIN current.dmcls dmls ON ls.macls = dmls.macls "
          + "      LEFT JOIN current.dmdoituong dt ON ls.madt = dt.madt "
-         + "      LEFT JOIN current.dmkhocls kho ON ls.kho = kho.kho "
+         + "      LEFT JOIN current.dmkhocls kho ON dmls.kho = kho.kho "
          + @" WHERE ls.maba = :maba 
        AND ls.mabn = :mabn 
        AND ls.soctvphd = :soct 

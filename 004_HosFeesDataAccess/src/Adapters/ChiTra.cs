@@ -316,7 +316,7 @@ namespace HosFees.DataAccess.Adapters
                 cmd.Parameters.Add(new NpgsqlParameter("namkt", NpgsqlDbType.Varchar)).Value = namkt;
                 // ngaylv may be null here. The parameter is still added, but the SQL references it
                 // only when a date was given.
-                cmd.Parameters.Add(new NpgsqlParameter("ngaydk", NpgsqlDbType.Date)).Value = ngaylv;
+                cmd.Parameters.Add(new NpgsqlParameter("ngaydk", NpgsqlDbType.Date)).Value = (object)ngaylv ?? DBNull.Value;
 
                 da = new NpgsqlDataAdapter();
                 da.SelectCommand = cmd;

@@ -388,7 +388,7 @@ namespace HosFees.DataAccess.Adapters
                 "        miengiam = :miengiam, thatthu = :thatthu, " +
                 "        tuoi = :tuoi, dvttuoi = :dvttuoi, psptthu = :psptthu, psvanchuyen = :psvanchuyen, dain = :dain, " +
                 "        thucthubh = :thucthubh, thucthutp = :thucthutp, thuesuat = :thuesuat, " +
-                "        tendonvibn=:tendonvibn, diachi=:diachi, hinhthucthanhtoan=:hinhthucthanhtoan," +
+                "        hinhthucthanhtoan=:hinhthucthanhtoan," +
                 "       " + loKhamChuaBenh + "=:" + loKhamChuaBenh + " " +
                 " WHERE soct = :soct " +
                 " AND makb = :makb " +

@@ -61,15 +61,15 @@ namespace HosFees.DataAccess.Adapters
                 cmd.Parameters.Add(new NpgsqlParameter("xoa", NpgsqlDbType.Numeric)).Value = entityInfo.Xoa;
                 // ngayxoa is bound as a timestamp straight from the entity. Whatever value the
                 // entity holds is written as it stands.
-                cmd.Parameters.Add(new NpgsqlParameter("ngayxoa", NpgsqlDbType.Timestamp)).Value = entityInfo.Ngayxoa;
+                cmd.Parameters.Add(new NpgsqlParameter("ngayxoa", NpgsqlDbType.Timestamp)).Value = (object)entityInfo.Ngayxoa ?? DBNull.Value;
                 cmd.Parameters.Add(new NpgsqlParameter("thangkt", NpgsqlDbType.Varchar)).Value = entityInfo.Thangkt;
                 cmd.Parameters.Add(new NpgsqlParameter("namkt", NpgsqlDbType.Varchar)).Value = entityInfo.Namkt;
                 cmd.Parameters.Add(new NpgsqlParameter("miengiam", NpgsqlDbType.Numeric)).Value = entityInfo.Miengiam;
                 cmd.Parameters.Add(new NpgsqlParameter("tamung", NpgsqlDbType.Numeric)).Value = entityInfo.Tamung;
                 cmd.Parameters.Add(new NpgsqlParameter("thatthu", NpgsqlDbType.Numeric)).Value = entityInfo.Thatthu;
                 cmd.Parameters.Add(new NpgsqlParameter("tungoaitru", NpgsqlDbType.Numeric)).Value = entityInfo.Tungoaitru;
-                cmd.Parameters.Add(new NpgsqlParameter("ngaymg", NpgsqlDbType.Timestamp)).Value = entityInfo.Ngaymg;
-                cmd.Parameters.Add(new NpgsqlParameter("ngaytt", NpgsqlDbType.Timestamp)).Value = entityInfo.Ngaytt;
+                cmd.Parameters.Add(new NpgsqlParameter("ngaymg", NpgsqlDbType.Timestamp)).Value = (object)entityInfo.Ngaymg ?? DBNull.Value;
+                cmd.Parameters.Add(new NpgsqlParameter("ngaytt", NpgsqlDbType.Timestamp)).Value = (object)entityInfo.Ngaytt ?? DBNull.Value;
                 cmd.Parameters.Add(new NpgsqlParameter("taikhoanmg", NpgsqlDbType.Varchar)).Value = entityInfo.Taikhoanmg;
                 cmd.Parameters.Add(new NpgsqlParameter("taikhoantt", NpgsqlDbType.Varchar)).Value = entityInfo.Taikhoantt;
                 cmd.Parameters.Add(new NpgsqlParameter("thangmg", NpgsqlDbType.Varchar)).Value = entityInfo.ThangMG;
@@ -266,9 +266,9 @@ namespace HosFees.DataAccess.Adapters
                 cmd.Parameters.Add(new NpgsqlParameter("tamung", NpgsqlDbType.Numeric)).Value = entityInfo.Tamung;
                 cmd.Parameters.Add(new NpgsqlParameter("thatthu", NpgsqlDbType.Numeric)).Value = entityInfo.Thatthu;
                 cmd.Parameters.Add(new NpgsqlParameter("tungoaitru", NpgsqlDbType.Numeric)).Value = entityInfo.Tungoaitru;
-                cmd.Parameters.Add(new NpgsqlParameter("ngaymg", NpgsqlDbType.Timestamp)).Value = entityInfo.Ngaymg;
+                cmd.Parameters.Add(new NpgsqlParameter("ngaymg", NpgsqlDbType.Timestamp)).Value = (object)entityInfo.Ngaymg ?? DBNull.Value;
                 cmd.Parameters.Add(new NpgsqlParameter("taikhoanmg", NpgsqlDbType.Varchar)).Value = entityInfo.Taikhoanmg;
-                cmd.Parameters.Add(new NpgsqlParameter("ngaytt", NpgsqlDbType.Timestamp)).Value = entityInfo.Ngaytt;
+                cmd.Parameters.Add(new NpgsqlParameter("ngaytt", NpgsqlDbType.Timestamp)).Value = (object)entityInfo.Ngaytt ?? DBNull.Value;
                 cmd.Parameters.Add(new NpgsqlParameter("taikhoantt", NpgsqlDbType.Varchar)).Value = entityInfo.Taikhoantt;
                 cmd.Parameters.Add(new NpgsqlParameter("thangmg", NpgsqlDbType.Varchar)).Value = entityInfo.ThangMG;
                 cmd.Parameters.Add(new NpgsqlParameter("nammg", NpgsqlDbType.Varchar)).Value = entityInfo.NamMG;

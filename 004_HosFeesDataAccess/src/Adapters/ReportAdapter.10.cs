@@ -500,6 +500,7 @@ namespace HosFees.DataAccess.Adapters
 						   "   AND tc.thangkt = :thangkt " +
 						   "   AND tc.namkt = :namkt " +
 						   "   AND tc.xoa = 0 " +
+						   "   AND btrim(tc.taikhoan,' ') = :taikhoan " +
 						   "   AND (CASE WHEN tc.loai = 'ttu' THEN tc.thucthuct > 0 ELSE tc.thucthu > 0 END) " +
 						   "   AND tc.noitru = 1 " +
 						   "  AND dk.xoa = 0 " +

@@ -310,7 +310,7 @@ namespace HosFees.DataAccess.Adapters
             cmd.Parameters.Add(new NpgsqlParameter("namkt", NpgsqlDbType.Varchar)).Value = namkt;
             // This is used only in the tuyen 1 branch of psno, as a percentage, so 80 takes 80% of
             // the insured amounts.
-            cmd.Parameters.Add(new NpgsqlParameter("ptthanhtoan", NpgsqlDbType.Varchar)).Value = ptthanhtoan;
+            cmd.Parameters.Add(new NpgsqlParameter("ptthanhtoan", NpgsqlDbType.Numeric)).Value = ptthanhtoan;
             da.SelectCommand = cmd;
             try
             {

@@ -47,7 +47,7 @@ namespace HosFees.DataAccess.Adapters
             // so dongia and tongtien use it instead of the full price. Example: soluong 2,
             // chenhlech 15000 gives tongtien 30000.
             String sql = @" SELECT DISTINCT tc.makb, (bn.holot ||' '|| bn.ten) AS hoten, (dk.tuoi ||' '|| (CASE WHEN dk.dvttuoi = 2 THEN 'Th' WHEN dk.dvttuoi = 3 THEN 'Ng' ELSE '' END)) AS tuoi
-         , CASE WHEN bn.gioitinh = 0 THEN 'Nam' ELSE 'Nữ' END AS gtinh
+         , CASE WHEN bn.gioitinh = 1 THEN 'Nam' ELSE 'Nữ' END AS gtinh
          , dk.mathe, bn.diachi, cd.soluong, CASE WHEN (dt.bhyt = 1 OR dt.bhyt = 2 ) THEN cd.chenhlech ELSE cd.dongia END AS dongia
          , cd.soluong * (CASE WHEN (dt.bhyt = 1 OR dt.bhyt = 2 ) THEN cd.chenhlech ELSE cd.dongia END) AS tongtien
          , cd.madv, dv.tendv, dk.madt, dt.tendt
@@ -130,7 +130,7 @@ namespace HosFees.DataAccess.Adapters
             // full giabh) + chenhlech − thanhtienmg. Example: soluong 1, giabh 100000, ptthu 20,
             // covered, chenhlech 0, waiver 0 gives 20000.
             String sql = @" SELECT DISTINCT tc.makb, (bn.holot ||' '|| bn.ten) AS hoten, (dk.tuoi ||' '|| (CASE WHEN dk.dvttuoi = 2 THEN 'Th' WHEN dk.dvttuoi = 3 THEN 'Ng' ELSE '' END)) AS tuoi
-         , CASE WHEN bn.gioitinh = 0 THEN 'Nam' ELSE 'Nữ' END AS gtinh
+         , CASE WHEN bn.gioitinh = 1 THEN 'Nam' ELSE 'Nữ' END AS gtinh
          , dk.mathe, bn.diachi, cd.soluong, CASE WHEN (dt.bhyt = 1 OR dt.bhyt = 2 ) THEN cd.giabh ELSE cd.dongia END AS dongia
          , cd.soluong * (CASE WHEN (dt.bhyt = 1 OR dt.bhyt = 2) THEN (CASE WHEN cd.bhyt = 1 THEN tc.ptthu*0.01*cd.giabh ELSE cd.giabh END)
                               ELSE cd.dongia END) +

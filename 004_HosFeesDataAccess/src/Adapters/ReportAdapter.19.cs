@@ -226,7 +226,7 @@ namespace HosFees.DataAccess.Adapters
             cmd.Parameters.Add(new NpgsqlParameter("ngaykt", NpgsqlDbType.Date)).Value = ngaykt;
             cmd.Parameters.Add(new NpgsqlParameter("thangkt", NpgsqlDbType.Varchar)).Value = thangkt;
             cmd.Parameters.Add(new NpgsqlParameter("namkt", NpgsqlDbType.Varchar)).Value = namkt;
-            cmd.Parameters.Add(new NpgsqlParameter("madt", NpgsqlDbType.Numeric)).Value = madt;
+            cmd.Parameters.Add(new NpgsqlParameter("madt", NpgsqlDbType.Unknown)).Value = madt;
             da.SelectCommand = cmd;
             try
             {

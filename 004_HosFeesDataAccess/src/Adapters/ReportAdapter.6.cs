@@ -187,7 +187,7 @@ namespace HosFees.DataAccess.Adapters
        NULLIF(CASE WHEN (nodk + psno) <= (tamung + thu + miengiam - chi) THEN (tamung + thu + miengiam - chi) - (nodk + psno) ELSE 0 END,0) AS condu,
        dvi.madv, initcap(dvi.tendv) as tendv , nt.ravien
        ,nt.ngayvv, nt.ngayrv
-       , case when ngayrv is not null then to_char(ngayrv,'yyyymmdd')::int else 0 end as soravien
+       , case when nt.ngayrv is not null then to_char(nt.ngayrv,'yyyymmdd')::int else 0 end as soravien
    FROM current.congno cn
    LEFT JOIN current.bnnoitru nt ON cn.maba = nt.maba AND cn.mabn = nt.mabn
    LEFT JOIN current.dmbenhnhan bn ON cn.mabn = bn.mabn
@@ -304,7 +304,7 @@ namespace HosFees.DataAccess.Adapters
        NULLIF(CASE WHEN (nodk + psno) <= (tamung + thu - miengiam - chi) THEN (tamung + thu - miengiam - chi) - (nodk + psno) ELSE 0 END,0) AS condu,
        dvi.madv, initcap(dvi.tendv) as tendv , nt.ravien
        , nt.ngayvv, nt.ngayrv
-       , case when ngayrv is not null then to_char(ngayrv,'yyyymmdd')::int else 0 end as soravien
+       , case when nt.ngayrv is not null then to_char(nt.ngayrv,'yyyymmdd')::int else 0 end as soravien
    FROM current.congno cn
    LEFT JOIN current.bnnoitru nt ON cn.maba = nt.maba AND cn.mabn = nt.mabn
    LEFT JOIN current.dmbenhnhan bn ON cn.mabn = bn.mabn
@@ -416,7 +416,7 @@ namespace HosFees.DataAccess.Adapters
        NULLIF(CASE WHEN (nodk + psno) <= (tamung + thu - miengiam - chi) THEN (tamung + thu - miengiam - chi) - (nodk + psno) ELSE 0 END,0) AS condu,
        dvi.madv, initcap(dvi.tendv) as tendv , nt.ravien
        , nt.ngayvv, nt.ngayrv
-       , case when ngayrv is not null then to_char(ngayrv,'yyyymmdd')::int else 0 end as soravien
+       , case when nt.ngayrv is not null then to_char(nt.ngayrv,'yyyymmdd')::int else 0 end as soravien
    FROM current.congno cn
    LEFT JOIN current.bnnoitru nt ON cn.maba = nt.maba AND cn.mabn = nt.mabn
    LEFT JOIN current.dmbenhnhan bn ON cn.mabn = bn.mabn

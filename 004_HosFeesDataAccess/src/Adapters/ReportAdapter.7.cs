@@ -368,7 +368,7 @@ namespace HosFees.DataAccess.Adapters
                 cmd.Parameters.Add(new NpgsqlParameter("ngaykt", NpgsqlTypes.NpgsqlDbType.Date)).Value = ngaykt;
                 cmd.Parameters.Add(new NpgsqlParameter("thangkt", NpgsqlTypes.NpgsqlDbType.Varchar)).Value = thangkt;
                 cmd.Parameters.Add(new NpgsqlParameter("namkt", NpgsqlTypes.NpgsqlDbType.Varchar)).Value = namkt;
-                cmd.Parameters.Add(new NpgsqlParameter("ptthanhtoan", NpgsqlTypes.NpgsqlDbType.Varchar)).Value = ptthanhtoan;
+                cmd.Parameters.Add(new NpgsqlParameter("ptthanhtoan", NpgsqlTypes.NpgsqlDbType.Numeric)).Value = ptthanhtoan;
                 da.SelectCommand = cmd;
                 da.Fill(ds, "stent2");
 

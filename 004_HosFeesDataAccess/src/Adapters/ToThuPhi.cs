@@ -172,7 +172,7 @@ namespace HosFees.DataAccess.Adapters
                 cmd.ExecuteNonQuery();
                 trans.Commit();
             }
-            catch (Npgsql.NpgsqlException ex)
+            catch (Exception ex)
             {
                 trans.Rollback();
                 throw ex;

@@ -909,9 +909,9 @@ namespace HosFees.DataAccess.Entities
                 _TotalCLSTPChuaThu = ToDecimal(dt.Compute("SUM(thanhtien)", " (dtbhyt IN (0,4) OR (dtbhyt IN (1,2) AND bhyt = 0)) AND chon = true AND soctvp = '' "));
                 _TotalCLSTPDaThu = ToDecimal(dt.Compute("SUM(thanhtien)", " (dtbhyt IN (0,4) OR (dtbhyt IN (1,2) AND bhyt = 0)) AND chon = true AND soctvp <> '' "));
 
-                _TotalCLSKTCao = ToDecimal(dt.Compute("SUM(thanhtienbh)", " dtbhyt IN (1,2) AND bhyt = 1 AND ktcao = 91 AND kho <> 'CV' AND chon = true "));
-                _TotalCLSKTCaoChuaThu = ToDecimal(dt.Compute("SUM(thanhtienbh)", " dtbhyt IN (1,2) AND bhyt = 1 AND ktcao = 91 AND kho <> 'CV' AND chon = true AND soctvp = '' "));
-                _TotalCLSKTCaoDaThu = ToDecimal(dt.Compute("SUM(thanhtienbh)", " dtbhyt IN (1,2) AND bhyt = 1 AND ktcao = 91 AND kho <> 'CV' AND chon = true AND soctvp <> '' "));
+                _TotalCLSKTCao = ToDecimal(dt.Compute("SUM(thanhtienbh)", " dtbhyt IN (1,2) AND bhyt = 1 AND ktcao = 1 AND kho <> 'CV' AND chon = true "));
+                _TotalCLSKTCaoChuaThu = ToDecimal(dt.Compute("SUM(thanhtienbh)", " dtbhyt IN (1,2) AND bhyt = 1 AND ktcao = 1 AND kho <> 'CV' AND chon = true AND soctvp = '' "));
+                _TotalCLSKTCaoDaThu = ToDecimal(dt.Compute("SUM(thanhtienbh)", " dtbhyt IN (1,2) AND bhyt = 1 AND ktcao = 1 AND kho <> 'CV' AND chon = true AND soctvp <> '' "));
 
                 _TotalCLSVChuyen = ToDecimal(dt.Compute("SUM(thanhtienbh)", " dtbhyt IN (1,2) AND bhyt = 1 AND ktcao = 0 AND kho = 'CV' AND chon = true "));
                 _TotalCLSVChuyenChuaThu = ToDecimal(dt.Compute("SUM(thanhtienbh)", " dtbhyt IN (1,2) AND bhyt = 1 AND ktcao = 0 AND kho = 'CV' AND chon = true AND soctvp = '' "));

@@ -16,6 +16,9 @@ namespace HosFees.DataAccess.Entities
 		#region Constructors
 		public ChungTu()
 		{
+			// The adapter binds every text field; Npgsql 4.1 refuses an unset (null) value, so they start empty.
+			SoCT = Loai = Quyen = KHCT = SoBL = MaBN = MaKB = MaDT = MaDV = MaPhong = LyDo = NguoiGiao = NguoiNhan = "";
+			TaiKhoan = TenMay = ThangKT = NamKT = DiaChi = MaSoThue = TenDonViBN = HinhThucThanhToan = PhienBan = "";
 		}
 		#endregion
 		#region Properties
