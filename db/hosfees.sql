@@ -138,6 +138,9 @@ CREATE TABLE current.pstothuphi (ttptaikhoanlap varchar, ttptongcon numeric, ttp
   ttpquydauky numeric, ttptongthucthu numeric, ttptongchi numeric, ttpquycuoiky numeric, ttptongnop numeric,
   ttpchitietnop varchar, ttpngayxoa timestamp);
 
+-- A visit's actual-collection difference, lowered when a voucher that carried one is deleted.
+CREATE TABLE current.bninfo (mabn varchar, makb varchar, maba varchar, thatthuchenhlech numeric);
+
 -- Accounting periods and working days (thang is "MM/YYYY")
 CREATE TABLE current.thangkt (ngaybd timestamp, ngaykt timestamp, thang varchar, dakhoa boolean, thangkt varchar,
   namkt varchar);
