@@ -235,13 +235,9 @@ namespace HosFees.BusinessLogic
         {
             return this.objCanLamSangAdapter.GetCLSBHYTChiDinhTuDoTheoThang(makb, arrayMaCLS, taikham, ngaylv, thangkt);
         }
-        /// <summary>
-        /// Forwards to GetCLSBHYTChiDinhTuDoTheoThang, so it returns exactly the same data as that
-        /// method.
-        /// </summary>
         public DataTable GetCLSBHYTTheoThang(string makb, string arrayMaCLS, int taikham, DateTime ngaylv, string thangkt)
         {
-            return this.objCanLamSangAdapter.GetCLSBHYTChiDinhTuDoTheoThang(makb, arrayMaCLS, taikham, ngaylv, thangkt);
+            return this.objCanLamSangAdapter.GetCLSBHYTTheoThang(makb, arrayMaCLS, taikham, ngaylv, thangkt);
         }
         public DataTable GetCLSTheoThang(string makb, int noitru, string arrayMaCLS, DateTime ngaykcb, string thangkt)
         {

@@ -115,6 +115,11 @@ namespace HosFees.Tests
             Assert.Equal("C1,C2", Col(c.GetCLSBHYTTheoThang("KB1", "", 0, D, "12"), "macls"));
             Assert.Equal("C1,C2", Col(c.GetCLSBHYTChiDinhTuDoTheoThang("KB1", "", 1, D, "12"), "macls"));
             Assert.Equal("C1", Col(c.GetCLSTheoThang("KB1", 0, "", D, "12"), "macls"));
+            // An order with no doctor keeps the catalogue's insurance flag in the BHYT list, not in the free-order list.
+            Db.Exec("UPDATE current.chidinhcls SET manv = '' WHERE makb = 'KB1' AND macls = 'C1'");
+            Assert.Equal("1", Col(c.GetCLSBHYTTheoThang("KB1", "'C2'", 0, D, "12"), "bhyt"));
+            Assert.Equal("0", Col(c.GetCLSBHYTChiDinhTuDoTheoThang("KB1", "'C2'", 0, D, "12"), "bhyt"));
+            Db.Exec("UPDATE current.chidinhcls SET manv = 'BS1'");
             // Orders on voucher CT1.
             foreach (int tk in new[] { 0, 1 })
             {
