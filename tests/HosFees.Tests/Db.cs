@@ -7,15 +7,9 @@ using Xunit;
 
 namespace HosFees.Tests
 {
-    /// <summary>Test rows are made with plain SQL on the one shared connection the adapters use.</summary>
+    /// <summary>Test rows are made with plain SQL on the one shared connection the adapters use (from HOSFEES_DB).</summary>
     public static class Db
     {
-        static Db()
-        {
-            if (string.IsNullOrEmpty(Environment.GetEnvironmentVariable("HOSFEES_DB")))
-                Environment.SetEnvironmentVariable("HOSFEES_DB", "Host=127.0.0.1;Port=55432;Username=postgres;Database=hosfees");
-        }
-
         public static NpgsqlConnection Conn => LibraryApp.ClsConnection.conn;
 
         public static void Exec(string sql, params object[] args)
