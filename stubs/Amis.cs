@@ -13,9 +13,6 @@ namespace OTH.Entity.Misa.Amis
     public class CustomerInvoiceInfo
     {
         public string MaKhachHang { get; set; }
-        public string TenKhachHang { get; set; }
-        public string DiaChi { get; set; }
-        public string MaSoThue { get; set; }
     }
 
     public class Option

@@ -20,7 +20,7 @@ namespace HosFees.Tests
                   ('HD1','BN1','T01',2,6000,12000,0,0), ('HD1','BN1','T02',1,3000,3000,1,0);
                 INSERT INTO current.chidinhcls (mabn, makb, macls, soluong, dongia, thanhtien, bhyt, xoa) VALUES
                   ('BN1','KB1','XN01',1,30000,30000,0,0), ('BN1','KB1','XN02',1,9000,9000,1,0);");
-            khach = new CustomerInvoiceInfo { MaKhachHang = "BN1", TenKhachHang = "Tran Binh", DiaChi = "Hue" };
+            khach = new CustomerInvoiceInfo { MaKhachHang = "BN1" };
             thuoc = Load("SELECT mahh, soluong, giaban, thanhtien, bhyt FROM current.pshdxn WHERE mabn = 'BN1' AND xoa = 0 ORDER BY mahh");
             cls = Load("SELECT macls, soluong, dongia, thanhtien, bhyt FROM current.chidinhcls WHERE mabn = 'BN1' AND xoa = 0 ORDER BY macls");
         }
