@@ -22,6 +22,8 @@ namespace HosFees.Example
             Print("Service bundles (DmBo.GetDmBo)", new DmBo().GetDmBo().Tables[0]);
             Print("Journal (NhatKy.GetNhatKy)", new NhatKy().GetNhatKy());
             Print("Report filter: treating units (Report.GetDonVi)", new Report().GetDonVi());
+            Print("Report: deleted receipts of December 2026 (Report.RptNhatKyXoaChungTu)",
+                  new Report().RptNhatKyXoaChungTu("", "pt", new DateTime(2026, 12, 1), new DateTime(2026, 12, 31), "12", "2026").Tables[0]);
             return 0;
         }
 
