@@ -4,6 +4,7 @@ using System.Linq;
 using HosFees.BusinessLogic;
 using Npgsql;
 using Xunit;
+using static HosFees.Tests.Db;
 
 namespace HosFees.Tests
 {
@@ -19,13 +20,6 @@ namespace HosFees.Tests
                 INSERT INTO current.dmnhanvien VALUES ('NV1','thungan','Nguyen Van','An');
                 INSERT INTO current.dmbenhnhan (mabn, holot, ten, diachi) VALUES ('BN1','Tran','Binh','Hue'), ('BN2','Le','Chi','Hue');
                 INSERT INTO current.psdangky (mabn, makb, tuoi, dvttuoi) VALUES ('BN1','KB1',5,2), ('BN2','KB2',30,1);");
-        }
-
-        static string[] Col(DataTable dt, string col) => dt.Rows.Cast<DataRow>().Select(r => r[col].ToString()).ToArray();
-
-        static void InTrans(Action<NpgsqlTransaction> a, bool commit = true)
-        {
-            using (NpgsqlTransaction t = Db.Conn.BeginTransaction()) { a(t); if (commit) t.Commit(); else t.Rollback(); }
         }
 
         void SeedBienLaiTong()

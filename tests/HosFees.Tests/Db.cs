@@ -1,5 +1,6 @@
 using System;
 using System.Data;
+using System.Linq;
 using Npgsql;
 using Xunit;
 
@@ -20,6 +21,15 @@ namespace HosFees.Tests
         public static object Scalar(string sql, params object[] args)
         {
             using (NpgsqlCommand cmd = Command(sql, args)) return cmd.ExecuteScalar();
+        }
+
+        /// <summary>The values of one column, in row order.</summary>
+        public static string[] Col(DataTable t, string col) => t.Rows.Cast<DataRow>().Select(r => r[col].ToString()).ToArray();
+
+        /// <summary>Runs the action in a transaction of the shared connection, then commits it (or rolls it back).</summary>
+        public static void InTrans(Action<NpgsqlTransaction> a, bool commit = true)
+        {
+            using (NpgsqlTransaction t = Conn.BeginTransaction()) { a(t); if (commit) t.Commit(); else t.Rollback(); }
         }
 
         static NpgsqlCommand Command(string sql, object[] args)

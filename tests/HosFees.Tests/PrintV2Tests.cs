@@ -5,6 +5,7 @@ using System.Linq;
 using HosFees.BusinessLogicV2;
 using HosFees.DataAccessV2;
 using Xunit;
+using static HosFees.Tests.Db;
 
 namespace HosFees.Tests
 {
@@ -21,8 +22,6 @@ namespace HosFees.Tests
                 INSERT INTO current.dmnhanvien VALUES ('NV1','thungan','Nguyen Van','An');
                 INSERT INTO current.dmdonvi (madv, tendv, loaidv) VALUES ('K01','Khoa kham',1), ('K02','Khoa noi tru',0);");
         }
-
-        static string[] Col(DataTable t, string c) => t.Rows.Cast<DataRow>().Select(r => r[c].ToString()).ToArray();
 
         [Fact]
         public void PatientsInDebtListedWithReceiptsThenDebtDeleted()

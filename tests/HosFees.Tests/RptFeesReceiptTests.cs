@@ -5,6 +5,7 @@ using HosFees.DataAccessV2;
 using OTH.Entity.Common;
 using OTH.XControl;
 using Xunit;
+using static HosFees.Tests.Db;
 using Ad = HosFees.DataAccessV2.AdaptersV2.RptFees;
 using LoaiBC = OTH.Entity.Enum.Hos.v_LoaiBC;
 
@@ -96,8 +97,6 @@ namespace HosFees.Tests
             if (login != null) rpt.rptCondition.SetLoginBC(new TimeControl { Time = login });
             return (ad, rpt);
         }
-
-        internal static string[] Col(DataTable t, string column) => t.Rows.Cast<DataRow>().Select(r => r[column].ToString()).ToArray();
 
         [Fact]
         public void V6a_ReceiptListingsAndBooks()

@@ -4,6 +4,7 @@ using System.Linq;
 using HosFees.DataAccessV2;
 using OTH.Entity.Common;
 using Xunit;
+using static HosFees.Tests.Db;
 using static HosFees.Tests.RptFeesReceiptTests;
 
 namespace HosFees.Tests

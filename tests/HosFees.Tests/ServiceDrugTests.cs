@@ -4,6 +4,7 @@ using System.Linq;
 using HosFees.BusinessLogic;
 using Npgsql;
 using Xunit;
+using static HosFees.Tests.Db;
 
 namespace HosFees.Tests
 {
@@ -44,11 +45,6 @@ namespace HosFees.Tests
                 while (r.Read()) s += (s == "" ? "" : ",") + r.GetValue(0);
                 return s;
             }
-        }
-
-        static void InTrans(Action<NpgsqlTransaction> a)
-        {
-            using (NpgsqlTransaction tr = Db.Conn.BeginTransaction()) { a(tr); tr.Commit(); }
         }
 
         [Fact]
