@@ -9,6 +9,9 @@ CREATE SCHEMA current;
 
 -- System parameters (read by the parameter lookups: tents -> giatri).
 CREATE TABLE current.system (id numeric, tents varchar(100), diengiai text, giatri text, loai varchar(20), module varchar(20));
+-- Default settings, for the parameters the reports cannot do without: cphivanchuyentt is read with Convert.ToInt16,
+-- bctonghop picks the column the report SQL selects as doituong/dtbhyt (only "0" and "1" build it).
+INSERT INTO current.system (tents, giatri) VALUES ('cphivanchuyentt', '0'), ('bctonghop', '0');
 
 -- Catalogues
 CREATE TABLE current.dmphong (maphong varchar(20) PRIMARY KEY, tenphong varchar(200), madv varchar(20), noingoai numeric);

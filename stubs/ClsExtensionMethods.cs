@@ -166,10 +166,11 @@ namespace OTH.Common
             return (value ?? "").Contains(part);
         }
 
-        /// <summary>Null-safe ordinal equality, null counting as "".</summary>
+        /// <summary>Null-safe equality ignoring case, null counting as "" (callers compare the same boolean
+        /// column text with "True" and with "true").</summary>
         public static bool forceEqual(this string value, string other)
         {
-            return string.Equals(value ?? "", other ?? "", StringComparison.Ordinal);
+            return string.Equals(value ?? "", other ?? "", StringComparison.OrdinalIgnoreCase);
         }
 
         public static bool EqualsIgnoreCase(this string value, string other)

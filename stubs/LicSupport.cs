@@ -1,13 +1,13 @@
 // Replacement for the maker's License.LicSupport: the licence reader. No licence is installed with this
-// library, so while licence checking is on (bNOTCHECK_LICENSED false, the default) every licence datum
-// refuses with an exception; nothing (key, flag value or date) makes it hand out a value.
+// library, so every licence datum refuses with an exception, whatever bNOTCHECK_LICENSED holds; nothing
+// (key, flag value or date) makes it hand out a value.
 using System;
 
 namespace License
 {
     public static class LicSupport
     {
-        /// <summary>Settable because callers set it; reading a datum still refuses while it is false.</summary>
+        /// <summary>Settable because callers set it; reading a datum refuses whatever its value.</summary>
         public static bool bNOTCHECK_LICENSED = false;
 
         public static string TenSYT { get { return Refuse("TenSYT"); } }
@@ -20,9 +20,7 @@ namespace License
 
         private static string Refuse(string datum)
         {
-            if (!bNOTCHECK_LICENSED)
-                throw new InvalidOperationException("No licence is installed: the licence datum " + datum + " cannot be read.");
-            return "";
+            throw new InvalidOperationException("No licence is installed: the licence datum " + datum + " cannot be read.");
         }
     }
 }

@@ -48,11 +48,11 @@ namespace HosFees.Tests
         }
 
         /// <summary>The cashier set up as the screen does: init from RefeshBN, parameters, system date, lists.</summary>
-        internal static CPhiBenhNhan Open(string loai, int vfrm = 0)
+        internal static CPhiBenhNhan Open(string loai, int vfrm = 0, string maba = "")
         {
             CPhiBenhNhan c = new CPhiBenhNhan();
-            Hashtable bn = c.RefeshBN("BN1", "KB1", "", vfrm);
-            c.InitCPhiBenhNhan("BN1", "KB1", "", Convert.ToDecimal(bn["ptthu"]), (string)bn["macc"], Convert.ToDecimal(bn["tienthu_ktc"]),
+            Hashtable bn = c.RefeshBN("BN1", "KB1", maba, vfrm);
+            c.InitCPhiBenhNhan("BN1", "KB1", maba, Convert.ToDecimal(bn["ptthu"]), (string)bn["macc"], Convert.ToDecimal(bn["tienthu_ktc"]),
                 Convert.ToDecimal(bn["vanchuyen"]), Convert.ToDecimal(bn["tienthu"]), vfrm, Thang, Nam, Today, 1, (string)bn["tuyen"] == "Trái tuyến" ? 1 : 0,
                 "MAY1", loai, E.CPhiBenhNhan.LoaiBN.BinhThuong, "VN", "", "", "", "", "thungan",
                 0, "", 0, 0, 0, 0, "", Today, "", "", 0, 0, false, 0, false, 0, 0);
@@ -168,6 +168,27 @@ namespace HosFees.Tests
             Assert.Equal(1116m, Compute(Open("pt")).Benhnhantra);
             Db.Exec("INSERT INTO current.system (tents, giatri) VALUES ('tienbntra_lamtron','1')");
             Assert.Equal(1117m, Compute(Open("pt")).Benhnhantra);
+        }
+
+        [Fact]
+        public void InpatientStentsComeOutOfTheDrugTotal()
+        {
+            // Inpatient stay NT1, insured at 20%: two 32,000,000 stents and one 150,000 drug.
+            Db.Exec(@"TRUNCATE current.bnnoitru, current.dmloaikhoql;
+                INSERT INTO current.dmloaikhoql VALUES ('Thuoc','TH');
+                INSERT INTO current.bnnoitru (maba, mabn, makb, madt, mathe, macc, ptthu, tienthu, tienthu_ktc, vanchuyen, tuyen)
+                  VALUES ('NT1','BN1','KB1','BH','HT1','A',20,0,0,0,0);
+                INSERT INTO current.dmthuoc (mahh, tenhh, dvt, kho, stent) VALUES ('T2','Stent','cai','TH',2);
+                INSERT INTO current.pshdxn (sohd, mabn, makh, mahh, madt, noitru, xoa, loaixn, bhyt, toacon, khochan, khole, ngayhd, thangkt, namkt,
+                    soluong, giaban, giabhyt, thanhtien, thanhtienbhyt, soctvp, soctvphd, kyhieu, loaitoa)
+                  VALUES ('HD4','BN1','NT1','T2','BH',1,0,'xbb',1,0,'K1','K1',@p2,@p0,@p1,2,32000000,32000000,64000000,64000000,'','','',0),
+                         ('HD5','BN1','NT1','T1','BH',1,0,'xbb',1,0,'K1','K1',@p2,@p0,@p1,1,150000,150000,150000,150000,'','','',0);", Thang, Nam, Today);
+            CPhiBenhNhan c = Open("pt", 1, "NT1");
+            E.CPhiBenhNhan e = Compute(c);
+            Assert.Equal(150000m, e.ThuocV2.TotalThuoc);
+            Assert.Equal(2, e.ThuocV2.dtStent2.Rows.Count);
+            DataRow stent = c.KetToanStent2().Rows.Cast<DataRow>().Single();
+            Assert.Equal(new[] { 2m, 32000000m }, new[] { stent["soluong"], stent["giabhyt"] }.Select(Convert.ToDecimal));
         }
 
         [Fact]

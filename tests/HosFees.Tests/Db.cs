@@ -1,6 +1,8 @@
 using System;
 using System.Data;
+using System.IO;
 using System.Linq;
+using System.Text.RegularExpressions;
 using Npgsql;
 using Xunit;
 
@@ -25,6 +27,14 @@ namespace HosFees.Tests
 
         /// <summary>The values of one column, in row order.</summary>
         public static string[] Col(DataTable t, string col) => t.Rows.Cast<DataRow>().Select(r => r[col].ToString()).ToArray();
+
+        /// <summary>Leaves in current.system only the default settings that db/hosfees.sql ships.</summary>
+        public static void ShippedSettings()
+        {
+            string dir = AppDomain.CurrentDomain.BaseDirectory;
+            while (!File.Exists(Path.Combine(dir, "db", "hosfees.sql"))) dir = Path.GetDirectoryName(dir.TrimEnd(Path.DirectorySeparatorChar));
+            Exec("TRUNCATE current.system; " + Regex.Match(File.ReadAllText(Path.Combine(dir, "db", "hosfees.sql")), @"INSERT INTO current\.system[^;]*;").Value);
+        }
 
         /// <summary>Runs the action in a transaction of the shared connection, then commits it (or rolls it back).</summary>
         public static void InTrans(Action<NpgsqlTransaction> a, bool commit = true)

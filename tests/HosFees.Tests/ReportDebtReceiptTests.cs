@@ -22,10 +22,11 @@ namespace HosFees.Tests
         /// TD6 walk-in 50000, CT9 deleted 10/03 by tn2, CH5 payout 30000; N1 discharged 20/03 owing 70000, N4 still in with 200000 credit.</summary>
         internal static void Rows()
         {
+            Db.ShippedSettings();
             Db.Exec(@"TRUNCATE current.thuchi, current.dmbenhnhan, current.dmnhanvien, current.dmdonvi, current.dmphong, current.dmdoituong, current.psdangky,
                   current.bnnoitru, current.congno, current.chungtu, current.chidinhcls, current.dmcls, current.dmloaicls, current.dmkhocls, current.dmkhocp,
-                  current.pshdxn, current.dmthuoc, current.dmkho, current.dmloaikhoql, current.dmquyenbl, current.benhnhanno, current.system;
-                INSERT INTO current.system (tents, giatri) VALUES ('cphivanchuyentt','0'), ('bctonghop','0'), ('hdthudichvu','0'), ('thuphi1lan','0'), ('vpnhathuoc','0'), ('vpclstudobhyt','0');
+                  current.pshdxn, current.dmthuoc, current.dmkho, current.dmloaikhoql, current.dmquyenbl, current.benhnhanno;
+                INSERT INTO current.system (tents, giatri) VALUES ('hdthudichvu','0');
                 INSERT INTO current.dmnhanvien (manv, taikhoan, holot, ten) VALUES ('NV1','tn1','Le','Thu'), ('NV2','tn2','Pham','Ngan');
                 INSERT INTO current.dmdonvi (madv, tendv, loaidv, dieutri) VALUES ('K01','khoa kham',1,1), ('K02','khoa noi',1,0), ('K09','Phong hanh chinh',2,1);
                 INSERT INTO current.dmphong (maphong, tenphong, madv, noingoai) VALUES ('P01','Phong 1','K01',0), ('P02','Phong 2','K01',2), ('P03','Phong 3','K01',1), ('P04','Phong 4','K02',1);

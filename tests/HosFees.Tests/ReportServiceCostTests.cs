@@ -24,12 +24,15 @@ namespace HosFees.Tests
         [Fact]
         public void SummaryFormsTotalServicesAndDrugsByGroup()
         {
-            // Fee-paying lines count thanhtien less waiver, insured ones 20% of giabh plus chenhlech: C1 for BN2 = 6000 + 10000.
+            // On the settings db/hosfees.sql ships. Fee-paying lines count thanhtien less waiver, insured ones 20% of giabh
+            // plus chenhlech: C1 for BN2 = 6000 + 10000.
             DataSet cls = report.RptChiPhiCLS(BD, KT, "03", "2026", "", 0, 0, "", "");
             Assert.Equal("01|60000|4000,KB|20000|0,PT|45000|0,XN|40000|16000", Lines(cls.Tables["rpttonghop"], "maloai", "thuphi", "bhyt"));
             Assert.Equal(4, cls.Tables["rpttonghoptheokhoa"].Rows.Count);
             Assert.Equal("01|60000|4000", Lines(report.RptChiPhiCLS_Thuoc(BD, KT, "03", "2026", "", 0, 0, "", "").Tables["rpttonghop"], "maloai", "thuphi", "bhyt"));
             Assert.Equal("01|60000|0,KB|20000|0,PT|45000|0,XN|40000|0", Lines(report.RptChiPhiCLS(BD, KT, "03", "2026", "", 0, 0, "BN1", "KB1").Tables["rpttonghop"], "maloai", "thuphi", "bhyt"));
+            // The drugs of one patient of the two: BN2's insured line alone.
+            Assert.Equal("01|0|4000", Lines(report.RptChiPhiCLS_Thuoc(BD, KT, "03", "2026", "", 0, 0, "BN2", "KB2").Tables["rpttonghop"], "maloai", "thuphi", "bhyt"));
             Assert.Equal("01|0|4000,XN|0|16000", Lines(report.RptChiPhiCLSTheoPhong(BD, KT, "03", "2026", "", 0, 0, "P03").Tables["rpttonghop"], "maloai", "thuphi", "bhyt"));
             Assert.Equal("01|60000,KB|20000,PT|45000,XN|40000", Lines(report.RptChiPhiCLSTheoSoBL(BD, KT, "03", "2026", "", 0, "0000001", "Q1", "AA").Tables["rpttonghop"], "maloai", "thuphi"));
             Assert.Equal("C1|40000|16000|56000", Lines(report.RptChiPhiCLSChiTiet(BD, KT, "03", "2026", "XN", 0, 0, "").Tables["rpttonghop"], "macls", "thuphi", "bhyt", "tong"));

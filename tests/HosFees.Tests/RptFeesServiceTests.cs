@@ -13,9 +13,10 @@ namespace HosFees.Tests
     {
         public static void Load()
         {
+            Db.ShippedSettings();
             Db.Exec(@"TRUNCATE current.dmdonvi, current.dmphong, current.dmdoituong, current.dmbenhnhan, current.dmloaicls, current.dmcls,
                   current.dmkhocls, current.psdangky, current.bnnoitru, current.chidinhcls, current.thuchi, current.congno, current.benhnhanno,
-                  current.dmnhanvien, current.system, current.pshdxn;
+                  current.dmnhanvien, current.pshdxn;
               INSERT INTO current.dmdonvi VALUES ('K01','Khoa noi',1,1), ('K02','Khoa duoc',2,0);
               INSERT INTO current.dmphong VALUES ('P01','Phong kham 1','K01',0), ('P02','Phong kham 2','K02',1), ('P03','Kho','K01',2);
               INSERT INTO current.dmdoituong (madt, tendt, bhyt) VALUES ('TP','Thu phi',0);
@@ -25,7 +26,6 @@ namespace HosFees.Tests
               INSERT INTO current.dmcls (macls, tencls, dvt, maloai, kho) VALUES ('C1','Cong thuc mau','lan','XN','CLS');
               INSERT INTO current.dmkhocls VALUES ('CLS','Can lam sang',0);
               INSERT INTO current.dmnhanvien VALUES ('NV1','thungan','Le','Thu');
-              INSERT INTO current.system (tents, giatri) VALUES ('bctonghop','0');
               INSERT INTO current.psdangky (mabn, makb, maba, madv, madt, ngaydk, thangkt, namkt, xoa, tuoi, dvttuoi, tuyen) VALUES
                 ('BN1','K1',null,'K01','TP','2026-03-10 09:00','03','2026',0,46,1,0), ('BN2','K2','BA1','K01','TP','2026-03-01 08:00','03','2026',0,36,1,0),
                 ('BN3','K3','N1','K01','TP','2026-03-03 08:00','03','2026',0,56,1,0);

@@ -24,10 +24,12 @@ namespace HosFees.DataAccess.Adapters
 
             int interval = System.Convert.ToInt16(ClsThamSo.GetThamSo("cphivanchuyentt"));
 
-            // A new query builder is made only when mabn is empty. Otherwise the SQL comes from
-            // whatever sqlCHIPHI already holds, so that field must be set before the call.
+            // An empty mabn covers every patient; any other value narrows the query to that
+            // patient and visit, quoted into the SQL text as in RptChiPhiCLS.
             if (mabn == "") 
                 sqlCHIPHI = new ReportChiPhi(iNoiTru, iLoaiBienLai, madv,"", "", "", "", "", "", "", "", "", "", "RptChiPhiCLS_Thuoc");
+            else
+                sqlCHIPHI = new ReportChiPhi(iNoiTru, iLoaiBienLai, madv, "", "", "", "", "", "", "'" + (mabn ?? "").Replace("'", "''") + "'", "'" + (makb ?? "").Replace("'", "''") + "'", "", "", "RptChiPhiCLS_Thuoc");
             
             // The SQL must declare the parameters madv, ngaybd, ngaykt, thangkt and namkt that are
             // bound below.
