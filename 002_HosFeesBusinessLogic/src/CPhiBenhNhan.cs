@@ -720,6 +720,15 @@ namespace HosFees.BusinessLogic
             if (dtNguon.Columns.Contains("tongpsktcao") == true) { dtNguon.Columns.Remove("tongpsktcao"); }
             if (dtNguon.Columns.Contains("tongpsldanhbh") == true) { dtNguon.Columns.Remove("tongpsldanhbh"); }
             if (dtNguon.Columns.Contains("tongpsldanhtp") == true) { dtNguon.Columns.Remove("tongpsldanhtp"); }
+            if (dtNguon.Columns.Contains("tongpstp") == true) { dtNguon.Columns.Remove("tongpstp"); }
+            if (dtNguon.Columns.Contains("bntraktcao") == true) { dtNguon.Columns.Remove("bntraktcao"); }
+            if (dtNguon.Columns.Contains("bhyttraktcao") == true) { dtNguon.Columns.Remove("bhyttraktcao"); }
+            if (dtNguon.Columns.Contains("thanhtien_ktc") == true) { dtNguon.Columns.Remove("thanhtien_ktc"); }
+            if (dtNguon.Columns.Contains("tienthu_ktc") == true) { dtNguon.Columns.Remove("tienthu_ktc"); }
+            if (dtNguon.Columns.Contains("ptthu") == true) { dtNguon.Columns.Remove("ptthu"); }
+            if (dtNguon.Columns.Contains("bntravanchuyen") == true) { dtNguon.Columns.Remove("bntravanchuyen"); }
+            if (dtNguon.Columns.Contains("bhyttravanchuyen") == true) { dtNguon.Columns.Remove("bhyttravanchuyen"); }
+            if (dtNguon.Columns.Contains("psvanchuyen") == true) { dtNguon.Columns.Remove("psvanchuyen"); }
 
             if (dtNguon.Columns.Contains("kho") == false) { dtNguon.Columns.Add("kho", typeof(string), "'KXD'"); }
             if (dtNguon.Columns.Contains("kholydo") == false) { dtNguon.Columns.Add("kholydo", typeof(string), "'THUOC'"); }
@@ -877,6 +886,8 @@ namespace HosFees.BusinessLogic
             objCPhiBenhNhan.Tongcpbh = 0;
             objCPhiBenhNhan.Bntravanchuyen = 0; objCPhiBenhNhan.Bhyttravanchuyen = 0;
             objCPhiBenhNhan.Bntraktcao = 0; objCPhiBenhNhan.Bhyttraktcao = 0;
+            objCPhiBenhNhan.Bntraktcao_BH1 = 0; objCPhiBenhNhan.Bhyttraktcao_BH1 = 0;
+            objCPhiBenhNhan.Bntraktcao_BH2 = 0; objCPhiBenhNhan.Bhyttraktcao_BH2 = 0;
             objCPhiBenhNhan.Benhnhantra = 0;
             objCPhiBenhNhan.Bhyttra = 0;
             objCPhiBenhNhan.Bntra = 0;
@@ -1283,7 +1294,7 @@ namespace HosFees.BusinessLogic
                             objCPhiBenhNhan.Benhnhantra += tienthanhtoanbh * ToDecimal(rows[i]["pttraituyen"]) * Convert.ToDecimal(0.01);
 
                             //Tinh lai chi phi tong
-                            objCPhiBenhNhan.Bhyttra = objCPhiBenhNhan.Tongcpbh - objCPhiBenhNhan.Benhnhantra;
+                            objCPhiBenhNhan.Bhyttra = objCPhiBenhNhan.Tongcpbh - objCPhiBenhNhan.Benhnhantra + objCPhiBenhNhan.Bhyttraktcao;
                             objCPhiBenhNhan.Bntra = objCPhiBenhNhan.CanLamSangV2.TotalCLSTP + objCPhiBenhNhan.ThuocV2.TotalThuocTP + objCPhiBenhNhan.Thuthem + objCPhiBenhNhan.Bntravanchuyen + objCPhiBenhNhan.Bntraktcao + objCPhiBenhNhan.Benhnhantra;
                         }
 
