@@ -236,11 +236,11 @@ namespace HosFees.BusinessLogic
             return objReportAdapter.GetDonVi();
         }
         /// <summary>
-        /// Always asks the adapter for the unit list with true, whatever bDieuTri is.
+        /// Asks the adapter for the unit list with the given bDieuTri flag.
         /// </summary>
         public DataTable GetDonVi(bool bDieuTri)
         {
-            return objReportAdapter.GetDonVi(true);
+            return objReportAdapter.GetDonVi(bDieuTri);
         }
         /// <summary>
         /// Unlike GetDonVi, this lists units through a separate adapter query,
