@@ -250,7 +250,7 @@ namespace HosFees.DataAccessV2.AdaptersV2
             sql += " ;";
 
             sql += " INSERT INTO current.capsoct (tenmay, thangkt, namkt, stt, loaixn, maloai) ";
-            sql += " SELECT '" + pTenMay.toSQL() + "','','', 0, 'ttu','20' ";
+            sql += " SELECT '" + pTenMay.toSQL() + "','" + pThangKT.toSQL() + "','" + pNamKT.toSQL() + "', 0, 'ttu','20' ";
             sql += " WHERE NOT EXISTS(SELECT tenmay FROM current.capsoct WHERE thangkt = '" + pThangKT.toSQL() + "' AND namkt = '" + pNamKT.toSQL() + "' ";
             sql += "                       AND loaixn = 'ttu' AND maloai = '20' AND tenmay = '" + pTenMay.toSQL() + "' ";
             sql += "                   ) ";
@@ -442,7 +442,7 @@ namespace HosFees.DataAccessV2.AdaptersV2
             if (image == null) return string.Empty;
             using (MemoryStream ms = new MemoryStream())
             {
-                image.Save(ms, image.RawFormat);
+                image.Save(ms, image.RawFormat.Guid == System.Drawing.Imaging.ImageFormat.MemoryBmp.Guid ? System.Drawing.Imaging.ImageFormat.Png : image.RawFormat);
                 return Convert.ToBase64String(ms.ToArray());
             }
         }
@@ -576,9 +576,9 @@ namespace HosFees.DataAccessV2.AdaptersV2
             trans = conn.BeginTransaction();
             NpgsqlCommand excute_command = new NpgsqlCommand(sSQL, conn);
             excute_command.Transaction = trans;
-            SetPARA(excute_command, pClassName, pMethodsName, parameters);
             try
             {
+                SetPARA(excute_command, pClassName, pMethodsName, parameters);
                 excute_command.ExecuteNonQuery();
                 trans.Commit();
             }
@@ -654,13 +654,15 @@ namespace HosFees.DataAccessV2.AdaptersV2
                         string param = "";
                         for (int j = 0; j < paras.Length; j++)
                         {
-                            if (paras[j].Contains(" ")) param = paras[j].Remove(paras[j].IndexOf(" "), paras[j].Length - paras[j].IndexOf(" "));
+                            int sep = paras[j].IndexOfAny(new char[] { ' ', '\t', '\r', '\n' });
+                            param = sep >= 0 ? paras[j].Remove(sep) : paras[j];
                             param = param.Replace(",", "");
                             param = param.Replace(")", "");
                             param = System.Text.RegularExpressions.Regex.Replace(param, "^[^A-Za-z0-9]*", "");
                             if (ht.ContainsKey(param.ToUpper()))
                             {
                                 int index = Convert.ToInt32(ht[param.ToUpper()]);
+                                if (parameters[index] == null) { pCMD.Parameters.Add(new NpgsqlParameter(param, DBNull.Value)); continue; }
                                 switch (parameters[index].GetType().Name.ToUpper())
                                 {
                                     case "BITMAP":
