@@ -52,7 +52,7 @@ namespace HosFees.Tests
             DataSet ds = bl.GetDMQuyenBL();
             Assert.Equal(new[] { "tatca", "dangsd" }, ds.Tables.Cast<DataTable>().Select(t => t.TableName).ToArray());
             Assert.Equal("AA_Q01", ds.Tables["dangsd"].Rows[0]["kyhieu_quyen"]);
-            Assert.Equal(99d, ds.Tables["tatca"].Rows[0]["soluongton"]);
+            Assert.Equal(100d, ds.Tables["tatca"].Rows[0]["soluongton"]);
 
             // Unused: next number is the book's current number; then one past the highest receipt, deleted ones too.
             Assert.False(bl.DaSuDung);
@@ -98,8 +98,8 @@ namespace HosFees.Tests
             bl.dmQuyenBL.EnumLoaiBL = HosFees.DataAccessV2.DMQuyenBL.v_LoaiBL.TamUng;
             DataSet ds = bl.GetDMQuyenBL();
             Assert.Equal("TU", ds.Tables["tatca"].Rows.Cast<DataRow>().Single()["kyhieu"]);
-            // At its last number with none left: no longer in use.
-            Assert.Empty(ds.Tables["dangsd"].Rows);
+            // At its last number, that number is still to be issued: still in use.
+            Assert.Equal("TU", ds.Tables["dangsd"].Rows.Cast<DataRow>().Single()["kyhieu"]);
             bl.dmQuyenBL.EnumLoaiBL = HosFees.DataAccessV2.DMQuyenBL.v_LoaiBL.TatCa;
             Assert.Equal(3, bl.GetDMQuyenBL().Tables["tatca"].Rows.Count);
             bl.dmQuyenBL.EnumLoaiBL = HosFees.DataAccessV2.DMQuyenBL.v_LoaiBL.PhieuThuNB;

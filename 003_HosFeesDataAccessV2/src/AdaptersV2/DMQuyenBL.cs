@@ -90,8 +90,8 @@ namespace HosFees.DataAccessV2.AdaptersV2
             sql = "";
             // Text numbers are cast to float8 so arithmetic works on the stored strings.
             sql += " SELECT bl.kyhieu, bl.quyen, bl.tuso, bl.denso, (bl.denso::float8 - bl.tuso::float8 + 1) as tong, ";
-            // Here soluongton does not add 1, so denso 50 and sohientai 1 give 49 left.
-            sql += "        COALESCE(bl.sohientai,'') as sohientai, (bl.denso::float8 - bl.sohientai::float8) as soluongton, ";
+            // Here soluongton also adds 1, so denso 50 and sohientai 1 give 50 left.
+            sql += "        COALESCE(bl.sohientai,'') as sohientai, (bl.denso::float8 - bl.sohientai::float8 + 1) as soluongton, ";
             sql += "        bl.loai, CASE WHEN bl.loai = 0 THEN 'Biên lai' ";
             sql += "                      WHEN bl.loai = 1 THEN 'Hóa đơn' ";
             sql += "                      WHEN bl.loai = 2 THEN 'Tạm ứng' ";
@@ -360,7 +360,7 @@ namespace HosFees.DataAccessV2.AdaptersV2
 
                 trans.Commit();
             }
-            catch (NpgsqlException ex)
+            catch (Exception ex)
             {
                 trans.Rollback();
                 throw (ex);
