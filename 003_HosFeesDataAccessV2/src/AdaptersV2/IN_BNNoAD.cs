@@ -125,7 +125,7 @@ namespace HosFees.DataAccessV2.AdaptersV2
             da = new NpgsqlDataAdapter();
 
             sql = "";
-            sql += " UPDATE    current.benhnhanno ";
+            sql += " WITH bnno_xoa AS ( UPDATE    current.benhnhanno ";
             sql += " SET       xoa = 1, ";
             sql += "           ngayxoa = current_timestamp, ";
             sql += "           taikhoanxoa = :taikhoanxoa ";
@@ -134,15 +134,15 @@ namespace HosFees.DataAccessV2.AdaptersV2
             sql += "   AND     dathu = 0 ";
             // Only an unpaid debt (dathu = 0) registered on the given date is marked deleted; a
             // debt already collected is left as it is.
-            sql += "   AND     ngaydk::date = :ngaydk; ";
+            sql += "   AND     ngaydk::date = :ngaydk RETURNING makb ), cls_xoa AS ( ";
             sql += " UPDATE    current.chidinhcls ";
             sql += " SET       dathu = 0, ghino = 0 ";
             sql += " WHERE     mabn = :mabn ";
             sql += "   AND     makb = :makb ";
             sql += "   AND     dathu = 1";
             // Orders whose fee was recorded as collected by debt (dathu = 1 and ghino = 1) go back
-            // to uncollected, so they can be charged again.
-            sql += "   AND     ghino = 1;";
+            // to uncollected when the debt row above was marked deleted, so they can be charged again.
+            sql += "   AND     ghino = 1 AND EXISTS (SELECT 1 FROM bnno_xoa) ) ";
             sql += " UPDATE    current.chungtu ";
             sql += " SET       dathu = 0, ghino = 0 ";
             sql += " WHERE     mabn = :mabn ";
@@ -150,7 +150,7 @@ namespace HosFees.DataAccessV2.AdaptersV2
             // makh here.
             sql += "   AND     makh = :makb ";
             sql += "   AND     dathu = 1";
-            sql += "   AND     ghino = 1;";
+            sql += "   AND     ghino = 1 AND EXISTS (SELECT 1 FROM bnno_xoa);";
             IN_BNNo.rptCon.TacVuNK = "Xóa ghi nợ";
             IN_BNNo.rptCon.NoiDungNK = "Họ tên[" + IN_BNNo.HoLot + " " + IN_BNNo.Ten + "]. Mã BN[" + IN_BNNo.MaBN + "]. ";
             // The "###,###" format prints grouped thousands, for example 1500000 as 1,500,000; a
