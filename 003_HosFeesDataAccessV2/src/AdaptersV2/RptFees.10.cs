@@ -538,6 +538,14 @@ namespace HosFees.DataAccessV2.AdaptersV2
                     {
                         sClsSQL += " AND tc.loaibldv = 1";
                     }
+                    else if (rptFees.BienLai.LoaiBL == BienLai.v_LoaiBL.PhieuThuNB)
+                    {
+                        sClsSQL += " AND tc.loaibldv = 5 ";
+                    }
+                    else
+                    {
+                        sClsSQL += " AND tc.loaibldv <> 5 ";
+                    }
                     if (rptFees.rptCondition.NoiTru == RptCondition.v_NoiTru.NgoaiTru)
                     {
                         sClsSQL += " AND tc.noitru = 0 ";
@@ -1069,6 +1077,14 @@ namespace HosFees.DataAccessV2.AdaptersV2
                 else if (rptFees.BienLai.LoaiBL == BienLai.v_LoaiBL.HoaDon)
                 {
                     sClsSQL += " AND tc.loaibldv = 1";
+                }
+                else if (rptFees.BienLai.LoaiBL == BienLai.v_LoaiBL.PhieuThuNB)
+                {
+                    sClsSQL += " AND tc.loaibldv = 5 ";
+                }
+                else
+                {
+                    sClsSQL += " AND tc.loaibldv <> 5 ";
                 }
                 if (rptFees.rptCondition.NoiTru == RptCondition.v_NoiTru.NgoaiTru)
                 {

@@ -603,8 +603,8 @@ namespace HosFees.DataAccessV2.AdaptersV2
                     sqlDS_dichvuclsbl += "         AND   tc.namkt = :namkt_bc ";
                     sqlDS_dichvuclsbl += "         AND   hd.thangtc = :thangkt_bc ";
                     sqlDS_dichvuclsbl += "         AND   hd.namtc = :namkt_bc ";
-                    // The drug half filters only receipt types 0 and 1. For other receipt types it
-                    // adds no loaibldv condition.
+                    // The drug half filters by receipt type the same four ways as the service
+                    // half: 0, 1, 5, or anything except 5.
                     if (rptFees.BienLai.LoaiBL == BienLai.v_LoaiBL.BienLai)
                     {
                         sqlDS_dichvuclsbl += " AND tc.loaibldv = 0 ";
@@ -612,6 +612,14 @@ namespace HosFees.DataAccessV2.AdaptersV2
                     else if (rptFees.BienLai.LoaiBL == BienLai.v_LoaiBL.HoaDon)
                     {
                         sqlDS_dichvuclsbl += " AND tc.loaibldv = 1";
+                    }
+                    else if (rptFees.BienLai.LoaiBL == BienLai.v_LoaiBL.PhieuThuNB)
+                    {
+                        sqlDS_dichvuclsbl += " AND tc.loaibldv = 5 ";
+                    }
+                    else
+                    {
+                        sqlDS_dichvuclsbl += " AND tc.loaibldv <> 5 ";
                     }
                     if (rptFees.rptCondition.NoiTru == RptCondition.v_NoiTru.NgoaiTru)
                     {
@@ -1060,6 +1068,14 @@ namespace HosFees.DataAccessV2.AdaptersV2
                 else if (rptFees.BienLai.LoaiBL == BienLai.v_LoaiBL.HoaDon)
                 {
                     sqlDS_dichvuclsbl += " AND tc.loaibldv = 1";
+                }
+                else if (rptFees.BienLai.LoaiBL == BienLai.v_LoaiBL.PhieuThuNB)
+                {
+                    sqlDS_dichvuclsbl += " AND tc.loaibldv = 5 ";
+                }
+                else
+                {
+                    sqlDS_dichvuclsbl += " AND tc.loaibldv <> 5 ";
                 }
                 if (rptFees.rptCondition.NoiTru == RptCondition.v_NoiTru.NgoaiTru)
                 {
