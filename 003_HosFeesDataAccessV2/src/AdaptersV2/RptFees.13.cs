@@ -79,8 +79,8 @@ namespace HosFees.DataAccessV2.AdaptersV2
             dtNguon.Columns.Add("hd_1_0_chuathu", typeof(long), defaultExpression);
             defaultExpression = "IIF(kho <> 'THUOC' AND tachhd = '1_0' AND dichvu = 1 AND soctvphd <> '', IIF(dtbhyt IN (1,2) AND bhyt = 1, chenhlech, thanhtien), 0)";//Phần thanh toán HD
             dtNguon.Columns.Add("hd_1_0_dathu", typeof(long), defaultExpression);
-            defaultExpression = "IIF(kho <> 'THUOC' AND tachhd = '1_0' AND soctvp = '', bntra - hd_1_0_dathu, 0)";//Phần thanh toán BL
-            // The BL part is whatever remains of bntra after the HD part of the same status. For
+            defaultExpression = "IIF(kho <> 'THUOC' AND tachhd = '1_0' AND soctvp = '', bntra - (hd_1_0_dathu + hd_1_0_chuathu), 0)";//Phần thanh toán BL
+            // The BL part is whatever remains of bntra after both HD parts. For
             // example, bntra = 300 and hd_1_0_dathu = 100 give bl_1_0_chuathu = 200.
             dtNguon.Columns.Add("bl_1_0_chuathu", typeof(long), defaultExpression);
             // Both HD amounts are subtracted here, so a row never counts the same money twice
@@ -92,7 +92,7 @@ namespace HosFees.DataAccessV2.AdaptersV2
             dtNguon.Columns.Add("hd_1_1_chuathu", typeof(long), defaultExpression);
             defaultExpression = "IIF(kho <> 'THUOC' AND tachhd = '1_1' AND dichvu = 1 AND soctvphd <> '', chenhlech, 0)";//Phần thanh toán HD
             dtNguon.Columns.Add("hd_1_1_dathu", typeof(long), defaultExpression);
-            defaultExpression = "IIF(kho <> 'THUOC' AND tachhd = '1_1' AND soctvp = '', bntra - hd_1_1_dathu, 0)";//Phần thanh toán BL
+            defaultExpression = "IIF(kho <> 'THUOC' AND tachhd = '1_1' AND soctvp = '', bntra - (hd_1_1_dathu + hd_1_1_chuathu), 0)";//Phần thanh toán BL
             dtNguon.Columns.Add("bl_1_1_chuathu", typeof(long), defaultExpression);
             defaultExpression = "IIF(kho <> 'THUOC' AND tachhd = '1_1' AND soctvp <> '', bntra - (hd_1_1_dathu + hd_1_1_chuathu), 0)";//Phần thanh toán BL
             dtNguon.Columns.Add("bl_1_1_dathu", typeof(long), defaultExpression);
@@ -101,7 +101,7 @@ namespace HosFees.DataAccessV2.AdaptersV2
             dtNguon.Columns.Add("hd_2_0_chuathu", typeof(long), defaultExpression);
             defaultExpression = "IIF(kho <> 'THUOC' AND tachhd = '2_0' AND (dichvu = 1 OR (dtbhyt IN (1,2) AND bhyt = 0)) AND soctvphd <> '', IIF(dtbhyt IN (1,2) AND bhyt = 1, chenhlech, thanhtien), 0)";//Phần thanh toán HD
             dtNguon.Columns.Add("hd_2_0_dathu", typeof(long), defaultExpression);
-            defaultExpression = "IIF(kho <> 'THUOC' AND tachhd = '2_0' AND soctvp = '', bntra - hd_2_0_dathu, 0)";//Phần thanh toán BL
+            defaultExpression = "IIF(kho <> 'THUOC' AND tachhd = '2_0' AND soctvp = '', bntra - (hd_2_0_dathu + hd_2_0_chuathu), 0)";//Phần thanh toán BL
             dtNguon.Columns.Add("bl_2_0_chuathu", typeof(long), defaultExpression);
             defaultExpression = "IIF(kho <> 'THUOC' AND tachhd = '2_0' AND soctvp <> '', bntra - (hd_2_0_dathu + hd_2_0_chuathu), 0)";//Phần thanh toán BL
             dtNguon.Columns.Add("bl_2_0_dathu", typeof(long), defaultExpression);
@@ -110,7 +110,7 @@ namespace HosFees.DataAccessV2.AdaptersV2
             dtNguon.Columns.Add("hd_2_1_chuathu", typeof(long), defaultExpression);
             defaultExpression = "IIF(kho <> 'THUOC' AND tachhd = '2_1' AND (dichvu = 1 OR (dtbhyt IN (1,2) AND bhyt = 0)) AND soctvphd <> '', chenhlech, 0)";//Phần thanh toán HD
             dtNguon.Columns.Add("hd_2_1_dathu", typeof(long), defaultExpression);
-            defaultExpression = "IIF(kho <> 'THUOC' AND tachhd = '2_1' AND soctvp = '', bntra - hd_2_1_dathu, 0)";//Phần thanh toán BL
+            defaultExpression = "IIF(kho <> 'THUOC' AND tachhd = '2_1' AND soctvp = '', bntra - (hd_2_1_dathu + hd_2_1_chuathu), 0)";//Phần thanh toán BL
             dtNguon.Columns.Add("bl_2_1_chuathu", typeof(long), defaultExpression);
             defaultExpression = "IIF(kho <> 'THUOC' AND tachhd = '2_1' AND soctvp <> '', bntra - (hd_2_1_dathu + hd_2_1_chuathu), 0)";//Phần thanh toán BL
             dtNguon.Columns.Add("bl_2_1_dathu", typeof(long), defaultExpression);
@@ -119,7 +119,7 @@ namespace HosFees.DataAccessV2.AdaptersV2
             dtNguon.Columns.Add("hd_3_0_chuathu", typeof(long), defaultExpression);
             defaultExpression = "IIF(kho <> 'THUOC' AND tachhd = '3_0' AND soctvphd <> '' AND (dichvu = 1 OR (chenhlech > 0 AND dtbhyt IN (1,2) AND bhyt = 1)), IIF(dtbhyt IN (1,2) AND bhyt = 1, chenhlech, thanhtien), 0)";//Phần thanh toán HD
             dtNguon.Columns.Add("hd_3_0_dathu", typeof(long), defaultExpression);
-            defaultExpression = "IIF(kho <> 'THUOC' AND tachhd = '3_0' AND soctvp = '', bntra - hd_3_0_dathu, 0)";//Phần thanh toán BL
+            defaultExpression = "IIF(kho <> 'THUOC' AND tachhd = '3_0' AND soctvp = '', bntra - (hd_3_0_dathu + hd_3_0_chuathu), 0)";//Phần thanh toán BL
             dtNguon.Columns.Add("bl_3_0_chuathu", typeof(long), defaultExpression);
             defaultExpression = "IIF(kho <> 'THUOC' AND tachhd = '3_0' AND soctvp <> '', bntra - (hd_3_0_dathu + hd_3_0_chuathu), 0)";//Phần thanh toán BL
             dtNguon.Columns.Add("bl_3_0_dathu", typeof(long), defaultExpression);
@@ -128,7 +128,7 @@ namespace HosFees.DataAccessV2.AdaptersV2
             dtNguon.Columns.Add("hd_3_1_chuathu", typeof(long), defaultExpression);
             defaultExpression = "IIF(kho <> 'THUOC' AND tachhd = '3_1' AND soctvphd <> '' AND (dichvu = 1 OR chenhlech > 0), chenhlech, 0)";//Phần thanh toán HD
             dtNguon.Columns.Add("hd_3_1_dathu", typeof(long), defaultExpression);
-            defaultExpression = "IIF(kho <> 'THUOC' AND tachhd = '3_1' AND soctvp = '', bntra - hd_3_1_dathu, 0)";//Phần thanh toán BL
+            defaultExpression = "IIF(kho <> 'THUOC' AND tachhd = '3_1' AND soctvp = '', bntra - (hd_3_1_dathu + hd_3_1_chuathu), 0)";//Phần thanh toán BL
             dtNguon.Columns.Add("bl_3_1_chuathu", typeof(long), defaultExpression);
             defaultExpression = "IIF(kho <> 'THUOC' AND tachhd = '3_1' AND soctvp <> '', bntra - (hd_3_1_dathu + hd_3_1_chuathu), 0)";//Phần thanh toán BL
             dtNguon.Columns.Add("bl_3_1_dathu", typeof(long), defaultExpression);
@@ -138,7 +138,7 @@ namespace HosFees.DataAccessV2.AdaptersV2
             dtNguon.Columns.Add("hd_4_0_chuathu", typeof(long), defaultExpression);
             defaultExpression = "IIF( tachhd = '4_0' AND soctvphd <> '' AND (dtbhyt IN (0,4) OR (dtbhyt IN (1,2) AND bhyt = 0) OR (dtbhyt IN (1,2) AND bhyt = 1 AND chenhlech > 0)), IIF(dtbhyt IN (1,2) AND bhyt = 1, chenhlech, thanhtien), 0)";//Phần thanh toán HD
             dtNguon.Columns.Add("hd_4_0_dathu", typeof(long), defaultExpression);
-            defaultExpression = "IIF( tachhd = '4_0' AND soctvp = '', bntra - hd_4_0_dathu, 0)";//Phần thanh toán BL
+            defaultExpression = "IIF( tachhd = '4_0' AND soctvp = '', bntra - (hd_4_0_dathu + hd_4_0_chuathu), 0)";//Phần thanh toán BL
             dtNguon.Columns.Add("bl_4_0_chuathu", typeof(long), defaultExpression);
             defaultExpression = "IIF( tachhd = '4_0' AND soctvp <> '', bntra - (hd_4_0_dathu + hd_4_0_chuathu), 0)";//Phần thanh toán BL
             dtNguon.Columns.Add("bl_4_0_dathu", typeof(long), defaultExpression);
