@@ -289,7 +289,7 @@ namespace HosFees.DataAccessV2.AdaptersV2
                 // the name "rptcongno".
                 dsBC.Tables["rptcongno"].TableName = "rptcongno_bak";
                 rowTemp = dsBC.Tables["rptcongno_bak"].AsEnumerable().Where(r => r["stent"].toDecimalForce0() != 2);
-                DataTable dtCopy = rowTemp.CopyToDataTable();
+                DataTable dtCopy = rowTemp.Any() ? rowTemp.CopyToDataTable() : dsBC.Tables["rptcongno_bak"].Clone();
                 dtCopy.TableName = "rptcongno";
                 dsBC.Tables.Add(dtCopy);
             }
@@ -340,10 +340,13 @@ namespace HosFees.DataAccessV2.AdaptersV2
 
             if (dtTmp.IsRowCountGreater0())
             {
+                HashSet<string> daTinhStent2 = new HashSet<string>();
                 for (int i = 0; i < dtTmp.Rows.Count; i++)
                 {
                     string mabn = dtTmp.Rows[i]["mabn"].toVString();
                     string soid = dtTmp.Rows[i]["soid"].toVString();
+                    if (!daTinhStent2.Add(mabn + "__" + soid))
+                        continue;
 
                     Stent2 objStent2 = new Stent2();
                     objStent2.PgCalStent2ForNoitru(mabn, soid);
