@@ -170,7 +170,7 @@ namespace HosFees.DataAccessV2.AdaptersV2
             }
             //----------------------------------------------------------------
             strSQL += " UNION ALL ";
-            strSQL += " SELECT    DISTINCT ";
+            strSQL += " SELECT    ";
             strSQL += "           cn.mabn, cn.makb AS soid,  ";
             // Rows with xoa = 1 move an advance of nock from one record to another. This branch
             // credits +nock to the source record (makb), and the branch at line 166 debits -nock
@@ -185,7 +185,7 @@ namespace HosFees.DataAccessV2.AdaptersV2
             strSQL += "           COALESCE(tc.theodoi,'') AS theodoi, '' AS sobl, ";
             strSQL += "           '' AS hotentu ";
             strSQL += " FROM current.congno AS cn ";
-            strSQL += " LEFT JOIN current.thuchi AS tc ON tc.mabn = cn.mabn AND tc.makb = cn.makb AND cn.xoa = 1 ";
+            strSQL += " LEFT JOIN (SELECT DISTINCT mabn, makb, COALESCE(theodoi,'') AS theodoi FROM current.thuchi) AS tc ON tc.mabn = cn.mabn AND tc.makb = cn.makb AND cn.xoa = 1 ";
             strSQL += " WHERE cn.xoa = 1 ";
             if (rptFees.TamUngMatPhieu.MaBN != "") strSQL += "   AND cn.mabn = :mabn AND cn.makb = :soid ";
             strSQL += "   AND to_number((cn.namkt||cn.thangkt), '999999')  <= to_number((:namkt||:thangkt), '999999') ";
@@ -200,7 +200,7 @@ namespace HosFees.DataAccessV2.AdaptersV2
             }
             //----------------------------------------------------------------
             strSQL += " UNION ALL ";
-            strSQL += " SELECT    DISTINCT ";
+            strSQL += " SELECT    ";
             strSQL += "           cn.mabn, cn.mabant AS soid,  ";
             strSQL += "           CASE WHEN cn.thangkt = :thangkt AND cn.namkt = :namkt THEN -1*COALESCE(cn.nock,0) ELSE 0 END AS tamungtrongthang, ";
             strSQL += "           CASE WHEN (to_number((cn.namkt||cn.thangkt), '999999') < to_number((:namkt||:thangkt), '999999') ) THEN -1*COALESCE(cn.nock,0) ELSE 0 END AS tamung, ";
@@ -211,7 +211,7 @@ namespace HosFees.DataAccessV2.AdaptersV2
             strSQL += "           COALESCE(tc.theodoi,'') AS theodoi, '' AS sobl, ";
             strSQL += "           '' AS hotentu ";
             strSQL += " FROM current.congno AS cn ";
-            strSQL += " LEFT JOIN current.thuchi AS tc ON tc.mabn = cn.mabn AND tc.makb = cn.makb AND cn.xoa = 1 ";
+            strSQL += " LEFT JOIN (SELECT DISTINCT mabn, makb, COALESCE(theodoi,'') AS theodoi FROM current.thuchi) AS tc ON tc.mabn = cn.mabn AND tc.makb = cn.makb AND cn.xoa = 1 ";
             strSQL += " WHERE cn.xoa = 1 ";
             if (rptFees.TamUngMatPhieu.MaBN != "") strSQL += "   AND cn.mabn = :mabn AND cn.mabant = :soid ";
             strSQL += "   AND to_number((cn.namkt||cn.thangkt), '999999')  <= to_number((:namkt||:thangkt), '999999') ";
@@ -256,6 +256,7 @@ namespace HosFees.DataAccessV2.AdaptersV2
                 strSQL += "           tu.theodoi, '' AS sobl, ";
                 strSQL += "           tu.hoten AS hotentu ";
                 strSQL += " FROM current.quytamung AS tu ";
+                if (rptFees.TamUngMatPhieu.MaBN != "") strSQL += "   WHERE tu.mabn = :mabn AND tu.makb = :soid ";
             }
             strSQL += " ) AS a ";
             if (rptFees.htThamSo["mabvbh"]?.ToString() == "60002")
@@ -321,8 +322,10 @@ namespace HosFees.DataAccessV2.AdaptersV2
                 strTable.TableName = "rptcongno";
                 // ToTable produces a new table, so the computed expressions are set again on the
                 // filtered result to keep ngungtheodoi and condu live.
-                strTable.Columns["ngungtheodoi"].Expression = "IIF((Convert('0'+[theodoi],'System.Decimal') > Convert('0'+'" + rptFees.rptCondition.NamKT + rptFees.rptCondition.ThangKT + "','System.Decimal') OR [theodoi]=''), 0, ([tamung] + [tamungtrongthang] - [hoanung]))";
-                strTable.Columns["condu"].Expression = "[tamung] + [tamungtrongthang] - [hoanung] - [ngungtheodoi]";
+                if (strTable.Columns.Contains("ngungtheodoi"))
+                    strTable.Columns["ngungtheodoi"].Expression = "IIF((Convert('0'+[theodoi],'System.Decimal') > Convert('0'+'" + rptFees.rptCondition.NamKT + rptFees.rptCondition.ThangKT + "','System.Decimal') OR [theodoi]=''), 0, ([tamung] + [tamungtrongthang] - [hoanung]))";
+                if (strTable.Columns.Contains("condu"))
+                    strTable.Columns["condu"].Expression = "[tamung] + [tamungtrongthang] - [hoanung] - [ngungtheodoi]";
                 //--Thêm columns tonghoanung vào table
                 if (strTable != null && strTable.Rows.Count > 0)
                     if (!strTable.Columns.Contains("tonghoanung"))
