@@ -123,6 +123,7 @@ namespace HosFees.DataAccessV2.AdaptersV2
                 // whole key null.
                 sql += " AND   (tc.soct||tc.mabn||tc.makb) NOT IN (SELECT (bnn.soctvp||bnn.mabn||bnn.makb) FROM current.benhnhanno AS bnn ";
                 sql += "                       WHERE   bnn.xoa = 0 ";
+                sql += "                         AND   (bnn.soctvp||bnn.mabn||bnn.makb) IS NOT NULL ";
                 if (rptFees.rptCondition.LoaiBC == RptCondition.v_LoaiBC.Thang)
                 {
                     sql += "                     AND   bnn.ngayct::date >= :ngaybd ";

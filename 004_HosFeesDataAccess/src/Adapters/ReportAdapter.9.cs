@@ -51,6 +51,7 @@ public partial class ReportAdapter
                            "                        WHERE bnn.xoa = 0" +
                            "                          AND bnn.ngayct >= :ngaybd AND bnn.ngayct <= :ngaykt" +
                            "                          AND bnn.dathu = 1" +
+                           "                          AND bnn.soctvp IS NOT NULL" +
                            "                        )";
        }
 
