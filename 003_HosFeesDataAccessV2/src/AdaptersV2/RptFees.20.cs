@@ -236,7 +236,7 @@ namespace HosFees.DataAccessV2.AdaptersV2
         }
         /// <summary>
         /// Appends value to a comma list under key and ignores null or empty values. A value
-        /// already contained in the stored text is not appended again. For example, "B1" then "B2"
+        /// already present as an item of the stored list is not appended again. For example, "B1" then "B2"
         /// then "B1" gives "B1,B2".
         /// </summary>
         public void AddHashTableSoBL(Hashtable ht, object key, object value)
@@ -246,7 +246,7 @@ namespace HosFees.DataAccessV2.AdaptersV2
                 if (ht.ContainsKey(key?.ToString() ?? "") == true)
                 {
                     string val = ht[key?.ToString() ?? ""].ToString();
-                    if (!val.Contains(value?.ToString() ?? ""))
+                    if (!val.Split(',').Contains(value?.ToString() ?? ""))
                     {
                         ht[key?.ToString() ?? ""] = ht[key?.ToString() ?? ""]?.ToString() + "," + (value?.ToString() ?? "");
                     }
