@@ -93,7 +93,7 @@ namespace HosFees.DataAccessV2.AdaptersV2
             sql += "    NULLIF(sltreem,0) AS sltreem, NULLIF(treem,0) AS treem, ";
             sql += "    NULLIF(slksk,0) AS slksk, NULLIF(ksk,0) AS ksk, ";
             sql += "    NULLIF(slkhac,0) AS slkhac, NULLIF(khac,0) AS khac, ";
-            sql += "    slthuphi + slbhyt + sltreem + slksk + slkhac AS sltong, ";
+            sql += "    COALESCE(slthuphi,0) + COALESCE(slbhyt,0) + COALESCE(sltreem,0) + COALESCE(slksk,0) + COALESCE(slkhac,0) AS sltong, ";
             sql += "    thuphi + bhyt + treem + ksk + khac AS tong, ";
 
             sql += "   bc_tiendichvu ";
@@ -511,17 +511,16 @@ namespace HosFees.DataAccessV2.AdaptersV2
                 noidung += ". Số BL: " + dr["sobl"]?.ToString();
             }
             // Every key column must match exactly, including sobl, quyen and khct; a database NULL
-            // in any of them never equals the "" passed in, so such a receipt is not updated while
-            // the log entry is still written.
+            // in any of these three is compared as "", the value passed in for it.
             sql += " WHERE     xoa = 0 ";
             sql += "   AND     thangkt = :thangkt ";
             sql += "   AND     namkt = :namkt ";
             sql += "   AND     mabn = :mabn ";
             sql += "   AND     makb = :makb ";
             sql += "   AND     soct = :soct ";
-            sql += "   AND     sobl = :sobl ";
-            sql += "   AND     quyen = :quyen ";
-            sql += "   AND     khct = :khct ";
+            sql += "   AND     COALESCE(sobl,'') = :sobl ";
+            sql += "   AND     COALESCE(quyen,'') = :quyen ";
+            sql += "   AND     COALESCE(khct,'') = :khct ";
             sql += "   AND     loai = :loai ;";
             sql += " INSERT INTO current.nhatky ";
             sql += "           (taikhoan,ngaygio,tenmay,tacvu,module,noidung) ";
