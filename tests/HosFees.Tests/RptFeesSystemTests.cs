@@ -143,7 +143,7 @@ namespace HosFees.Tests
             string cauHinh = (string)Db.Scalar("SELECT diengiai FROM current.system WHERE tents = 'cauhinhbienlai'");
             Assert.Equal("pHoTen(True,1,1)pMST(True,2,2)..pTenDonViBN(False,0,0).pDiaChiDonViBN(False,0,0).pMaSoThue(False,0,0)"
                 + ".pTTCoDinh3(False,0,0_).pTTCoDinh2(False,0,0_).pTTCoDinh1(False,0,0_).pTienThue(False,0,0)"
-                + ".pThucThuTThue2(False,0,0).pThucThuTThue1(False,0,0).pPTThue(False,0,0)", cauHinh);
+                + ".pThucThuTThue2(False,0,0).pThucThuTThue1(False,0,0).pThucThuTThue(False,0,0).pPTThue(False,0,0)", cauHinh);
             ad.CapNhat_CauHinhBienLai("cauhinhbienlai");
             Assert.Equal(cauHinh, Db.Scalar("SELECT diengiai FROM current.system WHERE tents = 'cauhinhbienlai'"));
             ad.CapNhat_CauHinhBienLaiTheoMay("cauhinhbienlai", "MAY1");

@@ -78,10 +78,10 @@ namespace HosFees.DataAccessV2.AdaptersV2
                 {
                     pChuoi += ".pThucThuTThue1(False,0,0)";
                 }
-                // The test looks for "pThucThuTThue", which is also the start of the two longer
-                // names above. Those are appended first, so this name is never appended on its own
-                // and is added only when neither of them was present.
-                if(!pChuoi.Contains("pThucThuTThue"))
+                // The test looks for "pThucThuTThue(", so the two longer names above, which also
+                // begin with "pThucThuTThue", do not satisfy it and this name is appended on its
+                // own when it is missing.
+                if(!pChuoi.Contains("pThucThuTThue("))
                 {
                     pChuoi += ".pThucThuTThue(False,0,0)";
                 }
@@ -163,7 +163,7 @@ namespace HosFees.DataAccessV2.AdaptersV2
                 {
                     pChuoi += ".pThucThuTThue1(False,0,0)";
                 }
-                if (!pChuoi.Contains("pThucThuTThue"))
+                if (!pChuoi.Contains("pThucThuTThue("))
                 {
                     pChuoi += ".pThucThuTThue(False,0,0)";
                 }
