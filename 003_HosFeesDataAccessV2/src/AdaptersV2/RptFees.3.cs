@@ -270,7 +270,7 @@ namespace HosFees.DataAccessV2.AdaptersV2
             da = new NpgsqlDataAdapter();
             da.SelectCommand = cmd;
 
-            NpgsqlCommand cmd1 = new NpgsqlCommand(sql1, conn);
+            NpgsqlCommand cmd1 = new NpgsqlCommand(LibraryApp.ClsCurrentTable.FDW_SQL(sql1, rptFees.rptCondition.ThangKT_FDW), conn);
             cmd1.Parameters.Add(new NpgsqlParameter("ngaybd", NpgsqlTypes.NpgsqlDbType.Date)).Value = rptFees.rptCondition.NgayBD;
             cmd1.Parameters.Add(new NpgsqlParameter("ngaykt", NpgsqlTypes.NpgsqlDbType.Date)).Value = rptFees.rptCondition.NgayKT;
             cmd1.Parameters.Add(new NpgsqlParameter("thangkt", NpgsqlTypes.NpgsqlDbType.Varchar)).Value = rptFees.rptCondition.ThangKT;
