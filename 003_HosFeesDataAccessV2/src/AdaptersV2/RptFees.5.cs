@@ -56,9 +56,9 @@ namespace HosFees.DataAccessV2.AdaptersV2
             sqlBienLaiDichVu += " LEFT JOIN     current.dmdoituong dt1 ON tc.madt = dt1.madt ";
             sqlBienLaiDichVu += " LEFT JOIN     current.dmdonvi dv1 ON tc.madv = dv1.madv ";
             sqlBienLaiDichVu += " WHERE         tc.xoa = 0 ";
-            // This query ignores the inpatient/outpatient choice and always takes noitru = 0. Rows
-            // with noitru = 2, which count as outpatient elsewhere, are not picked up here.
-            sqlBienLaiDichVu += "     AND       tc.noitru = 0 "; /* tc.noitru = 0 hoặc 2 đều là ngoại trú */
+            // This query ignores the inpatient/outpatient choice and always takes outpatient rows,
+            // that is noitru = 0 or noitru = 2, as they count elsewhere.
+            sqlBienLaiDichVu += "     AND       tc.noitru IN (0,2) "; /* tc.noitru = 0 hoặc 2 đều là ngoại trú */
             if (rptFees.BienLai.MaNV != "")
             {
                 sqlBienLaiDichVu += " AND   tc.taikhoan = :manv ";
