@@ -362,11 +362,9 @@ namespace HosFees.DataAccessV2
                 Decimal _value = 0;
                 if (_dtChungTu != null && _dtChungTu.Rows.Count > 0)
                 {
-                    // Compute returns DBNull when every value is null, and that renders as empty
-                    // text; prefixing "0" turns it into "0" so the conversion does not fail. A sum
-                    // of 150000 becomes "0150000", which still parses to 150000. A negative sum
-                    // becomes "0-..." and would not parse.
-                    _value = Convert.ToDecimal("0" + _dtChungTu.Compute("SUM(thucthu)", "")?.ToString());
+                    // Compute returns DBNull when every value is null, and that is taken as 0.
+                    // Any other sum, negative ones included, is converted as it is.
+                    _value = ToDecimalOrZero(_dtChungTu.Compute("SUM(thucthu)", ""));
                 }
                 else _value = Decimal.Zero;
                 return _value;
@@ -383,7 +381,7 @@ namespace HosFees.DataAccessV2
                 Decimal _value = 0;
                 if (_dtChungTu != null && _dtChungTu.Rows.Count > 0)
                 {
-                    _value = Convert.ToDecimal("0" + _dtChungTu.Compute("SUM(miengiam)", "")?.ToString());
+                    _value = ToDecimalOrZero(_dtChungTu.Compute("SUM(miengiam)", ""));
                 }
                 else _value = Decimal.Zero;
                 return _value;
@@ -400,7 +398,7 @@ namespace HosFees.DataAccessV2
                 Decimal _value = 0;
                 if (_dtChungTu != null && _dtChungTu.Rows.Count > 0)
                 {
-                    _value = Convert.ToDecimal("0" + _dtChungTu.Compute("SUM(thatthu)", "")?.ToString());
+                    _value = ToDecimalOrZero(_dtChungTu.Compute("SUM(thatthu)", ""));
                 }
                 else _value = Decimal.Zero;
                 return _value;
@@ -417,7 +415,7 @@ namespace HosFees.DataAccessV2
                 Decimal _value = 0;
                 if (_dtChungTu != null && _dtChungTu.Rows.Count > 0)
                 {
-                    _value = Convert.ToDecimal("0" + _dtChungTu.Compute("SUM(thucthubh)", "")?.ToString());
+                    _value = ToDecimalOrZero(_dtChungTu.Compute("SUM(thucthubh)", ""));
                 }
                 else _value = Decimal.Zero;
                 return _value;
@@ -434,12 +432,17 @@ namespace HosFees.DataAccessV2
                 Decimal _value = 0;
                 if (_dtChungTu != null && _dtChungTu.Rows.Count > 0)
                 {
-                    _value = Convert.ToDecimal("0" + _dtChungTu.Compute("SUM(thucthutp)", "")?.ToString());
+                    _value = ToDecimalOrZero(_dtChungTu.Compute("SUM(thucthutp)", ""));
                 }
                 else _value = Decimal.Zero;
                 return _value;
             }
         }
         #endregion
+
+        private static decimal ToDecimalOrZero(object value)
+        {
+            return value == null || value == DBNull.Value ? Decimal.Zero : Convert.ToDecimal(value);
+        }
     }
 }
