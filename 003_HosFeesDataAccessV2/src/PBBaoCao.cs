@@ -220,8 +220,9 @@ namespace HosFees.DataAccessV2
                 {
                     // Passes the current values of the properties in an array; what
                     // Ctrl.TextV2.Set does with them is defined there, and the backing fields are
-                    // not reassigned here.
+                    // then set to empty strings here.
                     Ctrl.TextV2.Set(new string[] { MaBN, MaKB, HoLot, Ten }, "");
+                    _MaBN = _MaKB = _HoLot = _Ten = "";
                 }
             }
         }
@@ -344,6 +345,7 @@ namespace HosFees.DataAccessV2
                 else
                 {
                     Ctrl.TextV2.Set(new string[] { MaBN, MaKB, HoLot, Ten }, "");
+                    _MaBN = _MaKB = _HoLot = _Ten = "";
                 }
             }
         }
