@@ -92,7 +92,7 @@ namespace HosFees.DataAccess.Adapters
                            + "        COALESCE(SUM(CASE WHEN hd.loaixn = 'nkt' AND (dt.bhyt = 0 OR hd.bhyt = 0) THEN hd.thanhtien END),0) as trathuphi,"
                            + "        COALESCE(SUM(CASE WHEN hd.loaixn = 'xbb' AND dt.bhyt IN (1,2) AND hd.bhyt = 1 THEN hd.thanhtien END),0) as psbhyt,"
                            + "        COALESCE(SUM(CASE WHEN hd.loaixn = 'nkt' AND dt.bhyt IN (1,2) AND hd.bhyt = 1 THEN hd.thanhtien END),0) as trabhyt,"
-                           + "        COALESCE(SUM((CASE WHEN hd.loaixn = 'xbb' AND (dt.bhyt = 0 OR hd.bhyt = 1) THEN hd.thanhtien END)-(CASE WHEN hd.loaixn = 'nkt' AND hd.bhyt = 1 THEN hd.thanhtien END)),0) AS thanhtien"
+                           + "        COALESCE(SUM((CASE WHEN hd.loaixn = 'xbb' AND (dt.bhyt = 0 OR hd.bhyt = 1) THEN hd.thanhtien ELSE 0 END)-(CASE WHEN hd.loaixn = 'nkt' AND hd.bhyt = 1 THEN hd.thanhtien ELSE 0 END)),0) AS thanhtien"
                            + "   FROM current.pshdxn hd"
                            + "       INNER JOIN current.dmdoituong dt ON hd.madt = dt.madt"
                            + "       INNER JOIN current.dmthuoc hh ON hd.mahh = hh.mahh"
