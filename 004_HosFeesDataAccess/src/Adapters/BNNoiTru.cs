@@ -132,7 +132,7 @@ namespace HosFees.DataAccess.Adapters
                 // When the item has an insurance price, the patient pays the part above it. For
                 // example, thanhtien 100 with thanhtienbhyt 80 gives 20 patient-paid and 80
                 // insurance-paid.
-                sql += "                          WHEN hd.loaixn = 'xbb' AND dt.bhyt = 1 AND hd.bhyt in (1,2) AND hd.giabhyt > 0 THEN hd.thanhtien - hd.thanhtienbhyt";
+                sql += "                          WHEN hd.loaixn = 'xbb' AND dt.bhyt in (1,2) AND hd.bhyt in (1,2) AND hd.giabhyt > 0 THEN hd.thanhtien - hd.thanhtienbhyt";
                 sql += "                          END)";
                 sql += "                 ,0) as psthuphi,";
                 sql += "        COALESCE(SUM(CASE WHEN hd.loaixn in ('nkt','ttt') AND (dt.bhyt = 0 OR hd.bhyt = 0) THEN hd.thanhtien";
@@ -149,10 +149,10 @@ namespace HosFees.DataAccess.Adapters
                 sql += "                          END)";
                 sql += "                 ,0) as trabhyt,";
                 sql += "        COALESCE(SUM((CASE WHEN hd.loaixn = 'xbb' AND (dt.bhyt = 0 OR hd.bhyt = 1) THEN hd.thanhtien";
-                sql += "                           END)";
+                sql += "                           ELSE 0 END)";
                 sql += "                      -";
                 sql += "                     (CASE WHEN hd.loaixn in ('nkt','ttt') AND hd.bhyt = 1 THEN hd.thanhtien";
-                sql += "                           END))";
+                sql += "                           ELSE 0 END))";
                 sql += "                 ,0) AS thanhtien,";
                 sql += "        'THUỐC - VTYT' as cls";
                 sql += "   FROM current.pshdxn hd";
@@ -244,7 +244,7 @@ namespace HosFees.DataAccess.Adapters
                 sql += "        COALESCE(SUM(CASE WHEN hd.loaixn in ('nkt','ttt') AND ((dt.bhyt = 1 AND hd.bhyt = 1 AND hh1.thuocsd <> 1) OR (dt.bhyt = 2 AND hd.bhyt = 1)) THEN hd.thanhtienbhyt END),0) as trabhyt,";
                 sql += "        COALESCE(SUM(CASE WHEN hd.loaixn = 'xbb' AND ((dt.bhyt = 1 AND hd.bhyt = 1 AND hh1.thuocsd <> 1) OR (dt.bhyt = 2 AND hd.bhyt = 1)) THEN (hd.thanhtien - hd.thanhtienbhyt) END),0) as pschenhlech,";
                 sql += "        COALESCE(SUM(CASE WHEN hd.loaixn in ('nkt','ttt') AND ((dt.bhyt = 1 AND hd.bhyt = 1 AND hh1.thuocsd <> 1) OR (dt.bhyt = 2 AND hd.bhyt = 1)) THEN (hd.thanhtien - hd.thanhtienbhyt) END),0) as trachenhlech,";
-                sql += "        COALESCE(SUM((CASE WHEN hd.loaixn = 'xbb' AND (dt.bhyt = 0 OR hd.bhyt = 1) THEN hd.thanhtien END)-(CASE WHEN hd.loaixn = 'nkt' AND hh1.bhyt = 1 THEN hd.thanhtien END)),0) AS thanhtien,";
+                sql += "        COALESCE(SUM((CASE WHEN hd.loaixn = 'xbb' AND (dt.bhyt = 0 OR hd.bhyt = 1) THEN hd.thanhtien ELSE 0 END)-(CASE WHEN hd.loaixn = 'nkt' AND hh1.bhyt = 1 THEN hd.thanhtien ELSE 0 END)),0) AS thanhtien,";
                 sql += "        'THUỐC - VTYT' as cls";
                 sql += "   FROM current.pshdxn hd";
                 sql += "       LEFT JOIN current.dmdoituong dt ON hd.madt = dt.madt";
