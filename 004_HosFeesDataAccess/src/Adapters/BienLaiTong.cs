@@ -298,7 +298,7 @@ namespace HosFees.DataAccess.Adapters
                          + "   AND macls = :pMaCLS "
                          + "   AND xoa = 0 "
                          + "   AND noitru = 0 "
-                         + "   AND COALESCE(manv,'NV') = 'NV'"
+                         + "   AND COALESCE(manv,'CK') = 'CK'"
                          + "   AND madt = :pMaDT ";
 
             cmd = new NpgsqlCommand(sql, conn);
