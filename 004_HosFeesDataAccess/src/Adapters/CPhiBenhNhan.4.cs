@@ -104,6 +104,8 @@ namespace HosFees.DataAccess.Adapters
                     sUnion += " WHERE     ct.xoa = 0 ";
                     sUnion += "   AND     ct.loaixn = 'xbl' ";
                     sUnion += "   " + strDKCT;
+                    if (cphibenhnhan.bChiTiet)
+                        sUnion += "   AND     ct.makh = :mabnchitiet ";
                     // Retail buyers are listed only for sales invoiced on the working day itself.
                     sUnion += "   AND     ct.ngayhd::date = :ngaykcb ";
                 }
