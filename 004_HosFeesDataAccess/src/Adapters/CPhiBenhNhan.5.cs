@@ -61,9 +61,9 @@ namespace HosFees.DataAccess.Adapters
                 sql += "       COALESCE(SUM(CASE WHEN hd.loaixn in ('nkt','ttt') AND ((dt.bhyt = 1 AND COALESCE(hd.bhyt,0) = 1 AND hh1.thuocsd <> 1) OR (dt.bhyt = 2 AND COALESCE(hd.bhyt,0) = 1)) THEN hd.thanhtienbhyt END),0) as trabhyt, ";
                 sql += "       COALESCE(SUM(CASE WHEN hd.loaixn = 'xbb' AND ((dt.bhyt = 1 AND COALESCE(hd.bhyt,0) = 1 AND hh1.thuocsd <> 1) OR (dt.bhyt = 2 AND COALESCE(hd.bhyt,0) = 1)) THEN (hd.thanhtien - hd.thanhtienbhyt) END),0) as pschenhlech, ";
                 sql += "       COALESCE(SUM(CASE WHEN hd.loaixn in ('nkt','ttt') AND ((dt.bhyt = 1 AND COALESCE(hd.bhyt,0) = 1 AND hh1.thuocsd <> 1) OR (dt.bhyt = 2 AND COALESCE(hd.bhyt,0) = 1)) THEN (hd.thanhtien - hd.thanhtienbhyt) END),0) as trachenhlech, ";
-                // Both CASE branches must match for a row to add here. Otherwise the difference is
-                // NULL and SUM skips it.
-                sql += "       COALESCE(SUM((CASE WHEN hd.loaixn = 'xbb' AND (dt.bhyt IN (0,4) OR COALESCE(hd.bhyt,0) = 1) THEN hd.thanhtien END)-(CASE WHEN hd.loaixn = 'nkt' AND hh1.bhyt = 1 THEN hd.thanhtien END)),0) AS thanhtien, ";
+                // Matching issue rows add here and matching return rows subtract. A branch that
+                // does not match counts as 0.
+                sql += "       COALESCE(SUM(COALESCE((CASE WHEN hd.loaixn = 'xbb' AND (dt.bhyt IN (0,4) OR COALESCE(hd.bhyt,0) = 1) THEN hd.thanhtien END),0)-COALESCE((CASE WHEN hd.loaixn = 'nkt' AND hh1.bhyt = 1 THEN hd.thanhtien END),0)),0) AS thanhtien, ";
                 sql += "       'THUỐC - VTYT' as cls ";
                 sql += "  FROM current.pshdxn hd ";
                 sql += "      LEFT JOIN current.dmdoituong dt ON hd.madt = dt.madt ";
@@ -218,13 +218,13 @@ namespace HosFees.DataAccess.Adapters
             sql += "                         WHEN hd.loaixn in ('nkt','ttt') AND dt.bhyt IN (1,2) AND " + sql_bhyt + " = 1 AND hd.giabhyt > 0 THEN hd.thanhtienbhyt ";
             sql += "                         END) ";
             sql += "                ,0) as trabhyt, ";
-            // A row adds to SUM only when both CASE branches match. If either one is NULL, the
-            // difference is NULL and SUM skips it. COALESCE then turns an all-NULL group into 0.
-            sql += "       COALESCE(SUM((CASE WHEN hd.loaixn = 'xbb' AND (dt.bhyt IN (0,4) OR COALESCE(hd.bhyt,0) = 1) THEN hd.thanhtien ";
-            sql += "                          END) ";
+            // Matching issue rows add to SUM and matching return rows subtract. A CASE branch
+            // that does not match counts as 0. COALESCE then turns an empty group into 0.
+            sql += "       COALESCE(SUM(COALESCE((CASE WHEN hd.loaixn = 'xbb' AND (dt.bhyt IN (0,4) OR COALESCE(hd.bhyt,0) = 1) THEN hd.thanhtien ";
+            sql += "                          END),0) ";
             sql += "                     - ";
-            sql += "                    (CASE WHEN hd.loaixn in ('nkt','ttt') AND COALESCE(hd.bhyt,0) = 1 THEN hd.thanhtien ";
-            sql += "                          END)) ";
+            sql += "                    COALESCE((CASE WHEN hd.loaixn in ('nkt','ttt') AND COALESCE(hd.bhyt,0) = 1 THEN hd.thanhtien ";
+            sql += "                          END),0)) ";
             sql += "                ,0) AS thanhtien, ";
             sql += "       'THUỐC - VTYT' as cls, COALESCE(hd.macon,'') AS maba_bh2, ";
             sql += "          CASE WHEN COALESCE(hd.toacon,0) = 0 ";
