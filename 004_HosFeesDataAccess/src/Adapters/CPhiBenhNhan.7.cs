@@ -67,7 +67,7 @@ namespace HosFees.DataAccess.Adapters
                 sql += " SET       soctvphd = CASE WHEN (dt.bhyt IN (0,4) OR (dt.bhyt IN (1,2) AND COALESCE(hd.bhyt,0) = 0)) ";
                 sql += "                           THEN (CASE WHEN COALESCE(hd.soctvphd,'') = '' ";
                 sql += "                                      THEN :soctvp ";
-                sql += "                                      ELSE hd.soctvp ";
+                sql += "                                      ELSE hd.soctvphd ";
                 sql += "                                 END) ";
                 sql += "                           ELSE (CASE WHEN (dt.bhyt IN (1,2) AND COALESCE(hd.bhyt,0) = 1 AND hd.giabhyt > 0 AND COALESCE(hd.soctvphd,'') = '') ";
                 sql += "                                      THEN :soctvp ";
