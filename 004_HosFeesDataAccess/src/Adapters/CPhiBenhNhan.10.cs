@@ -37,6 +37,7 @@ namespace HosFees.DataAccess.Adapters
             // bound below.
             strSql += "   AND     COALESCE(cn.makb,'') = :makb ";
             strSql += "   AND     COALESCE(cn.maba,'') = :maba ";
+            strSql += "   AND     COALESCE(cn.xoa,0) = 0 ";
 
             NpgsqlCommand cmd = new NpgsqlCommand(strSql, conn);
             cmd.Parameters.Add(new NpgsqlParameter("mabn", NpgsqlTypes.NpgsqlDbType.Varchar)).Value = cphibenhnhan.Mabn;
@@ -145,9 +146,8 @@ namespace HosFees.DataAccess.Adapters
                 strSql += "         coalesce(mabn,'') = :mabn ";
                 strSql += "   AND   coalesce(makb,'') = :makb ";
                 strSql += "   AND   coalesce(maba,'') = :maba ";
-                // Only ledger rows not flagged as deleted are changed. If the only match was found
-                // by the select above but is flagged, nothing is updated.
-                strSql += "   AND   xoa = 0 ";
+                // Only ledger rows not flagged as deleted are changed, the same rows the select above finds.
+                strSql += "   AND   coalesce(xoa,0) = 0 ";
                 strSql += " ";
 
                 cmd = new NpgsqlCommand(strSql, conn);

@@ -223,12 +223,13 @@ namespace HosFees.DataAccess.Adapters
 			{
 				cmd = "";
 				cmd += " UPDATE    current.capsoct ";
-				// The increment is matched on loaixn, tenmay, thangkt and namkt only.
+				// The increment is matched on loaixn, tenmay, thangkt, namkt and maloai.
 				cmd += " SET       stt = stt+1 ";
 				cmd += " WHERE     loaixn = :loaixn ";
 				cmd += "   AND     tenmay = :tenmay ";
 				cmd += "   AND     thangkt = :thangkt ";
 				cmd += "   AND     namkt = :namkt ";
+				cmd += "   AND     maloai = :maloai ";
 
 				cmd2 = new NpgsqlCommand(cmd, conn);
 
@@ -248,6 +249,7 @@ namespace HosFees.DataAccess.Adapters
 					cmd2.Parameters.AddWithValue("tenmay", cphibenhnhan.Tenmay);
 				}
 				cmd2.Parameters.AddWithValue("loaixn", cphibenhnhan.Loai);
+				cmd2.Parameters.AddWithValue("maloai", cphibenhnhan.Sttloai);
 
 				cmd2.Parameters.AddWithValue("thangkt", cphibenhnhan.loadThemCT_GetThangKT());
 				cmd2.Parameters.AddWithValue("namkt", cphibenhnhan.loadThemCT_GetNamKT());
@@ -346,6 +348,7 @@ namespace HosFees.DataAccess.Adapters
 			cmd += " WHERE     cn.mabn = :mabn ";
 			cmd += "   AND     COALESCE(cn.makb,'') = :makb ";
 			cmd += "   AND     COALESCE(cn.maba,'') = :maba ";
+			cmd += "   AND     COALESCE(cn.xoa,0) = 0 ";
 
 			NpgsqlCommand cmd2 = new NpgsqlCommand(cmd, conn);
 			cmd2.Parameters.Add(new NpgsqlParameter("mabn", NpgsqlDbType.Varchar)).Value = cphibenhnhan.Mabn;
@@ -426,8 +429,8 @@ namespace HosFees.DataAccess.Adapters
 				cmd += "         coalesce(mabn,'') = :mabn ";
 				cmd += "   AND   coalesce(makb,'') = :makb ";
 				cmd += "   AND   coalesce(maba,'') = :maba ";
-				// Only rows with xoa = 0 are updated, while the existence check above ignores xoa.
-				cmd += "   AND   xoa = 0 ";
+				// Only live rows (xoa 0 or NULL) are updated, the same rows the existence check above finds.
+				cmd += "   AND   coalesce(xoa,0) = 0 ";
 				cmd += " ";
 
 				cmd2 = new NpgsqlCommand(cmd, conn);

@@ -27,6 +27,7 @@ namespace HosFees.DataAccess.Adapters
             // the caller sends for the unused key.
             strConnectionString += "   AND     COALESCE(cn.makb,'') = :makb ";
             strConnectionString += "   AND     COALESCE(cn.maba,'') = :maba ";
+            strConnectionString += "   AND     COALESCE(cn.xoa,0) = 0 ";
 
             NpgsqlCommand command = new NpgsqlCommand(strConnectionString, conn);
 
@@ -143,9 +144,9 @@ namespace HosFees.DataAccess.Adapters
                 strConnectionString += "         coalesce(mabn,'') = :mabn ";
                 strConnectionString += "   AND   coalesce(makb,'') = :makb ";
                 strConnectionString += "   AND   coalesce(maba,'') = :maba ";
-                // Only rows with xoa = 0 are touched. If no live row matches, the update changes
+                // Only live rows (xoa 0 or NULL) are touched. If no live row matches, the update changes
                 // nothing and raises no error.
-                strConnectionString += "   AND   xoa = 0 ";
+                strConnectionString += "   AND   coalesce(xoa,0) = 0 ";
                 strConnectionString += " ";
 
                 command = new NpgsqlCommand(strConnectionString, conn);
@@ -201,7 +202,7 @@ namespace HosFees.DataAccess.Adapters
             strConnectionString += "         coalesce(mabn,'') = :mabn ";
             strConnectionString += "   AND   coalesce(makb,'') = :makb ";
             strConnectionString += "   AND   coalesce(maba,'') = :maba ";
-            strConnectionString += "   AND   xoa = 0 ";
+            strConnectionString += "   AND   coalesce(xoa,0) = 0 ";
 
             strConnectionString += " ";
 
@@ -255,7 +256,7 @@ namespace HosFees.DataAccess.Adapters
             strConnectionString += "         coalesce(mabn,'') = :mabn ";
             strConnectionString += "   AND   coalesce(makb,'') = :makb ";
             strConnectionString += "   AND   coalesce(maba,'') = :maba ";
-            strConnectionString += "   AND   xoa = 0 ";
+            strConnectionString += "   AND   coalesce(xoa,0) = 0 ";
 
             strConnectionString += " ";
 
@@ -304,7 +305,7 @@ namespace HosFees.DataAccess.Adapters
             strConnectionString += "         coalesce(mabn,'') = :mabn ";
             strConnectionString += "   AND   coalesce(makb,'') = :makb ";
             strConnectionString += "   AND   coalesce(maba,'') = :maba ";
-            strConnectionString += "   AND   xoa = 0 ";
+            strConnectionString += "   AND   coalesce(xoa,0) = 0 ";
             strConnectionString += " ";
 
             NpgsqlCommand command = new NpgsqlCommand(strConnectionString, conn);
@@ -350,7 +351,7 @@ namespace HosFees.DataAccess.Adapters
             strConnectionString += "         coalesce(mabn,'') = :mabn ";
             strConnectionString += "   AND   coalesce(makb,'') = :makb ";
             strConnectionString += "   AND   coalesce(maba,'') = :maba ";
-            strConnectionString += "   AND   xoa = 0 ";
+            strConnectionString += "   AND   coalesce(xoa,0) = 0 ";
             strConnectionString += " ";
 
             NpgsqlCommand command = new NpgsqlCommand(strConnectionString, conn);
