@@ -149,7 +149,7 @@ namespace HosFees.DataAccess.Adapters
                     sql += "           (CASE WHEN nt.mathe ='' AND bn.giayks = '' THEN '' ELSE (CASE nt.tuyen WHEN 0 THEN 'Cùng tuyến' ELSE 'Trái tuyến' END) END) AS tuyen, ";
                     sql += "           0 AS ptthu_bh2, '' AS macc_bh2, 0 AS tienthu_ktc_bh2, ";
                     sql += "           0 AS vanchuyen_bh2, 0 AS tuyen_bh2, COALESCE(nt.mienchitra,0) AS mienchitra, 0 AS mienchitra_bh2, ";
-                    sql += "          COALESCE(nt.sdnguonkhac,0) AS sdnguonkhac_bh2, ";
+                    sql += "          0 AS sdnguonkhac_bh2, ";
                     sql += "          CASE WHEN COALESCE(nt.mienchitra,0) = 1 AND nt.ngaymienct IS NOT NULL THEN TO_CHAR(nt.ngaymienct,'YYYYMMDD') ELSE '' END AS ngaymienct, ";
                     sql += "          CASE WHEN COALESCE(nt.mienchitra,0) = 1 AND nt.ngaymienct_ketthuc IS NOT NULL THEN TO_CHAR(nt.ngaymienct_ketthuc,'YYYYMMDD') ELSE '' END AS ngaymienct_ketthuc, ";
                     sql += "          ''::text AS ngaymienct_bh2, ";
