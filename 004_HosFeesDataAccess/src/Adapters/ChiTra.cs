@@ -24,14 +24,14 @@ namespace HosFees.DataAccess.Adapters
         public DataTable GetBenhNhanChiTra(string thangkt, string namkt, DateTime ngaylv)
         {
             // Fallback name split when the receipt has no patient record. The leading words of
-            // nguoigiao become ten and the last word becomes holot. For "Nguyen Van An" the last
+            // nguoigiao become holot and the last word becomes ten. For "Nguyen Van An" the last
             // word is "An", which has length 2 in a 13-character string. This expression takes
             // substr(1, 13-2-1=10), which is "Nguyen Van". With no space at all it yields an empty
             // string.
-            var sqlserver_thutenbn = "           CASE WHEN strpos(trim(tc1.nguoigiao),' ') = 0 THEN '' ELSE substr(trim(tc1.nguoigiao), 1, length(trim(tc1.nguoigiao))- length(regexp_replace(trim(tc1.nguoigiao), '.*' || ' ','')) - 1) END  ";
+            var sqlserver_holotbn = "           CASE WHEN strpos(trim(tc1.nguoigiao),' ') = 0 THEN '' ELSE substr(trim(tc1.nguoigiao), 1, length(trim(tc1.nguoigiao))- length(regexp_replace(trim(tc1.nguoigiao), '.*' || ' ','')) - 1) END  ";
             // Companion to the split above. It returns the part after the last space, taken from
             // position 13-2+1=12, so "An" in that example. A single-word name is returned whole.
-            var sqlserver_holotbn = "         CASE WHEN strpos(trim(tc1.nguoigiao),' ') = 0 THEN trim(tc1.nguoigiao) ELSE substr(trim(tc1.nguoigiao), length(trim(tc1.nguoigiao))- length(regexp_replace(trim(tc1.nguoigiao), '.*' || ' ',''))+1) END  ";
+            var sqlserver_thutenbn = "         CASE WHEN strpos(trim(tc1.nguoigiao),' ') = 0 THEN trim(tc1.nguoigiao) ELSE substr(trim(tc1.nguoigiao), length(trim(tc1.nguoigiao))- length(regexp_replace(trim(tc1.nguoigiao), '.*' || ' ',''))+1) END  ";
             dt = new DataTable();
             String s_TimThangKT = "";
             // An empty month means the whole accounting year. A null month is not equal to "", so
