@@ -22,9 +22,8 @@ namespace HosFees.DataAccess.Adapters
 
         public void Insert(IEntity entity) {
             try {
-                // This overload owns its transaction: it commits on success and rolls back only on
-                // NpgsqlException. Other exceptions, such as a failed cast of entity, leave the
-                // transaction open.
+                // This overload owns its transaction: it commits on success and rolls back on any
+                // exception, including a failed cast of entity, before rethrowing it.
                 trans = conn.BeginTransaction();
                 congno = (Entities.CongNo)entity;
                 // New rows always start live, with xoa 0 and ngayxoa NULL, so that the Update and
@@ -51,6 +50,9 @@ namespace HosFees.DataAccess.Adapters
             } catch (NpgsqlException ne) {
                 trans.Rollback();
                 throw ne;
+            } catch (System.Exception) {
+                if (trans?.Connection != null) trans.Rollback();
+                throw;
             }
         }
         /// <summary>
@@ -119,6 +121,9 @@ namespace HosFees.DataAccess.Adapters
             } catch (NpgsqlException ne) {
                 trans.Rollback();
                 throw ne;
+            } catch (System.Exception) {
+                if (trans?.Connection != null) trans.Rollback();
+                throw;
             }
         }
         /// <summary>
