@@ -252,7 +252,7 @@ namespace HosFees.DataAccess.Adapters
                     "         coalesce(mabn,'') = :mabn " +
                     "   AND   coalesce(makb,'') = :makb " +
                     "   AND   coalesce(maba,'') = :maba " +
-                    "   AND   xoa = 0  ";
+                    "   AND   coalesce(xoa,0) = 0  ";
                 cmd = new NpgsqlCommand(str_Query, conn);
                 cmd.Parameters.Add(new NpgsqlParameter("mabn", NpgsqlDbType.Varchar)).Value = entityInfo.Mabn;
                 cmd.Parameters.Add(new NpgsqlParameter("makb", NpgsqlDbType.Varchar)).Value = entityInfo.Makb;
