@@ -175,7 +175,7 @@ namespace HosFees.DataAccess.Adapters
             }
             else
             {
-                loaidieukien = "  AND ngayhd = :ngayhd   AND thangkt = :thangkt ";
+                loaidieukien = "  AND ngayhd::date = CAST(:ngayhd AS date)   AND thangkt = :thangkt ";
             }
 
             String CmdText = @" UPDATE current.chungtu  SET dathu = 1  WHERE makh = :makb " +
@@ -214,7 +214,7 @@ namespace HosFees.DataAccess.Adapters
             }
             else
             {
-                loaidieukien = "  AND ngayhd = :ngayhd   AND thangkt = :thangkt ";
+                loaidieukien = "  AND ngayhd::date = CAST(:ngayhd AS date)   AND thangkt = :thangkt ";
             }
 
             String CmdText = @" UPDATE current.chungtu  SET dathu = 1  WHERE makh = :makb " +
@@ -431,7 +431,7 @@ namespace HosFees.DataAccess.Adapters
             }
             else
             {
-                loaidieukien = "  AND ngayhd = :ngayhd   AND thangkt = :thangkt ";
+                loaidieukien = "  AND ngayhd::date = CAST(:ngayhd AS date)   AND thangkt = :thangkt ";
             }
 
             String CmdText = @" UPDATE current.chungtu  SET dathu = 0  WHERE makh = :makb " + loaidieukien +
@@ -469,7 +469,7 @@ namespace HosFees.DataAccess.Adapters
             }
             else
             {
-                loaidieukien = "  AND ngayhd = :ngayhd   AND thangkt = :thangkt ";
+                loaidieukien = "  AND ngayhd::date = CAST(:ngayhd AS date)   AND thangkt = :thangkt ";
             }
 
             String CmdText = @" UPDATE current.chungtu  SET dathu = 0  WHERE makh = :makb " + loaidieukien +

@@ -68,7 +68,7 @@ namespace HosFees.DataAccess.Adapters
                 sql += "  FROM current.pshdxn hd ";
                 sql += "      LEFT JOIN current.dmdoituong dt ON hd.madt = dt.madt ";
                 sql += "      LEFT JOIN ";
-                sql += "      (SELECT hh.mahh, hh.kho, COALESCE(kho.bhyt,1) AS bhyt, loaikho.diengiai, COALESCE(hh.thuocsd,0) as thuocsd ";
+                sql += "      (SELECT DISTINCT ON (hh.mahh) hh.mahh, hh.kho, COALESCE(kho.bhyt,1) AS bhyt, loaikho.diengiai, COALESCE(hh.thuocsd,0) as thuocsd ";
                 sql += "          FROM current.dmthuoc hh ";
                 sql += "          LEFT JOIN current.dmkho kho ON hh.mahh = kho.mahh ";
                 sql += "          LEFT JOIN current.dmkhocp khocp ON khocp.khocp = kho.makho ";

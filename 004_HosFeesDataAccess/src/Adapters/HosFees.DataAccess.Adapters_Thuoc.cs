@@ -341,7 +341,7 @@ namespace HosFees.DataAccess.Adapters
                          + "  FROM current.dmthuoc hh "
                          + "    RIGHT JOIN current.pshdxn hd ON hh.mahh = hd.mahh "
                          + "    INNER JOIN "
-                            + "     (SELECT hh.mahh, hh.tenhh, hh.dvt, COALESCE(kho.bhyt,1) AS bhyt "
+                            + "     (SELECT DISTINCT ON (hh.mahh) hh.mahh, hh.tenhh, hh.dvt, COALESCE(kho.bhyt,1) AS bhyt "
                             + "            , khocp.khocpc"
                             + "        FROM current.dmthuoc hh"
                             + "        LEFT JOIN current.dmkho kho ON hh.mahh = kho.mahh"
@@ -530,7 +530,7 @@ namespace HosFees.DataAccess.Adapters
                          + "    (0) as bhyt"
                          + "  FROM current.dmthuoc hh "
                          + "    RIGHT JOIN current.pshdxn hd ON hh.mahh = hd.mahh "
-                         + "    LEFT JOIN current.dmkho kho ON hh.mahh = kho.mahh"
+                         + "    LEFT JOIN current.dmkho kho ON hh.mahh = kho.mahh AND kho.makho = hd.khochan"
                          + "  WHERE hd.makh = :makb " + csoct
                          + "   AND hd.khochan in (select cp.khocp from current.dmkhocp cp where cp.loai = 1 " + khoduoc + " ) "
                          + strngaylv
@@ -741,7 +741,7 @@ namespace HosFees.DataAccess.Adapters
                          + "  FROM current.dmthuoc hh "
                          + "    RIGHT JOIN current.pshdxn hd ON hh.mahh = hd.mahh "
                          + "    RIGHT JOIN "
-                            + "     (SELECT hh.mahh, hh.tenhh, hh.dvt, COALESCE(kho.bhyt,1) AS bhyt "
+                            + "     (SELECT DISTINCT ON (hh.mahh) hh.mahh, hh.tenhh, hh.dvt, COALESCE(kho.bhyt,1) AS bhyt "
                             + "            , khocp.khocpc"
                             + "        FROM current.dmthuoc hh"
                             + "        LEFT JOIN current.dmkho kho ON hh.mahh = kho.mahh"
@@ -871,7 +871,7 @@ namespace HosFees.DataAccess.Adapters
             string sql = " SELECT dt.bhyt as dtbhyt,"
                          + "    hd.madv, hd.mahh, hh1.tenhh, hh1.dvt, hd.giaban,"
                          + "    cast(1 as boolean) as chon,"
-                         + "    (CASE WHEN COALESCE(hd.bhyt,1) = 0 THEN COALESCE(hh1.bhyt,1)"
+                         + "    (CASE WHEN COALESCE(hd.bhyt,1) = 0 THEN COALESCE(hd.bhyt,1)"
                          + "          WHEN (COALESCE(hd.bhyt,1) = 1 AND (dt.bhyt = 1 AND COALESCE(hh1.thuocsd,0) IN ('0','2'))) THEN COALESCE(hd.bhyt,1) "
                          + "          WHEN (COALESCE(hd.bhyt,1) = 1 AND (dt.bhyt = 2 AND COALESCE(hh1.thuocsd,0) IN ('0','1'))) THEN COALESCE(hd.bhyt,1) "
                          + "          WHEN (COALESCE(hd.bhyt,1) = 1 AND (dt.bhyt = 1 AND COALESCE(hh1.thuocsd,0) = 1 )) THEN 0"
@@ -939,7 +939,7 @@ namespace HosFees.DataAccess.Adapters
                          + "  FROM current.fpshdxn hd "
                          + "    LEFT JOIN current.dmdoituong dt ON hd.madt = dt.madt "
                          + "    LEFT JOIN "
-                            + "    (SELECT hh.mahh, hh.tenhh, hh.dvt, COALESCE(kho.bhyt,1) AS bhyt"
+                            + "    (SELECT DISTINCT ON (hh.mahh) hh.mahh, hh.tenhh, hh.dvt, COALESCE(kho.bhyt,1) AS bhyt"
                             + "        FROM current.dmthuoc hh"
                             + "        LEFT JOIN current.dmkho kho ON hh.mahh = kho.mahh"
                             + "        LEFT JOIN current.dmkhocp khocp ON khocp.khocp = kho.makho"
@@ -1212,7 +1212,7 @@ namespace HosFees.DataAccess.Adapters
             }
             else
             {
-                sngaylv = "  AND ngayhd = :ngay "
+                sngaylv = "  AND ngayhd::date = :ngay "
                         + "  AND thangkt = :thangkt "
                         + "  AND namkt = :namkt ";
 
@@ -1261,7 +1261,7 @@ namespace HosFees.DataAccess.Adapters
             }
             else
             {
-                sngaylv = "  AND ngayhd = :ngay "
+                sngaylv = "  AND ngayhd::date = :ngay "
                         + "  AND thangkt = :thangkt "
                         + "  AND namkt = :namkt ";
 
@@ -1326,6 +1326,8 @@ namespace HosFees.DataAccess.Adapters
                              + " AND hd.xoa = 0 "
                              + " AND (hd.toacon = 0 OR (hd.toacon = 1 AND hd.bhyt = 0) "
                              + "                     OR (hd.toacon = 1 AND hd.madt IN (SELECT dt.madt FROM current.dmdoituong dt WHERE dt.bhyt = 0)))"
+                             + " AND COALESCE(hd.kyhieu,'') <> 'TMO' "
+                             + " AND (coalesce(hd.kyhieu,'')||coalesce(hd.loaitoa,0)) <> 'TVT1' "
                              + " AND noitru = 1 ";
 
             cmd = new NpgsqlCommand(sql, conn);
@@ -1356,7 +1358,7 @@ namespace HosFees.DataAccess.Adapters
             thuoc = (HosFees.DataAccess.Entities.Thuoc)entity;
             // Builds the same match key as the transaction-owning UpdateNoi: mahh, group bhyt, row
             // bhyt unless "chenhlechgiathuoc" is "1", then toacon. This overload also limits rows
-            // to the patient (mabn). It also skips the 'TMO' and 'TVT'+loaitoa 1 rows, which the
+            // to the patient (mabn). Like it, it skips the 'TMO' and 'TVT'+loaitoa 1 rows, which the
             // inpatient reads also leave out.
             string bhyttoacon = "||hd.bhyt";
             if (ClsThamSo.GetThamSo("chenhlechgiathuoc")=="1")
@@ -2132,7 +2134,7 @@ namespace HosFees.DataAccess.Adapters
             string sql = " SELECT dt.bhyt as dtbhyt,"
                          + "    hd.madv, hd.mahh, hh1.tenhh, hh1.dvt, hd.giaban,"
                          + "    cast(1 as boolean) as chon,"
-                         + "    (CASE WHEN COALESCE(hd.bhyt,1) = 0 THEN COALESCE(hh1.bhyt,1)"
+                         + "    (CASE WHEN COALESCE(hd.bhyt,1) = 0 THEN COALESCE(hd.bhyt,1)"
                          + "          WHEN (COALESCE(hd.bhyt,1) = 1 AND (dt.bhyt = 1 AND COALESCE(hh1.thuocsd,0) IN ('0','2'))) THEN COALESCE(hd.bhyt,1) "
                          + "          WHEN (COALESCE(hd.bhyt,1) = 1 AND (dt.bhyt = 2 AND COALESCE(hh1.thuocsd,0) IN ('0','1'))) THEN COALESCE(hd.bhyt,1) "
                          + "          WHEN (COALESCE(hd.bhyt,1) = 1 AND (dt.bhyt = 1 AND COALESCE(hh1.thuocsd,0) = 1 )) THEN 0"
@@ -2199,7 +2201,7 @@ namespace HosFees.DataAccess.Adapters
                          + "  FROM current.pshdxn hd "
                          + "    LEFT JOIN current.dmdoituong dt ON hd.madt = dt.madt "
                          + "    LEFT JOIN "
-                            + "     (SELECT hh.mahh, hh.tenhh, hh.dvt, COALESCE(kho.bhyt,1) AS bhyt "
+                            + "     (SELECT DISTINCT ON (hh.mahh) hh.mahh, hh.tenhh, hh.dvt, COALESCE(kho.bhyt,1) AS bhyt "
                             + "            , khocp.khocpc"
                             + "        FROM current.dmthuoc hh"
                             + "        LEFT JOIN current.dmkho kho ON hh.mahh = kho.mahh"

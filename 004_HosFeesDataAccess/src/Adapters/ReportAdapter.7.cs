@@ -74,7 +74,7 @@ namespace HosFees.DataAccess.Adapters
                 "           FROM current.pshdxn hd" +
                 "           LEFT JOIN current.dmdoituong dt ON hd.madt = dt.madt" +
                 "           LEFT JOIN" +
-                "           (SELECT hh.mahh, hh.kho, COALESCE(kho.bhyt,1) AS bhyt, loaikho.diengiai" +
+                "           (SELECT DISTINCT ON (hh.mahh) hh.mahh, hh.kho, COALESCE(kho.bhyt,1) AS bhyt, loaikho.diengiai" +
                 "               FROM current.dmthuoc hh" +
                 "               LEFT JOIN current.dmkho kho ON hh.mahh = kho.mahh" +
                 "               LEFT JOIN current.dmkhocp khocp ON khocp.khocp = kho.makho" +
