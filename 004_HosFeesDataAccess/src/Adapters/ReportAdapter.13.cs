@@ -62,7 +62,7 @@ namespace HosFees.DataAccess.Adapters
 
             // Rows whose unit price, insured price and surcharge add up to zero are dropped before
             // either summary is built. Both summaries therefore see the same filtered rows.
-            dt.DefaultView.RowFilter = " (dongia + giabh + chenhlech) <> 0 ";
+            dt.DefaultView.RowFilter = " (ISNULL(dongia, 0) + ISNULL(giabh, 0) + ISNULL(chenhlech, 0)) <> 0 ";
             dt = dt.DefaultView.ToTable();
             dt.Columns.Add("tongtien");
 

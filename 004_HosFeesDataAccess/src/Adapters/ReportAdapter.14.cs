@@ -51,7 +51,7 @@ namespace HosFees.DataAccess.Adapters
             }
             // This drops every line whose unit price, insurance price and difference all add up to
             // zero, so free lines never reach either summary.
-            dt.DefaultView.RowFilter = " (dongia + giabh + chenhlech) <> 0 ";
+            dt.DefaultView.RowFilter = " (ISNULL(dongia, 0) + ISNULL(giabh, 0) + ISNULL(chenhlech, 0)) <> 0 ";
             dt = dt.DefaultView.ToTable();
 
             // The column is added before the copy, so rptBanDau carries it too. It is untyped and

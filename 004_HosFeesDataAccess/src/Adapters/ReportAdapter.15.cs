@@ -38,7 +38,7 @@ namespace HosFees.DataAccess.Adapters
 
             // Rows whose unit price plus insured price is zero are dropped. ToTable turns the
             // filtered view into a new table so the loop sees only the kept rows.
-            dt.DefaultView.RowFilter = (" (dongia + giabh) <> 0 ");
+            dt.DefaultView.RowFilter = (" (ISNULL(dongia, 0) + ISNULL(giabh, 0)) <> 0 ");
             dt = dt.DefaultView.ToTable(); //cat ket qua da loc vao 1 table moi
 
             // The column is untyped and left empty. It is carried into the copy below.

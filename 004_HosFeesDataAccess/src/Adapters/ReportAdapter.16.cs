@@ -44,9 +44,8 @@ namespace HosFees.DataAccess.Adapters
             }
 
             // Receipt lines with no service price and no insured price are dropped before
-            // grouping. A null in either column makes the sum null, so those lines are dropped as
-            // well.
-            dt.DefaultView.RowFilter = " (dongia + giabh) <> 0 ";
+            // grouping. A null price counts as 0.
+            dt.DefaultView.RowFilter = " (ISNULL(dongia, 0) + ISNULL(giabh, 0)) <> 0 ";
             dt = dt.DefaultView.ToTable();
             // tongtien is added as an untyped column and is never filled here.
             dt.Columns.Add("tongtien");

@@ -36,7 +36,7 @@ namespace HosFees.DataAccess.Adapters
             }            
             // Lines where the unit price, insurance price and difference add up to zero are
             // dropped before any grouping.
-            dt.DefaultView.RowFilter = " (dongia + giabh + chenhlech) <> 0 ";
+            dt.DefaultView.RowFilter = " (ISNULL(dongia, 0) + ISNULL(giabh, 0) + ISNULL(chenhlech, 0)) <> 0 ";
             // ToTable makes the filter permanent. dt and the copy taken from it below then hold
             // only the filtered rows.
             dt = dt.DefaultView.ToTable();

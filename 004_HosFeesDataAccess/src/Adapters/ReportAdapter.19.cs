@@ -50,7 +50,7 @@ namespace HosFees.DataAccess.Adapters
 
             // Lines with neither a unit price nor an insured price carry no charge and are removed
             // before tongtien is computed.
-            dt.DefaultView.RowFilter = " (dongia + giabh) <> 0 ";
+            dt.DefaultView.RowFilter = " (ISNULL(dongia, 0) + ISNULL(giabh, 0)) <> 0 ";
             // ToTable copies only the rows that pass the filter. The loop below therefore indexes
             // the reduced table, not the raw query result.
             dt = dt.DefaultView.ToTable();
@@ -151,7 +151,7 @@ namespace HosFees.DataAccess.Adapters
 
             // Rows priced at zero both ways are removed first, so tongtien is computed only for
             // chargeable lines.
-            dt.DefaultView.RowFilter = " (dongia + giabh) <> 0 ";
+            dt.DefaultView.RowFilter = " (ISNULL(dongia, 0) + ISNULL(giabh, 0)) <> 0 ";
             dt = dt.DefaultView.ToTable();
             dt.Columns.Add("tongtien", typeof(Double));
             for (int i = 0; i < dt.Rows.Count; i++)
@@ -238,7 +238,7 @@ namespace HosFees.DataAccess.Adapters
             }
 
             // Unpriced lines are removed before the payable amounts are computed.
-            dt.DefaultView.RowFilter = " (dongia + giabh) <> 0 ";
+            dt.DefaultView.RowFilter = " (ISNULL(dongia, 0) + ISNULL(giabh, 0)) <> 0 ";
             dt = dt.DefaultView.ToTable();
             dt.Columns.Add("tongtien", typeof(Double));
             for (int i = 0; i < dt.Rows.Count; i++)

@@ -56,7 +56,7 @@ namespace HosFees.DataAccess.Adapters
             }
             // Only charge lines whose dongia plus giabh is non-zero reach the aggregation. ToTable
             // materialises the filtered view, so the loop sees only the rows that pass.
-            dt.DefaultView.RowFilter = " (dongia + giabh) <> 0 ";
+            dt.DefaultView.RowFilter = " (ISNULL(dongia, 0) + ISNULL(giabh, 0)) <> 0 ";
             dt = dt.DefaultView.ToTable();
 
             // Per-visit output. Money columns are typed double so they can be summed. A money

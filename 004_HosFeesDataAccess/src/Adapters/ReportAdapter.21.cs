@@ -68,7 +68,7 @@ namespace HosFees.DataAccess.Adapters
             // any group, and without this filter they could still open a visit or receipt row with
             // empty amounts. ToTable then materialises the filtered view so the loop below sees
             // only the kept rows.
-            dt.DefaultView.RowFilter = " (dongia + giabh) <> 0 ";
+            dt.DefaultView.RowFilter = " (ISNULL(dongia, 0) + ISNULL(giabh, 0)) <> 0 ";
             dt = dt.DefaultView.ToTable();
 
             // Summary table, one row per visit. The numeric columns are typed Double so the

@@ -51,8 +51,8 @@ namespace HosFees.DataAccess.Adapters
             }
 
             // Rows where both dongia and giabh are zero are removed before tongtien is worked out.
-            // If either column is null, the sum is null and the filter also drops the row.
-            dt.DefaultView.RowFilter = " (dongia + giabh) <> 0 ";
+            // A null price counts as 0.
+            dt.DefaultView.RowFilter = " (ISNULL(dongia, 0) + ISNULL(giabh, 0)) <> 0 ";
             // ToTable copies only the rows that pass the filter, so the loop below indexes the
             // filtered rows and not the raw result.
             dt = dt.DefaultView.ToTable();
@@ -256,7 +256,7 @@ namespace HosFees.DataAccess.Adapters
                 throw ex;
             }
 
-            dt.DefaultView.RowFilter = " (dongia + giabh) <> 0 ";
+            dt.DefaultView.RowFilter = " (ISNULL(dongia, 0) + ISNULL(giabh, 0)) <> 0 ";
             dt = dt.DefaultView.ToTable();            
             dt.Columns.Add("tongtien", typeof(double));
 
