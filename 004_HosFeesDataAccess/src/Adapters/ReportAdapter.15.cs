@@ -76,11 +76,11 @@ namespace HosFees.DataAccess.Adapters
             int irowsTH = 0;
             foreach (DataRow r in dt.Rows)
             {
-                // A type code counts as seen when its text occurs anywhere in the comma-joined
+                // A type code counts as seen when it matches a whole entry of the comma-joined
                 // list. Later rows of a seen code are added to the last summary row, irowsTH - 1,
                 // so the input must come grouped by maloai for the totals to land on the right
                 // type.
-                if (!sMaLoai.Contains(r["maloai"].ToString()))
+                if (!("," + sMaLoai).Contains("," + r["maloai"].ToString() + ","))
                 {
                     // Every branch below sets all ten amount and quantity columns. The
                     // accumulation branch relies on this when it reads slbhyt and bhyt without a
