@@ -77,7 +77,7 @@ namespace HosFees.DataAccess.Adapters
                 // added to the row most recently opened (Rows[i - 1]). So the query must return
                 // all rows of one maloai one after another, or their amounts land under the wrong
                 // type.
-                if (!maLoai.Contains(row["maloai"].ToString()))
+                if (!("," + maLoai).Contains("," + row["maloai"].ToString() + ","))
                 {
                     DataRow rowNew = dtLoaiCLS.NewRow();
                     rowNew["maloai"] = row["maloai"];
@@ -386,7 +386,7 @@ namespace HosFees.DataAccess.Adapters
                                 "    NULLIF(sltreem,0) AS sltreem, NULLIF(treem,0) AS treem, " +
                                 "    NULLIF(slksk,0) AS slksk, NULLIF(ksk,0) AS ksk, " +
                                 "    NULLIF(slkhac,0) AS slkhac, NULLIF(khac,0) AS khac, " +
-                                "    slthuphi + slbhyt + sltreem + slksk + slkhac AS sltong, " +
+                                "    COALESCE(slthuphi,0) + COALESCE(slbhyt,0) + COALESCE(sltreem,0) + COALESCE(slksk,0) + COALESCE(slkhac,0) AS sltong, " +
                                 "    thuphi + bhyt + treem + ksk + khac AS tong " +
                                 "FROM ( " +
                                 "    SELECT dmls.maloai, loai.tenloai, loai.kho, ls.macls, dmls.tencls, ls.giabh, ls.dongia as giadv, ls.chenhlech, " +
@@ -426,7 +426,7 @@ namespace HosFees.DataAccess.Adapters
                                "    NULLIF(sltreem,0) AS sltreem, NULLIF(treem,0) AS treem, " +
                                "    NULLIF(slksk,0) AS slksk, NULLIF(ksk,0) AS ksk, " +
                                "    NULLIF(slkhac,0) AS slkhac, NULLIF(khac,0) AS khac, " +
-                               "    slthuphi + slbhyt + sltreem + slksk + slkhac AS sltong, " +
+                               "    COALESCE(slthuphi,0) + COALESCE(slbhyt,0) + COALESCE(sltreem,0) + COALESCE(slksk,0) + COALESCE(slkhac,0) AS sltong, " +
                                "    thuphi + bhyt + treem + ksk + khac AS tong " +
                                "FROM ( " +
                                " SELECT dmls.maloai, loai.tenloai, loai.kho, ls.macls, dmls.tencls, ls.giabh, ls.dongia as giadv, ls.chenhlech, " +
