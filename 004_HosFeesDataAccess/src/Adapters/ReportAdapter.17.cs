@@ -22,8 +22,7 @@ namespace HosFees.DataAccess.Adapters
             String dieukien2 = "";
             String dieukien3 = "";
             // Outpatient fees link on makb, inpatient fees link tc.makb to cd.maba; the mixed case
-            // joins on mabn alone, so a patient's rows can pair with every registration and only
-            // DISTINCT collapses exact duplicates.
+            // links each line to its registration by the key that matches its own noitru.
             if(noitru == 0)
             {
                 dieukien1 = @" AND cd.noitru = 0 ";
@@ -40,7 +39,7 @@ namespace HosFees.DataAccess.Adapters
             {
                 dieukien1 = @"";
                 dieukien2 = @" AND cd.mabn = tc.mabn ";
-                dieukien3 = @" AND dk.mabn = cd.mabn ";
+                dieukien3 = @" AND dk.mabn = cd.mabn AND ((cd.noitru = 0 AND dk.makb = cd.makb) OR (cd.noitru = 1 AND dk.maba = cd.maba)) ";
             }
             
             // For insured categories (dt.bhyt 1 or 2) only the difference (chenhlech) is billed,
@@ -48,7 +47,7 @@ namespace HosFees.DataAccess.Adapters
             // chenhlech 15000 gives tongtien 30000.
             String sql = @" SELECT DISTINCT tc.makb, (bn.holot ||' '|| bn.ten) AS hoten, (dk.tuoi ||' '|| (CASE WHEN dk.dvttuoi = 2 THEN 'Th' WHEN dk.dvttuoi = 3 THEN 'Ng' ELSE '' END)) AS tuoi
          , CASE WHEN bn.gioitinh = 1 THEN 'Nam' ELSE 'Nữ' END AS gtinh
-         , dk.mathe, bn.diachi, cd.soluong, CASE WHEN (dt.bhyt = 1 OR dt.bhyt = 2 ) THEN cd.chenhlech ELSE cd.dongia END AS dongia
+         , dk.mathe, bn.diachi, cd.soluong, tc.soct, CASE WHEN (dt.bhyt = 1 OR dt.bhyt = 2 ) THEN cd.chenhlech ELSE cd.dongia END AS dongia
          , cd.soluong * (CASE WHEN (dt.bhyt = 1 OR dt.bhyt = 2 ) THEN cd.chenhlech ELSE cd.dongia END) AS tongtien
          , cd.madv, dv.tendv, dk.madt, dt.tendt
   FROM current.thuchi tc
@@ -123,7 +122,7 @@ namespace HosFees.DataAccess.Adapters
             {
                 dieukien1 = @"";
                 dieukien2 = @" AND cd.mabn = tc.mabn ";
-                dieukien3 = @" AND dk.mabn = cd.mabn ";
+                dieukien3 = @" AND dk.mabn = cd.mabn AND ((cd.noitru = 0 AND dk.makb = cd.makb) OR (cd.noitru = 1 AND dk.maba = cd.maba)) ";
             }
             
             // Insured total = soluong × (ptthu percent of giabh when the line is covered, else
@@ -131,7 +130,7 @@ namespace HosFees.DataAccess.Adapters
             // covered, chenhlech 0, waiver 0 gives 20000.
             String sql = @" SELECT DISTINCT tc.makb, (bn.holot ||' '|| bn.ten) AS hoten, (dk.tuoi ||' '|| (CASE WHEN dk.dvttuoi = 2 THEN 'Th' WHEN dk.dvttuoi = 3 THEN 'Ng' ELSE '' END)) AS tuoi
          , CASE WHEN bn.gioitinh = 1 THEN 'Nam' ELSE 'Nữ' END AS gtinh
-         , dk.mathe, bn.diachi, cd.soluong, CASE WHEN (dt.bhyt = 1 OR dt.bhyt = 2 ) THEN cd.giabh ELSE cd.dongia END AS dongia
+         , dk.mathe, bn.diachi, cd.soluong, tc.soct, CASE WHEN (dt.bhyt = 1 OR dt.bhyt = 2 ) THEN cd.giabh ELSE cd.dongia END AS dongia
          , cd.soluong * (CASE WHEN (dt.bhyt = 1 OR dt.bhyt = 2) THEN (CASE WHEN cd.bhyt = 1 THEN tc.ptthu*0.01*cd.giabh ELSE cd.giabh END)
                               ELSE cd.dongia END) +
            CASE WHEN dt.bhyt <> 1 AND dt.bhyt<>2 THEN 0 ELSE COALESCE(cd.chenhlech,0) END - COALESCE(cd.thanhtienmg,0)
