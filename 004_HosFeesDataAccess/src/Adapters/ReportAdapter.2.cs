@@ -415,7 +415,8 @@ namespace HosFees.DataAccess.Adapters
                     "    AND" +
                     "         (tc.mabn = ct.makh AND tc.makb = ct.makh)" +
                     "    AND" +
-                    "         tc.loai = 'pt'   ";
+                    "         tc.loai = 'pt'   " +
+                    "   " + arrLoai + " ";
 
             //tam ung, chi tien, tru tam ung
             string strSql_1 = "";
