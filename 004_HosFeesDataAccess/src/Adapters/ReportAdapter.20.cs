@@ -108,10 +108,10 @@ namespace HosFees.DataAccess.Adapters
             // key between them, because the add step only ever writes to the row added last.
             foreach (DataRow drv in dt.Rows)
             {
-                // The visit key is mabn joined to makb with no separator. mabnkb holds every key
+                // The visit key is mabn joined to makb by "|". mabnkb holds every key
                 // seen so far, each followed by a comma.
-                key = drv["mabn"] + drv["makb"].ToString();
-                if (!mabnkb.Contains(key))
+                key = drv["mabn"] + "|" + drv["makb"].ToString();
+                if (!("," + mabnkb).Contains("," + key + ","))
                 {
                     DataRow dr = tbl.NewRow();
                     dr["mabn"] = drv["mabn"];
@@ -368,7 +368,7 @@ namespace HosFees.DataAccess.Adapters
                     // Example: receipt 101, then a line on receipt 102, gives "101,102".
                     string soblmabnsobl1 = "";
                     soblmabnsobl1 = drv["sobl"].ToString();
-                    if (!soblmabn.Contains(soblmabnsobl1))
+                    if (!("," + soblmabn).Contains("," + soblmabnsobl1 + ","))
                     {
                         soblmabn = soblmabn + drv["sobl"] + ",";
                         tbl.Rows[j - 1]["sobl"] = soblmabn.Remove(soblmabn.Length-1, 1);
@@ -385,10 +385,10 @@ namespace HosFees.DataAccess.Adapters
                 {
                     tbl.Rows[j - 1]["thucthu"] = Convert.ToDouble(tbl.Rows[j - 1]["tongtien"] == DBNull.Value ? 0 : tbl.Rows[j - 1]["tongtien"]) - Convert.ToDouble(tbl.Rows[j - 1]["miengiamcn"] == DBNull.Value ? 0 : tbl.Rows[j - 1]["miengiamcn"]) - Convert.ToDouble(tbl.Rows[j - 1]["thatthu"] == DBNull.Value ? 0 : tbl.Rows[j - 1]["thatthu"]);
                 }
-                // The receipt key is mabn, makb and sobl joined with no separator. soblmabnsobl
+                // The receipt key is mabn, makb and sobl joined by "|". soblmabnsobl
                 // holds every receipt key seen so far, each followed by a comma.
-                keysobl = drv["mabn"] + drv["makb"].ToString() + drv["sobl"];
-                if (!soblmabnsobl.Contains(keysobl))
+                keysobl = drv["mabn"] + "|" + drv["makb"].ToString() + "|" + drv["sobl"];
+                if (!("," + soblmabnsobl).Contains("," + keysobl + ","))
                 {
 
 
@@ -630,16 +630,16 @@ namespace HosFees.DataAccess.Adapters
             DataTable dtcp = tbl1.Copy();
             dtcp.TableName="rptchitietchitietold";
 
-            // For each visit whose sobl text is shorter than 8 characters, the first receipt row
+            // For each visit whose sobl text holds one receipt number (no comma), the first receipt row
             // with that number is taken out of tbl1.
             for (int iCount = 0; iCount < tbl.Rows.Count;iCount++ )
             {
                 string sobltbl = tbl.Rows[iCount]["sobl"].ToString();
-                if (sobltbl.Length < 8)
+                if (!sobltbl.Contains(","))
                 {
-                    // The receipt number is placed into the filter unquoted, so the expression
-                    // compares it as a literal, and only the first match is removed.
-                    DataRow[] drc = tbl1.Select("sobl = " + sobltbl);
+                    // The receipt number is placed into the filter as a quoted string, so the
+                    // expression compares it as text, and only the first match is removed.
+                    DataRow[] drc = tbl1.Select("sobl = '" + sobltbl.Replace("'", "''") + "'");
                     if (drc.Length > 0)
                     {
                         tbl1.Rows.Remove(drc[0]);
