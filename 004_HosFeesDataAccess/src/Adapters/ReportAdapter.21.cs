@@ -102,8 +102,8 @@ namespace HosFees.DataAccess.Adapters
             Chinh.Columns.Add("madv");
             Chinh.Columns.Add("tendv");
             // MaKhoa accumulates the visit keys seen so far as "key1,key2,". The membership test
-            // uses a substring Contains, so a key that happens to be contained in a longer,
-            // earlier key is treated as already seen.
+            // matches a whole comma-delimited key, so a key contained in a longer, earlier key
+            // is not treated as already seen.
             string MaKhoa = "";
             string MaNguoiBenh = "";
             // MaBenhNhanBienLai holds the receipt numbers of the current visit, comma separated.
@@ -119,12 +119,12 @@ namespace HosFees.DataAccess.Adapters
             int itemp = 0;
             foreach (DataRow drdt in dt.Rows)
             {
-                // The visit key is mabn and makb concatenated with no separator. For example,
-                // "12"+"345" and "123"+"45" both give "12345" and would be merged.
-                MaNguoiBenh = drdt["mabn"].ToString() + drdt["makb"].ToString();
+                // The visit key is mabn and makb joined by a "|" separator. For example,
+                // "12"+"345" and "123"+"45" give "12|345" and "123|45" and stay distinct.
+                MaNguoiBenh = drdt["mabn"].ToString() + "|" + drdt["makb"].ToString();
                 // This is the first line of a new visit. It creates the summary row, copies the
                 // header fields, and seeds exactly one service group from this line.
-                if (!MaKhoa.Contains(MaNguoiBenh))
+                if (!("," + MaKhoa).Contains("," + MaNguoiBenh + ","))
                 {
                     DataRow Results = Chinh.NewRow();
                     Results["mabn"] = drdt["mabn"];
@@ -389,17 +389,16 @@ namespace HosFees.DataAccess.Adapters
                         }
 
                     }
-                    // Appends a receipt number the first time this visit meets it. The test is a
-                    // substring Contains, so "12" counts as already present once "123" has been
-                    // listed.
+                    // Appends a receipt number the first time this visit meets it. The test matches a whole
+                    // comma-delimited number, so "12" is not taken as present once "123" has been listed.
                     string a = "";
                     a = drdt["sobl"].ToString();
-                    if (!MaBenhNhanBienLai.Contains(a))
+                    if (!("," + MaBenhNhanBienLai).Contains("," + a + ","))
                     {
                         MaBenhNhanBienLai = MaBenhNhanBienLai + drdt["sobl"] + ",";
                         // Stores the visit's receipt list with its trailing comma removed, for
                         // example "1001,1002". A list of two or more receipts is what makes the
-                        // value 8 characters or longer, which the pruning step below relies on.
+                        // value contain a comma, which the pruning step below relies on.
                         Chinh.Rows[irow - 1]["sobl"] = MaBenhNhanBienLai.Remove(MaBenhNhanBienLai.Length - 1, 1);
                     }
 
@@ -435,13 +434,13 @@ namespace HosFees.DataAccess.Adapters
                                                   : Chinh.Rows[irow - 1]["thatthu"]));
                 }
 
-                // The receipt key is mabn + makb + sobl, with no separator, and it is checked by
-                // substring Contains just like the visit key.
-                MaXoa = drdt["mabn"].ToString() + drdt["makb"].ToString() + drdt["sobl"].ToString();
+                // The receipt key is mabn + makb + sobl, joined by "|", and it is checked as a
+                // whole comma-delimited key just like the visit key.
+                MaXoa = drdt["mabn"].ToString() + "|" + drdt["makb"].ToString() + "|" + drdt["sobl"].ToString();
                 // This is the first line of a new receipt. It builds a detail row with the same
                 // header, payment and group rules as the visit row, but it does not copy ngayvv or
                 // ngayrv.
-                if (!MaKhoa1.Contains(MaXoa))
+                if (!("," + MaKhoa1).Contains("," + MaXoa + ","))
                 {
                     DataRow thu = Temp.NewRow();
                     thu["mabn"] = drdt["mabn"];
@@ -718,15 +717,15 @@ namespace HosFees.DataAccess.Adapters
             for (int i = 0; i < Chinh.Rows.Count; i++)
             {
                 string a = Chinh.Rows[i]["sobl"].ToString();
-                // A visit whose receipt text is shorter than 8 characters is taken to have a
+                // A visit whose receipt text contains no comma is taken to have a
                 // single receipt. Its detail row is removed from Temp because it would only repeat
                 // the summary row.
-                if (a.Length < 8)
+                if (!a.Contains(","))
                 {
-                    // The receipt number is placed into the filter expression unquoted, so sobl is
-                    // compared as a number. The code then removes the first match, which assumes
+                    // The receipt number is placed into the filter expression quoted, so sobl is
+                    // compared as text. The code then removes the first match, which assumes
                     // Select finds at least one row.
-                    DataRow[] row = Temp.Select("sobl = " + a);
+                    DataRow[] row = Temp.Select("sobl = '" + a + "'");
                     Temp.Rows.Remove(row[0]);
                 }
             }
