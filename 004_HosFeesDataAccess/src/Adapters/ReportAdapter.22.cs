@@ -174,7 +174,7 @@ namespace HosFees.DataAccess.Adapters
                                     "                       \t\t\t\t\t\t\t               )                               ) "+
                                     "         ) "+
                                     "    " + sLocDoiTuong +
-                                    "   AND tc.ngayct::date >= :ngaybd AND tc.ngayct::date <= :ngaykt " +                                    
+                                    "   AND tc.ngayct::date >= :ngaybd AND tc.ngayct::date < :ngaykt " +                                    
                                     "   and tc.thangkt = :thangkt and tc.namkt = :namkt " +
                                     "    " + sLoaiBienLai + " ";
 
@@ -193,7 +193,7 @@ namespace HosFees.DataAccess.Adapters
             cmd.Parameters.Add(new NpgsqlParameter("ngaybd", NpgsqlTypes.NpgsqlDbType.Date)).Value = ngaybd;
             // One day is added to ngaykt. The debt subquery compares bnn.ngayct without a ::date
             // cast, so this lets it reach through the whole final day. The outer tc.ngayct::date
-            // <= :ngaykt check therefore also takes in the day after ngaykt.
+            // check uses < :ngaykt, so it stops at the chosen end date.
             cmd.Parameters.Add(new NpgsqlParameter("ngaykt", NpgsqlTypes.NpgsqlDbType.Date)).Value = ngaykt.AddDays(1);
             cmd.Parameters.Add(new NpgsqlParameter("thangkt", NpgsqlTypes.NpgsqlDbType.Varchar)).Value = thangkt;
             cmd.Parameters.Add(new NpgsqlParameter("namkt", NpgsqlTypes.NpgsqlDbType.Varchar)).Value = namkt;
@@ -460,7 +460,7 @@ namespace HosFees.DataAccess.Adapters
                 "   AND hd.mabn = tc.mabn AND hd.makh = tc.makb AND hd.soctvp = tc.soct " +
                 "   AND COALESCE(soluong,0)=0 and hd.xoa = 0 " +
                 "   AND tc.thangkt = :thangkt AND tc.namkt = :namkt " +                
-                "   AND tc.ngayct >= :ngaybd AND tc.ngayct <= :ngaykt " +
+                "   AND tc.ngayct::date >= :ngaybd AND tc.ngayct::date <= :ngaykt " +
                 " GROUP BY tc.makb, bn.holot, bn.ten, bn.diachi, dk.tuoi, dk.dvttuoi, tc.lydo, " +
                 "          tc.ngayct, tc.sobl, tc.quyen, tc.khct, tc.thucthu ";
 
@@ -479,7 +479,7 @@ namespace HosFees.DataAccess.Adapters
                           "   AND COALESCE(soluong,0)=0 and hd.xoa = 0 " +
                           "   AND kho.mahh = hd.mahh AND kho.makho = hd.khochan AND kho.mahh = dm.mahh " +
                           "   AND tc.thangkt = :thangkt AND tc.namkt = :namkt" +                          
-                          "   AND tc.ngayct >= :ngaybd AND tc.ngayct <= :ngaykt ";
+                          "   AND tc.ngayct::date >= :ngaybd AND tc.ngayct::date <= :ngaykt ";
 
             cmd =  new NpgsqlCommand(sqlfind, conn);
             cmd.Parameters.Add(new NpgsqlParameter("ngaybd", NpgsqlTypes.NpgsqlDbType.Date)).Value = ngaybd;
@@ -503,10 +503,9 @@ namespace HosFees.DataAccess.Adapters
                 da.Fill(ds, "khonglaythuoc");
                 dachitiet.Fill(ds, "khonglaythuocchitiet");
                 ds.AcceptChanges();
-                // The relation needs a unique makb in the parent table. If one makb has several
-                // receipts, Add throws ArgumentException, which the NpgsqlException catch does not
-                // handle. A detail makb with no parent row also makes Add throw.
-                DataRelation dataRelation = new DataRelation("ChiTiet", ds.Tables["khonglaythuoc"].Columns["makb"], ds.Tables["khonglaythuocchitiet"].Columns["makb"]);
+                // The relation is built without constraints, so a makb shared by several receipts
+                // or a detail makb with no parent row does not make Add throw.
+                DataRelation dataRelation = new DataRelation("ChiTiet", ds.Tables["khonglaythuoc"].Columns["makb"], ds.Tables["khonglaythuocchitiet"].Columns["makb"], false);
                 ds.Relations.Add(dataRelation);
             }
             catch (NpgsqlException ex)
