@@ -107,6 +107,7 @@ FROM current.pshdxn hd, current.thuchi tc, current.dmthuoc hh,
                      AND hd.khochan = kho.makho
                      AND CASE WHEN hd.loaixn = 'xbl' THEN COALESCE(hd.madt,'06') = dt.madt ELSE hd.madt = dt.madt END
                      AND hd.xoa = 0
+                     AND hd.noitru = 0
                      AND hd.madv = :madv
                      AND tc.noitru = 0
                      AND tc.xoa = 0
