@@ -296,6 +296,7 @@ namespace HosFees.DataAccess.Adapters
                                  AND CASE WHEN hd.loaixn = 'xbl' THEN COALESCE(hd.madt,'06') = dt.madt ELSE hd.madt = dt.madt END
                                  AND hd.xoa = 0
                                  AND hd.madv = :madv
+                                 AND tc.noitru = hd.noitru
                                  AND tc.xoa = 0
                                  AND tc.ngayct::date >= :ngaybd
                                  AND tc.ngayct::date <= :ngaykt
