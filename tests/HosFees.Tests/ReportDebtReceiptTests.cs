@@ -85,10 +85,10 @@ namespace HosFees.Tests
             Assert.Equal(new object[] { DBNull.Value, 200000m, 0 }, new[] { t.Rows[1]["nock"], t.Rows[1]["condu"], t.Rows[1]["soravien"] });
             Assert.Equal("TT3:Phiếu thu,TU3:Phiếu tạm ứng", string.Join(",", t.Rows[0].GetChildRows("ChiTiet").Select(r => r["soct"] + ":" + r["loai"]).OrderBy(x => x, StringComparer.Ordinal)));
 
-            // In the RaVien forms the waiver is taken off the paid side: 700000 - (500000 + 200000 - 30000 - 100000).
+            // In the RaVien forms the waiver counts on the paid side: 700000 - (500000 + 200000 + 30000 - 100000).
             DataTable rv = report.RptCongNoRaVien("03", "2026", 0).Tables["rptcongno"];
             Assert.Equal("N1", Col(rv, "maba"));
-            Assert.Equal(130000m, rv.Rows[0]["nock"]);
+            Assert.Equal(70000m, rv.Rows[0]["nock"]);
             Assert.Equal("N4", Col(report.RptCongNoRaVien("03", "2026", 99).Tables["rptcongno"], "maba"));
             Assert.Equal("N1", Col(report.RptCongNoRaVien("03", "2026", 0, BD, KT).Tables["rptcongno"], "maba"));
             Assert.Equal(2, report.RptCongNoRaVien("03", "2026", 1, BD, KT).Tables["rptcongnochitiet"].Rows.Count);
@@ -98,7 +98,7 @@ namespace HosFees.Tests
             DataRow ra = report.RptRaVien(BD, KT, "03", "2026", 100m).Tables[0].Rows.Cast<DataRow>().Single();
             Assert.Equal(new object[] { 400000m, 300000m, 700000m, 70000m }, new[] { ra["thuoc"], ra["cls"], ra["psno"], ra["conno"] });
             DataRow nn = report.RptTronVienNoNoiTru(new DateTime(2026, 3, 20), "03", "2026", 80).Tables["rpttronvien"].Rows.Cast<DataRow>().Single();
-            Assert.Equal(new object[] { "N1", 700000m, 130000m }, new[] { nn["maba"], nn["psno"], nn["conno"] });
+            Assert.Equal(new object[] { "N1", 700000m, 70000m }, new[] { nn["maba"], nn["psno"], nn["conno"] });
         }
 
         [Fact]

@@ -228,8 +228,8 @@ namespace HosFees.DataAccess.Adapters
                              "   NULLIF(miengiam,0) AS miengiam, NULLIF(chi,0) AS chi, NULLIF(psno,0) AS psno," +
                              "   NULLIF(condu,0) AS condu, NULLIF(conno,0) AS conno, mathe FROM " +
                              " (SELECT maba, mabn, hoten, diachi, madv, tendv,	nodk, tamung, thu, miengiam, chi,   mathe, tuyen, ptthu, tongcp, psno, " +
-                             "	CASE WHEN (nodk + psno) > (tamung + thu - miengiam - chi) THEN (nodk + psno) - (tamung + thu - miengiam - chi) ELSE 0 END AS conno,    " +
-                             " CASE WHEN (nodk + psno) <= (tamung + thu - miengiam - chi) THEN (tamung + thu - miengiam - chi) - (nodk + psno) ELSE 0 END AS condu " +
+                             "	CASE WHEN (nodk + psno) > (tamung + thu + miengiam - chi) THEN (nodk + psno) - (tamung + thu + miengiam - chi) ELSE 0 END AS conno,    " +
+                             " CASE WHEN (nodk + psno) <= (tamung + thu + miengiam - chi) THEN (tamung + thu + miengiam - chi) - (nodk + psno) ELSE 0 END AS condu " +
                              "FROM 	(SELECT maba, mabn, hoten, diachi, madv, tendv, " +
                              "		nodk, tamung, thu, miengiam, chi,     " +
                              "	mathe, tuyen, ptthu, (thuoctp + thuocbh + thuocte + lstp + lsbh + lste) AS tongcp, " +

@@ -294,14 +294,14 @@ namespace HosFees.DataAccess.Adapters
                     strNap = " nt.ravien = 0 ";
                     break;
             }
-            // In this variant miengiam is subtracted on the paid side. For example, tamung 300,
-            // thu 100, miengiam 50 and chi 0 gives 350. Against nodk plus psno of 600, nock is
-            // 250.
+            // In this variant miengiam counts on the paid side. For example, tamung 300,
+            // thu 100, miengiam 50 and chi 0 gives 450. Against nodk plus psno of 600, nock is
+            // 150.
             string strsql = @"  SELECT (bn.holot || ' ' || bn.ten) AS hoten, cn.maba, cn.mabn, bn.diachi,
        NULLIF(cn.nodk,0) AS nodk, NULLIF(cn.tamung,0) AS tamung, NULLIF(cn.psno,0) AS psno,
        NULLIF(cn.thu,0) As thu, NULLIF(cn.chi,0) AS chi, NULLIF(cn.miengiam,0) AS miengiam ,
-	    NULLIF(CASE WHEN (nodk + psno) > (tamung + thu - miengiam - chi) THEN (nodk + psno) - (tamung + thu - miengiam - chi) ELSE 0 END,0) AS nock,
-       NULLIF(CASE WHEN (nodk + psno) <= (tamung + thu - miengiam - chi) THEN (tamung + thu - miengiam - chi) - (nodk + psno) ELSE 0 END,0) AS condu,
+	    NULLIF(CASE WHEN (nodk + psno) > (tamung + thu + miengiam - chi) THEN (nodk + psno) - (tamung + thu + miengiam - chi) ELSE 0 END,0) AS nock,
+       NULLIF(CASE WHEN (nodk + psno) <= (tamung + thu + miengiam - chi) THEN (tamung + thu + miengiam - chi) - (nodk + psno) ELSE 0 END,0) AS condu,
        dvi.madv, initcap(dvi.tendv) as tendv , nt.ravien
        , nt.ngayvv, nt.ngayrv
        , case when nt.ngayrv is not null then to_char(nt.ngayrv,'yyyymmdd')::int else 0 end as soravien
@@ -408,12 +408,12 @@ namespace HosFees.DataAccess.Adapters
                 default:
                     break;
             }
-            // The paid side subtracts miengiam, as in the three-argument overload.
+            // The paid side adds miengiam, as in the three-argument overload.
             string strsql = @"  SELECT (bn.holot || ' ' || bn.ten) AS hoten, cn.maba, cn.mabn, bn.diachi,
        NULLIF(cn.nodk,0) AS nodk, NULLIF(cn.tamung,0) AS tamung, NULLIF(cn.psno,0) AS psno,
        NULLIF(cn.thu,0) As thu, NULLIF(cn.chi,0) AS chi, NULLIF(cn.miengiam,0) AS miengiam ,
-	    NULLIF(CASE WHEN (nodk + psno) > (tamung + thu - miengiam - chi) THEN (nodk + psno) - (tamung + thu - miengiam - chi) ELSE 0 END,0) AS nock,
-       NULLIF(CASE WHEN (nodk + psno) <= (tamung + thu - miengiam - chi) THEN (tamung + thu - miengiam - chi) - (nodk + psno) ELSE 0 END,0) AS condu,
+	    NULLIF(CASE WHEN (nodk + psno) > (tamung + thu + miengiam - chi) THEN (nodk + psno) - (tamung + thu + miengiam - chi) ELSE 0 END,0) AS nock,
+       NULLIF(CASE WHEN (nodk + psno) <= (tamung + thu + miengiam - chi) THEN (tamung + thu + miengiam - chi) - (nodk + psno) ELSE 0 END,0) AS condu,
        dvi.madv, initcap(dvi.tendv) as tendv , nt.ravien
        , nt.ngayvv, nt.ngayrv
        , case when nt.ngayrv is not null then to_char(nt.ngayrv,'yyyymmdd')::int else 0 end as soravien

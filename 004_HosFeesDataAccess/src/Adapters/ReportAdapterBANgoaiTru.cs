@@ -28,13 +28,13 @@ namespace HosFees.DataAccess.Adapters
             da = new NpgsqlDataAdapter();
             // NULLIF turns a zero into NULL, so zero amounts show as blank cells. Only one of nock
             // and condu can be non-null. For example, with nodk 0, psno 500, tamung 300, thu 100,
-            // miengiam 50 and chi 0, the paid side is 300 + 100 - 50 - 0 = 350, so nock is 150 and
+            // miengiam 50 and chi 0, the paid side is 300 + 100 + 50 - 0 = 450, so nock is 50 and
             // condu is NULL.
             string chuoi = @"  SELECT (bn.holot || ' ' || bn.ten) AS hoten, cn.maba, bn.diachi, 
                                    NULLIF(cn.nodk,0) AS nodk, NULLIF(cn.tamung,0) AS tamung, NULLIF(cn.psno,0) AS psno, 
                                    NULLIF(cn.thu,0) As thu, NULLIF(cn.chi,0) AS chi, NULLIF(cn.miengiam,0) AS miengiam , 
-		                            NULLIF(CASE WHEN (nodk + psno) > (tamung + thu - miengiam - chi) THEN (nodk + psno) - (tamung + thu - miengiam - chi) ELSE 0 END,0) AS nock, 
-                                   NULLIF(CASE WHEN (nodk + psno) <= (tamung + thu - miengiam - chi) THEN (tamung + thu - miengiam - chi) - (nodk + psno) ELSE 0 END,0) AS condu,
+		                            NULLIF(CASE WHEN (nodk + psno) > (tamung + thu + miengiam - chi) THEN (nodk + psno) - (tamung + thu + miengiam - chi) ELSE 0 END,0) AS nock, 
+                                   NULLIF(CASE WHEN (nodk + psno) <= (tamung + thu + miengiam - chi) THEN (tamung + thu + miengiam - chi) - (nodk + psno) ELSE 0 END,0) AS condu,
                                    dvi.madv, initcap(dvi.tendv) as tendv 
                                FROM current.congno cn 
                                LEFT JOIN current.bnnoitru nt ON cn.maba = nt.maba 
