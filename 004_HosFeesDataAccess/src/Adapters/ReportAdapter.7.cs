@@ -348,10 +348,10 @@ namespace HosFees.DataAccess.Adapters
                 // This makes the grouped soluong a net quantity.
                 sql2 += "        hd.giabhyt, SUM((CASE WHEN hd.loaixn IN ('nkt','ttt') THEN -1 ELSE 1 END)*hd.soluong) AS soluong, ";
                 sql2 += "        hd.giaban, thuoc.t_trantt, ";
-                // cphi_mienct is 1 only for insured items dated on or after the exemption start.
-                // Comparing YYYYMMDD strings orders the dates the same way the dates themselves
-                // would.
-                sql2 += "        CASE WHEN dt.bhyt IN (1,2) AND hd.bhyt=1 AND nt.mienchitra=1 AND TO_CHAR(hd.ngayhd,'YYYYMMDD')>= TO_CHAR(nt.ngaymienct,'YYYYMMDD') THEN 1 ELSE 0 END AS cphi_mienct, ";
+                // cphi_mienct is 1 only for insured items dated within the exemption period; a missing
+                // end date leaves the period open, as in Stent2. Comparing YYYYMMDD strings orders the
+                // dates the same way the dates themselves would.
+                sql2 += "        CASE WHEN dt.bhyt IN (1,2) AND hd.bhyt=1 AND nt.mienchitra=1 AND TO_CHAR(hd.ngayhd,'YYYYMMDD')>= TO_CHAR(nt.ngaymienct,'YYYYMMDD') AND TO_CHAR(hd.ngayhd,'YYYYMMDD')<= COALESCE(TO_CHAR(nt.ngaymienct_ketthuc,'YYYYMMDD'),'99999999') THEN 1 ELSE 0 END AS cphi_mienct, ";
                 sql2 += "        hd.mabn, hd.makh AS maba, ";
                 sql2 += "        '' AS chuan_sql ";
                 sql2 += sqlFrom;
