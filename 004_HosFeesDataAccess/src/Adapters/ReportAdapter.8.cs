@@ -465,9 +465,8 @@ namespace HosFees.DataAccess.Adapters
         
         /// <summary>
         /// Lists the receipts of one book written by one cashier (manv). It covers outpatient
-        /// receipts with noitru 0 only, plus inpatient ones. The outpatient branch trims the stored
-        /// quyen and khct, but the inpatient branch matches them exactly, so padded values drop out
-        /// of the inpatient part.
+        /// receipts with noitru 0 only, plus inpatient ones. Both branches trim the stored quyen
+        /// and khct before matching.
         /// </summary>
         public DataSet RptBangKeBLTheoNhanVien(string quyen, string khct, string manv)
         {
@@ -491,8 +490,8 @@ namespace HosFees.DataAccess.Adapters
   LEFT JOIN current.dmbenhnhan bn on tc.mabn = bn.mabn
   LEFT JOIN current.psdangky  dk ON tc.makb = dk.maba AND tc.mabn = dk.mabn
   WHERE tc.xoa = 0
-   AND tc.quyen = :quyen
-   AND tc.khct = :khct
+   AND btrim(tc.quyen) = :quyen
+   AND btrim(tc.khct) = :khct
   AND tc.taikhoan = :manv 
    AND tc.noitru = 1
   ORDER BY sobl
