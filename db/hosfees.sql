@@ -10,7 +10,7 @@ CREATE SCHEMA current;
 -- System parameters (read by the parameter lookups: tents -> giatri).
 CREATE TABLE current.system (id numeric, tents varchar(100), diengiai text, giatri text, loai varchar(20), module varchar(20));
 -- Default settings, for the parameters the reports cannot do without: cphivanchuyentt is read with Convert.ToInt16,
--- bctonghop picks the column the report SQL selects as doituong/dtbhyt (only "0" and "1" build it).
+-- bctonghop picks the column the report SQL selects as doituong/dtbhyt ("1" the split form, any other value the "0" form).
 INSERT INTO current.system (tents, giatri) VALUES ('cphivanchuyentt', '0'), ('bctonghop', '0');
 
 -- Catalogues

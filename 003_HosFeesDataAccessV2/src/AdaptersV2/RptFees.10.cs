@@ -63,7 +63,7 @@ namespace HosFees.DataAccessV2.AdaptersV2
                     // bhyt counts as insured.
                     sVPSQL += $"             CASE WHEN COALESCE(cd.manv,'aaa') = '' AND ls.kho <> 'KB' THEN 0 ELSE COALESCE(cd.bhyt,1) END as bhyt, ";
                     sVPSQL += $"             COALESCE(cd.ktcao,0) as ktcao, ";
-                    if ((rptFees.htThamSo["bctonghop"]?.ToString() ?? "") == "0" || rptFees.TongHopDV.LoaiFormBC == TongHopDV.v_LoaiFormBC.FrmChiTietBN)
+                    if ((rptFees.htThamSo["bctonghop"]?.ToString() ?? "") != "1" || rptFees.TongHopDV.LoaiFormBC == TongHopDV.v_LoaiFormBC.FrmChiTietBN)
                     {
                         sVPSQL += $"         dt.bhyt AS dtbhyt, ";
                     }
@@ -337,7 +337,7 @@ namespace HosFees.DataAccessV2.AdaptersV2
                     sClsSQL += $"                  WHEN COALESCE(hh.thuocsd,0) = 2 THEN (CASE WHEN dt.bhyt = 1 THEN (CASE WHEN hd.kyhieu = 'TVT' AND hd.loaitoa = 2 THEN 0 ELSE hd.bhyt END) ELSE 0 END) ";
                     sClsSQL += $"                  END as bhyt, ";
                     sClsSQL += $"             0::NUMERIC AS ktcao, ";
-                    if ((rptFees.htThamSo["bctonghop"]?.ToString() ?? "") == "0" || rptFees.TongHopDV.LoaiFormBC == TongHopDV.v_LoaiFormBC.FrmChiTietBN)
+                    if ((rptFees.htThamSo["bctonghop"]?.ToString() ?? "") != "1" || rptFees.TongHopDV.LoaiFormBC == TongHopDV.v_LoaiFormBC.FrmChiTietBN)
                     {
                         sClsSQL += $"             dt.bhyt AS dtbhyt, ";
                     }
@@ -677,7 +677,7 @@ namespace HosFees.DataAccessV2.AdaptersV2
                 // are exempt. A NULL bhyt counts as 1.
                 sVPSQL += $"             CASE WHEN COALESCE(cd.manv,'aaa') = '' AND ls.kho <> 'KB' THEN 0 ELSE COALESCE(cd.bhyt,1) END as bhyt, ";
                 sVPSQL += $"             COALESCE(cd.ktcao,0) as ktcao, ";
-                if ((rptFees.htThamSo["bctonghop"]?.ToString() ?? "") == "0" || rptFees.TongHopDV.LoaiFormBC == TongHopDV.v_LoaiFormBC.FrmChiTietBN)
+                if ((rptFees.htThamSo["bctonghop"]?.ToString() ?? "") != "1" || rptFees.TongHopDV.LoaiFormBC == TongHopDV.v_LoaiFormBC.FrmChiTietBN)
                 {
                     sVPSQL += $"         dt.bhyt AS dtbhyt, ";
                 }
@@ -904,7 +904,7 @@ namespace HosFees.DataAccessV2.AdaptersV2
                 sClsSQL += $"                  WHEN COALESCE(hh.thuocsd,0) = 2 THEN (CASE WHEN dt.bhyt = 1 THEN (CASE WHEN hd.kyhieu = 'TVT' AND hd.loaitoa = 2 THEN 0 ELSE hd.bhyt END) ELSE 0 END) ";
                 sClsSQL += $"                  END as bhyt, ";
                 sClsSQL += $"             0::NUMERIC AS ktcao, ";
-                if ((rptFees.htThamSo["bctonghop"]?.ToString() ?? "") == "0" || rptFees.TongHopDV.LoaiFormBC == TongHopDV.v_LoaiFormBC.FrmChiTietBN)
+                if ((rptFees.htThamSo["bctonghop"]?.ToString() ?? "") != "1" || rptFees.TongHopDV.LoaiFormBC == TongHopDV.v_LoaiFormBC.FrmChiTietBN)
                 {
                     sClsSQL += $"             dt.bhyt AS dtbhyt, ";
                 }

@@ -176,10 +176,9 @@ namespace HosFees.DataAccessV2.AdaptersV2
                     sqlDS_dichvuclstc += "             CASE WHEN COALESCE(cd.manv,'aaa') = '' AND ls.kho <> 'KB' THEN 0 ELSE COALESCE(cd.bhyt,1) END as bhyt, ";
                     sqlDS_dichvuclstc += "             COALESCE(cd.ktcao,0) as ktcao, ";
 
-                    // bctonghop must be "0" or "1". Any other value emits no dtbhyt column, and
-                    // the service half then no longer lines up column-for-column with the drug
-                    // half of the UNION ALL.
-                    if ((rptFees.htThamSo["bctonghop"]?.ToString() ?? "") == "0")
+                    // Any bctonghop value other than "1" uses the "0" form, so the service half always
+                    // lines up column-for-column with the drug half of the UNION ALL.
+                    if ((rptFees.htThamSo["bctonghop"]?.ToString() ?? "") != "1")
                     {
                         sqlDS_dichvuclstc += "         dt.bhyt AS dtbhyt, ";
                     }
@@ -424,7 +423,7 @@ namespace HosFees.DataAccessV2.AdaptersV2
                     sqlDS_dichvuclsbl += "                  WHEN COALESCE(hh.thuocsd,0) = 2 THEN (CASE WHEN dt.bhyt = 1 THEN (CASE WHEN hd.kyhieu = 'TVT' AND hd.loaitoa = 2 THEN 0 ELSE hd.bhyt END) ELSE 0 END) ";
                     sqlDS_dichvuclsbl += "                  END as bhyt, ";
                     sqlDS_dichvuclsbl += "             0::NUMERIC AS ktcao, ";
-                    if ((rptFees.htThamSo["bctonghop"]?.ToString() ?? "") == "0")
+                    if ((rptFees.htThamSo["bctonghop"]?.ToString() ?? "") != "1")
                     {
                         sqlDS_dichvuclsbl += "             dt.bhyt AS dtbhyt, ";
                     }
@@ -736,7 +735,7 @@ namespace HosFees.DataAccessV2.AdaptersV2
                 sqlDS_dichvuclstc += "             cd.madv, dv.tendv, dv2.tendv AS tendv2, ";
                 sqlDS_dichvuclstc += "             CASE WHEN COALESCE(cd.manv,'aaa') = '' AND ls.kho <> 'KB' THEN 0 ELSE COALESCE(cd.bhyt,1) END as bhyt, ";
                 sqlDS_dichvuclstc += "             COALESCE(cd.ktcao,0) as ktcao, ";
-                if ((rptFees.htThamSo["bctonghop"]?.ToString() ?? "") == "0")
+                if ((rptFees.htThamSo["bctonghop"]?.ToString() ?? "") != "1")
                 {
                     sqlDS_dichvuclstc += "         dt.bhyt AS dtbhyt, ";
                 }
@@ -922,7 +921,7 @@ namespace HosFees.DataAccessV2.AdaptersV2
                 sqlDS_dichvuclsbl += "                  WHEN COALESCE(hh.thuocsd,0) = 2 THEN (CASE WHEN dt.bhyt = 1 THEN (CASE WHEN hd.kyhieu = 'TVT' AND hd.loaitoa = 2 THEN 0 ELSE hd.bhyt END) ELSE 0 END) ";
                 sqlDS_dichvuclsbl += "                  END as bhyt, ";
                 sqlDS_dichvuclsbl += "             0::NUMERIC AS ktcao, ";
-                if ((rptFees.htThamSo["bctonghop"]?.ToString() ?? "") == "0")
+                if ((rptFees.htThamSo["bctonghop"]?.ToString() ?? "") != "1")
                 {
                     sqlDS_dichvuclsbl += "             dt.bhyt AS dtbhyt, ";
                 }

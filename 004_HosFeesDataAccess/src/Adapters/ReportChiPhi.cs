@@ -134,8 +134,8 @@ namespace HosFees.DataAccess.Adapters
             //doi tuong
             string thamso = LibraryApp.ClsThamSo.GetThamSo("bctonghop");
             // Decides how the doituong column is derived. Index 0 is used in the service branches
-            // and index 1 in the medicine branch. Only "0" and "1" assign these strings.
-            if (thamso == "0")
+            // and index 1 in the medicine branch. Any value other than "1" uses the "0" form.
+            if (thamso != "1")
             {
                 fterDoiTuong[0] = " (case when cd.loaixn = 'ttd' then 0 else dt.bhyt end) as doituong ";
                 fterDoiTuong[1] = " dt.bhyt as doituong ";
