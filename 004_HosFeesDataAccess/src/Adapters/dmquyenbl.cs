@@ -47,9 +47,8 @@ namespace HosFees.DataAccess.Adapters
                             + " VALUES(UPPER(:kyhieu), UPPER(:quyen), :tuso, :denso,:thuesuathddt) ";
                 cmd = new NpgsqlCommand(sql, conn);
 
-                // Trim throws NullReferenceException on a null field; that is not an
-                // NpgsqlException, so the catch skips it and the open transaction is left
-                // uncommitted.
+                // Trim throws NullReferenceException on a null field; the catch rolls the
+                // open transaction back and rethrows it.
                 cmd.Parameters.Add(new NpgsqlParameter("kyhieu", NpgsqlTypes.NpgsqlDbType.Varchar)).Value = quyenbl.Kyhieu.Trim();
                 cmd.Parameters.Add(new NpgsqlParameter("quyen", NpgsqlTypes.NpgsqlDbType.Varchar)).Value = quyenbl.Quyen.Trim();
                 cmd.Parameters.Add(new NpgsqlParameter("tuso", NpgsqlTypes.NpgsqlDbType.Varchar)).Value = quyenbl.Tuso.Trim();
@@ -60,10 +59,9 @@ namespace HosFees.DataAccess.Adapters
                 cmd.ExecuteNonQuery();
                 trans.Commit();
             }
-            catch (NpgsqlException ex)
+            catch (Exception ex)
             {                
-                // Only database errors roll back; any other exception leaves the transaction open
-                // on the shared connection.
+                // Any error rolls back the transaction on the shared connection.
                 trans.Rollback();
                 // Rethrowing with "throw ex" resets the stack trace to this line.
                 throw ex;
@@ -108,7 +106,7 @@ namespace HosFees.DataAccess.Adapters
                 cmd.ExecuteNonQuery();
                 trans.Commit();
             }
-            catch (NpgsqlException ex)
+            catch (Exception ex)
             {              
                 trans.Rollback();
                 throw ex;
@@ -141,7 +139,7 @@ namespace HosFees.DataAccess.Adapters
                 cmd.ExecuteNonQuery();
                 trans.Commit();
             }
-            catch (NpgsqlException ex)
+            catch (Exception ex)
             {
                 trans.Rollback();
                 throw ex;
