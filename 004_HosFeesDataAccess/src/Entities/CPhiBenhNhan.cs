@@ -40,7 +40,7 @@ namespace HosFees.DataAccess.Entities
             this.macc = macc;
             this.tienthu_ktc = tienthu_ktc;
             this.psvanchuyen = psvanchuyen;
-            this.tienthu_ktc = tienthu;
+            this.tienthu = tienthu;
             this.v_frm = v_frm;
             this.thangkt = thangkt;
             this.namkt = namkt;
