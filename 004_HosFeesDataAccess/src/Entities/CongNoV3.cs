@@ -90,8 +90,8 @@ namespace HosFees.DataAccess.Entities
                     // DBNull.ToString() gives "", so a null date column takes the blank branch,
                     // the same as an empty string. A non-blank value that cannot be read as a date
                     // throws.
-                    NgayMG = Convert.ToDateTime((_dtCongNo.Rows[0]["ngaymg"]?.ToString() ?? "") == "" ? null : _dtCongNo.Rows[0]["ngaymg"]?.ToString() ?? "");
-                    NgayTT = Convert.ToDateTime((_dtCongNo.Rows[0]["ngaytt"]?.ToString() ?? "") == "" ? null : _dtCongNo.Rows[0]["ngaytt"]?.ToString() ?? "");
+                    NgayMG = (_dtCongNo.Rows[0]["ngaymg"]?.ToString() ?? "") == "" ? (DateTime?)null : Convert.ToDateTime(_dtCongNo.Rows[0]["ngaymg"]?.ToString() ?? "");
+                    NgayTT = (_dtCongNo.Rows[0]["ngaytt"]?.ToString() ?? "") == "" ? (DateTime?)null : Convert.ToDateTime(_dtCongNo.Rows[0]["ngaytt"]?.ToString() ?? "");
                     // DBNull.ToString() gives "", so a null text column becomes "" rather than
                     // null.
                     TaiKhoanMG = _dtCongNo.Rows[0]["taikhoanmg"]?.ToString() ?? "";
@@ -99,7 +99,7 @@ namespace HosFees.DataAccess.Entities
                     ThangKT = _dtCongNo.Rows[0]["thangkt"]?.ToString() ?? "";
                     NamKT = _dtCongNo.Rows[0]["namkt"]?.ToString() ?? "";
                     Xoa = ToDecimal(_dtCongNo.Rows[0]["xoa"]);
-                    NgayXoa = Convert.ToDateTime((_dtCongNo.Rows[0]["ngayxoa"]?.ToString() ?? "") == "" ? null : _dtCongNo.Rows[0]["ngayxoa"]?.ToString() ?? "");
+                    NgayXoa = (_dtCongNo.Rows[0]["ngayxoa"]?.ToString() ?? "") == "" ? (DateTime?)null : Convert.ToDateTime(_dtCongNo.Rows[0]["ngayxoa"]?.ToString() ?? "");
                     MaBN = _dtCongNo.Rows[0]["mabn"]?.ToString() ?? "";
                     MaKB = _dtCongNo.Rows[0]["makb"]?.ToString() ?? "";
                     MaBA = _dtCongNo.Rows[0]["maba"]?.ToString() ?? "";
