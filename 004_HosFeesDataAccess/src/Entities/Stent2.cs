@@ -204,19 +204,20 @@ namespace HosFees.DataAccess.Entities
                     // Half the total is the insured base, capped at 18,000,000. For a 40,000,000
                     // total at 60: insurance 10,800,000, co-pay 7,200,000, patient pays
                     // 22,000,000.
+                    decimal sl = x["soluong"].toDecimalForce0();
                     if ((gi_t_trantt/2) >= 18000000)
                     {
-                        // Under the cap the same split uses half the total; quantity is left out
-                        // of these shares and used only in THANH_TIEN.
-                        T_BHTT += (18000000 * ((muc_huong).toDecimal() / (100).toDecimal())).toDecimal().toRound(2, MidpointRounding.AwayFromZero);
-                        T_BNCCT += (18000000 * ((100 - muc_huong.toDecimal()) / 100)).toRound(2, MidpointRounding.AwayFromZero);
-                        T_BNTT += ((gi_t_trantt) - 18000000).toRound(2, MidpointRounding.AwayFromZero);
+                        // Under the cap the same split uses half the total; each share is
+                        // multiplied by quantity, as in THANH_TIEN.
+                        T_BHTT += (sl * 18000000 * ((muc_huong).toDecimal() / (100).toDecimal())).toDecimal().toRound(2, MidpointRounding.AwayFromZero);
+                        T_BNCCT += (sl * 18000000 * ((100 - muc_huong.toDecimal()) / 100)).toRound(2, MidpointRounding.AwayFromZero);
+                        T_BNTT += (sl * ((gi_t_trantt) - 18000000)).toRound(2, MidpointRounding.AwayFromZero);
                     }
                     else
                     {
-                        T_BHTT += ((gi_t_trantt/2) * (muc_huong / 100)).toRound(2, MidpointRounding.AwayFromZero);
-                        T_BNCCT += ((gi_t_trantt /2) * ((100 - muc_huong.toDecimal()) / 100)).toRound(2, MidpointRounding.AwayFromZero);
-                        T_BNTT += (gi_t_trantt / 2).toRound(2, MidpointRounding.AwayFromZero);
+                        T_BHTT += (sl * (gi_t_trantt/2) * (muc_huong / 100)).toRound(2, MidpointRounding.AwayFromZero);
+                        T_BNCCT += (sl * (gi_t_trantt /2) * ((100 - muc_huong.toDecimal()) / 100)).toRound(2, MidpointRounding.AwayFromZero);
+                        T_BNTT += (sl * (gi_t_trantt / 2)).toRound(2, MidpointRounding.AwayFromZero);
                     }
 
                     // Only a sale price above the cap adds to the difference, multiplied by
