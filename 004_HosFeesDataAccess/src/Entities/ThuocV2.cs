@@ -52,7 +52,7 @@ namespace HosFees.DataAccess.Entities
                         // The shared default view filter is cleared after each copy, so other
                         // users of DefaultView see every row.
                         _dtThuoc.DefaultView.RowFilter = "";
-                        filter = " soctvp <> '' AND (soctvphd <> '' AND dtbhyt IN (1,2) AND bhyt = 1 AND chenhlech > 0) ";
+                        filter = " soctvp <> '' AND NOT (soctvphd = '' AND dtbhyt IN (1,2) AND bhyt = 1 AND chenhlech > 0) ";
                         _dtThuoc.DefaultView.RowFilter = filter;
                         _dtThuocDaThu = _dtThuoc.DefaultView.ToTable().Copy();
                         _dtThuoc.DefaultView.RowFilter = "";
@@ -287,7 +287,7 @@ namespace HosFees.DataAccess.Entities
                 if (DtThuocNguonkhac_bh1.IsRowCountGreater0())
                     _return = DtThuocNguonkhac_bh1.AsEnumerable().Sum(x => x["thanhtien"].toDecimalForce0());
                 if (DtThuocNguonkhac_bh2.IsRowCountGreater0())
-                    _return = DtThuocNguonkhac_bh2.AsEnumerable().Sum(x => x["thanhtien"].toDecimalForce0());
+                    _return += DtThuocNguonkhac_bh2.AsEnumerable().Sum(x => x["thanhtien"].toDecimalForce0());
                 return _return;
             }
         }
