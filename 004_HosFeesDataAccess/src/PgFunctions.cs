@@ -514,7 +514,7 @@ namespace HosFees.DataAccess
         {
             double result = -1;
             ArrayList valueMaxArr = DMax(field, table, criteria, 1, "[" + field + "]");
-            if (valueMaxArr.Count > 0)
+            if (valueMaxArr != null && valueMaxArr.Count > 0)
                 double.TryParse(valueMaxArr[0].ToString(), out result);
             return result;
         }
@@ -610,7 +610,7 @@ namespace HosFees.DataAccess
         {
             double result = -1;
             ArrayList valueMaxArr = DMin(field, table, criteria, 1, "[" + field + "]");
-            if (valueMaxArr.Count > 0) double.TryParse(valueMaxArr[0].ToString(), out result); return result;
+            if (valueMaxArr != null && valueMaxArr.Count > 0) double.TryParse(valueMaxArr[0].ToString(), out result); return result;
         }
 
         /// <summary>
@@ -1094,11 +1094,6 @@ namespace HosFees.DataAccess
             {
                 Console.WriteLine(ex.Message + "\nInsert Command was: " + insertCommand);
             }
-            finally
-            {
-                bsConn.Close();
-                bsConn.Dispose();
-            }
 
             if (result == 1)
                 return DLast(table);
@@ -1272,12 +1267,17 @@ namespace HosFees.DataAccess
             if (string.IsNullOrEmpty(table))
                 return result;
             string deleteCommand = "DELETE FROM [" + table + "] WHERE [" + GetKeyField(table) + "] = '" + primaryKey.ToString() + "'";
+            bool opened = false;
 
             try
             {
                 NpgsqlCommand myCommand = new NpgsqlCommand(deleteCommand, bsConn);
 
-                bsConn.Open();
+                if (bsConn.State != ConnectionState.Open)
+                {
+                    bsConn.Open();
+                    opened = true;
+                }
                 result = myCommand.ExecuteNonQuery();
             }
             catch (Exception ex)
@@ -1286,8 +1286,8 @@ namespace HosFees.DataAccess
             }
             finally
             {
-                bsConn.Close();
-                bsConn.Dispose();
+                if (opened)
+                    bsConn.Close();
             }
 
             return result;
@@ -1312,12 +1312,17 @@ namespace HosFees.DataAccess
                 deleteCommand = deleteCommand + " (" + keyField + " = '" + adoi.ToString() + "') OR";
 
             deleteCommand = deleteCommand.Substring(0, deleteCommand.Length - 3);
+            bool opened = false;
 
             try
             {
                 NpgsqlCommand myCommand = new NpgsqlCommand(deleteCommand, bsConn);
 
-                bsConn.Open();
+                if (bsConn.State != ConnectionState.Open)
+                {
+                    bsConn.Open();
+                    opened = true;
+                }
                 result = myCommand.ExecuteNonQuery();
             }
             catch (Exception ex)
@@ -1326,8 +1331,8 @@ namespace HosFees.DataAccess
             }
             finally
             {
-                bsConn.Close();
-                bsConn.Dispose();
+                if (opened)
+                    bsConn.Close();
             }
 
             return result;
@@ -1345,12 +1350,17 @@ namespace HosFees.DataAccess
             if (string.IsNullOrEmpty(criteria) || string.IsNullOrEmpty(table))
                 return result;
             string deleteCommand = "DELETE FROM " + table + " WHERE " + criteria;
+            bool opened = false;
 
             try
             {
                 NpgsqlCommand myCommand = new NpgsqlCommand(deleteCommand, bsConn);
 
-                bsConn.Open();
+                if (bsConn.State != ConnectionState.Open)
+                {
+                    bsConn.Open();
+                    opened = true;
+                }
                 result = myCommand.ExecuteNonQuery();
             }
             catch (Exception ex)
@@ -1359,8 +1369,8 @@ namespace HosFees.DataAccess
             }
             finally
             {
-                bsConn.Close();
-                bsConn.Dispose();
+                if (opened)
+                    bsConn.Close();
             }
 
             return result;
@@ -1503,12 +1513,17 @@ namespace HosFees.DataAccess
             int result = -1;
             if (string.IsNullOrEmpty(commandText))
                 return result;
+            bool opened = false;
 
             try
             {
                 NpgsqlCommand myCommand = new NpgsqlCommand(commandText, bsConn);
 
-                bsConn.Open();
+                if (bsConn.State != ConnectionState.Open)
+                {
+                    bsConn.Open();
+                    opened = true;
+                }
                 result = myCommand.ExecuteNonQuery();
             }
             catch (Exception ex)
@@ -1517,8 +1532,8 @@ namespace HosFees.DataAccess
             }
             finally
             {
-                bsConn.Close();
-                bsConn.Dispose();
+                if (opened)
+                    bsConn.Close();
             }
 
             return result;
