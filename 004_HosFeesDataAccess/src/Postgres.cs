@@ -7,6 +7,7 @@ using System.Data;
 using System.IO;
 using System.Collections;
 using System.Drawing;
+using System.Drawing.Imaging;
 using System.Reflection;
 using System.Text.RegularExpressions;
 using NpgsqlTypes;
@@ -42,8 +43,8 @@ namespace HosFees.DataAccess
                 using (var stream = new MemoryStream())
                 {
                     // Saves in the image's own RawFormat, so a JPEG is stored as JPEG bytes rather
-                    // than re-encoded.
-                    image.Save(stream, image.RawFormat);
+                    // than re-encoded; in-memory bitmaps have no encoder and are saved as PNG.
+                    image.Save(stream, image.RawFormat.Guid == ImageFormat.MemoryBmp.Guid ? ImageFormat.Png : image.RawFormat);
                     return Convert.ToBase64String(stream.ToArray());
                 }
             }
@@ -181,9 +182,9 @@ namespace HosFees.DataAccess
             trans = conn.BeginTransaction();
             NpgsqlCommand cmd = new NpgsqlCommand(sSQL, conn);
             cmd.Transaction = trans;
-            SetPARA(cmd, pClassName, pMethodsName, parameters);
             try
             {
+                SetPARA(cmd, pClassName, pMethodsName, parameters);
                 cmd.ExecuteNonQuery();
                 trans.Commit();
             }
@@ -275,10 +276,11 @@ namespace HosFees.DataAccess
                         for (int j = 0; j < lst.Length; j++)
                         {
 
-                            // The name ends at the first space; commas and closing parentheses are
+                            // The name ends at the first whitespace; commas and closing parentheses are
                             // stripped, and any leading non-alphanumeric characters are dropped.
-                            if (lst[j].Contains(" "))
-                                pname = lst[j].Remove(lst[j].IndexOf(" "), (lst[j].Length - lst[j].IndexOf(" ")));
+                            int sep = lst[j].IndexOfAny(new char[] { ' ', '\t', '\r', '\n' });
+                            if (sep >= 0)
+                                pname = lst[j].Remove(sep);
                             else
                                 pname = lst[j];
                             pname = pname.Replace(",", "");
@@ -292,7 +294,12 @@ namespace HosFees.DataAccess
                             {
                                 int position = Convert.ToInt32(lspara[pname.ToUpper()]);
                                 // The type is chosen from the runtime value; a null argument
-                                // throws here.
+                                // is sent as an untyped database null.
+                                if (parameters[position] == null)
+                                {
+                                    pCMD.Parameters.Add(new NpgsqlParameter(pname, DBNull.Value));
+                                    continue;
+                                }
                                 switch (parameters[position].GetType().Name.ToUpper())
                                 {
                                     case "BITMAP":
