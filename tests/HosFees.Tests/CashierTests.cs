@@ -48,14 +48,14 @@ namespace HosFees.Tests
         }
 
         /// <summary>The cashier set up as the screen does: init from RefeshBN, parameters, system date, lists.</summary>
-        internal static CPhiBenhNhan Open(string loai, int vfrm = 0, string maba = "")
+        internal static CPhiBenhNhan Open(string loai, int vfrm = 0, string maba = "", string maba_bh2 = "")
         {
             CPhiBenhNhan c = new CPhiBenhNhan();
             Hashtable bn = c.RefeshBN("BN1", "KB1", maba, vfrm);
             c.InitCPhiBenhNhan("BN1", "KB1", maba, Convert.ToDecimal(bn["ptthu"]), (string)bn["macc"], Convert.ToDecimal(bn["tienthu_ktc"]),
                 Convert.ToDecimal(bn["vanchuyen"]), Convert.ToDecimal(bn["tienthu"]), vfrm, Thang, Nam, Today, 1, (string)bn["tuyen"] == "Trái tuyến" ? 1 : 0,
                 "MAY1", loai, E.CPhiBenhNhan.LoaiBN.BinhThuong, "VN", "", "", "", "", "thungan",
-                0, "", 0, 0, 0, 0, "", Today, "", "", 0, 0, false, 0, false, 0, 0);
+                0, "", 0, 0, 0, 0, maba_bh2, Today, "", "", 0, 0, false, 0, false, 0, 0);
             c.SetHtThamSo();
             c.SetNgaySYS();
             return c;
@@ -158,9 +158,24 @@ namespace HosFees.Tests
             Assert.Equal(10000m, c.CphiKTC(30000, 20, 20000, "A", 0)["bntraktcao"]);
             Assert.Equal(0m, c.CphiKTC(30000, 20, 20000, "QN", 0)["bntraktcao"]);
             c.TachCPhi(e.CanLamSangV2.dtCLS);
+            c.TachCPhi(e.CanLamSangV2.dtCLS); // a refresh splits the same table again
             DataRow c1 = e.CanLamSangV2.dtCLS.Select("macls = 'C1'")[0];
             Assert.Equal(20000L, c1["bhyttraktcao"]);
             Assert.Equal(20000L, c1["bntraktcao"]);
+
+            // With a second card (C1 stays on the first), a recalculation counts the high-tech share once.
+            c = Open("pt", maba_bh2: "NT2");
+            e = Compute(c);
+            c.CalFees(-1, 0);
+            Assert.Equal(10000m, e.Bntraktcao_BH1);
+            Assert.Equal(e.Benhnhantra + 10000m, e.ChungTuV2.ThucThuBH);
+
+            // Out of route (tuyen 1) with C2 insured (50000) at a 40% out-of-route rate: the insurer keeps its high-tech 20000.
+            Db.Exec("UPDATE current.psdangky SET tuyen = 1; UPDATE current.chidinhcls SET bhyt = 1, giabh = 50000, pttraituyen = 40 WHERE macls = 'C2'");
+            e = Compute(Open("pt"));
+            Assert.Equal(58000m, e.Bhyttra);
+            Assert.Equal(e.Tongcp, e.Bntra + e.Bhyttra);
+            Db.Exec("UPDATE current.psdangky SET tuyen = 0; UPDATE current.chidinhcls SET bhyt = 0, giabh = 0, pttraituyen = 0 WHERE macls = 'C2'");
 
             // 5% of 12330 + 10000: the insurer's share is rounded (21213.5 -> 21214, patient 1116);
             // with tienbntra_lamtron the patient's own shares are summed then rounded (1116.5 -> 1117).
@@ -189,6 +204,10 @@ namespace HosFees.Tests
             Assert.Equal(2, e.ThuocV2.dtStent2.Rows.Count);
             DataRow stent = c.KetToanStent2().Rows.Cast<DataRow>().Single();
             Assert.Equal(new[] { 2m, 32000000m }, new[] { stent["soluong"], stent["giabhyt"] }.Select(Convert.ToDecimal));
+            // Priced from the stay's own line (quantity 2, each 2 x 32,000,000): every share counts both units.
+            E.Stent2 s = new E.Stent2();
+            s.PgCalStent2ForNoitru("BN1", "NT1");
+            Assert.Equal(new[] { 128000000m, 128000000m }, new[] { s.THANH_TIEN, s.TotalThuocBH });
         }
 
         [Fact]
@@ -212,6 +231,7 @@ namespace HosFees.Tests
             DataTable kt = c.KetToan();
             DataRow xn = kt.Select("kho = 'xn'").Single(), th = kt.Select("kho = 'TH'").Single();
             Assert.Equal(new[] { 60000m, 30000m, 2000m, 10000m }, new[] { xn["psthuphi"], xn["psbhyt"], th["psthuphi"], th["psbhyt"] }.Select(Convert.ToDecimal));
+            Assert.Equal(12000m, Convert.ToDecimal(th["thanhtien"])); // T1 issued for 12000, nothing returned
             Assert.Equal(800000m, c.KetToanStent2().Rows.Cast<DataRow>().Single()["giabhyt"]);
             // With the stent counted in: its 100000 above the insured price goes to the patient's part.
             DataRow thuoc = c.KetToanChenhLechGiaThuoc().Select("kho = 'TH'").Single();
@@ -257,6 +277,19 @@ namespace HosFees.Tests
             Assert.ThrowsAny<Exception>(() => c.LuuThem());
             Assert.Equal(0L, Db.Scalar("SELECT count(*) FROM current.thuchi"));
             Assert.Equal(0L, Db.Scalar("SELECT count(*) FROM current.chidinhcls WHERE soctvp <> ''"));
+        }
+
+        [Fact]
+        public void ReceiptAfterTheVisitsDebtRowWasDeletedOpensALiveOne()
+        {
+            // The visit's only debt row was deleted (xoa 1); the next receipt must land on a live row.
+            Db.Exec("INSERT INTO current.congno (mabn, makb, maba, psno, thu, xoa) VALUES ('BN1','KB1','',999,0,1)");
+            CPhiBenhNhan c = Open("pt");
+            E.CPhiBenhNhan e = Compute(c);
+            c.loadThemCT();
+            Fill(e, E.CPhiBenhNhan.StatusEnum.Them, e.Bntra);
+            c.LuuThem();
+            Assert.Equal(70000m, Db.Scalar("SELECT nock + thu FROM current.congno WHERE mabn = 'BN1' AND makb = 'KB1' AND xoa = 0"));
         }
 
         /// <summary>The voucher fields the screen fills before a save.</summary>
