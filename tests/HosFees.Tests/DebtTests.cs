@@ -110,6 +110,19 @@ namespace HosFees.Tests
         }
 
         [Fact]
+        public void L6_CongNoV2_RowWithoutDeleteFlagIsUpdated()
+        {
+            // A ledger row stored with xoa NULL is read as live, so the update saves on it too.
+            Db.Exec("INSERT INTO current.congno (mabn, makb, maba, psno, tamung, thu) VALUES ('BN1','KB1','',500000,100000,0)");
+            CongNoV2 bl = new CongNoV2();
+            bl.GetcongnoV2(new CongNoV2Info("BN1", "KB1", ""));
+            Assert.True(bl.congnov2.BExist);
+            bl.congnov2.Thu = 50000;
+            Db.InTrans(t => bl.Update(t));
+            Assert.Equal(50000m, Db.Scalar("SELECT thu FROM current.congno"));
+        }
+
+        [Fact]
         public void L6_CongNoV2_InpatientTotalsAreReadByCaseCode()
         {
             Db.Exec(@"INSERT INTO current.thuchi (mabn, makb, loai, thucthu, thucthuct, xoa) VALUES

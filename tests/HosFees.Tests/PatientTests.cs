@@ -43,6 +43,7 @@ namespace HosFees.Tests
             Assert.Equal(200000m, Kho(kt, "01")["psbhyt"]);
             Assert.Equal(30000m, Kho(kt, "xn")["psthuphi"]);
             Assert.Equal(100000m, Kho(kt, "xn")["psbhyt"]);
+            Assert.Equal(200000m, Kho(kt, "01")["thanhtien"]);
             DataTable cl = bl.KetToanChenhLechGiaThuoc("BN1", "KB1", "0", Ngay);
             Assert.Equal(50000m, Kho(cl, "01")["psthuphi"]);
             Assert.Equal(180000m, Kho(cl, "01")["psbhyt"]);
@@ -92,6 +93,7 @@ namespace HosFees.Tests
             Assert.Equal(100000m, ba.GetBANgoaiTru(Ngay, "03", "2026").Rows.Cast<DataRow>().Single()["tamung"]);
             DataTable kt = ba.KetToan("BA2", "0", Ngay);
             Assert.Equal(40000m, Kho(kt, "01")["psthuphi"]);
+            Assert.Equal(40000m, Kho(kt, "01")["thanhtien"]);
             Assert.Equal(60000m, Kho(kt, "xn")["psthuphi"]);
 
             // Settling the drugs stamps the receipt on them; the record's drug list is then read by that receipt.
@@ -141,9 +143,16 @@ namespace HosFees.Tests
             Assert.Equal(10000m, Kho(kt, "01")["trabhyt"]);
             Assert.Equal(30000m, Kho(kt, "xn")["psthuphi"]);
             Assert.Equal(100000m, Kho(kt, "xn")["psbhyt"]);
+            Assert.Equal(90000m, Kho(kt, "01")["thanhtien"]);
             DataTable cl = bl.KetToanChenhLechGiaThuoc("BN1", "BA1", "0", Ngay);
             Assert.Equal(20000m, Kho(cl, "01")["psthuphi"]);
             Assert.Equal(80000m, Kho(cl, "01")["psbhyt"]);
+            Assert.Equal(90000m, Kho(cl, "01")["thanhtien"]);
+            // A second-category insured patient (bhyt 2) also pays the part above the insured price.
+            Db.Exec(@"INSERT INTO current.dmdoituong (madt, tendt, bhyt) VALUES ('B2','Bao hiem 2',2);
+                INSERT INTO current.pshdxn (mabn, makh, mahh, khochan, madt, xoa, noitru, toacon, ngayhd, loaixn, thanhtien, thanhtienbhyt, giabhyt, bhyt)
+                VALUES ('BN2','BA3','T1','K1','B2',0,1,0,'2026-03-02','xbb',100000,80000,8000,1);");
+            Assert.Equal(20000m, Kho(bl.KetToan("BN2", "BA3", "0", Ngay), "01")["psthuphi"]);
             // Before the stay's first line nothing is settled.
             Assert.Empty(bl.KetToan("BN1", "BA1", "0", new DateTime(2026, 3, 1)).Rows);
 

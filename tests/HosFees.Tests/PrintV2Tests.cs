@@ -62,9 +62,14 @@ namespace HosFees.Tests
             Assert.Equal(new[] { "BN4" }, Col(bl.GetDanhSachBN(), "mabn"));
 
             // A debt already collected stays.
+            // Its orders and vouchers keep their collected marks too.
+            Db.Exec(@"INSERT INTO current.chidinhcls (mabn, makb, macls, dathu, ghino) VALUES ('BN4','KB4','C3',1,1);
+                INSERT INTO current.chungtu (mabn, makh, dathu, ghino) VALUES ('BN4','KB4',1,1);");
             bl.IN_BNNoIE.drSelect = ds.Select("mabn = 'BN4'")[0];
             bl.XoaGhiNo();
             Assert.Equal(0m, Db.Scalar("SELECT xoa FROM current.benhnhanno WHERE mabn = 'BN4'"));
+            Assert.Equal("1 1", Db.Scalar("SELECT dathu || ' ' || ghino FROM current.chidinhcls WHERE mabn = 'BN4'"));
+            Assert.Equal("1 1", Db.Scalar("SELECT dathu || ' ' || ghino FROM current.chungtu WHERE mabn = 'BN4'"));
         }
 
         [Fact]

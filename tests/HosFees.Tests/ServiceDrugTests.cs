@@ -237,6 +237,12 @@ namespace HosFees.Tests
             Assert.Equal("T1", Col(t.GetThuocNoiChenhLechGiaThuocCoNgayHD("BN1", "BA1", "", D), "mahh"));
             Assert.Equal("T1", Col(t.GetThuocNoiTemp("BN1", "BA1", "", D), "mahh"));
             Assert.Empty(t.GetThuocNoi("BN1", "BA1", "", new DateTime(2026, 12, 1)).Rows);
+            // T1 stocked in a second pharmacy store too: each line is still listed, and summed, once.
+            Db.Exec("INSERT INTO current.dmkhocp (khocp, khoaduoc, khocpc, loai) VALUES ('K3',1,'K3',1); INSERT INTO current.dmkho VALUES ('T1','K3',1);");
+            Assert.Equal("T1,T2", Col(t.GetThuocThuPhi1Lan("BN1", "KB1", "", 0, 0, D, "12", "2026"), "mahh"));
+            Assert.Equal("T1", Col(t.GetThuocBanLe("KB1", "", D, "12", "2026"), "mahh"));
+            Assert.Equal("3000", Col(t.GetThuocNoiTemp("BN1", "BA1", "", D), "thanhtien"));
+            Assert.Equal("3000", Col(t.GetThuocNoiCoNgayHD("BN1", "BA1", "", D), "thanhtien"));
             // Fee-paying (bhyt 0) lines of a voucher: pharmacy, ward cabinet, store 14.
             Db.Exec(@"UPDATE current.pshdxn SET madt = 'TP', soctvp = 'CT1' WHERE sohd = 'H1';
                       INSERT INTO current.dmkhocp (khocp, khoaduoc, khocpc, loai) VALUES ('14',2,'14',1);
@@ -273,6 +279,13 @@ namespace HosFees.Tests
             Assert.Equal("H1:,H2:CT7,H3:,H4:", vp()); clear();
             InTrans(tr => t.UpdateThuocBanLe("'T1'", 1, tr));
             Assert.Equal("H1:,H2:CT7,H3:,H4:", vp()); clear();
+            // A retail sale recorded with its time of day is stamped as well.
+            Db.Exec("UPDATE current.pshdxn SET ngayhd = '2026-12-03 10:00' WHERE sohd = 'H2'");
+            t.UpdateThuocBanLe("'T1'", 0);
+            Assert.Equal("H1:,H2:CT7,H3:,H4:", vp()); clear();
+            InTrans(tr => t.UpdateThuocBanLe("'T1'", 0, tr));
+            Assert.Equal("H1:,H2:CT7,H3:,H4:", vp()); clear();
+            Db.Exec("UPDATE current.pshdxn SET ngayhd = '2026-12-03' WHERE sohd = 'H2'");
             t.UpdateThuocToaXuatVien("'T1','T2'", 0);
             Assert.Equal("H1:,H2:,H3:,H4:CT7", vp());
             t.DeleteThuocToaXuatVien("CT7", 0);
@@ -292,6 +305,11 @@ namespace HosFees.Tests
             Assert.Equal("H1:,H2:,H3:CT7,H4:", vp());
             InTrans(tr => t.DeleteThuocNoi("CT7", D, tr));
             Assert.Equal("H1:,H2:,H3:,H4:", vp());
+            // A 'TMO' line of the record, which the inpatient reads leave out, is not marked paid.
+            Db.Exec(@"INSERT INTO current.pshdxn (sohd, makh, mabn, loaixn, ngayhd, thangkt, namkt, noitru, khochan, mahh, madt, soluong, giaban, thanhtien, bhyt, toacon, xoa, soctvp, kyhieu, loaitoa)
+                VALUES ('H5','BA1','BN1','xbb','2026-12-02','12','2026',1,'K1','T1','BH',3,1000,3000,1,0,0,'','TMO',0)");
+            t.UpdateThuocNoi("'T1110'", D);
+            Assert.Equal("H1:,H2:,H3:CT7,H4:,H5:", vp());
         }
 
         [Fact]

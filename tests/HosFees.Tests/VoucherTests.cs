@@ -46,6 +46,13 @@ namespace HosFees.Tests
             bl.Delete();
             Assert.Empty(bl.GetQuyenBL("CD", "02").Rows);
             Assert.Single(bl.GetDmQuyenBL(false).Rows);
+
+            // A book saved before its last number is filled in is refused; once filled in, it saves.
+            bl.dmquyenbl = new HosFees.DataAccess.Entities.Dmquyenbl { Kyhieu = "EF", Quyen = "03", Tuso = "0000001" };
+            Assert.ThrowsAny<Exception>(() => bl.Insert());
+            bl.dmquyenbl.Denso = "0000010";
+            bl.Insert();
+            Assert.Equal("0000010", bl.GetQuyenBL("EF", "03").Rows[0]["denso"]);
         }
 
         [Fact]
