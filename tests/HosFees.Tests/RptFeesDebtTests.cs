@@ -49,6 +49,11 @@ namespace HosFees.Tests
 
             DataTable cn = CongNo(ad, rpt, CongNoBN.v_Form.NoiTru);
             Assert.Equal(400000m, RptFeesSeed.Row(cn, "BN2")["condu"]);
+
+            // Two equal advance transfers of 100000 from BN2's visit K2 to the stay BA1 (stamped by the report) both count.
+            Db.Exec("INSERT INTO current.congno (mabn, makb, xoa, nock, thangkt, namkt) VALUES ('BN2','K2',1,100000,'03','2026'), ('BN2','K2',1,100000,'03','2026')");
+            DataTable moved = ad.BKCongNoTUBNTHV2(rpt).Tables["rptcongno"];
+            Assert.Equal(new[] { 300000m, 200000m }, new[] { "BA1", "K2" }.Select(id => (decimal)moved.Select("soid = '" + id + "'").Single()["tamungtrongthang"]));
         }
 
         [Fact]
@@ -71,6 +76,28 @@ namespace HosFees.Tests
         }
 
         [Fact]
+        public void StentLinesOfAStayAddTheirShareOnceAndAloneGiveNoRow()
+        {
+            // Two insured stent-2 lines on BN2's stay BA1, 1,000,000 each (route 0: the patient pays the half above the insured base).
+            Db.Exec(@"TRUNCATE current.dmthuoc, current.dmkhocp, current.dmloaikhoql;
+                INSERT INTO current.dmdoituong (madt, tendt, bhyt) VALUES ('BH','Bao hiem',1);
+                INSERT INTO current.dmloaikhoql VALUES ('Thuoc','TH');
+                INSERT INTO current.dmkhocp (khocp, khocpc, khoaduoc, loai) VALUES ('KHO1','KHO1',1,1);
+                INSERT INTO current.dmthuoc (mahh, tenhh, dvt, kho, stent, t_trantt) VALUES ('S1','Stent','cai','TH',2,1000000);
+                INSERT INTO current.pshdxn (sohd, mabn, makh, mahh, madt, noitru, xoa, loaixn, bhyt, toacon, khochan, ngayhd, thangkt, namkt,
+                    soluong, giaban, giabhyt, thanhtien, thanhtienbhyt, kyhieu, loaitoa)
+                  VALUES ('HS1','BN2','BA1','S1','BH',1,0,'xbb',1,0,'KHO1','2026-03-06','03','2026',1,1000000,1000000,1000000,1000000,'',0),
+                         ('HS2','BN2','BA1','S1','BH',1,0,'xbb',1,0,'KHO1','2026-03-07','03','2026',1,1000000,1000000,1000000,1000000,'',0);");
+            RptFeesAd ad = RptFeesSeed.Adapter(out HosFees.DataAccessV2.RptFees rpt);
+            // Service 400000 plus the stay's stent share 2 x 1,000,000, counted once for the stay.
+            Assert.Equal(2400000m, CongNo(ad, rpt, CongNoBN.v_Form.NoiTru).Rows.Cast<DataRow>().Single()["bntra"]);
+
+            // With only the stent lines left in the period, the report runs and has no row.
+            Db.Exec("DELETE FROM current.chidinhcls WHERE maba = 'BA1'");
+            Assert.Empty(CongNo(ad, rpt, CongNoBN.v_Form.NoiTru).Rows);
+        }
+
+        [Fact]
         public void SmallBalanceCountsAsSettledAndAnEmptyPeriodGivesNoRows()
         {
             Db.Exec("UPDATE current.congno SET thu = 109800 WHERE mabn = 'BN1'");
@@ -81,6 +108,9 @@ namespace HosFees.Tests
             ad = RptFeesSeed.Adapter(out rpt, 5);
             Assert.Empty(CongNo(ad, rpt, CongNoBN.v_Form.NgoaiTru).Rows);
             Assert.Empty(ad.BKBenhNhanNo(rpt).Rows);
+            // February, before any advance or receipt.
+            ad = RptFeesSeed.Adapter(out rpt, 2);
+            Assert.Empty(ad.BKCongNoTUBNTHV2(rpt).Tables["rptcongno"].Rows);
         }
 
         [Fact]

@@ -147,6 +147,11 @@ namespace HosFees.Tests
 
             Assert.True(ad.CheckBLaiSoBL("AA", "Q1", "0000060"));
             Assert.True(ad.CheckBLaiSoBLDaDung("AA", "Q1", "0000003"));
+
+            // Without free and debt collections: a settled debt recorded without a visit code does not empty the listing.
+            Exec("TRUNCATE current.benhnhanno; INSERT INTO current.benhnhanno (mabn, makb, soctvp, xoa, dathu, ngayct) VALUES ('BN5', NULL, 'CT7', 0, 1, '2026-03-10')");
+            rpt.BienLai.LoadLoaiThu = BienLai.v_LoadLoaiThu.KhongCoThuTuDoThuNo;
+            Assert.Equal(new[] { "0000001", "0000003", "0000004" }, Col(ad.BangKeBL(rpt).Tables["thuchi"], "sobl"));
         }
 
         [Fact]

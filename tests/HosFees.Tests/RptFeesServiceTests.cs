@@ -147,6 +147,8 @@ namespace HosFees.Tests
             // Price-difference reports cover service lines (dichvu 1): BN1's CT1 line.
             DataRow cl = ad.BKChenhLechCLS(rpt).Rows.Cast<DataRow>().Single();
             Assert.Equal(("C1", 1m, 100000m), ((string)cl["macls"], (decimal)cl["slthuphi"], (decimal)cl["tong"]));
+            // Only the fee-paying category has lines; the empty ones count as 0 in the total quantity.
+            Assert.Equal(1m, cl["sltong"]);
             rpt.TongHopDV.MaCLS = "C1";
             DataRow clbn = ad.BKChenhLechCLSTheoBN(rpt).Rows.Cast<DataRow>().Single();
             Assert.Equal(("K1", 100000m), ((string)clbn["makb"], (decimal)clbn["tongtien"]));
@@ -175,6 +177,16 @@ namespace HosFees.Tests
             Assert.Equal("CT1", ad.GetCPhiBN(rpt).Rows.Cast<DataRow>().Single()["soct"]);
             rpt.BienLai.NhaThuoc = BienLai.v_NhaThuoc.VienPhi;
             Assert.Equal(new[] { "CT2", "CT3" }, ad.GetCPhiBN(rpt).Rows.Cast<DataRow>().Select(r => (string)r["soct"]).OrderBy(s => s));
+
+            // Internal receipts (loaibldv 5): there are none, so a drug line on the ordinary receipt CT1 stays out too.
+            Db.Exec(@"TRUNCATE current.dmthuoc, current.dmkhocp;
+                INSERT INTO current.dmthuoc (mahh, tenhh, dvt) VALUES ('T1','Paracetamol','vien');
+                INSERT INTO current.dmkhocp (khocp, khocpc, khoaduoc, loai) VALUES ('KHO1','KHO1',1,1);
+                INSERT INTO current.pshdxn (mabn, makh, soctvp, mahh, madt, madv, khochan, noitru, xoa, toacon, loaixn, soluong, giaban, thanhtien, ngayhd, thangkt, namkt)
+                  VALUES ('BN1','K1','CT1','T1','TP','K01','KHO1',0,0,0,'xbb',2,10000,20000,'2026-03-10','03','2026')");
+            rpt.BienLai.NhaThuoc = BienLai.v_NhaThuoc.TatCa;
+            rpt.BienLai.LoaiBL = BienLai.v_LoaiBL.PhieuThuNB;
+            Assert.Empty(Db.Col(ad.GetCPhiBN(rpt), "soct"));
         }
     }
 }

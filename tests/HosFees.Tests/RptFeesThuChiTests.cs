@@ -59,6 +59,14 @@ namespace HosFees.Tests
 
             DataRow mat = ad.BKTamUngMatPhieu(rpt).Rows.Cast<DataRow>().Single();
             Assert.Equal(new object[] { "TU5", new DateTime(2026, 3, 15) }, new[] { mat["soct"], mat["ngayxoa"] });
+
+            // A walk-in customer's service receipt (mabn = makb, noitru 2) is an outpatient receipt as well.
+            Exec(@"INSERT INTO current.chungtu (makh, xoa, loaixn, tenkhbl) VALUES ('KL1',0,'xbl','Khach le');
+                   INSERT INTO current.thuchi (sobl, quyen, khct, mabn, makb, soct, loai, xoa, noitru, loaibldv, ptthu, thucthu, thucthuct,
+                       ngayct, thangkt, namkt, taikhoan, tenmay, madt, madv)
+                     VALUES ('0000006','Q1','AA','KL1','KL1','CT9','pt',0,2,0,100,60000,60000,'2026-03-07','03','2026','thungan','MAY1','TP','K01')");
+            rpt.ThuChi.LoaiThuChi = ThuChi.v_LoaiThuChi.PhieuThu;
+            Assert.Equal(60000m, Convert.ToDecimal(Single(ad.BangKeThuChi(rpt).Tables["thuchi"], "KL1")["thucthu"]));
         }
 
         [Fact]
