@@ -90,7 +90,9 @@ namespace HosFees.Tests
             Assert.Equal("N1", Col(rv, "maba"));
             Assert.Equal(70000m, rv.Rows[0]["nock"]);
             Assert.Equal("N4", Col(report.RptCongNoRaVien("03", "2026", 99).Tables["rptcongno"], "maba"));
-            Assert.Equal("N1", Col(report.RptCongNoRaVien("03", "2026", 0, BD, KT).Tables["rptcongno"], "maba"));
+            DataTable rvDated = report.RptCongNoRaVien("03", "2026", 0, BD, KT).Tables["rptcongno"];
+            Assert.Equal("N1", Col(rvDated, "maba"));
+            Assert.Equal(70000m, rvDated.Rows[0]["nock"]);
             Assert.Equal(2, report.RptCongNoRaVien("03", "2026", 1, BD, KT).Tables["rptcongnochitiet"].Rows.Count);
 
             DataRow tv = report.RptTronVien(BD, KT, "03", "2026", 100m).Tables["rpttronvien"].Rows.Cast<DataRow>().Single();
@@ -138,8 +140,17 @@ namespace HosFees.Tests
             DataTable kl = report.RptBangKeBLKhongLayThuoc(BD, KT, "03", "2026").Tables["khonglaythuoc"];
             Assert.Equal(new object[] { "KB2", 4000m }, new[] { kl.Rows[0]["makb"], kl.Rows[0]["tienthuoc"] });
             Assert.Equal("T1", kl.Rows[0].GetChildRows("ChiTiet").Single()["mahh"]);
+            // A range ending on the receipt's own day takes it in.
+            Assert.Equal("KB2", Col(report.RptBangKeBLKhongLayThuoc(BD, new DateTime(2026, 3, 6), "03", "2026").Tables["khonglaythuoc"], "makb"));
             DataRow chi = report.RptBangKeChiTra(BD, KT, "03", "2026").Tables["chitra"].Rows.Cast<DataRow>().Single();
             Assert.Equal(new object[] { "CH5", 30000m }, new[] { chi["soct"], chi["thucthu"] });
+
+            // A second undispensed receipt of the same visit is listed too.
+            Db.Exec(@"INSERT INTO current.thuchi (soct, sobl, quyen, khct, mabn, makb, loai, xoa, noitru, ptthu, thucthu, thucthuct, tongtien, ngayct, thangkt, namkt, taikhoan, madt, madv, lydo)
+                  VALUES ('CT8','0000008','Q1','AA','BN2','KB2','pt',0,0,20,1000,1000,1000,'2026-03-07 09:00','03','2026','tn2','BH','K01','Vien phi');
+                INSERT INTO current.pshdxn (mabn, makh, soctvp, mahh, madt, giaban, theodon, soluong, thanhtien, bhyt, loaixn, xoa, noitru, toacon, khochan, madv, maphong, ngayhd, thangkt, namkt)
+                  VALUES ('BN2','KB2','CT8','T1','BH',1000,1,0,1000,1,'xbl',0,0,0,'NT','K01','P03','2026-03-07','03','2026');");
+            Assert.Equal(new[] { "0000002", "0000008" }, Db.Col(report.RptBangKeBLKhongLayThuoc(BD, KT, "03", "2026").Tables["khonglaythuoc"], "sobl").OrderBy(s => s));
         }
 
         [Fact]

@@ -41,6 +41,20 @@ namespace HosFees.Tests
 
             DataTable loi = report.RptLoiNhuanCLS(BD, KT, "03", "2026").Tables["rpttonghop"];
             Assert.Equal("300000|300000.00||10000.00,40000|40000.00|8000.00|12000.00", Lines(loi, "dongia", "thuphi", "bhyt", "vontong"));
+
+            // A type code contained in one met before it ('T' after 'PT') keeps its own row in the per-room and per-receipt forms.
+            Db.Exec(@"INSERT INTO current.dmloaicls (maloai, tenloai, kho) VALUES ('T','Thu thuat','PT');
+                INSERT INTO current.dmcls (macls, tencls, maloai, kho, macha, bhyt) VALUES ('C4','Tiem','T','PT','',0);
+                INSERT INTO current.chidinhcls (mabn, makb, macls, madt, dongia, giabh, soluong, chenhlech, thanhtien, thanhtienmg, bhyt, dichvu, dathu, xoa, noitru, toacon, soctvp, loaixn, madv, maphong, manv, ngaykcb, thangkt, namkt)
+                  VALUES ('BN2','KB2','C4','TP',10000,0,1,0,10000,0,0,0,1,0,0,0,'CT2','pt','K01','P03','NV1','2026-03-06','03','2026'),
+                         ('BN2','KB2','C3','TP',50000,0,1,0,50000,0,0,0,1,0,0,0,'CT2','pt','K01','P03','NV1','2026-03-06','03','2026');");
+            Assert.Equal("01|0,PT|50000,T|10000,XN|0", Lines(report.RptChiPhiCLSTheoPhong(BD, KT, "03", "2026", "", 0, 0, "P03").Tables["rpttonghop"], "maloai", "thuphi"));
+            Assert.Equal("01|0,PT|50000,T|10000,XN|0", Lines(report.RptChiPhiCLSTheoSoBL(BD, KT, "03", "2026", "", 0, "0000002", "Q1", "AA").Tables["rpttonghop"], "maloai", "thuphi"));
+
+            // With the bctonghop setting absent the "0" form is used: the same lines as on the shipped setting.
+            string shipped = Lines(report.RptChiPhiCLS(BD, KT, "03", "2026", "", 0, 0, "", "").Tables["rpttonghop"], "maloai", "thuphi", "bhyt");
+            Db.Exec("DELETE FROM current.system WHERE tents = 'bctonghop'");
+            Assert.Equal(shipped, Lines(report.RptChiPhiCLS(BD, KT, "03", "2026", "", 0, 0, "", "").Tables["rpttonghop"], "maloai", "thuphi", "bhyt"));
         }
 
         [Fact]
@@ -63,8 +77,23 @@ namespace HosFees.Tests
 
             // Walk-in and debt-settling receipts, whole receipt amounts.
             Assert.Equal("0000001|165000,0000005|50000", Lines(report.RptChiPhiCLSChiTietTheoBNThuTuDoThuNoTheoDoiTuong(BD, KT, "03", "2026", "", 0, 0, "", "", "", false, "0").Tables["rpttonghop"], "sobl", "tongtien"));
+            // The range ends on its last day: TD6 of 09/03 is not in a range up to 08/03.
+            Assert.Equal("0000001|165000", Lines(report.RptChiPhiCLSChiTietTheoBNThuTuDoThuNoTheoDoiTuong(BD, new DateTime(2026, 3, 8), "03", "2026", "", 0, 0, "", "", "", false, "0").Tables["rpttonghop"], "sobl", "tongtien"));
             Assert.Empty(report.RptChiPhiCLSChiTietTheoBNThuTuDoThuNoTheoDoiTuong(BD, KT, "03", "2026", "", 0, 0, "", "", "", false, "1").Tables["rpttonghop"].Rows);
             Assert.Equal("2|215000", Lines(report.RptChiPhiCLSThuTuDoThuNo(BD, KT, "03", "2026", "", 0, 0, "").Tables["rpttonghopthutudothuno"], "slthuphi", "thuphi"));
+
+            // A visit paid on two receipts with short numbers: the visit row lists both, and both receipt rows stay.
+            Db.Exec(@"UPDATE current.thuchi SET sobl = '12' WHERE soct = 'CT1';
+                INSERT INTO current.thuchi (soct, sobl, quyen, khct, mabn, makb, loai, xoa, noitru, ptthu, thucthu, thucthuct, tongtien, ngayct, thangkt, namkt, taikhoan, madt, madv, loaibldv)
+                  VALUES ('CT7','13','Q1','AA','BN1','KB1','pt',0,0,100,40000,40000,40000,'2026-03-05 09:00','03','2026','tn1','TP','K01',0);
+                INSERT INTO current.chidinhcls (mabn, makb, macls, madt, dongia, giabh, soluong, chenhlech, thanhtien, thanhtienmg, bhyt, dichvu, dathu, xoa, noitru, toacon, soctvp, loaixn, madv, maphong, manv, ngaykcb, thangkt, namkt)
+                  VALUES ('BN1','KB1','C1','TP',40000,0,1,0,40000,0,0,0,1,0,0,0,'CT7','pt','K01','P01','NV1','2026-03-05','03','2026');");
+            form = report.RptChiPhiCLSChiTietTheoBNFormChiTietTheoBN(BD, KT, "03", "2026", 0);
+            Assert.Equal("12,13", Row(form.Tables["rptchitiet"], "mabn", "BN1")["sobl"]);
+            Assert.Equal("BN1|12,BN1|13", Lines(form.Tables["rptchitietchitiet"], "mabn", "sobl"));
+            DataSet tongHop = report.RptChiPhiCLSChiTietTheoBNFormChiTietTheoBNTestTongHop(BD, KT, "03", "2026", 0, 0);
+            Assert.Equal("12,13", Row(tongHop.Tables["rptchitiet"], "mabn", "BN1")["sobl"]);
+            Assert.Equal("BN1|12,BN1|13", Lines(tongHop.Tables["rptchitietchitiet"], "mabn", "sobl"));
         }
 
         [Fact]
@@ -74,6 +103,14 @@ namespace HosFees.Tests
             Assert.Equal("KB2|Nữ|10000", Lines(report.RptChiTietThuDichVuTheoBN(0, BD, KT, "03", "2026", "C1").Tables["rptthuchenhlechtheobn"], "makb", "gtinh", "tongtien"));
             // Fee-paying: full price; insured: 20% of giabh 30000 plus chenhlech 10000.
             Assert.Equal("KB1|Nam|40000,KB2|Nữ|16000.00", Lines(report.RptChiTietCLSTheoBN(0, BD, KT, "03", "2026", "C1").Tables["rptthuchenhlechtheobn"], "makb", "gtinh", "tongtien"));
+
+            // The same service charged alike on a second receipt of the visit is a second row, not merged into the first.
+            Db.Exec(@"INSERT INTO current.thuchi (soct, sobl, quyen, khct, mabn, makb, loai, xoa, noitru, ptthu, thucthu, thucthuct, tongtien, ngayct, thangkt, namkt, taikhoan, madt, madv)
+                  VALUES ('CT8','0000008','Q1','AA','BN2','KB2','pt',0,0,20,16000,16000,16000,'2026-03-07 09:00','03','2026','tn2','BH','K01');
+                INSERT INTO current.chidinhcls (mabn, makb, macls, madt, dongia, giabh, soluong, chenhlech, thanhtien, thanhtienmg, bhyt, dichvu, dathu, xoa, noitru, toacon, soctvp, loaixn, madv, maphong, ngaykcb, thangkt, namkt)
+                  VALUES ('BN2','KB2','C1','BH',40000,30000,1,10000,40000,0,1,1,1,0,0,0,'CT8','pt','K01','P03','2026-03-07','03','2026');");
+            Assert.Equal("KB2|10000,KB2|10000", Lines(report.RptChiTietThuDichVuTheoBN(0, BD, KT, "03", "2026", "C1").Tables["rptthuchenhlechtheobn"], "makb", "tongtien"));
+            Assert.Equal("KB1|40000,KB2|16000.00,KB2|16000.00", Lines(report.RptChiTietCLSTheoBN(0, BD, KT, "03", "2026", "C1").Tables["rptthuchenhlechtheobn"], "makb", "tongtien"));
         }
 
         [Fact]

@@ -131,6 +131,8 @@ namespace HosFees.Tests
             Assert.Equal("Khach le", ngoai.Select("soct = 'BL1'")[0]["hoten"]);
             Assert.Equal("BL1,CT1,CT2", Col(report.RptBangKeThuChi("2026", "03", BD, KT, 0, "", "").Tables[0], "soct"));
             Assert.Equal("TU3", Col(report.RptBangKeThuChi("2026", "03", BD, KT, 2, "", "'tu'").Tables[0], "soct"));
+            // Any other type list keeps the retail sales out as well.
+            Assert.Equal("TT3", Col(report.RptBangKeThuChi("2026", "03", BD, KT, 2, "", "'ttu'").Tables[0], "soct"));
             // A type list with an unclosed quote is refused.
             Assert.Throws<ArgumentException>(() => report.RptThuChi("", 0, "'pt", BD, KT, "03", "2026"));
         }
