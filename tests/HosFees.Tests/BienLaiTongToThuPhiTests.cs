@@ -8,7 +8,7 @@ using static HosFees.Tests.Db;
 
 namespace HosFees.Tests
 {
-    /// <summary>Jobs L16 summary receipts (BienLaiTong) and L17 fee-collection teams (ToThuPhi).</summary>
+    /// <summary>Summary receipts (BienLaiTong) and fee-collection teams (ToThuPhi).</summary>
     public class BienLaiTongToThuPhiTests
     {
         static readonly DateTime Ngay = new DateTime(2026, 3, 5);

@@ -8,7 +8,7 @@ using static HosFees.Tests.CashierTests;
 
 namespace HosFees.Tests
 {
-    /// <summary>Jobs L14 (advances) and L15 (debt collection) of the cashier CPhiBenhNhan.</summary>
+    /// <summary>Advances and debt collection of the cashier CPhiBenhNhan.</summary>
     public class CashierAdvanceDebtTests
     {
         public CashierAdvanceDebtTests() { Seed(); }

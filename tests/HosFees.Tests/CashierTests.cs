@@ -8,7 +8,7 @@ using E = HosFees.DataAccess.Entities;
 
 namespace HosFees.Tests
 {
-    /// <summary>Job L13: the cashier's fee pass through CPhiBenhNhan, on an outpatient of our own.</summary>
+    /// <summary>The cashier's fee pass through CPhiBenhNhan, on an outpatient of our own.</summary>
     public class CashierTests
     {
         internal static readonly DateTime Today = DateTime.Today;

@@ -5,7 +5,7 @@ using Xunit;
 
 namespace HosFees.Tests
 {
-    /// <summary>Job L1: catalogue look-ups through the business-logic classes.</summary>
+    /// <summary>Catalogue look-ups through the business-logic classes.</summary>
     public class CatalogueTests
     {
         public CatalogueTests()

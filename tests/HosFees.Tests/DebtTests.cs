@@ -9,14 +9,14 @@ using Entities = HosFees.DataAccess.Entities;
 
 namespace HosFees.Tests
 {
-    /// <summary>Jobs L6 (debts), L7 (patient debt book) and L8 (payouts), on rows of March 2026.</summary>
+    /// <summary>Debts, the patient debt book and payouts, on rows of March 2026.</summary>
     public class DebtTests
     {
         static readonly DateTime Ngay = new DateTime(2026, 3, 10);
 
         public DebtTests() => Seed();
 
-        /// <summary>Empties the tables of L6-L10 and loads two patients, two categories, a cashier, a drug and a test.</summary>
+        /// <summary>Empties the debt, debt-book, payout and patient tables and loads two patients, two categories, a cashier, a drug and a test.</summary>
         public static void Seed()
         {
             Db.Exec(@"TRUNCATE current.congno, current.thuchi, current.benhnhanno, current.dmbenhnhan, current.dmdoituong,
@@ -44,7 +44,7 @@ namespace HosFees.Tests
         }
 
         [Fact]
-        public void L6_CongNo_AddUpdateAndRead()
+        public void CongNo_AddUpdateAndRead()
         {
             CongNo bl = new CongNo();
             bl.congno = new Entities.CongNo { Mabn = "BN1", Makb = "KB1", Maba = "", Psno = 500000, Thu = 100000, Nock = 400000 };
@@ -67,7 +67,7 @@ namespace HosFees.Tests
         }
 
         [Fact]
-        public void L6_CongNo_DeletedRowIsNeitherReadNorUpdated()
+        public void CongNo_DeletedRowIsNeitherReadNorUpdated()
         {
             Db.Exec("INSERT INTO current.congno (mabn, makb, maba, psno, thu, xoa) VALUES ('BN1','KB1','',500000,0,1)");
             CongNo bl = new CongNo();
@@ -78,7 +78,7 @@ namespace HosFees.Tests
         }
 
         [Fact]
-        public void L6_CongNoV2_InsertComputesNoCKThenUpdates()
+        public void CongNoV2_InsertComputesNoCKThenUpdates()
         {
             CongNoV2 bl = new CongNoV2();
             CongNoV2Info key = new CongNoV2Info("BN1", "KB1", "");
@@ -110,7 +110,7 @@ namespace HosFees.Tests
         }
 
         [Fact]
-        public void L6_CongNoV2_RowWithoutDeleteFlagIsUpdated()
+        public void CongNoV2_RowWithoutDeleteFlagIsUpdated()
         {
             // A ledger row stored with xoa NULL is read as live, so the update saves on it too.
             Db.Exec("INSERT INTO current.congno (mabn, makb, maba, psno, tamung, thu) VALUES ('BN1','KB1','',500000,100000,0)");
@@ -123,7 +123,7 @@ namespace HosFees.Tests
         }
 
         [Fact]
-        public void L6_CongNoV2_InpatientTotalsAreReadByCaseCode()
+        public void CongNoV2_InpatientTotalsAreReadByCaseCode()
         {
             Db.Exec(@"INSERT INTO current.thuchi (mabn, makb, loai, thucthu, thucthuct, xoa) VALUES
                 ('BN1','BA1','ttu',400000,350000,0), ('BN1','BA1','pt',1,1,0), ('BN1','BA1','pc',20000,20000,0)");
@@ -140,7 +140,7 @@ namespace HosFees.Tests
         }
 
         [Fact]
-        public void L7_BenhNhanNo_DebtBook()
+        public void BenhNhanNo_DebtBook()
         {
             // Visit KB1 on the day: an insured drug (200000) and an insured test (100000 + 10000 difference), tuyen 1.
             Db.Exec(@"INSERT INTO current.psdangky (mabn, makb, maba, madt, tuyen, tienthu, mathe, tuoi, dvttuoi, ngaydk, thangkt, namkt, xoa, madv)
@@ -186,7 +186,7 @@ namespace HosFees.Tests
         }
 
         [Fact]
-        public void L7_BenhNhanNo_AbscondedInpatientIsListedWithItsDebt()
+        public void BenhNhanNo_AbscondedInpatientIsListedWithItsDebt()
         {
             // BA1 (insured, tuyen 1) ran away (maxt 08) on the day: 300000 insured drugs less a 50000 return, 20000 advance.
             Db.Exec(@"INSERT INTO current.bnnoitru (maba, mabn, makb, madt, namvien, maxt, ravien, ngayrv, thangrv, namrv, madv, mathe, tuyen, ptthu)
@@ -209,7 +209,7 @@ namespace HosFees.Tests
         }
 
         [Fact]
-        public void L7_BenhNhanNo_ThuNoKeepsLastMonthsOpenDebtsAndSkipsDeletedOnes()
+        public void BenhNhanNo_ThuNoKeepsLastMonthsOpenDebtsAndSkipsDeletedOnes()
         {
             Debt("KA", "2025-12-20 10:00", 0, 0, null);
             Debt("KB", "2025-12-21 10:00", 1, 0, null);
@@ -224,7 +224,7 @@ namespace HosFees.Tests
         }
 
         [Fact]
-        public void L8_ChiTra_Payouts()
+        public void ChiTra_Payouts()
         {
             Db.Exec(@"INSERT INTO current.psdangky (mabn, makb, maba, madt, tuoi, dvttuoi, ngaydk, thangkt, namkt, madv, xoa)
                 VALUES ('BN1','KB1','','TP',40,1,'2026-03-10 08:00','03','2026','K01',0),

@@ -6,7 +6,7 @@ using Xunit;
 
 namespace HosFees.Tests
 {
-    /// <summary>Job L19: Misa.VoucherOutSync through the stand-in of the outside accounting service.</summary>
+    /// <summary>Misa.VoucherOutSync through the stand-in of the outside accounting service.</summary>
     public class MisaTests
     {
         readonly CustomerInvoiceInfo khach;

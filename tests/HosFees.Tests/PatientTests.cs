@@ -7,7 +7,7 @@ using Entities = HosFees.DataAccess.Entities;
 
 namespace HosFees.Tests
 {
-    /// <summary>Jobs L9 (outpatients and outpatient records) and L10 (inpatients), on rows of March 2026.</summary>
+    /// <summary>Outpatients, outpatient records and inpatients, on rows of March 2026.</summary>
     public class PatientTests
     {
         static readonly DateTime Ngay = new DateTime(2026, 3, 10);
@@ -17,7 +17,7 @@ namespace HosFees.Tests
         static DataRow Kho(DataTable t, string kho) => t.Select("kho = '" + kho + "'").Single();
 
         [Fact]
-        public void L9_BNNgoaiTru_ListsSettlementAndPayment()
+        public void BNNgoaiTru_ListsSettlementAndPayment()
         {
             // KB1: an insured visit on the day with an insured drug (200000, 180000 at the insured price),
             // a self-paid drug (30000) and an insured test (2 x 50000, 15000 difference each).
@@ -59,7 +59,7 @@ namespace HosFees.Tests
         }
 
         [Fact]
-        public void L9_BNNgoaiTru_RetailBuyersAnd48HourWindow()
+        public void BNNgoaiTru_RetailBuyersAnd48HourWindow()
         {
             // KB0 was seen two days before (tinhtrang 0); KB1 on the day; a retail sale BL1 on the day.
             Db.Exec(@"INSERT INTO current.psdangky (mabn, makb, madt, xoa) VALUES ('BN1','KB1','BH',0), ('BN2','KB0','TP',0);
@@ -78,7 +78,7 @@ namespace HosFees.Tests
         static string[] Makb(DataTable t) => t.Rows.Cast<DataRow>().Select(r => (string)r["makb"]).OrderBy(s => s).ToArray();
 
         [Fact]
-        public void L9_BANgoaiTru_RecordSettlesItsDrugsAndTests()
+        public void BANgoaiTru_RecordSettlesItsDrugsAndTests()
         {
             // Outpatient record BA2 (namvien 0): a self-paid drug of 40000 and a test of 60000 on receipt PT9 (HD9 for the service part).
             Db.Exec(@"INSERT INTO current.bnnoitru (maba, mabn, makb, madt, namvien, ravien, madv, mathe, tuyen, ngayvv)
@@ -121,7 +121,7 @@ namespace HosFees.Tests
         }
 
         [Fact]
-        public void L10_BNNoiTru_ListAndSettlement()
+        public void BNNoiTru_ListAndSettlement()
         {
             // Inpatient BA1 (insured): drug 100000 (80000 at the insured price), an insured return of 10000,
             // an insured child-prescription line (left out) and an insured test of 2 x 50000 with 15000 difference.
@@ -162,7 +162,7 @@ namespace HosFees.Tests
         }
 
         [Fact]
-        public void L10_BNNoiTru_DischargedLastMonthOnlyOnRequest()
+        public void BNNoiTru_DischargedLastMonthOnlyOnRequest()
         {
             Db.Exec(@"INSERT INTO current.bnnoitru (maba, mabn, madt, namvien, ravien, ngayrv, thangrv, namrv) VALUES
                 ('BA1','BN1','BH',1,1,'2026-02-20','02','2026'), ('BA2','BN2','TP',1,1,'2026-03-05','03','2026');

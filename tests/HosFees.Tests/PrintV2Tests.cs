@@ -9,7 +9,7 @@ using static HosFees.Tests.Db;
 
 namespace HosFees.Tests
 {
-    /// <summary>Jobs V2 (patients in debt), V3 (receipt print file as a large object), V4 (free-order lists).</summary>
+    /// <summary>Patients in debt, the receipt print file as a large object, free-order lists.</summary>
     public class PrintV2Tests
     {
         public PrintV2Tests()

@@ -6,7 +6,7 @@ using Xunit;
 
 namespace HosFees.Tests
 {
-    /// <summary>Job V1: receipt books through HosFees.BusinessLogicV2.DMQuyenBL.</summary>
+    /// <summary>Receipt books through HosFees.BusinessLogicV2.DMQuyenBL.</summary>
     public class ReceiptBookV2Tests
     {
         public ReceiptBookV2Tests()

@@ -6,7 +6,7 @@ using Xunit;
 
 namespace HosFees.Tests
 {
-    /// <summary>Jobs L18c (debts, discharged and absconded patients) and L18d (receipt books and listings) of Report.</summary>
+    /// <summary>Debts, discharged and absconded patients, receipt books and listings of Report.</summary>
     public class ReportDebtReceiptTests
     {
         internal static readonly DateTime BD = new DateTime(2026, 3, 1), KT = new DateTime(2026, 3, 31);

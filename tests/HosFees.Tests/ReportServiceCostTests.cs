@@ -7,7 +7,7 @@ using static HosFees.Tests.ReportDebtReceiptTests;
 
 namespace HosFees.Tests
 {
-    /// <summary>Jobs L18e (clinical-service cost reports), L18f (report filters) and L18g (deleted-voucher journal) of Report,
+    /// <summary>Clinical-service cost reports, report filters and the deleted-voucher journal of Report,
     /// over the March rows of ReportDebtReceiptTests.Rows().</summary>
     public class ReportServiceCostTests
     {

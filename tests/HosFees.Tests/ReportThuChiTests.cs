@@ -6,7 +6,7 @@ using Xunit;
 
 namespace HosFees.Tests
 {
-    /// <summary>Job L18a: income/expense and advance reports of Report, over the March 2026 rows of Rows().</summary>
+    /// <summary>Income/expense and advance reports of Report, over the March 2026 rows of Rows().</summary>
     public class ReportThuChiTests
     {
         internal static readonly DateTime BD = new DateTime(2026, 3, 1), KT = new DateTime(2026, 3, 31);

@@ -6,7 +6,7 @@ using static HosFees.Tests.ReportThuChiTests;
 
 namespace HosFees.Tests
 {
-    /// <summary>Job L18b: outpatient and inpatient summaries and details of Report, over the rows of ReportThuChiTests.Rows().</summary>
+    /// <summary>Outpatient and inpatient summaries and details of Report, over the rows of ReportThuChiTests.Rows().</summary>
     public class ReportTreatmentTests
     {
         readonly Report report = new Report();

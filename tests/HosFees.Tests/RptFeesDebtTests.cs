@@ -6,7 +6,7 @@ using RptFeesAd = HosFees.DataAccessV2.AdaptersV2.RptFees;
 
 namespace HosFees.Tests
 {
-    /// <summary>Job V6f: debt reports, on the rows of RptFeesSeed.</summary>
+    /// <summary>Debt reports, on the rows of RptFeesSeed.</summary>
     public class RptFeesDebtTests
     {
         public RptFeesDebtTests() { RptFeesSeed.Load(); }

@@ -12,7 +12,7 @@ using LoaiBC = OTH.Entity.Enum.Hos.v_LoaiBC;
 namespace HosFees.Tests
 {
     /// <summary>
-    /// Jobs V6a (receipt listings and books) and V6c (drug cost by margin), run behind the licence check
+    /// Receipt listings and books and drug cost by margin, run behind the licence check
     /// through the data-access RptFees exactly as HosFees.BusinessLogicV2.RptFees calls it.
     /// </summary>
     public class RptFeesReceiptTests
@@ -99,7 +99,7 @@ namespace HosFees.Tests
         }
 
         [Fact]
-        public void V6a_ReceiptListingsAndBooks()
+        public void ReceiptListingsAndBooks()
         {
             var (ad, rpt) = Report(Month("03"));
 
@@ -155,7 +155,7 @@ namespace HosFees.Tests
         }
 
         [Fact]
-        public void V6c_DrugCostByMargin()
+        public void DrugCostByMargin()
         {
             var (ad, rpt) = Report();
             // Receipt 1: full price 30000; receipt 3 (insured, 20%): 10000 * 20% + 2000 above the insured price.

@@ -7,7 +7,7 @@ using RptFeesAd = HosFees.DataAccessV2.AdaptersV2.RptFees;
 
 namespace HosFees.Tests
 {
-    /// <summary>Rows shared by the V6d/e/f report tests: March 2026, one outpatient (BN1, visit K1),
+    /// <summary>Rows shared by the waiver, patient-cost and debt report tests: March 2026, one outpatient (BN1, visit K1),
     /// one inpatient (BN2, stay BA1) and one outpatient record (BN3, N1).</summary>
     static class RptFeesSeed
     {
@@ -75,7 +75,7 @@ namespace HosFees.Tests
         public static DataRow Row(DataTable t, string mabn) => t.Rows.Cast<DataRow>().Single(r => (string)r["mabn"] == mabn);
     }
 
-    /// <summary>Jobs V6d (waived and uncollected) and V6e (patient costs and service summaries).</summary>
+    /// <summary>Waived and uncollected; patient costs and service summaries.</summary>
     public class RptFeesServiceTests
     {
         public RptFeesServiceTests() { RptFeesSeed.Load(); }

@@ -8,7 +8,7 @@ using RptFeesAd = HosFees.DataAccessV2.AdaptersV2.RptFees;
 namespace HosFees.Tests
 {
     /// <summary>
-    /// Jobs V6g (journal, locks, periods), V6h (system parameters, receipt configuration) and V6i (reports store),
+    /// Journal, locks and periods, system parameters and receipt configuration, and the reports store,
     /// run behind the licence check through the adapter, as HosFees.BusinessLogicV2.RptFees calls it.
     /// </summary>
     public class RptFeesSystemTests
@@ -53,7 +53,7 @@ namespace HosFees.Tests
         }
 
         [Fact]
-        public void V6g_JournalLocksAndPeriods()
+        public void JournalLocksAndPeriods()
         {
             DataTable nk = ad.NhatKyChung(rpt);
             Assert.Equal("sua chung tu", nk.Rows.Cast<DataRow>().Single()["noidung"]);
@@ -82,7 +82,7 @@ namespace HosFees.Tests
         }
 
         [Fact]
-        public void V6g_SeveralMonthsAndFiltersOfTheJournals()
+        public void SeveralMonthsAndFiltersOfTheJournals()
         {
             RptCondition c = rpt.rptCondition;
             c.LoaiBC = RptCondition.v_LoaiBC.Qui4;
@@ -99,7 +99,7 @@ namespace HosFees.Tests
         }
 
         [Fact]
-        public void V6g_LockedMonthReportedReceiptAndPeriodsWithoutBounds()
+        public void LockedMonthReportedReceiptAndPeriodsWithoutBounds()
         {
             Assert.True(ad.CheckLockNgayLV("2026", "12", new DateTime(2026, 12, 1)));
             Assert.False(ad.CheckLockNgayLV("2026", "11", new DateTime(2026, 11, 7)));
@@ -113,7 +113,7 @@ namespace HosFees.Tests
         }
 
         [Fact]
-        public void V6h_SystemParametersAndReceiptConfiguration()
+        public void SystemParametersAndReceiptConfiguration()
         {
             Db.Exec(@"INSERT INTO current.dmdoituong (madt, bhyt) VALUES ('DV',0), ('BH',1);
                 INSERT INTO current.dmloaibv VALUES ('H1','Hang 1','80');
@@ -166,7 +166,7 @@ namespace HosFees.Tests
         }
 
         [Fact]
-        public void V6h_LayoutPerMachineAndWhatTheSettingsHoldBack()
+        public void LayoutPerMachineAndWhatTheSettingsHoldBack()
         {
             Db.Exec(@"UPDATE current.system SET giatri = '1' WHERE tents = 'inbienlaitheomay';
                 UPDATE current.system SET giatri = '2' WHERE tents = 'hdthudichvu';
@@ -189,7 +189,7 @@ namespace HosFees.Tests
         }
 
         [Fact]
-        public void V6i_ReportsStoreUpgradeRunsTwice()
+        public void ReportsStoreUpgradeRunsTwice()
         {
             // No reports schema, as on a first run: the summary function must work right after the first upgrade.
             // The inpatient receipt CT3 joins its order on maba; the advance CT4 and the order of another receipt (CT9) stay out.

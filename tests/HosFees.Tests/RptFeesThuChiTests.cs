@@ -10,7 +10,7 @@ using static HosFees.Tests.RptFeesReceiptTests;
 namespace HosFees.Tests
 {
     /// <summary>
-    /// Job V6b: income/expense and advance reports, run behind the licence check through the data-access
+    /// Income/expense and advance reports, run behind the licence check through the data-access
     /// RptFees exactly as HosFees.BusinessLogicV2.RptFees calls it (rows: RptFeesReceiptTests.Rows).
     /// </summary>
     public class RptFeesThuChiTests
@@ -23,7 +23,7 @@ namespace HosFees.Tests
         static DataRow Single(DataTable t, string mabn) => t.Rows.Cast<DataRow>().Single(r => r["mabn"].ToString() == mabn);
 
         [Fact]
-        public void V6b_IncomeExpenseAndAdvances()
+        public void IncomeExpenseAndAdvances()
         {
             var (ad, rpt) = Report();
 

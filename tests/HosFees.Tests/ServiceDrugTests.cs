@@ -8,7 +8,7 @@ using static HosFees.Tests.Db;
 
 namespace HosFees.Tests
 {
-    /// <summary>Jobs L5 drug voucher lines, L11 clinical services, L12 drugs.</summary>
+    /// <summary>Drug voucher lines, clinical services and drugs.</summary>
     public class ServiceDrugTests
     {
         static readonly DateTime D = new DateTime(2026, 12, 3);

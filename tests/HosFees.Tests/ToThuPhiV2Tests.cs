@@ -5,7 +5,7 @@ using Xunit;
 
 namespace HosFees.Tests
 {
-    /// <summary>Job V5: fee-collection teams and their reports through HosFees.BusinessLogicV2.ToThuPhi.</summary>
+    /// <summary>Fee-collection teams and their reports through HosFees.BusinessLogicV2.ToThuPhi.</summary>
     public class ToThuPhiV2Tests
     {
         public ToThuPhiV2Tests()

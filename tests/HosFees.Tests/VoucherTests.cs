@@ -6,7 +6,7 @@ using Xunit;
 
 namespace HosFees.Tests
 {
-    /// <summary>Jobs L2 receipt books, L3 voucher numbering, L4 vouchers.</summary>
+    /// <summary>Receipt books, voucher numbering and vouchers.</summary>
     public class VoucherTests
     {
         [Fact]
