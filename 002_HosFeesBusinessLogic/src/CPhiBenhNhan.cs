@@ -620,14 +620,14 @@ namespace HosFees.BusinessLogic
                     // For the listed mabvbh codes, the serial instead follows the highest sobl
                     // already saved for this book and symbol.
                     if ("60152|70072".forceContains(HisSystemObj.mabvbh)) {
-                        var spglitem = Postgres.GetString("SELECT MAX(sobl) FROM current.thuchi WHERE quyen={0} AND khct={1}"
+                        var maxSoBL = Postgres.GetString("SELECT MAX(sobl) FROM current.thuchi WHERE quyen={0} AND khct={1}"
                             .toVFormat(
                                 objCPhiBenhNhan.Themsoct.Quyen.toPgVAR(),
                                 objCPhiBenhNhan.Themsoct.KyHieu.toPgVAR()
                             )
                         );
-                        if (spglitem.IsNotEmpty())
-                            objCPhiBenhNhan.Themsoct.SoBL = (spglitem.toDecimal() + 1).ToString().PadLeft(7, '0');
+                        if (maxSoBL.IsNotEmpty())
+                            objCPhiBenhNhan.Themsoct.SoBL = (maxSoBL.toDecimal() + 1).ToString().PadLeft(7, '0');
                     }
                     
 

@@ -24,9 +24,9 @@ namespace HosFees.DataAccess
                 selectStatement = "SELECT * FROM " + tableName;
             }
             NpgsqlCommand selectCommand = new NpgsqlCommand(selectStatement, bsConn);
-            NpgsqlDataAdapter adPgapter = new NpgsqlDataAdapter(selectCommand);
+            NpgsqlDataAdapter adapter = new NpgsqlDataAdapter(selectCommand);
             DataSet ds = new DataSet();
-            adPgapter.Fill(ds, tableName.ToUpper());
+            adapter.Fill(ds, tableName.ToUpper());
             return ds;
         }
 

@@ -642,10 +642,10 @@ namespace HosFees.DataAccessV2.AdaptersV2
             {
                 if (list[i].Name.ToUpper() == pClassName.ToUpper())
                 {
-                    ParameterInfo[] rfPARAs = list[i].GetMethod(pMethodsName).GetParameters();
+                    ParameterInfo[] methodParams = list[i].GetMethod(pMethodsName).GetParameters();
                     var paras = pCMD.CommandText.Replace("::", "_").Replace(";", " ;").Replace(",", " ,").Split(':');
                     Hashtable ht = new Hashtable();
-                    foreach (ParameterInfo info in rfPARAs)
+                    foreach (ParameterInfo info in methodParams)
                     {
                         if (!ht.ContainsKey(info.Name)) ht.Add(info.Name.ToUpper(), info.Position);
                     }

@@ -119,11 +119,11 @@ namespace HosFees.DataAccessV2.AdaptersV2
             sql += " WHERE hd.xoa = 0 ";
             sql += "   AND hd.khochan IN ('" + sKhoChan.Trim().TrimEnd('\'').TrimStart('\'') + "') ";
 
-            var oraOut = Postgres.GetDataTable(sql);
+            var dtThuocBL = Postgres.GetDataTable(sql);
             // Drug lines are grouped by item, name, unit and price, so one drug sold at two prices
             // shows up as two rows.
             var groupsBy =
-                from row in oraOut.AsEnumerable()
+                from row in dtThuocBL.AsEnumerable()
                 group row by new { mahh = row["mahh"], tenhh = row.Field<string>("tenhh")
                     , dvt = row.Field<string>("dvt"), dongia = row.Field<decimal>("dongia")}
                     into grp
@@ -139,7 +139,7 @@ namespace HosFees.DataAccessV2.AdaptersV2
             // Receipt totals are grouped by sobl and thucthu. thanhtien is the sum of the drug
             // lines on each receipt.
             var groupsBL =
-                from row in oraOut.AsEnumerable()
+                from row in dtThuocBL.AsEnumerable()
                 group row by new { 
                     sobl = row.Field<string>("sobl"), thucthu = row.Field<decimal>("thucthu") }
                     into grp
@@ -568,11 +568,11 @@ namespace HosFees.DataAccessV2.AdaptersV2
                     // comma-separated list of 7-digit numbers.
                     for (int i1 = 0; i1 < dtBaoCaoTongHop.Rows.Count; i1++)
                     {
-                        string tso ="";
-                        string mso="";
-                        tso= dtBaoCaoTongHop.Rows[i1]["tuso"]?.ToString() ?? "";
-                        mso = dtBaoCaoTongHop.Rows[i1]["denso"]?.ToString() ?? "";
-                        for (decimal j = Convert.ToDecimal(tso); j <= Convert.ToDecimal(mso); j++)
+                        string tuSo ="";
+                        string denSo="";
+                        tuSo= dtBaoCaoTongHop.Rows[i1]["tuso"]?.ToString() ?? "";
+                        denSo = dtBaoCaoTongHop.Rows[i1]["denso"]?.ToString() ?? "";
+                        for (decimal j = Convert.ToDecimal(tuSo); j <= Convert.ToDecimal(denSo); j++)
                         {
                             DataTable dt1 = new DataTable();
                             dtBaoCaoChiTiet.DefaultView.RowFilter = "sobl = '" + j.ToString().PadLeft(7,'0') + "'";

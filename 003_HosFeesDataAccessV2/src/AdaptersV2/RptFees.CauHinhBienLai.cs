@@ -276,7 +276,7 @@ namespace HosFees.DataAccessV2.AdaptersV2
         /// </summary>
         public bool CheckBLaiSoBL(string pKyHieu, string pQuyen, string pSoBL)
         {
-            bool lstdata = false;
+            bool trongQuyen = false;
             sql = "";
             sql += " SELECT        quyen.quyen ";
             sql += " FROM          current.dmquyenbl AS quyen ";
@@ -295,13 +295,13 @@ namespace HosFees.DataAccessV2.AdaptersV2
             cmd.Parameters.Add(new NpgsqlParameter("sobl", NpgsqlDbType.Numeric)).Value = Ctrl.Number.ToDecimal(pSoBL);
             try
             {
-                if ((cmd.ExecuteScalar()?.ToString() ?? "") != "") lstdata = true;
+                if ((cmd.ExecuteScalar()?.ToString() ?? "") != "") trongQuyen = true;
             }
             catch (Exception ex)
             {
                 throw ex;
             }
-            return lstdata;
+            return trongQuyen;
         }
 
         /// <summary>

@@ -228,13 +228,13 @@ namespace HosFees.DataAccessV2.AdaptersV2
             // The column list is read when this script is built, not when the function runs. If
             // chidinhcls gains columns later, this method has to run again to regenerate the
             // insert list.
-            var fieldchidinhc = (Postgres.GetString("SELECT rtrim(current.sumtext('cd.'||column_name||', '), ', ') FROM information_schema.columns WHERE table_schema||'.'||table_name = 'reports.chidinhclstc' AND column_name NOT IN ('psoid', 'thangtc','namtc') ")); ;
+            var fieldsChidinhcls = (Postgres.GetString("SELECT rtrim(current.sumtext('cd.'||column_name||', '), ', ') FROM information_schema.columns WHERE table_schema||'.'||table_name = 'reports.chidinhclstc' AND column_name NOT IN ('psoid', 'thangtc','namtc') ")); ;
             sql += " ";
 
             // Removing the "cd." prefix turns the select list into the target column list. Both
             // lists come from the same query, so their order matches.
-            sql += "  	EXECUTE 	' INSERT INTO reports.chidinhclstc (psoid, thangtc, namtc, " + fieldchidinhc.Replace("cd.", "") + ")' || ";
-            sql += "  	          	' SELECT cd.oid AS psoid, tc.thangkt AS thangtc, tc.namkt AS namtc, " + fieldchidinhc + " ' || ";
+            sql += "  	EXECUTE 	' INSERT INTO reports.chidinhclstc (psoid, thangtc, namtc, " + fieldsChidinhcls.Replace("cd.", "") + ")' || ";
+            sql += "  	          	' SELECT cd.oid AS psoid, tc.thangkt AS thangtc, tc.namkt AS namtc, " + fieldsChidinhcls + " ' || ";
             sql += "  	          	' FROM current.thuchi AS tc, current.chidinhcls AS cd ' || ";
             sql += "  	          	' WHERE cd.mabn = tc.mabn ' || ";
             // Inpatient visits, with noitru = 1 or a visit code starting with N, join on maba. All
@@ -246,10 +246,10 @@ namespace HosFees.DataAccessV2.AdaptersV2
             sql += "                 ' AND tc.makb = ' || quote_literal(makb) || "; 
             sql += "  	          	' ;'; ";
             sql += " ";
-            var fieldpshdxnj = (Postgres.GetString("SELECT rtrim(current.sumtext('ps.'||column_name||', '), ', ') FROM information_schema.columns WHERE table_schema||'.'||table_name = 'reports.pshdxntc' AND column_name NOT IN ('psoid', 'thangtc','namtc')"));
+            var fieldsPshdxn = (Postgres.GetString("SELECT rtrim(current.sumtext('ps.'||column_name||', '), ', ') FROM information_schema.columns WHERE table_schema||'.'||table_name = 'reports.pshdxntc' AND column_name NOT IN ('psoid', 'thangtc','namtc')"));
             sql += " ";
-            sql += "  	EXECUTE  	' INSERT INTO reports.pshdxntc (psoid, thangtc, namtc, " + fieldpshdxnj.Replace("ps.", "") + ")' || ";
-            sql += "  	         	' SELECT ps.oid as psoid, tc.thangkt AS thangtc, tc.namkt as namtc, " + fieldpshdxnj + " ' || ";
+            sql += "  	EXECUTE  	' INSERT INTO reports.pshdxntc (psoid, thangtc, namtc, " + fieldsPshdxn.Replace("ps.", "") + ")' || ";
+            sql += "  	         	' SELECT ps.oid as psoid, tc.thangkt AS thangtc, tc.namkt as namtc, " + fieldsPshdxn + " ' || ";
             sql += "  	         	' FROM current.thuchi as tc, current.pshdxn as ps ' || ";
             sql += "  	         	' WHERE tc.mabn = ps.mabn AND tc.makb = ps.makh AND tc.noitru = ps.noitru ' || ";
                         sql += "                 ' AND tc.mabn = ' || quote_literal(mabn) || "; 

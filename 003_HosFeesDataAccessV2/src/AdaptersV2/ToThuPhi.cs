@@ -261,29 +261,29 @@ namespace HosFees.DataAccessV2.AdaptersV2
             dt = new DataTable();
             da = new NpgsqlDataAdapter();
 
-            String Q0 = "";
-            Q0 += " SELECT        ttp.ttpsoct, ttp.ttpngaylap, ";
-            Q0 += "               ttp.ttpquydauky, ttp.ttptongthucthu, ttp.ttptongchi, ttp.ttpquycuoiky, ";
-            Q0 += "               ttp.ttptongnop, ttp.ttpmato, ttp.ttpdain, (nv.holot || ' ' || nv.ten) as ttptaikhoanlap, ";
-            Q0 += "               dm.ttpdiengiai, ttp.ttpchitietnop, ttp.ttptongcon, ";
-            Q0 += "               ttp.ttpthangkt AS thangkt, ttp.ttpnamkt AS namkt, ttp.ttpmato AS mato ";
-            Q0 += " FROM      current.pstothuphi AS ttp ";
-            Q0 += " LEFT JOIN current.dmnhanvien AS nv ON ttp.ttptaikhoanlap = nv.taikhoan ";
-            Q0 += " LEFT JOIN current.psdmtothuphi AS dm ON ttp.ttpmato = dm.ttpmato ";
-            Q0 += " WHERE     ttp.ttpxoa = 0 ";
-            Q0 += "   AND     ttp.ttpthangkt = :thangkt ";
-            Q0 += "   AND     ttp.ttpnamkt = :namkt ";
+            String sqlBC = "";
+            sqlBC += " SELECT        ttp.ttpsoct, ttp.ttpngaylap, ";
+            sqlBC += "               ttp.ttpquydauky, ttp.ttptongthucthu, ttp.ttptongchi, ttp.ttpquycuoiky, ";
+            sqlBC += "               ttp.ttptongnop, ttp.ttpmato, ttp.ttpdain, (nv.holot || ' ' || nv.ten) as ttptaikhoanlap, ";
+            sqlBC += "               dm.ttpdiengiai, ttp.ttpchitietnop, ttp.ttptongcon, ";
+            sqlBC += "               ttp.ttpthangkt AS thangkt, ttp.ttpnamkt AS namkt, ttp.ttpmato AS mato ";
+            sqlBC += " FROM      current.pstothuphi AS ttp ";
+            sqlBC += " LEFT JOIN current.dmnhanvien AS nv ON ttp.ttptaikhoanlap = nv.taikhoan ";
+            sqlBC += " LEFT JOIN current.psdmtothuphi AS dm ON ttp.ttpmato = dm.ttpmato ";
+            sqlBC += " WHERE     ttp.ttpxoa = 0 ";
+            sqlBC += "   AND     ttp.ttpthangkt = :thangkt ";
+            sqlBC += "   AND     ttp.ttpnamkt = :namkt ";
             // The day filter is added only for the TheoNgayLV criterion. The ngaylv parameter is
             // still always bound, and it goes unused otherwise.
             if (bcToThuPhi.TieuChiBC == BCToThuPhi.v_TieuChiBC.TheoNgayLV)
             {
                 // ttpngaylap is a timestamp, so it is cast to date to match the whole working day.
-                Q0 += " AND   ttp.ttpngaylap::date = :ngaylv ";
+                sqlBC += " AND   ttp.ttpngaylap::date = :ngaylv ";
             }
-            Q0 += " ORDER BY  ttp.ttpngaylap, ttp.ttpsoct ";
-            Q0 += " ";
+            sqlBC += " ORDER BY  ttp.ttpngaylap, ttp.ttpsoct ";
+            sqlBC += " ";
 
-            cmd = new NpgsqlCommand(Q0, conn);
+            cmd = new NpgsqlCommand(sqlBC, conn);
             cmd.Parameters.Add(new NpgsqlParameter("thangkt", NpgsqlDbType.Varchar)).Value = bcToThuPhi.ThangLV;
             cmd.Parameters.Add(new NpgsqlParameter("namkt", NpgsqlDbType.Varchar)).Value = bcToThuPhi.NamLV;
             cmd.Parameters.Add(new NpgsqlParameter("ngaylv", NpgsqlDbType.Date)).Value = bcToThuPhi.NgayLV;
@@ -312,32 +312,32 @@ namespace HosFees.DataAccessV2.AdaptersV2
             dt = new DataTable();
             da = new NpgsqlDataAdapter();
 
-            String Q0 = "";
+            String sqlBC = "";
             // Advances and refunds (tu, pc) are grouped under one label instead of
             // book-number–series.
-            Q0 += " SELECT        tc.sobl, (CASE WHEN tc.loai IN ('tu', 'pc') THEN 'Tạm ứng & Hoàn ứng' ";
-            Q0 += "                              ELSE (tc.quyen || '-' || tc.khct) END) as quyenbl, ";
-            Q0 += "               tc.soct, tc.ngayct, ";
+            sqlBC += " SELECT        tc.sobl, (CASE WHEN tc.loai IN ('tu', 'pc') THEN 'Tạm ứng & Hoàn ứng' ";
+            sqlBC += "                              ELSE (tc.quyen || '-' || tc.khct) END) as quyenbl, ";
+            sqlBC += "               tc.soct, tc.ngayct, ";
             // Only loai ttu, pt and pttd count as receipts, and only pc and pct count as payments.
             // Any other loai leaves the column NULL. A positive thucthuct takes precedence over
             // thucthu for receipts.
-            Q0 += "               CASE WHEN tc.loai IN ('ttu', 'pt', 'pttd') THEN (CASE WHEN tc.thucthuct > 0 THEN tc.thucthuct ELSE tc.thucthu END) ";
-            Q0 += "                    END as thu, ";
-            Q0 += "               CASE WHEN tc.loai IN ('pc', 'pct') THEN tc.thucthu END as chi, ";
-            Q0 += "               nv.holot || ' ' || nv.ten AS taikhoan, tc.lydo, ";
-            Q0 += "               CASE WHEN (tc.loai = 'pc' OR tc.loai = 'pct') THEN tc.nguoinhan ELSE tc.nguoigiao END as hoten, ";
-            Q0 += "               tc.taikhoan AS taikhoanto, tc.soct||tc.mabn||tc.makb AS arrSoCT ";
-            Q0 += " FROM      current.thuchi tc ";
-            Q0 += " LEFT JOIN current.dmnhanvien nv ON tc.taikhoan = nv.taikhoan ";
-            Q0 += " WHERE         tc.xoa = 0 ";
-            Q0 += "    AND        tc.psmato = :pMaTo ";
+            sqlBC += "               CASE WHEN tc.loai IN ('ttu', 'pt', 'pttd') THEN (CASE WHEN tc.thucthuct > 0 THEN tc.thucthuct ELSE tc.thucthu END) ";
+            sqlBC += "                    END as thu, ";
+            sqlBC += "               CASE WHEN tc.loai IN ('pc', 'pct') THEN tc.thucthu END as chi, ";
+            sqlBC += "               nv.holot || ' ' || nv.ten AS taikhoan, tc.lydo, ";
+            sqlBC += "               CASE WHEN (tc.loai = 'pc' OR tc.loai = 'pct') THEN tc.nguoinhan ELSE tc.nguoigiao END as hoten, ";
+            sqlBC += "               tc.taikhoan AS taikhoanto, tc.soct||tc.mabn||tc.makb AS arrSoCT ";
+            sqlBC += " FROM      current.thuchi tc ";
+            sqlBC += " LEFT JOIN current.dmnhanvien nv ON tc.taikhoan = nv.taikhoan ";
+            sqlBC += " WHERE         tc.xoa = 0 ";
+            sqlBC += "    AND        tc.psmato = :pMaTo ";
             // Unreported rows are selected by psdabaocao '0'. A NULL is compared as empty, so it
             // matches only when pSoct is passed as an empty string.
-            Q0 += "    AND        COALESCE(tc.psdabaocao,'') = :pSoct ";
-            Q0 += " ORDER BY  tc.sobl, quyenbl ";
-            Q0 += " ";
+            sqlBC += "    AND        COALESCE(tc.psdabaocao,'') = :pSoct ";
+            sqlBC += " ORDER BY  tc.sobl, quyenbl ";
+            sqlBC += " ";
 
-            cmd = new NpgsqlCommand(Q0, conn);
+            cmd = new NpgsqlCommand(sqlBC, conn);
             cmd.Parameters.Add(new NpgsqlParameter("pMaTo", NpgsqlDbType.Varchar)).Value = pMaTo;
             // An empty pSoct is sent as 0, so the query lists the team's lines that no report has
             // claimed yet. A non-empty pSoct lists the lines belonging to that report.

@@ -326,7 +326,7 @@ namespace HosFees.DataAccess.Adapters
             this.SetFilterThuoc(cphibenhnhan);
             // The inpatient load only takes goods from stores whose dmkhocp mapping has loai 1 and
             // khoaduoc 2.
-            string strWhere_Khocp_Khaoduoc = " khocp2.khoaduoc IN (2) ";
+            string strWhere_Khocp_Khoaduoc = " khocp2.khoaduoc IN (2) ";
 
             string strSQLCommand = "";
             strSQLCommand += " SELECT    dt.bhyt as dtbhyt, hd.mahh, hh.tenhh, hh.dvt, hd.giavat, hd.giaban, COALESCE(hd.soctvp,'') AS soctvp, COALESCE(hd.soctvphd,'') AS soctvphd, ";
@@ -378,7 +378,7 @@ namespace HosFees.DataAccess.Adapters
             strSQLCommand += "   AND     (coalesce(hd.kyhieu,'')||coalesce(hd.loaitoa,0)) <> 'TVT1' ";
             strSQLCommand += "   AND     hd.xoa = 0 ";
             strSQLCommand += "   AND     hd.khochan IN (SELECT khocp2.khocpc FROM current.dmkhocp khocp2 ";
-            strSQLCommand += "                          WHERE khocp2.loai = 1 and " + strWhere_Khocp_Khaoduoc + ") ";
+            strSQLCommand += "                          WHERE khocp2.loai = 1 and " + strWhere_Khocp_Khoaduoc + ") ";
 
 
             NpgsqlCommand cmd = new NpgsqlCommand(strSQLCommand, conn);

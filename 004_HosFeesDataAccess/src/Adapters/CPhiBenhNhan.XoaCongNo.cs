@@ -19,17 +19,17 @@ namespace HosFees.DataAccess.Adapters
         public void CapNhatTUCongNo(IEntity entity, NpgsqlTransaction trans)
         {
             cphibenhnhan = (HosFees.DataAccess.Entities.CPhiBenhNhan)entity;
-            string strConnectionString = "";
-            strConnectionString += " SELECT    cn.mabn ";
-            strConnectionString += " FROM      current.congno as cn ";
-            strConnectionString += " WHERE     cn.mabn = :mabn ";
+            string sql = "";
+            sql += " SELECT    cn.mabn ";
+            sql += " FROM      current.congno as cn ";
+            sql += " WHERE     cn.mabn = :mabn ";
             // Key columns are compared through COALESCE, so a stored NULL matches the empty string
             // the caller sends for the unused key.
-            strConnectionString += "   AND     COALESCE(cn.makb,'') = :makb ";
-            strConnectionString += "   AND     COALESCE(cn.maba,'') = :maba ";
-            strConnectionString += "   AND     COALESCE(cn.xoa,0) = 0 ";
+            sql += "   AND     COALESCE(cn.makb,'') = :makb ";
+            sql += "   AND     COALESCE(cn.maba,'') = :maba ";
+            sql += "   AND     COALESCE(cn.xoa,0) = 0 ";
 
-            NpgsqlCommand command = new NpgsqlCommand(strConnectionString, conn);
+            NpgsqlCommand command = new NpgsqlCommand(sql, conn);
 
             command.Parameters.Add(new NpgsqlParameter("mabn", NpgsqlTypes.NpgsqlDbType.Varchar)).Value = cphibenhnhan.Mabn;
             // When V_frm is 0, the row is keyed by mabn and makb with maba blank. For any other
@@ -40,42 +40,42 @@ namespace HosFees.DataAccess.Adapters
 
             // A null result means no matching row exists, and it is treated the same as an empty
             // patient code.
-            string vTEm = command.ExecuteScalar()?.ToString() ?? "";
+            string mabnCongNo = command.ExecuteScalar()?.ToString() ?? "";
 
-            if (vTEm == "")
+            if (mabnCongNo == "")
             {
 
-                strConnectionString = "";
+                sql = "";
                 if (cphibenhnhan.TamUng.vForm == Entities.TamUng.TUForm.TamUng)
                 {
-                    strConnectionString += " INSERT INTO current.congno ";
-                    strConnectionString += "       (mabn, makb, maba, nodk, psno, thu, chi, nock, xoa, ngayxoa, ";
-                    strConnectionString += "       thangkt, namkt, miengiam, tamung, thatthu, tungoaitru, ngaymg, ";
-                    strConnectionString += "       ngaytt, taikhoanmg, taikhoantt, tuoi, dvttuoi, ngayvv, ngayrv, madv ) ";
-                    strConnectionString += " VALUES ";
+                    sql += " INSERT INTO current.congno ";
+                    sql += "       (mabn, makb, maba, nodk, psno, thu, chi, nock, xoa, ngayxoa, ";
+                    sql += "       thangkt, namkt, miengiam, tamung, thatthu, tungoaitru, ngaymg, ";
+                    sql += "       ngaytt, taikhoanmg, taikhoantt, tuoi, dvttuoi, ngayvv, ngayrv, madv ) ";
+                    sql += " VALUES ";
                     // A new row opened by an advance starts with tamung equal to the amount and
                     // nock equal to its negative. For example, an advance of 300 gives tamung 300
                     // and nock -300.
-                    strConnectionString += "       (:mabn, :makb, :maba, 0, 0, 0, 0, 0 -(:tamung), 0, null, ";
-                    strConnectionString += "       :thangkt, :namkt, 0, :tamung, 0, 0, null, ";
-                    strConnectionString += "       null, '', '', :tuoi, :dvttuoi, :ngayvv, :ngayrv, :madv ) ";
+                    sql += "       (:mabn, :makb, :maba, 0, 0, 0, 0, 0 -(:tamung), 0, null, ";
+                    sql += "       :thangkt, :namkt, 0, :tamung, 0, 0, null, ";
+                    sql += "       null, '', '', :tuoi, :dvttuoi, :ngayvv, :ngayrv, :madv ) ";
                 }
                 else if (cphibenhnhan.TamUng.vForm == Entities.TamUng.TUForm.HoanUng)
                 {
-                    strConnectionString += " INSERT INTO current.congno ";
-                    strConnectionString += "       (mabn, makb, maba, nodk, psno, thu, chi, nock, xoa, ngayxoa, ";
-                    strConnectionString += "       thangkt, namkt, miengiam, tamung, thatthu, tungoaitru, ngaymg, ";
-                    strConnectionString += "       ngaytt, taikhoanmg, taikhoantt, tuoi, dvttuoi, ngayvv, ngayrv, madv ) ";
-                    strConnectionString += " VALUES ";
+                    sql += " INSERT INTO current.congno ";
+                    sql += "       (mabn, makb, maba, nodk, psno, thu, chi, nock, xoa, ngayxoa, ";
+                    sql += "       thangkt, namkt, miengiam, tamung, thatthu, tungoaitru, ngaymg, ";
+                    sql += "       ngaytt, taikhoanmg, taikhoantt, tuoi, dvttuoi, ngayvv, ngayrv, madv ) ";
+                    sql += " VALUES ";
                     // A new row opened by a refund starts with chi and nock both equal to the
                     // refunded amount.
-                    strConnectionString += "       (:mabn, :makb, :maba, 0, 0, 0, :chi, 0 + (:chi), 0, null, ";
-                    strConnectionString += "       :thangkt, :namkt, 0, 0, 0, 0, null, ";
-                    strConnectionString += "       null, '', '', :tuoi, :dvttuoi, :ngayvv, :ngayrv, :madv ) ";
+                    sql += "       (:mabn, :makb, :maba, 0, 0, 0, :chi, 0 + (:chi), 0, null, ";
+                    sql += "       :thangkt, :namkt, 0, 0, 0, 0, null, ";
+                    sql += "       null, '', '', :tuoi, :dvttuoi, :ngayvv, :ngayrv, :madv ) ";
                 }
-                strConnectionString += " ";
+                sql += " ";
 
-                command = new NpgsqlCommand(strConnectionString, conn);
+                command = new NpgsqlCommand(sql, conn);
                 command.Parameters.Add(new NpgsqlParameter("mabn", NpgsqlTypes.NpgsqlDbType.Varchar)).Value = cphibenhnhan.Mabn;
                 command.Parameters.Add(new NpgsqlParameter("makb", NpgsqlTypes.NpgsqlDbType.Varchar)).Value = cphibenhnhan.V_frm == 0 ? cphibenhnhan.Makb : "";
                 command.Parameters.Add(new NpgsqlParameter("maba", NpgsqlTypes.NpgsqlDbType.Varchar)).Value = cphibenhnhan.V_frm == 0 ? "" : cphibenhnhan.Maba;
@@ -117,9 +117,9 @@ namespace HosFees.DataAccess.Adapters
             }
             else
             {
-                strConnectionString = "";
-                strConnectionString += " UPDATE  current.congno  ";
-                strConnectionString += " SET ";
+                sql = "";
+                sql += " UPDATE  current.congno  ";
+                sql += " SET ";
 
                 // The update adds to the running totals rather than overwriting them, so calling
                 // it twice for one voucher counts that voucher twice.
@@ -127,29 +127,29 @@ namespace HosFees.DataAccess.Adapters
                 {
                     // An advance raises tamung and lowers nock by the same amount, which keeps
                     // nock equal to debt minus money held.
-                    strConnectionString += "         tamung = tamung +(:tamung), ";
-                    strConnectionString += "         nock = nock + (0 - :tamung), ";
+                    sql += "         tamung = tamung +(:tamung), ";
+                    sql += "         nock = nock + (0 - :tamung), ";
                     // The age, date and unit fields are overwritten with the current voucher's
                     // values on every call.
-                    strConnectionString += "         tuoi = :tuoi, dvttuoi = :dvttuoi, ngayvv = :ngayvv, ngayrv = :ngayrv, madv = :madv ";
+                    sql += "         tuoi = :tuoi, dvttuoi = :dvttuoi, ngayvv = :ngayvv, ngayrv = :ngayrv, madv = :madv ";
                 }
                 else if (cphibenhnhan.TamUng.vForm == Entities.TamUng.TUForm.HoanUng)
                 {
                     // A refund raises chi and nock together, the mirror of the insert branch.
-                    strConnectionString += "         chi = chi + (:chi), ";
-                    strConnectionString += "         nock = nock + (0 + :chi), ";
-                    strConnectionString += "         tuoi = :tuoi, dvttuoi = :dvttuoi, ngayvv = :ngayvv, ngayrv = :ngayrv, madv = :madv ";
+                    sql += "         chi = chi + (:chi), ";
+                    sql += "         nock = nock + (0 + :chi), ";
+                    sql += "         tuoi = :tuoi, dvttuoi = :dvttuoi, ngayvv = :ngayvv, ngayrv = :ngayrv, madv = :madv ";
                 }
-                strConnectionString += " WHERE ";
-                strConnectionString += "         coalesce(mabn,'') = :mabn ";
-                strConnectionString += "   AND   coalesce(makb,'') = :makb ";
-                strConnectionString += "   AND   coalesce(maba,'') = :maba ";
+                sql += " WHERE ";
+                sql += "         coalesce(mabn,'') = :mabn ";
+                sql += "   AND   coalesce(makb,'') = :makb ";
+                sql += "   AND   coalesce(maba,'') = :maba ";
                 // Only live rows (xoa 0 or NULL) are touched. If no live row matches, the update changes
                 // nothing and raises no error.
-                strConnectionString += "   AND   coalesce(xoa,0) = 0 ";
-                strConnectionString += " ";
+                sql += "   AND   coalesce(xoa,0) = 0 ";
+                sql += " ";
 
-                command = new NpgsqlCommand(strConnectionString, conn);
+                command = new NpgsqlCommand(sql, conn);
                 command.Parameters.Add(new NpgsqlParameter("mabn", NpgsqlTypes.NpgsqlDbType.Varchar)).Value = cphibenhnhan.Mabn;
                 command.Parameters.Add(new NpgsqlParameter("makb", NpgsqlTypes.NpgsqlDbType.Varchar)).Value = cphibenhnhan.V_frm == 0 ? cphibenhnhan.Makb : "";
                 command.Parameters.Add(new NpgsqlParameter("maba", NpgsqlTypes.NpgsqlDbType.Varchar)).Value = cphibenhnhan.V_frm == 0 ? "" : cphibenhnhan.Maba;
@@ -187,26 +187,26 @@ namespace HosFees.DataAccess.Adapters
         public void XoaCongNo(IEntity entity, NpgsqlTransaction trans)
         {
             cphibenhnhan = (HosFees.DataAccess.Entities.CPhiBenhNhan)entity;
-            string strConnectionString = "";
-            strConnectionString += " UPDATE  current.congno  ";
-            strConnectionString += " SET ";
-            strConnectionString += "         psno = psno - (:psno), ";
-            strConnectionString += "         thu = thu - (:thu), ";
+            string sql = "";
+            sql += " UPDATE  current.congno  ";
+            sql += " SET ";
+            sql += "         psno = psno - (:psno), ";
+            sql += "         thu = thu - (:thu), ";
             // PostgreSQL evaluates every SET expression against the row as it was before the
             // update, so nock repeats the subtractions instead of reading the new psno and thu. It
             // recomputes nock as (psno + chi) - (tamung + thu + miengiam + thatthu). For example,
             // with psno 500, chi 0, tamung 200, thu 100, miengiam 50, thatthu 0, removing psno 100
             // and thu 100 gives psno 400, thu 0 and nock 400 - 250 = 150.
-            strConnectionString += "         nock = ((psno - (:psno)) + chi) - (tamung + (thu - (:thu)) + miengiam + thatthu) ";
-            strConnectionString += " WHERE ";
-            strConnectionString += "         coalesce(mabn,'') = :mabn ";
-            strConnectionString += "   AND   coalesce(makb,'') = :makb ";
-            strConnectionString += "   AND   coalesce(maba,'') = :maba ";
-            strConnectionString += "   AND   coalesce(xoa,0) = 0 ";
+            sql += "         nock = ((psno - (:psno)) + chi) - (tamung + (thu - (:thu)) + miengiam + thatthu) ";
+            sql += " WHERE ";
+            sql += "         coalesce(mabn,'') = :mabn ";
+            sql += "   AND   coalesce(makb,'') = :makb ";
+            sql += "   AND   coalesce(maba,'') = :maba ";
+            sql += "   AND   coalesce(xoa,0) = 0 ";
 
-            strConnectionString += " ";
+            sql += " ";
 
-            NpgsqlCommand command = new NpgsqlCommand(strConnectionString, conn);
+            NpgsqlCommand command = new NpgsqlCommand(sql, conn);
 
             command.Parameters.Add(new NpgsqlParameter("mabn", NpgsqlTypes.NpgsqlDbType.Varchar)).Value = cphibenhnhan.Mabn;
             command.Parameters.Add(new NpgsqlParameter("makb", NpgsqlTypes.NpgsqlDbType.Varchar)).Value = cphibenhnhan.V_frm == 0 ? cphibenhnhan.Makb : "";
@@ -236,31 +236,31 @@ namespace HosFees.DataAccess.Adapters
         public void XoaTUCongNo(IEntity entity, NpgsqlTransaction trans)
         {
             cphibenhnhan = (HosFees.DataAccess.Entities.CPhiBenhNhan)entity;
-            string strConnectionString = "";
-            strConnectionString += " UPDATE  current.congno  ";
-            strConnectionString += " SET ";
+            string sql = "";
+            sql += " UPDATE  current.congno  ";
+            sql += " SET ";
             if (cphibenhnhan.TamUng.vForm == Entities.TamUng.TUForm.TamUng)
             {
-                strConnectionString += "         tamung = tamung - (:tamung), ";
+                sql += "         tamung = tamung - (:tamung), ";
                 // Adding the amount back cancels the earlier nock - tamung.
-                strConnectionString += "         nock = nock + (:tamung) ";
+                sql += "         nock = nock + (:tamung) ";
             }
             else if (cphibenhnhan.TamUng.vForm == Entities.TamUng.TUForm.HoanUng)
             {
-                strConnectionString += "         chi = chi - (:chi), ";
+                sql += "         chi = chi - (:chi), ";
                 // Subtracting the amount cancels the earlier nock + chi.
-                strConnectionString += "         nock = nock - (:chi) ";
+                sql += "         nock = nock - (:chi) ";
             }
 
-            strConnectionString += " WHERE ";
-            strConnectionString += "         coalesce(mabn,'') = :mabn ";
-            strConnectionString += "   AND   coalesce(makb,'') = :makb ";
-            strConnectionString += "   AND   coalesce(maba,'') = :maba ";
-            strConnectionString += "   AND   coalesce(xoa,0) = 0 ";
+            sql += " WHERE ";
+            sql += "         coalesce(mabn,'') = :mabn ";
+            sql += "   AND   coalesce(makb,'') = :makb ";
+            sql += "   AND   coalesce(maba,'') = :maba ";
+            sql += "   AND   coalesce(xoa,0) = 0 ";
 
-            strConnectionString += " ";
+            sql += " ";
 
-            NpgsqlCommand command = new NpgsqlCommand(strConnectionString, conn);
+            NpgsqlCommand command = new NpgsqlCommand(sql, conn);
 
             command.Parameters.Add(new NpgsqlParameter("mabn", NpgsqlTypes.NpgsqlDbType.Varchar)).Value = cphibenhnhan.Mabn;
             command.Parameters.Add(new NpgsqlParameter("makb", NpgsqlTypes.NpgsqlDbType.Varchar)).Value = cphibenhnhan.V_frm == 0 ? cphibenhnhan.Makb : "";
@@ -293,22 +293,22 @@ namespace HosFees.DataAccess.Adapters
         public void XoaCongNoChinh(IEntity entity, NpgsqlTransaction trans)
         {
             cphibenhnhan = (HosFees.DataAccess.Entities.CPhiBenhNhan)entity;
-            string strConnectionString = "";
-            strConnectionString += " UPDATE  current.congno  ";
-            strConnectionString += " SET ";
-            strConnectionString += "         psno = psno - (:psno), ";
-            strConnectionString += "         thu = thu - (:thu), ";
+            string sql = "";
+            sql += " UPDATE  current.congno  ";
+            sql += " SET ";
+            sql += "         psno = psno - (:psno), ";
+            sql += "         thu = thu - (:thu), ";
             // This uses the same old-row arithmetic as XoaCongNo. The only difference is that the
             // amounts come from the "Chinh" fields of the voucher.
-            strConnectionString += "         nock = ((psno - (:psno)) + chi) - (tamung + (thu - (:thu)) + miengiam + thatthu) ";
-            strConnectionString += " WHERE ";
-            strConnectionString += "         coalesce(mabn,'') = :mabn ";
-            strConnectionString += "   AND   coalesce(makb,'') = :makb ";
-            strConnectionString += "   AND   coalesce(maba,'') = :maba ";
-            strConnectionString += "   AND   coalesce(xoa,0) = 0 ";
-            strConnectionString += " ";
+            sql += "         nock = ((psno - (:psno)) + chi) - (tamung + (thu - (:thu)) + miengiam + thatthu) ";
+            sql += " WHERE ";
+            sql += "         coalesce(mabn,'') = :mabn ";
+            sql += "   AND   coalesce(makb,'') = :makb ";
+            sql += "   AND   coalesce(maba,'') = :maba ";
+            sql += "   AND   coalesce(xoa,0) = 0 ";
+            sql += " ";
 
-            NpgsqlCommand command = new NpgsqlCommand(strConnectionString, conn);
+            NpgsqlCommand command = new NpgsqlCommand(sql, conn);
 
             command.Parameters.Add(new NpgsqlParameter("mabn", NpgsqlTypes.NpgsqlDbType.Varchar)).Value = cphibenhnhan.Mabn;
             command.Parameters.Add(new NpgsqlParameter("makb", NpgsqlTypes.NpgsqlDbType.Varchar)).Value = cphibenhnhan.V_frm == 0 ? cphibenhnhan.Makb : "";
@@ -333,28 +333,28 @@ namespace HosFees.DataAccess.Adapters
         public void XoaTUCongNoChinh(IEntity entity, NpgsqlTransaction trans)
         {
             cphibenhnhan = (Entities.CPhiBenhNhan)entity;
-            string strConnectionString = "";
-            strConnectionString += " UPDATE  current.congno  ";
-            strConnectionString += " SET ";
+            string sql = "";
+            sql += " UPDATE  current.congno  ";
+            sql += " SET ";
             if (cphibenhnhan.TamUng.vForm == Entities.TamUng.TUForm.TamUng)
             {
-                strConnectionString += "         tamung = tamung - (:tamung), ";
-                strConnectionString += "         nock = nock + (:tamung) ";
+                sql += "         tamung = tamung - (:tamung), ";
+                sql += "         nock = nock + (:tamung) ";
             }
             else if (cphibenhnhan.TamUng.vForm == Entities.TamUng.TUForm.HoanUng)
             {
-                strConnectionString += "         chi = chi - (:chi), ";
-                strConnectionString += "         nock = nock - (:chi) ";
+                sql += "         chi = chi - (:chi), ";
+                sql += "         nock = nock - (:chi) ";
             }
 
-            strConnectionString += " WHERE ";
-            strConnectionString += "         coalesce(mabn,'') = :mabn ";
-            strConnectionString += "   AND   coalesce(makb,'') = :makb ";
-            strConnectionString += "   AND   coalesce(maba,'') = :maba ";
-            strConnectionString += "   AND   coalesce(xoa,0) = 0 ";
-            strConnectionString += " ";
+            sql += " WHERE ";
+            sql += "         coalesce(mabn,'') = :mabn ";
+            sql += "   AND   coalesce(makb,'') = :makb ";
+            sql += "   AND   coalesce(maba,'') = :maba ";
+            sql += "   AND   coalesce(xoa,0) = 0 ";
+            sql += " ";
 
-            NpgsqlCommand command = new NpgsqlCommand(strConnectionString, conn);
+            NpgsqlCommand command = new NpgsqlCommand(sql, conn);
 
             command.Parameters.Add(new NpgsqlParameter("mabn", NpgsqlTypes.NpgsqlDbType.Varchar)).Value = cphibenhnhan.Mabn;
             command.Parameters.Add(new NpgsqlParameter("makb", NpgsqlTypes.NpgsqlDbType.Varchar)).Value = cphibenhnhan.V_frm == 0 ? cphibenhnhan.Makb : "";
@@ -389,18 +389,18 @@ namespace HosFees.DataAccess.Adapters
         public void CapNhatBNDaThu(IEntity entity, NpgsqlTransaction trans)
         {
             cphibenhnhan = (Entities.CPhiBenhNhan)entity;
-            string strConnectionString = "";
-            strConnectionString += " UPDATE    current.psdangky  ";
-            strConnectionString += " SET ";
-            strConnectionString += "           dathu = :dathu ";
-            strConnectionString += " WHERE ";
-            strConnectionString += "           coalesce(mabn,'') = :mabn ";
-            strConnectionString += "   AND     coalesce(makb,'') = :makb ";
-            strConnectionString += "   AND     thangkt = :thangkt ";
-            strConnectionString += "   AND     namkt = :namkt ";
-            strConnectionString += " ";
+            string sql = "";
+            sql += " UPDATE    current.psdangky  ";
+            sql += " SET ";
+            sql += "           dathu = :dathu ";
+            sql += " WHERE ";
+            sql += "           coalesce(mabn,'') = :mabn ";
+            sql += "   AND     coalesce(makb,'') = :makb ";
+            sql += "   AND     thangkt = :thangkt ";
+            sql += "   AND     namkt = :namkt ";
+            sql += " ";
 
-            NpgsqlCommand command = new NpgsqlCommand(strConnectionString, conn);
+            NpgsqlCommand command = new NpgsqlCommand(sql, conn);
 
             command.Parameters.Add(new NpgsqlParameter("mabn", NpgsqlTypes.NpgsqlDbType.Varchar)).Value = cphibenhnhan.Mabn;
             command.Parameters.Add(new NpgsqlParameter("makb", NpgsqlTypes.NpgsqlDbType.Varchar)).Value = cphibenhnhan.Makb;
@@ -435,18 +435,18 @@ namespace HosFees.DataAccess.Adapters
         public void CapNhatBNNoDaThu(IEntity entity, NpgsqlTransaction trans)
         {
             cphibenhnhan = (Entities.CPhiBenhNhan)entity;
-            string strConnectionString = "";
-            strConnectionString += " UPDATE    current.benhnhanno  ";
-            strConnectionString += " SET ";
-            strConnectionString += "           dathu = :dathu,  ";
-            strConnectionString += "           soctvp = :soctvp, ";
-            strConnectionString += "           ngayct = :ngayct ";
-            strConnectionString += " WHERE ";
-            strConnectionString += "           coalesce(mabn,'') = :mabn ";
-            strConnectionString += "   AND     coalesce(makb,'') = :makb ";
-            strConnectionString += " ";
+            string sql = "";
+            sql += " UPDATE    current.benhnhanno  ";
+            sql += " SET ";
+            sql += "           dathu = :dathu,  ";
+            sql += "           soctvp = :soctvp, ";
+            sql += "           ngayct = :ngayct ";
+            sql += " WHERE ";
+            sql += "           coalesce(mabn,'') = :mabn ";
+            sql += "   AND     coalesce(makb,'') = :makb ";
+            sql += " ";
 
-            NpgsqlCommand command = new NpgsqlCommand(strConnectionString, conn);
+            NpgsqlCommand command = new NpgsqlCommand(sql, conn);
 
             command.Parameters.Add(new NpgsqlParameter("mabn", NpgsqlTypes.NpgsqlDbType.Varchar)).Value = cphibenhnhan.Mabn;
             command.Parameters.Add(new NpgsqlParameter("makb", NpgsqlTypes.NpgsqlDbType.Varchar)).Value = cphibenhnhan.Makb;
@@ -489,13 +489,13 @@ namespace HosFees.DataAccess.Adapters
         public void GhiNhatKy(IEntity entity, NpgsqlTransaction trans)
         {
             cphibenhnhan = (Entities.CPhiBenhNhan)entity;
-            string strConnectionString = "";
-            strConnectionString += " INSERT INTO current.nhatky ";
-            strConnectionString += "           (taikhoan,ngaygio,tenmay,tacvu,module,noidung) ";
-            strConnectionString += " VALUES    ";
-            strConnectionString += "           (:taikhoan,current_timestamp,:tenmay,:tacvu,'4',:noidung) ";
+            string sql = "";
+            sql += " INSERT INTO current.nhatky ";
+            sql += "           (taikhoan,ngaygio,tenmay,tacvu,module,noidung) ";
+            sql += " VALUES    ";
+            sql += "           (:taikhoan,current_timestamp,:tenmay,:tacvu,'4',:noidung) ";
 
-            NpgsqlCommand command = new NpgsqlCommand(strConnectionString, conn);
+            NpgsqlCommand command = new NpgsqlCommand(sql, conn);
 
             command.Parameters.Add(new NpgsqlParameter(":taikhoan", NpgsqlTypes.NpgsqlDbType.Varchar)).Value = cphibenhnhan.TaiKhoanLV;
             command.Parameters.Add(new NpgsqlParameter(":tenmay", NpgsqlTypes.NpgsqlDbType.Varchar)).Value = cphibenhnhan.Tenmay;

@@ -28,10 +28,10 @@ namespace HosFees.DataAccess.Adapters
             // word is "An", which has length 2 in a 13-character string. This expression takes
             // substr(1, 13-2-1=10), which is "Nguyen Van". With no space at all it yields an empty
             // string.
-            var sqlserver_holotbn = "           CASE WHEN strpos(trim(tc1.nguoigiao),' ') = 0 THEN '' ELSE substr(trim(tc1.nguoigiao), 1, length(trim(tc1.nguoigiao))- length(regexp_replace(trim(tc1.nguoigiao), '.*' || ' ','')) - 1) END  ";
+            var sqlHolotBN = "           CASE WHEN strpos(trim(tc1.nguoigiao),' ') = 0 THEN '' ELSE substr(trim(tc1.nguoigiao), 1, length(trim(tc1.nguoigiao))- length(regexp_replace(trim(tc1.nguoigiao), '.*' || ' ','')) - 1) END  ";
             // Companion to the split above. It returns the part after the last space, taken from
             // position 13-2+1=12, so "An" in that example. A single-word name is returned whole.
-            var sqlserver_thutenbn = "         CASE WHEN strpos(trim(tc1.nguoigiao),' ') = 0 THEN trim(tc1.nguoigiao) ELSE substr(trim(tc1.nguoigiao), length(trim(tc1.nguoigiao))- length(regexp_replace(trim(tc1.nguoigiao), '.*' || ' ',''))+1) END  ";
+            var sqlTenBN = "         CASE WHEN strpos(trim(tc1.nguoigiao),' ') = 0 THEN trim(tc1.nguoigiao) ELSE substr(trim(tc1.nguoigiao), length(trim(tc1.nguoigiao))- length(regexp_replace(trim(tc1.nguoigiao), '.*' || ' ',''))+1) END  ";
             dt = new DataTable();
             String s_TimThangKT = "";
             // An empty month means the whole accounting year. A null month is not equal to "", so
@@ -49,7 +49,7 @@ namespace HosFees.DataAccess.Adapters
                 // identical. Age falls back to tc1.tuoi only when there is no holot from
                 // dmbenhnhan. For dvttuoi, 2 appends 'Th', 3 appends 'Ng' and any other value
                 // appends nothing.
-                String sql = "SELECT DISTINCT ct.mabn, CASE WHEN COALESCE(ct.holot,'') = '' THEN (" + sqlserver_holotbn + ") ELSE ct.holot END AS holot, CASE WHEN COALESCE(ct.ten,'') = '' THEN (" + sqlserver_thutenbn + ") ELSE ct.ten END AS ten, ct.madt, ct.tendt, \n                ct.gtinh, ct.diachi, CASE WHEN COALESCE(ct.holot,'') <> '' THEN ct.tuoibn ELSE (tc1.tuoi || ' ' || CASE WHEN tc1.dvttuoi = 2 THEN 'Th' WHEN tc1.dvttuoi = 3 THEN 'Ng' ELSE '' END) END AS tuoibn,  \n                ct.tuoi, ct.dvttuoi, ct.ngaydk, tc1.makb, tc1.madv FROM \n                (SELECT DISTINCT tc.mabn, bn.holot, bn.ten, dk.madt, dt.tendt \n                 ,CASE bn.gioitinh WHEN 1 THEN 'Nam' ELSE 'Nữ' END AS gtinh, bn.diachi \n                 ,dk.tuoi || ' ' || CASE WHEN dk.dvttuoi = 2 THEN 'Th' WHEN dk.dvttuoi = 3 THEN 'Ng' ELSE '' END AS tuoibn \n                 ,dk.tuoi, dk.dvttuoi, max(tc.ngayct) as ngaydk \n                 ,bn.dienthoai, bn.ngaysinh \n                 FROM current.thuchi tc \n                 LEFT JOIN current.dmdoituong dt ON tc.madt = dt.madt \n                 LEFT JOIN current.dmbenhnhan bn ON tc.mabn = bn.mabn \n                 LEFT JOIN current.psdangky dk ON dk.mabn = tc.mabn AND (dk.makb = tc.makb OR dk.maba = tc.makb)\n                WHERE tc.namkt = :namkt " + s_TimThangKT + " \n                  AND dt.bhyt IN ('0','4','1','2')  \n                  AND tc.xoa = 0  \n                  AND tc.loai NOT IN ('pttd','pct')  \n                  AND tc.ngayct::date <= :ngaylv \n                 GROUP BY tc.mabn, bn.holot, bn.ten, dk.madt, dt.tendt, \n                gtinh, bn.diachi, tuoibn, dk.tuoi, dk.dvttuoi, bn.dienthoai, bn.ngaysinh) ct LEFT JOIN current.thuchi tc1 \n                 ON ct.mabn = tc1.mabn \n                 AND ct.ngaydk = tc1.ngayct ";
+                String sql = "SELECT DISTINCT ct.mabn, CASE WHEN COALESCE(ct.holot,'') = '' THEN (" + sqlHolotBN + ") ELSE ct.holot END AS holot, CASE WHEN COALESCE(ct.ten,'') = '' THEN (" + sqlTenBN + ") ELSE ct.ten END AS ten, ct.madt, ct.tendt, \n                ct.gtinh, ct.diachi, CASE WHEN COALESCE(ct.holot,'') <> '' THEN ct.tuoibn ELSE (tc1.tuoi || ' ' || CASE WHEN tc1.dvttuoi = 2 THEN 'Th' WHEN tc1.dvttuoi = 3 THEN 'Ng' ELSE '' END) END AS tuoibn,  \n                ct.tuoi, ct.dvttuoi, ct.ngaydk, tc1.makb, tc1.madv FROM \n                (SELECT DISTINCT tc.mabn, bn.holot, bn.ten, dk.madt, dt.tendt \n                 ,CASE bn.gioitinh WHEN 1 THEN 'Nam' ELSE 'Nữ' END AS gtinh, bn.diachi \n                 ,dk.tuoi || ' ' || CASE WHEN dk.dvttuoi = 2 THEN 'Th' WHEN dk.dvttuoi = 3 THEN 'Ng' ELSE '' END AS tuoibn \n                 ,dk.tuoi, dk.dvttuoi, max(tc.ngayct) as ngaydk \n                 ,bn.dienthoai, bn.ngaysinh \n                 FROM current.thuchi tc \n                 LEFT JOIN current.dmdoituong dt ON tc.madt = dt.madt \n                 LEFT JOIN current.dmbenhnhan bn ON tc.mabn = bn.mabn \n                 LEFT JOIN current.psdangky dk ON dk.mabn = tc.mabn AND (dk.makb = tc.makb OR dk.maba = tc.makb)\n                WHERE tc.namkt = :namkt " + s_TimThangKT + " \n                  AND dt.bhyt IN ('0','4','1','2')  \n                  AND tc.xoa = 0  \n                  AND tc.loai NOT IN ('pttd','pct')  \n                  AND tc.ngayct::date <= :ngaylv \n                 GROUP BY tc.mabn, bn.holot, bn.ten, dk.madt, dt.tendt, \n                gtinh, bn.diachi, tuoibn, dk.tuoi, dk.dvttuoi, bn.dienthoai, bn.ngaysinh) ct LEFT JOIN current.thuchi tc1 \n                 ON ct.mabn = tc1.mabn \n                 AND ct.ngaydk = tc1.ngayct ";
                 cmd = new NpgsqlCommand(sql, conn);
                 cmd.Parameters.Add(new NpgsqlParameter("thangkt", NpgsqlDbType.Varchar)).Value = thangkt;
                 cmd.Parameters.Add(new NpgsqlParameter("namkt", NpgsqlDbType.Varchar)).Value = namkt;
@@ -75,7 +75,7 @@ namespace HosFees.DataAccess.Adapters
             , string thangkt, string namkt)
         {
             dt = new DataTable();
-            var sqlserver_thangkt = "";
+            var sqlThangKT = "";
                 string sql;
             try
             {
@@ -112,7 +112,7 @@ namespace HosFees.DataAccess.Adapters
                 // taikhoan has no staff row is not returned.
                 sql += " FROM current.thuchi tc, current.dmnhanvien nv ";
                 sql += " WHERE tc.mabn = :mabn  AND tc.makb = :makb ";
-                sql += " AND tc.xoa = 0" + sqlserver_thangkt;
+                sql += " AND tc.xoa = 0" + sqlThangKT;
                 sql += " AND nv.taikhoan = tc.taikhoan ";
                 sql += " AND tc.loai IN ('pt','ttu','ttd','tu') ";
                 sql += " AND date_part('day',tc.ngayct) = :ngaydk ";
@@ -149,7 +149,7 @@ namespace HosFees.DataAccess.Adapters
                 sql += "       '' AS chuan_sql ";
                 sql += " FROM current.thuchi tc, current.dmnhanvien nv ";
                 sql += " WHERE tc.mabn = :mabn  AND tc.makb = :makb ";
-                sql += " AND tc.xoa = 0" + sqlserver_thangkt;
+                sql += " AND tc.xoa = 0" + sqlThangKT;
                 sql += " AND nv.taikhoan = tc.taikhoan ";
                 sql += " AND tc.loai = 'pct' ";
                 sql += "UNION ALL ";
@@ -183,7 +183,7 @@ namespace HosFees.DataAccess.Adapters
                 sql += "       '' AS chuan_sql ";
                 sql += " FROM current.thuchi tc, current.dmnhanvien nv ";
                 sql += " WHERE tc.mabn = :mabn  AND tc.makb = :makb ";
-                sql += " AND tc.xoa = 0" + sqlserver_thangkt;
+                sql += " AND tc.xoa = 0" + sqlThangKT;
                 sql += " AND nv.taikhoan = tc.taikhoan ";
                 sql += " AND tc.loai IN ('pttd') ";
                 sql = sql ?? "";
@@ -245,10 +245,10 @@ namespace HosFees.DataAccess.Adapters
         public DataTable GetCLSChiTra(string soct, string thangkt, string namkt)
         {
             dt = new DataTable();
-            var sqlserver_thangkt = "";
+            var sqlThangKT = "";
             if (thangkt != "")
             {
-                sqlserver_thangkt = " AND cd.thangkt = :thangkt ";
+                sqlThangKT = " AND cd.thangkt = :thangkt ";
             }
             try
             {
@@ -256,7 +256,7 @@ namespace HosFees.DataAccess.Adapters
                         + " LEFT JOIN current.dmcls ls ON cd.macls = ls.macls "
                         + " WHERE cd.xoa = 0  "
                         + "   AND cd.soctvp = :soct "
-                        + "   AND cd.namkt = :namkt " + sqlserver_thangkt;
+                        + "   AND cd.namkt = :namkt " + sqlThangKT;
                 cmd = new NpgsqlCommand(sql, conn);
                 cmd.Parameters.Add(new NpgsqlParameter("thangkt", NpgsqlDbType.Varchar)).Value = thangkt;
                 cmd.Parameters.Add(new NpgsqlParameter("namkt", NpgsqlDbType.Varchar)).Value = namkt;
@@ -281,20 +281,20 @@ namespace HosFees.DataAccess.Adapters
         public DataTable GetBenhNhanThuTuDo(DateTime? ngaylv, string thangkt, string namkt)
         {
             dt = new DataTable();
-            var sqlserver_ngaylv = "";
-            var sqlserver_thkt = "";
+            var sqlNamTruoc = "";
+            var sqlThangNgay = "";
             if (ngaylv != null)
             {
-                sqlserver_thkt = " AND dk.thangkt = :thangkt AND dk.ngaydk::date = :ngaydk ";
+                sqlThangNgay = " AND dk.thangkt = :thangkt AND dk.ngaydk::date = :ngaydk ";
             }else if (thangkt != "")
             {
-                sqlserver_thkt = " AND dk.thangkt = :thangkt ";
+                sqlThangNgay = " AND dk.thangkt = :thangkt ";
             }
             else
             {
                 // namkt must parse as a number here or Convert.ToDecimal throws. The previous year
                 // is namkt minus one, written as text to compare with the varchar column.
-                sqlserver_ngaylv = " OR (dk.thangkt in ('12','11') and namkt = '" + (Convert.ToDecimal(namkt) - 1).ToString() + "') ";
+                sqlNamTruoc = " OR (dk.thangkt in ('12','11') and namkt = '" + (Convert.ToDecimal(namkt) - 1).ToString() + "') ";
             }
             try
             {
@@ -309,7 +309,7 @@ namespace HosFees.DataAccess.Adapters
                         + "  FROM current.psdangky dk"
                         + "  LEFT JOIN current.dmbenhnhan bn ON dk.mabn = bn.mabn"
                         + "  LEFT JOIN current.dmdoituong dt ON dk.madt = dt.madt"
-                        + "  WHERE (dk.namkt = :namkt " + sqlserver_ngaylv + ") " + sqlserver_thkt
+                        + "  WHERE (dk.namkt = :namkt " + sqlNamTruoc + ") " + sqlThangNgay
                         + "  ORDER BY bn.ten ";
                 cmd = new NpgsqlCommand(sql, conn);
                 cmd.Parameters.Add(new NpgsqlParameter("thangkt", NpgsqlDbType.Varchar)).Value = thangkt;
@@ -337,10 +337,10 @@ namespace HosFees.DataAccess.Adapters
         public DataTable GetBenhNhanChiHoTro(string thangkt, string namkt, DateTime ngaylv)
         {
             dt = new DataTable();
-            var sqlserver_thangkt = "";
+            var sqlThangKT = "";
             if (thangkt != "")
             {
-                sqlserver_thangkt = " AND nt.thangrv = " + thangkt.toPgVAR() +" ";
+                sqlThangKT = " AND nt.thangrv = " + thangkt.toPgVAR() +" ";
             }
 
             string sql = "";
@@ -359,7 +359,7 @@ namespace HosFees.DataAccess.Adapters
 @" INNER JOIN    current.psdangky dk ON dk.mabn = nt.mabn AND dk.makb = nt.makb AND dk.maba = nt.maba" +
 
                         " WHERE         nt.namrv = " + namkt.toPgVAR() + " " +
-sqlserver_thangkt +
+sqlThangKT +
 
 @"       AND     nt.namvien = 1 
         AND     nt.ravien <> 0

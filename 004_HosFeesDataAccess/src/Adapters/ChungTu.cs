@@ -739,22 +739,22 @@ namespace HosFees.DataAccess.Adapters
             // ignored.
             if (noitru == 0)
             {
-                string T = "";
+                string thangTruoc = "";
                 // This computes the previous month. "01" gives "12", and "7" gives "06",
                 // zero-padded to two digits. thangkt must parse as an integer or Convert throws
                 // before any query runs. Only the month string is compared, so the year is not
                 // checked.
                 if (Convert.ToInt32(thangkt) == 1)
                 {
-                    T = "12";
+                    thangTruoc = "12";
                 }
                 else
                 {
-                    T = (Convert.ToInt32(thangkt) - 1).ToString().PadLeft(2, '0');
+                    thangTruoc = (Convert.ToInt32(thangkt) - 1).ToString().PadLeft(2, '0');
                 }
-                // T always comes from integer formatting, so it holds only digits when it is
+                // thangTruoc always comes from integer formatting, so it holds only digits when it is
                 // placed in the SQL text.
-                extend = " AND (tc.thangkt = :thangkt or tc.thangkt = '" + T + "') ";
+                extend = " AND (tc.thangkt = :thangkt or tc.thangkt = '" + thangTruoc + "') ";
             }
             string comm = " SELECT tc.soct, tc.loai, tc.ngayct, tc.khct, tc.quyen, tc.sobl, " +
                 "       tc.mabn, tc.makb, tc.madt, " +
@@ -807,16 +807,16 @@ namespace HosFees.DataAccess.Adapters
             // throws.
             if (noitru == 0)
             {
-                string T = "";
+                string thangTruoc = "";
                 if (Convert.ToInt32(thangkt) == 1)
                 {
-                    T = "12";
+                    thangTruoc = "12";
                 }
                 else
                 {
-                    T = (Convert.ToInt32(thangkt) - 1).ToString().PadLeft(2, '0');
+                    thangTruoc = (Convert.ToInt32(thangkt) - 1).ToString().PadLeft(2, '0');
                 }
-                extend = " AND (tc.thangkt = :thangkt or tc.thangkt = '" + T + "') ";
+                extend = " AND (tc.thangkt = :thangkt or tc.thangkt = '" + thangTruoc + "') ";
             }
             string comm = " SELECT tc.soct, tc.loai, tc.ngayct, tc.khct, tc.quyen, tc.sobl, " +
                 "       tc.mabn, tc.makb, tc.madt, " +

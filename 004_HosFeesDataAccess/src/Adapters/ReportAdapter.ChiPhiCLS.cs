@@ -24,7 +24,7 @@ namespace HosFees.DataAccess.Adapters
             da = new NpgsqlDataAdapter();
             dt = new DataTable();
 
-            int _TVT = Convert.ToInt16(LibraryApp.ClsThamSo.GetThamSo("cphivanchuyentt"));
+            int iThamSoPhiVC = Convert.ToInt16(LibraryApp.ClsThamSo.GetThamSo("cphivanchuyentt"));
 
             // An empty patient code passes blank filters, so the query covers every patient. Any
             // other value, null included, narrows the query to that patient and visit.
@@ -287,13 +287,13 @@ namespace HosFees.DataAccess.Adapters
                     }
                     else if ((row["doituong"] == DBNull.Value ? 0 : row["doituong"]).ToString() == "1")
                     {
-                        // a holds this row's insured amount under the same rules used when a
+                        // bhytt holds this row's insured amount under the same rules used when a
                         // summary row is created. It is added only when non-zero, so the quantity
                         // and money totals stay consistent with each other.
-                        double a = 0;
+                        double bhytt = 0;
                         if ((row["bhyt_thanh"] == DBNull.Value ? 0 : row["bhyt_thanh"]).ToString() == "0")
                         {
-                            a = Convert.ToDouble(row["thanhtien"] == DBNull.Value ? 0 : row["thanhtien"])
+                            bhytt = Convert.ToDouble(row["thanhtien"] == DBNull.Value ? 0 : row["thanhtien"])
                                                                        - Convert.ToDouble(row["miengiam"] == DBNull.Value ? 0 : row["miengiam"]);
                         }
                         else
@@ -302,17 +302,17 @@ namespace HosFees.DataAccess.Adapters
                             {
                                 if ((row["vanchuyen"] == DBNull.Value ? 0 : row["vanchuyen"]).ToString() == "1")
                                 {
-                                    a = 0;
+                                    bhytt = 0;
                                 }
                                 else
                                 {
-                                    a = Convert.ToDouble(row["thanhtien"] == DBNull.Value ? 0 : row["thanhtien"])
+                                    bhytt = Convert.ToDouble(row["thanhtien"] == DBNull.Value ? 0 : row["thanhtien"])
                                                                        - Convert.ToDouble(row["miengiam"] == DBNull.Value ? 0 : row["miengiam"]);
                                 }
                             }
                             else
                             {
-                                a = Convert.ToDouble(row["soluong"] == DBNull.Value ? 0 : row["soluong"])
+                                bhytt = Convert.ToDouble(row["soluong"] == DBNull.Value ? 0 : row["soluong"])
                                                             * ((Convert.ToDouble(row["giabh"] == DBNull.Value ? 0 : row["giabh"])
                                                             * Convert.ToDouble(row["ptthu"] == DBNull.Value ? 0 : row["ptthu"]) * 0.01
                                                             + Convert.ToDouble(row["chenhlech"] == DBNull.Value ? 0 : row["chenhlech"]))
@@ -321,20 +321,20 @@ namespace HosFees.DataAccess.Adapters
                             }
                             
                         }
-                        if (a != 0)
+                        if (bhytt != 0)
                         {
                             _table.Rows[_index - 1]["slbhyt"] = Convert.ToDouble(_table.Rows[_index - 1]["slbhyt"])
                                                                                 + Convert.ToDouble(row["soluong"] == DBNull.Value ? 0 : row["soluong"]);
                             _table.Rows[_index - 1]["bhyt"] = Convert.ToDouble(_table.Rows[_index - 1]["bhyt"])
-                                                                                + a;
+                                                                                + bhytt;
                         }
                     }
                     else if ((row["doituong"] == DBNull.Value ? 0 : row["doituong"]).ToString() == "2")
                     {
-                        double a = 0;
+                        double bhytt = 0;
                         if ((row["bhyt_thanh"] == DBNull.Value ? 0 : row["bhyt_thanh"]).ToString() == "0")
                         {
-                            a = Convert.ToDouble(row["thanhtien"] == DBNull.Value ? 0 : row["thanhtien"])
+                            bhytt = Convert.ToDouble(row["thanhtien"] == DBNull.Value ? 0 : row["thanhtien"])
                                                                        - Convert.ToDouble(row["miengiam"] == DBNull.Value ? 0 : row["miengiam"]);
                         }
                         else
@@ -346,17 +346,17 @@ namespace HosFees.DataAccess.Adapters
                                 // the guarded checks.
                                 if (row["vanchuyen"].ToString() == "1")
                                 {
-                                    a = 0;
+                                    bhytt = 0;
                                 }
                                 else
                                 {
-                                    a = Convert.ToDouble(row["thanhtien"] == DBNull.Value ? 0 : row["thanhtien"])
+                                    bhytt = Convert.ToDouble(row["thanhtien"] == DBNull.Value ? 0 : row["thanhtien"])
                                                                        - Convert.ToDouble(row["miengiam"] == DBNull.Value ? 0 : row["miengiam"]);
                                 }
                             }
                             else
                             {
-                                a = Convert.ToDouble(row["soluong"] == DBNull.Value ? 0 : row["soluong"])
+                                bhytt = Convert.ToDouble(row["soluong"] == DBNull.Value ? 0 : row["soluong"])
                                                              * ((Convert.ToDouble(row["giabh"] == DBNull.Value ? 0 : row["giabh"])
                                                              * Convert.ToDouble(row["ptthu"] == DBNull.Value ? 0 : row["ptthu"]) * 0.01
                                                              + Convert.ToDouble(row["chenhlech"] == DBNull.Value ? 0 : row["chenhlech"]))
@@ -364,12 +364,12 @@ namespace HosFees.DataAccess.Adapters
                                        * Convert.ToDouble(row["ptthu"] == DBNull.Value ? 0 : row["ptthu"]) * 0.01);
                             }
                         }
-                        if (a != 0)
+                        if (bhytt != 0)
                         {
                             _table.Rows[_index - 1]["sltreem"] = Convert.ToDouble(_table.Rows[_index - 1]["sltreem"] == DBNull.Value ? 0 : _table.Rows[_index - 1]["sltreem"])
                                                                                 + Convert.ToDouble(row["soluong"] == DBNull.Value ? 0 : row["soluong"]);
                             _table.Rows[_index - 1]["treem"] = Convert.ToDouble(_table.Rows[_index - 1]["treem"] == DBNull.Value ? 0 : _table.Rows[_index - 1]["treem"])
-                                                                                + a;
+                                                                                + bhytt;
                         }
                     }
                     else if ((row["doituong"] == DBNull.Value ? 0 : row["doituong"]).ToString() == "4")
@@ -611,10 +611,10 @@ namespace HosFees.DataAccess.Adapters
                     {
                         // The per-row insured amount is added only when non-zero, matching the
                         // rule in the category summary.
-                        double a = 0;
+                        double bhytt = 0;
                         if ((row["bhyt_thanh"] == DBNull.Value ? 0 : row["bhyt_thanh"]).ToString() == "0")
                         {
-                            a = Convert.ToDouble(row["thanhtien"] == DBNull.Value ? 0 : row["thanhtien"])
+                            bhytt = Convert.ToDouble(row["thanhtien"] == DBNull.Value ? 0 : row["thanhtien"])
                                                                        - Convert.ToDouble(row["miengiam"] == DBNull.Value ? 0 : row["miengiam"]);
                         }
                         else
@@ -623,17 +623,17 @@ namespace HosFees.DataAccess.Adapters
                             {
                                 if ((row["vanchuyen"] == DBNull.Value ? 0 : row["vanchuyen"]).ToString() == "1")
                                 {
-                                    a = 0;
+                                    bhytt = 0;
                                 }
                                 else
                                 {
-                                    a = Convert.ToDouble(row["thanhtien"] == DBNull.Value ? 0 : row["thanhtien"])
+                                    bhytt = Convert.ToDouble(row["thanhtien"] == DBNull.Value ? 0 : row["thanhtien"])
                                                                        - Convert.ToDouble(row["miengiam"] == DBNull.Value ? 0 : row["miengiam"]);
                                 }
                             }
                             else
                             {
-                                a = Convert.ToDouble(row["soluong"] == DBNull.Value ? 0 : row["soluong"])
+                                bhytt = Convert.ToDouble(row["soluong"] == DBNull.Value ? 0 : row["soluong"])
                                                             * ((Convert.ToDouble(row["giabh"] == DBNull.Value ? 0 : row["giabh"])
                                                             * Convert.ToDouble(row["ptthu"] == DBNull.Value ? 0 : row["ptthu"]) * 0.01
                                                             + Convert.ToDouble(row["chenhlech"] == DBNull.Value ? 0 : row["chenhlech"]))
@@ -642,20 +642,20 @@ namespace HosFees.DataAccess.Adapters
                             }
                             
                         }
-                        if (a != 0)
+                        if (bhytt != 0)
                         {
                             _tablekho.Rows[_indexkho - 1]["slbhyt"] = Convert.ToDouble(_tablekho.Rows[_indexkho - 1]["slbhyt"])
                                                                                 + Convert.ToDouble(row["soluong"] == DBNull.Value ? 0 : row["soluong"]);
                             _tablekho.Rows[_indexkho - 1]["bhyt"] = Convert.ToDouble(_tablekho.Rows[_indexkho - 1]["bhyt"])
-                                                                                + a;
+                                                                                + bhytt;
                         }
                     }
                     else if ((row["doituong"] == DBNull.Value ? 0 : row["doituong"]).ToString() == "2")
                     {
-                        double a = 0;
+                        double bhytt = 0;
                         if ((row["bhyt_thanh"] == DBNull.Value ? 0 : row["bhyt_thanh"]).ToString() == "0")
                         {
-                            a = Convert.ToDouble(row["thanhtien"] == DBNull.Value ? 0 : row["thanhtien"])
+                            bhytt = Convert.ToDouble(row["thanhtien"] == DBNull.Value ? 0 : row["thanhtien"])
                                                                        - Convert.ToDouble(row["miengiam"] == DBNull.Value ? 0 : row["miengiam"]);
                         }
                         else
@@ -666,17 +666,17 @@ namespace HosFees.DataAccess.Adapters
                                 // so the result is the same as the guarded checks.
                                 if (row["vanchuyen"].ToString() == "1")
                                 {
-                                    a = 0;
+                                    bhytt = 0;
                                 }
                                 else
                                 {
-                                    a = Convert.ToDouble(row["thanhtien"] == DBNull.Value ? 0 : row["thanhtien"])
+                                    bhytt = Convert.ToDouble(row["thanhtien"] == DBNull.Value ? 0 : row["thanhtien"])
                                                                        - Convert.ToDouble(row["miengiam"] == DBNull.Value ? 0 : row["miengiam"]);
                                 }
                             }
                             else
                             {
-                                a = Convert.ToDouble(row["soluong"] == DBNull.Value ? 0 : row["soluong"])
+                                bhytt = Convert.ToDouble(row["soluong"] == DBNull.Value ? 0 : row["soluong"])
                                                                  * ((Convert.ToDouble(row["giabh"] == DBNull.Value ? 0 : row["giabh"])
                                                                  * Convert.ToDouble(row["ptthu"] == DBNull.Value ? 0 : row["ptthu"]) * 0.01
                                                                  + Convert.ToDouble(row["chenhlech"] == DBNull.Value ? 0 : row["chenhlech"]))
@@ -684,12 +684,12 @@ namespace HosFees.DataAccess.Adapters
                                            * Convert.ToDouble(row["ptthu"] == DBNull.Value ? 0 : row["ptthu"]) * 0.01);
                             }
                         }
-                        if (a != 0)
+                        if (bhytt != 0)
                         {
                             _tablekho.Rows[_indexkho - 1]["sltreem"] = Convert.ToDouble(_tablekho.Rows[_indexkho - 1]["sltreem"] == DBNull.Value ? 0 : _tablekho.Rows[_indexkho - 1]["sltreem"])
                                                                                 + Convert.ToDouble(row["soluong"] == DBNull.Value ? 0 : row["soluong"]);
                             _tablekho.Rows[_indexkho - 1]["treem"] = Convert.ToDouble(_tablekho.Rows[_indexkho - 1]["treem"] == DBNull.Value ? 0 : _tablekho.Rows[_indexkho - 1]["treem"])
-                                                                                + a;
+                                                                                + bhytt;
                         }
                     }
                     else if ((row["doituong"] == DBNull.Value ? 0 : row["doituong"]).ToString() == "4")

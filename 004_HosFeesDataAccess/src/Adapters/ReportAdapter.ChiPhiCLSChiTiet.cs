@@ -68,17 +68,17 @@ namespace HosFees.DataAccess.Adapters
             dtKetQua.Columns.Add("sltong", typeof(double));
             dtKetQua.Columns.Add("tong", typeof(double));
 
-            string mxoa = "";
-            string chuoi = "";
+            string dsMaCLS = "";
+            string maCLS = "";
             int sodong = 0;
             foreach (DataRow dr in dt.Rows)
             {
-                chuoi = dr["macls"].ToString();
+                maCLS = dr["macls"].ToString();
                 // Rows are merged only into the last output row (index sodong - 1). So every row
                 // for one macls must come back from the query next to each other. If a macls shows
                 // up again after a different one, its amounts are added to the wrong service. This
                 // loop does not sort dt; only the department loop below sorts its input.
-                if (!mxoa.Contains("'_" + dr["macls"].ToString() + "_'"))
+                if (!dsMaCLS.Contains("'_" + dr["macls"].ToString() + "_'"))
                 {
                     DataRow dr1 = dtKetQua.NewRow();//add dong
                     dr1["maloai"] = dr["maloai"];
@@ -249,7 +249,7 @@ namespace HosFees.DataAccess.Adapters
                     // Each key is stored wrapped as '_code_' with a trailing comma. The Contains
                     // check then matches whole codes only. For example, code 12 is not found
                     // inside '_112_'. Keep the wrapping identical in the check and in this append.
-                    mxoa = mxoa + ("'_" + dr["macls"].ToString() + "_'" + ",");
+                    dsMaCLS = dsMaCLS + ("'_" + dr["macls"].ToString() + "_'" + ",");
                     sodong = sodong + 1;
                 }
                 else
@@ -379,18 +379,18 @@ namespace HosFees.DataAccess.Adapters
             dtKetQua1Groupby.Columns.Add("sltong", typeof(double));
             dtKetQua1Groupby.Columns.Add("tong", typeof(double));
 
-            string mxoa1 = "";
-            string chuoi1 = "";
+            string dsMaDVMaCLS = "";
+            string maDVMaCLS = "";
             int sodong1 = 0;
             foreach (DataRow dr in dt_NhomKhoaPhong.Rows)
             {
                 // madvmacls has to come back from the query. Both the sort and the grouping key
                 // depend on it.
-                chuoi1 = dr["madvmacls"].ToString();
+                maDVMaCLS = dr["madvmacls"].ToString();
                 // This uses the same merge rule as the service loop, but keyed on madvmacls. Each
                 // output row is therefore one department and service pair. It also relies on the
                 // sort above so that sodong1 - 1 is the group currently being filled.
-                if (!mxoa1.Contains("'_" + dr["madvmacls"].ToString() + "_'"))
+                if (!dsMaDVMaCLS.Contains("'_" + dr["madvmacls"].ToString() + "_'"))
                 {
                     DataRow dr1 = dtKetQua1Groupby.NewRow();//add dong
                     dr1["maloai"] = dr["maloai"];
@@ -539,7 +539,7 @@ namespace HosFees.DataAccess.Adapters
                         dr1["tong"] = Convert.ToDouble(dr1["thuphi"]) + Convert.ToDouble(dr1["bhyt"]) + Convert.ToDouble(dr1["treem"]) + Convert.ToDouble(dr1["ksk"]) + Convert.ToDouble(dr1["khac"]);
                     }
                     dtKetQua1Groupby.Rows.Add(dr1);
-                    mxoa1 = mxoa1 + ("'_" + dr["madvmacls"].ToString() + "_'" + ",");
+                    dsMaDVMaCLS = dsMaDVMaCLS + ("'_" + dr["madvmacls"].ToString() + "_'" + ",");
                     sodong1 = sodong1 + 1;
                 }
                 else

@@ -17,7 +17,7 @@ namespace HosFees.DataAccess.Adapters
             ds = new DataSet();
             da = new NpgsqlDataAdapter();
             dt = new DataTable();
-            int daily = System.Convert.ToInt16(ClsThamSo.GetThamSo("cphivanchuyentt"));
+            int iThamSoPhiVC = System.Convert.ToInt16(ClsThamSo.GetThamSo("cphivanchuyentt"));
             // ReportChiPhi builds the receipt-line query for the given receipt book, number and
             // khct. The named parameters below must match the placeholders in its SQL.
             sqlCHIPHI = new ReportChiPhi(iNoiTru, 2, madv, "", sobl, quyenbl, khct, "", "", "", "", "", "", "RptChiPhiCLSTheoSoBL");

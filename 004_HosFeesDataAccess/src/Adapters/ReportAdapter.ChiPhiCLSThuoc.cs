@@ -22,7 +22,7 @@ namespace HosFees.DataAccess.Adapters
             da = new NpgsqlDataAdapter();
             dt = new DataTable();
 
-            int interval = System.Convert.ToInt16(ClsThamSo.GetThamSo("cphivanchuyentt"));
+            int iThamSoPhiVC = System.Convert.ToInt16(ClsThamSo.GetThamSo("cphivanchuyentt"));
 
             // An empty mabn covers every patient; any other value narrows the query to that
             // patient and visit, quoted into the SQL text as in RptChiPhiCLS.
@@ -270,12 +270,12 @@ namespace HosFees.DataAccess.Adapters
                     }
                     else if ((row["doituong"] == DBNull.Value ? 0 : row["doituong"]).ToString() == "1")//bhyt
                     {
-                        // tt is computed the same way as in the first-row branch, so the first and
+                        // bhytt is computed the same way as in the first-row branch, so the first and
                         // later rows of a category follow the same rules.
-                        double tt = 0;
+                        double bhytt = 0;
                         if ((row["bhyt_thanh"] == DBNull.Value ? 0 : row["bhyt_thanh"]).ToString() == "0")//ngoai tinh
                         {
-                            tt = Convert.ToDouble(row["thanhtien"] == DBNull.Value ? 0 : row["thanhtien"]) - Convert.ToDouble(row["miengiam"] == DBNull.Value ? 0 : row["miengiam"]);
+                            bhytt = Convert.ToDouble(row["thanhtien"] == DBNull.Value ? 0 : row["thanhtien"]) - Convert.ToDouble(row["miengiam"] == DBNull.Value ? 0 : row["miengiam"]);
                         }
                         else
                         {
@@ -283,34 +283,34 @@ namespace HosFees.DataAccess.Adapters
                             {
                                 if ((row["vanchuyen"] == DBNull.Value ? 0 : row["vanchuyen"]).ToString() == "1")//thu phí
                                 {
-                                    tt = Convert.ToDouble(0);
+                                    bhytt = Convert.ToDouble(0);
                                 }
                                 else
                                 {
-                                    tt = Convert.ToDouble(row["thanhtien"] == DBNull.Value ? 0 : row["thanhtien"]) - Convert.ToDouble(row["miengiam"] == DBNull.Value ? 0 : row["miengiam"]);
+                                    bhytt = Convert.ToDouble(row["thanhtien"] == DBNull.Value ? 0 : row["thanhtien"]) - Convert.ToDouble(row["miengiam"] == DBNull.Value ? 0 : row["miengiam"]);
                                 }
                             }
                             else
                             {
-                                tt = Convert.ToDouble(row["soluong"] == DBNull.Value ? 0 : row["soluong"]) * ((Convert.ToDouble(row["giabh"] == DBNull.Value ? 0 : row["giabh"]) * Convert.ToDouble(row["ptthu"] == DBNull.Value ? 0 : row["ptthu"]) * 0.01 + Convert.ToDouble(row["chenhlech"] == DBNull.Value ? 0 : row["chenhlech"])) - Convert.ToDouble(row["miengiam"] == DBNull.Value ? 0 : row["miengiam"]) * Convert.ToDouble(row["ptthu"] == DBNull.Value ? 0 : row["ptthu"]) * 0.01);
+                                bhytt = Convert.ToDouble(row["soluong"] == DBNull.Value ? 0 : row["soluong"]) * ((Convert.ToDouble(row["giabh"] == DBNull.Value ? 0 : row["giabh"]) * Convert.ToDouble(row["ptthu"] == DBNull.Value ? 0 : row["ptthu"]) * 0.01 + Convert.ToDouble(row["chenhlech"] == DBNull.Value ? 0 : row["chenhlech"])) - Convert.ToDouble(row["miengiam"] == DBNull.Value ? 0 : row["miengiam"]) * Convert.ToDouble(row["ptthu"] == DBNull.Value ? 0 : row["ptthu"]) * 0.01);
                             }
                         }
                         // A line whose insured share works out to zero adds neither quantity nor
                         // amount. This keeps slbhyt in step with bhyt.
-                        if (tt != 0)
+                        if (bhytt != 0)
                         {
                             // No DBNull check is needed here because the first row of the group
                             // always writes a number into slbhyt and bhyt.
                             dt2.Rows[n - 1]["slbhyt"] = Convert.ToDouble(dt2.Rows[n - 1]["slbhyt"]) + Convert.ToDouble(row["soluong"] == DBNull.Value ? 0 : row["soluong"]);
-                            dt2.Rows[n - 1]["bhyt"] = Convert.ToDouble(dt2.Rows[n - 1]["bhyt"]) + tt;
+                            dt2.Rows[n - 1]["bhyt"] = Convert.ToDouble(dt2.Rows[n - 1]["bhyt"]) + bhytt;
                         }
                     }
                     else if ((row["doituong"] == DBNull.Value ? 0 : row["doituong"]).ToString() == "2")//treem
                     {
-                        double tt = 0;
+                        double bhytt = 0;
                         if ((row["bhyt_thanh"] == DBNull.Value ? 0 : row["bhyt_thanh"]).ToString() == "0")//ngoai tinh
                         {
-                            tt = Convert.ToDouble(row["thanhtien"] == DBNull.Value ? 0 : row["thanhtien"]) - Convert.ToDouble(row["miengiam"] == DBNull.Value ? 0 : row["miengiam"]);
+                            bhytt = Convert.ToDouble(row["thanhtien"] == DBNull.Value ? 0 : row["thanhtien"]) - Convert.ToDouble(row["miengiam"] == DBNull.Value ? 0 : row["miengiam"]);
                         }
                         else
                         {
@@ -321,25 +321,25 @@ namespace HosFees.DataAccess.Adapters
                                 // checks elsewhere.
                                 if (row["vanchuyen"].ToString() == "1")//thu phí
                                 {
-                                    tt = Convert.ToDouble(0);
+                                    bhytt = Convert.ToDouble(0);
                                 }
                                 else
                                 {
-                                    tt = Convert.ToDouble(row["thanhtien"] == DBNull.Value ? 0 : row["thanhtien"]) - Convert.ToDouble(row["miengiam"] == DBNull.Value ? 0 : row["miengiam"]);
+                                    bhytt = Convert.ToDouble(row["thanhtien"] == DBNull.Value ? 0 : row["thanhtien"]) - Convert.ToDouble(row["miengiam"] == DBNull.Value ? 0 : row["miengiam"]);
                                 }
                             }
                             else
                             {
-                                tt = Convert.ToDouble(row["soluong"] == DBNull.Value ? 0 : row["soluong"]) * ((Convert.ToDouble(row["giabh"] == DBNull.Value ? 0 : row["giabh"]) * Convert.ToDouble(row["ptthu"] == DBNull.Value ? 0 : row["ptthu"]) * 0.01 + Convert.ToDouble(row["chenhlech"] == DBNull.Value ? 0 : row["chenhlech"])) - Convert.ToDouble(row["miengiam"] == DBNull.Value ? 0 : row["miengiam"]) * Convert.ToDouble(row["ptthu"] == DBNull.Value ? 0 : row["ptthu"]) * 0.01);
+                                bhytt = Convert.ToDouble(row["soluong"] == DBNull.Value ? 0 : row["soluong"]) * ((Convert.ToDouble(row["giabh"] == DBNull.Value ? 0 : row["giabh"]) * Convert.ToDouble(row["ptthu"] == DBNull.Value ? 0 : row["ptthu"]) * 0.01 + Convert.ToDouble(row["chenhlech"] == DBNull.Value ? 0 : row["chenhlech"])) - Convert.ToDouble(row["miengiam"] == DBNull.Value ? 0 : row["miengiam"]) * Convert.ToDouble(row["ptthu"] == DBNull.Value ? 0 : row["ptthu"]) * 0.01);
                             }
                         }
                         // A zero children amount leaves sltreem unchanged, matching the rule for
                         // the first row.
-                        if (tt != 0)
+                        if (bhytt != 0)
                         {
 
                             dt2.Rows[n - 1]["sltreem"] = Convert.ToDouble(dt2.Rows[n - 1]["sltreem"] == DBNull.Value ? 0 : dt2.Rows[n - 1]["sltreem"]) + Convert.ToDouble(row["soluong"] == DBNull.Value ? 0 : row["soluong"]);
-                            dt2.Rows[n - 1]["treem"] = Convert.ToDouble(dt2.Rows[n - 1]["treem"] == DBNull.Value ? 0 : dt2.Rows[n - 1]["treem"]) + tt;
+                            dt2.Rows[n - 1]["treem"] = Convert.ToDouble(dt2.Rows[n - 1]["treem"] == DBNull.Value ? 0 : dt2.Rows[n - 1]["treem"]) + bhytt;
                         }
                     }
                     else if ((row["doituong"] == DBNull.Value ? 0 : row["doituong"]).ToString() == "4")//ksk
@@ -549,10 +549,10 @@ namespace HosFees.DataAccess.Adapters
                     }
                     else if ((row["doituong"] == DBNull.Value ? 0 : row["doituong"]).ToString() == "1")//bhyt
                     {
-                        double tt = 0;
+                        double bhytt = 0;
                         if ((row["bhyt_thanh"] == DBNull.Value ? 0 : row["bhyt_thanh"]).ToString() == "0")//ngoai tinh
                         {
-                            tt = Convert.ToDouble(row["thanhtien"] == DBNull.Value ? 0 : row["thanhtien"]) - Convert.ToDouble(row["miengiam"] == DBNull.Value ? 0 : row["miengiam"]);
+                            bhytt = Convert.ToDouble(row["thanhtien"] == DBNull.Value ? 0 : row["thanhtien"]) - Convert.ToDouble(row["miengiam"] == DBNull.Value ? 0 : row["miengiam"]);
                         }
                         else
                         {
@@ -560,11 +560,11 @@ namespace HosFees.DataAccess.Adapters
                             {
                                 if ((row["vanchuyen"] == DBNull.Value ? 0 : row["vanchuyen"]).ToString() == "1")//thu phí
                                 {
-                                    tt = Convert.ToDouble(0);
+                                    bhytt = Convert.ToDouble(0);
                                 }
                                 else
                                 {
-                                    tt = Convert.ToDouble(row["thanhtien"] == DBNull.Value ? 0 : row["thanhtien"]) - Convert.ToDouble(row["miengiam"] == DBNull.Value ? 0 : row["miengiam"]);
+                                    bhytt = Convert.ToDouble(row["thanhtien"] == DBNull.Value ? 0 : row["thanhtien"]) - Convert.ToDouble(row["miengiam"] == DBNull.Value ? 0 : row["miengiam"]);
                                 }
                             }
                             else
@@ -572,21 +572,21 @@ namespace HosFees.DataAccess.Adapters
                                 // Kept identical to the first-row rule at the insurance branch of
                                 // this pass, so a department total sums the same per-line amounts
                                 // as its first row.
-                                tt = Convert.ToDouble(row["soluong"] == DBNull.Value ? 0 : row["soluong"]) * ((Convert.ToDouble(row["giabh"] == DBNull.Value ? 0 : row["giabh"]) * Convert.ToDouble(row["ptthu"] == DBNull.Value ? 0 : row["ptthu"]) * 0.01 + Convert.ToDouble(row["chenhlech"] == DBNull.Value ? 0 : row["chenhlech"])) - Convert.ToDouble(row["miengiam"] == DBNull.Value ? 0 : row["miengiam"]) * Convert.ToDouble(row["ptthu"] == DBNull.Value ? 0 : row["ptthu"]) * 0.01);
+                                bhytt = Convert.ToDouble(row["soluong"] == DBNull.Value ? 0 : row["soluong"]) * ((Convert.ToDouble(row["giabh"] == DBNull.Value ? 0 : row["giabh"]) * Convert.ToDouble(row["ptthu"] == DBNull.Value ? 0 : row["ptthu"]) * 0.01 + Convert.ToDouble(row["chenhlech"] == DBNull.Value ? 0 : row["chenhlech"])) - Convert.ToDouble(row["miengiam"] == DBNull.Value ? 0 : row["miengiam"]) * Convert.ToDouble(row["ptthu"] == DBNull.Value ? 0 : row["ptthu"]) * 0.01);
                             }
                         }
-                        if (tt != 0)
+                        if (bhytt != 0)
                         {
                             dt3.Rows[m - 1]["slbhyt"] = Convert.ToDouble(dt3.Rows[m - 1]["slbhyt"]) + Convert.ToDouble(row["soluong"] == DBNull.Value ? 0 : row["soluong"]);
-                            dt3.Rows[m - 1]["bhyt"] = Convert.ToDouble(dt3.Rows[m - 1]["bhyt"]) + tt;
+                            dt3.Rows[m - 1]["bhyt"] = Convert.ToDouble(dt3.Rows[m - 1]["bhyt"]) + bhytt;
                         }
                     }
                     else if ((row["doituong"] == DBNull.Value ? 0 : row["doituong"]).ToString() == "2")//treem
                     {
-                        double tt = 0;
+                        double bhytt = 0;
                         if ((row["bhyt_thanh"] == DBNull.Value ? 0 : row["bhyt_thanh"]).ToString() == "0")//ngoai tinh
                         {
-                            tt = Convert.ToDouble(row["thanhtien"] == DBNull.Value ? 0 : row["thanhtien"]) - Convert.ToDouble(row["miengiam"] == DBNull.Value ? 0 : row["miengiam"]);
+                            bhytt = Convert.ToDouble(row["thanhtien"] == DBNull.Value ? 0 : row["thanhtien"]) - Convert.ToDouble(row["miengiam"] == DBNull.Value ? 0 : row["miengiam"]);
                         }
                         else
                         {
@@ -596,23 +596,23 @@ namespace HosFees.DataAccess.Adapters
                                 // string and takes the else branch.
                                 if (row["vanchuyen"].ToString() == "1")//thu phí
                                 {
-                                    tt = Convert.ToDouble(0);
+                                    bhytt = Convert.ToDouble(0);
                                 }
                                 else
                                 {
-                                    tt = Convert.ToDouble(row["thanhtien"] == DBNull.Value ? 0 : row["thanhtien"]) - Convert.ToDouble(row["miengiam"] == DBNull.Value ? 0 : row["miengiam"]);
+                                    bhytt = Convert.ToDouble(row["thanhtien"] == DBNull.Value ? 0 : row["thanhtien"]) - Convert.ToDouble(row["miengiam"] == DBNull.Value ? 0 : row["miengiam"]);
                                 }
                             }
                             else
                             {
-                                tt = Convert.ToDouble(row["soluong"] == DBNull.Value ? 0 : row["soluong"]) * ((Convert.ToDouble(row["giabh"] == DBNull.Value ? 0 : row["giabh"]) * Convert.ToDouble(row["ptthu"] == DBNull.Value ? 0 : row["ptthu"]) * 0.01 + Convert.ToDouble(row["chenhlech"] == DBNull.Value ? 0 : row["chenhlech"])) - Convert.ToDouble(row["miengiam"] == DBNull.Value ? 0 : row["miengiam"]) * Convert.ToDouble(row["ptthu"] == DBNull.Value ? 0 : row["ptthu"]) * 0.01);
+                                bhytt = Convert.ToDouble(row["soluong"] == DBNull.Value ? 0 : row["soluong"]) * ((Convert.ToDouble(row["giabh"] == DBNull.Value ? 0 : row["giabh"]) * Convert.ToDouble(row["ptthu"] == DBNull.Value ? 0 : row["ptthu"]) * 0.01 + Convert.ToDouble(row["chenhlech"] == DBNull.Value ? 0 : row["chenhlech"])) - Convert.ToDouble(row["miengiam"] == DBNull.Value ? 0 : row["miengiam"]) * Convert.ToDouble(row["ptthu"] == DBNull.Value ? 0 : row["ptthu"]) * 0.01);
                             }
                         }
-                        if (tt != 0)
+                        if (bhytt != 0)
                         {
 
                             dt3.Rows[m - 1]["sltreem"] = Convert.ToDouble(dt3.Rows[m - 1]["sltreem"] == DBNull.Value ? 0 : dt3.Rows[m - 1]["sltreem"]) + Convert.ToDouble(row["soluong"] == DBNull.Value ? 0 : row["soluong"]);
-                            dt3.Rows[m - 1]["treem"] = Convert.ToDouble(dt3.Rows[m - 1]["treem"] == DBNull.Value ? 0 : dt3.Rows[m - 1]["treem"]) + tt;
+                            dt3.Rows[m - 1]["treem"] = Convert.ToDouble(dt3.Rows[m - 1]["treem"] == DBNull.Value ? 0 : dt3.Rows[m - 1]["treem"]) + bhytt;
                         }
                     }
                     else if ((row["doituong"] == DBNull.Value ? 0 : row["doituong"]).ToString() == "4")//ksk

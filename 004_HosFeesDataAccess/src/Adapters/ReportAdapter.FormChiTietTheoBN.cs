@@ -25,14 +25,14 @@ namespace HosFees.DataAccess.Adapters
             da = new NpgsqlDataAdapter();
             dt = new DataTable();
             string sql = "";
-            string abc = "";
-            int iPtThu = Convert.ToInt16(ClsThamSo.GetThamSo("cphivanchuyentt"));
+            string khoGB = "";
+            int iThamSoPhiVC = Convert.ToInt16(ClsThamSo.GetThamSo("cphivanchuyentt"));
             // The bed or visit fee bucket is picked by this code: "KB" for outpatient, "GB" for
             // inpatient. Rows whose kho matches it are added to the gb column.
             if (iNoiTru == 0)
-                abc = "KB";
+                khoGB = "KB";
             else
-                abc = "GB";
+                khoGB = "GB";
 
             // The query text comes from ReportChiPhi. It must expose the named parameters bound
             // below and every column read in the loop, or Fill or the column lookups will throw.
@@ -217,7 +217,7 @@ namespace HosFees.DataAccess.Adapters
                             dr["vtth"] = Convert.ToDouble(drv["thanhtien"] == DBNull.Value ? 0 : drv["thanhtien"]) - Convert.ToDouble(drv["miengiam"] == DBNull.Value ? 0 : drv["miengiam"]);
                         }
                     }
-                    else if ((drv["kho"] != DBNull.Value ? drv["kho"]?.ToString() : "") == abc)
+                    else if ((drv["kho"] != DBNull.Value ? drv["kho"]?.ToString() : "") == khoGB)
                     {
                         if (((drv["doituong"] == DBNull.Value ? 0 : drv["doituong"]).ToString() == "1" || (drv["doituong"] == DBNull.Value ? 0 : drv["doituong"]).ToString() == "2") && (drv["bhyt_thanh"] == DBNull.Value ? 0 : drv["bhyt_thanh"]).ToString() == "1")
                         {
@@ -326,7 +326,7 @@ namespace HosFees.DataAccess.Adapters
                             tbl.Rows[j - 1]["vtth"] = Convert.ToDouble(drv["thanhtien"] == DBNull.Value ? 0 : drv["thanhtien"]) - Convert.ToDouble(drv["miengiam"] == DBNull.Value ? 0 : drv["miengiam"]) + Convert.ToDouble(tbl.Rows[j - 1]["vtth"] == DBNull.Value ? 0 : tbl.Rows[j - 1]["vtth"]);
                         }
                     }
-                    else if ((drv["kho"] != DBNull.Value ? drv["kho"]?.ToString() : "") == abc)
+                    else if ((drv["kho"] != DBNull.Value ? drv["kho"]?.ToString() : "") == khoGB)
                     {
                         if (((drv["doituong"] == DBNull.Value ? 0 : drv["doituong"]).ToString() == "1" || (drv["doituong"] == DBNull.Value ? 0 : drv["doituong"]).ToString() == "2") && (drv["bhyt_thanh"] == DBNull.Value ? 0 : drv["bhyt_thanh"]).ToString() == "1")
                         {
@@ -366,9 +366,9 @@ namespace HosFees.DataAccess.Adapters
                     // A receipt number not yet listed for this visit is appended, and sobl on the
                     // visit row becomes the comma-joined list with the trailing comma removed.
                     // Example: receipt 101, then a line on receipt 102, gives "101,102".
-                    string soblmabnsobl1 = "";
-                    soblmabnsobl1 = drv["sobl"].ToString();
-                    if (!("," + soblmabn).Contains("," + soblmabnsobl1 + ","))
+                    string soblDong = "";
+                    soblDong = drv["sobl"].ToString();
+                    if (!("," + soblmabn).Contains("," + soblDong + ","))
                     {
                         soblmabn = soblmabn + drv["sobl"] + ",";
                         tbl.Rows[j - 1]["sobl"] = soblmabn.Remove(soblmabn.Length-1, 1);
@@ -482,7 +482,7 @@ namespace HosFees.DataAccess.Adapters
                             dr1["vtth"] = Convert.ToDouble(drv["thanhtien"] == DBNull.Value ? 0 : drv["thanhtien"]) - Convert.ToDouble(drv["miengiam"] == DBNull.Value ? 0 : drv["miengiam"]);
                         }
                     }
-                    else if ((drv["kho"] != DBNull.Value ? drv["kho"]?.ToString() : "") == abc)
+                    else if ((drv["kho"] != DBNull.Value ? drv["kho"]?.ToString() : "") == khoGB)
                     {
                         if (((drv["doituong"] == DBNull.Value ? 0 : drv["doituong"]).ToString() == "1" || (drv["doituong"] == DBNull.Value ? 0 : drv["doituong"]).ToString() == "2") && (drv["bhyt_thanh"] == DBNull.Value ? 0 : drv["bhyt_thanh"]).ToString() == "1")
                         {
@@ -583,7 +583,7 @@ namespace HosFees.DataAccess.Adapters
                             tbl1.Rows[k - 1]["vtth"] = Convert.ToDouble(drv["thanhtien"] == DBNull.Value ? 0 : drv["thanhtien"]) - Convert.ToDouble(drv["miengiam"] == DBNull.Value ? 0 : drv["miengiam"]) + Convert.ToDouble(tbl1.Rows[k - 1]["vtth"] == DBNull.Value ? 0 : tbl1.Rows[k - 1]["vtth"]);
                         }
                     }
-                    else if ((drv["kho"] != DBNull.Value ? drv["kho"]?.ToString() : "") == abc)
+                    else if ((drv["kho"] != DBNull.Value ? drv["kho"]?.ToString() : "") == khoGB)
                     {
                         if (((drv["doituong"] == DBNull.Value ? 0 : drv["doituong"]).ToString() == "1" || (drv["doituong"] == DBNull.Value ? 0 : drv["doituong"]).ToString() == "2") && (drv["bhyt_thanh"] == DBNull.Value ? 0 : drv["bhyt_thanh"]).ToString() == "1")
                         {

@@ -23,32 +23,32 @@ namespace HosFees.DataAccess.Adapters
             da = new NpgsqlDataAdapter();
             dt = new DataTable();
 
-            string exec;
-            string cs = "";
+            string sql;
+            string khoGB = "";
 
             // Picks the service group code that feeds the "gb" column. Outpatients (iNoiTru == 0)
             // use "KB" and every other value uses "GB". Rows with the other code are not counted
             // in "gb" and fall through to "khac".
             if (iNoiTru == 0)
             {
-                cs = "KB";
+                khoGB = "KB";
             }
             else
             {
-                cs = "GB";
+                khoGB = "GB";
             }
             // Read from the "cphivanchuyentt" setting. Convert.ToInt16 throws if the value is not
             // a whole number within short range, so a bad setting stops the report before any
             // query runs.
-            int iCP = Convert.ToInt16(LibraryApp.ClsThamSo.GetThamSo("cphivanchuyentt"));
+            int iThamSoPhiVC = Convert.ToInt16(LibraryApp.ClsThamSo.GetThamSo("cphivanchuyentt"));
 
             // The SQL text comes from ReportChiPhi and is chosen by this method's name. The
             // command below binds ngaybd, ngaykt, thangkt and namkt, so that text must use exactly
             // those parameter names.
             sqlCHIPHI = new ReportChiPhi(iNoiTru, iLoaiBienLai, "", "", "", "", "", "", "", "", "", "", "", "RptChiPhiCLSChiTietTheoBNFormChiTietTheoBNTestTongHop");
-            exec = sqlCHIPHI.sSQLKQ;
+            sql = sqlCHIPHI.sSQLKQ;
 
-            cmd = new NpgsqlCommand(exec, conn);
+            cmd = new NpgsqlCommand(sql, conn);
             cmd.Parameters.Add(new NpgsqlParameter("ngaybd", NpgsqlTypes.NpgsqlDbType.Date)).Value = ngaybd;
             cmd.Parameters.Add(new NpgsqlParameter("ngaykt", NpgsqlTypes.NpgsqlDbType.Date)).Value = ngaykt;
             cmd.Parameters.Add(new NpgsqlParameter("thangkt", NpgsqlTypes.NpgsqlDbType.Varchar)).Value = thangkt;
@@ -101,30 +101,30 @@ namespace HosFees.DataAccess.Adapters
             Chinh.Columns.Add("maxa");
             Chinh.Columns.Add("madv");
             Chinh.Columns.Add("tendv");
-            // MaKhoa accumulates the visit keys seen so far as "key1,key2,". The membership test
+            // mabnkb accumulates the visit keys seen so far as "key1,key2,". The membership test
             // matches a whole comma-delimited key, so a key contained in a longer, earlier key
             // is not treated as already seen.
-            string MaKhoa = "";
-            string MaNguoiBenh = "";
-            // MaBenhNhanBienLai holds the receipt numbers of the current visit, comma separated.
+            string mabnkb = "";
+            string key = "";
+            // soblmabn holds the receipt numbers of the current visit, comma separated.
             // It is reset whenever a new visit row starts.
-            string MaBenhNhanBienLai = "";
+            string soblmabn = "";
             DataTable Temp = new DataTable();
-            // Temp has the same columns as Chinh and holds the per-receipt breakdown. MaKhoa1 and
-            // itemp play the same roles for it that MaKhoa and irow play for Chinh.
+            // Temp has the same columns as Chinh and holds the per-receipt breakdown. soblmabnsobl and
+            // itemp play the same roles for it that mabnkb and irow play for Chinh.
             Temp = Chinh.Clone();
-            string MaKhoa1 = "";
-            string MaXoa = "";
+            string soblmabnsobl = "";
+            string keysobl = "";
             int irow = 0;
             int itemp = 0;
             foreach (DataRow drdt in dt.Rows)
             {
                 // The visit key is mabn and makb joined by a "|" separator. For example,
                 // "12"+"345" and "123"+"45" give "12|345" and "123|45" and stay distinct.
-                MaNguoiBenh = drdt["mabn"].ToString() + "|" + drdt["makb"].ToString();
+                key = drdt["mabn"].ToString() + "|" + drdt["makb"].ToString();
                 // This is the first line of a new visit. It creates the summary row, copies the
                 // header fields, and seeds exactly one service group from this line.
-                if (!("," + MaKhoa).Contains("," + MaNguoiBenh + ","))
+                if (!("," + mabnkb).Contains("," + key + ","))
                 {
                     DataRow Results = Chinh.NewRow();
                     Results["mabn"] = drdt["mabn"];
@@ -227,7 +227,7 @@ namespace HosFees.DataAccess.Adapters
                             Results["vtth"] = (Convert.ToDouble(drdt["thanhtien"] == DBNull.Value ? 0 : drdt["thanhtien"]) - Convert.ToDouble(drdt["miengiam"] == DBNull.Value ? 0 : drdt["miengiam"]));
                         }
                     }
-                    else if ((drdt["kho"] != DBNull.Value ? drdt["kho"] : string.Empty).ToString() == cs)
+                    else if ((drdt["kho"] != DBNull.Value ? drdt["kho"] : string.Empty).ToString() == khoGB)
                     {
                         if (((drdt["doituong"] == DBNull.Value ? 0 : drdt["doituong"]).ToString() == "1" || (drdt["doituong"] == DBNull.Value ? 0 : drdt["doituong"]).ToString() == "2") && (drdt["bhyt_thanh"] == DBNull.Value ? 0 : drdt["bhyt_thanh"]).ToString() == "1")
                         {
@@ -282,10 +282,10 @@ namespace HosFees.DataAccess.Adapters
                     Chinh.Rows.Add(Results);
                     // Records the visit key so that later lines of this visit accumulate into row
                     // irow - 1.
-                    MaKhoa = MaKhoa + MaNguoiBenh + ",";
+                    mabnkb = mabnkb + key + ",";
                     // Restarts the receipt list for the new visit. It is assigned, not appended,
                     // so receipts from earlier visits are not carried over.
-                    MaBenhNhanBienLai = drdt["sobl"] + ",";
+                    soblmabn = drdt["sobl"] + ",";
                     irow = irow + 1;
                 }
                 else
@@ -345,7 +345,7 @@ namespace HosFees.DataAccess.Adapters
                             Chinh.Rows[irow - 1]["vtth"] = (Convert.ToDouble(drdt["thanhtien"] == DBNull.Value ? 0 : drdt["thanhtien"]) - Convert.ToDouble(drdt["miengiam"] == DBNull.Value ? 0 : drdt["miengiam"]) + Convert.ToDouble(Chinh.Rows[irow - 1]["vtth"] == DBNull.Value ? 0 : Chinh.Rows[irow - 1]["vtth"]));
                         }
                     }
-                    else if ((drdt["kho"] != DBNull.Value ? drdt["kho"] : string.Empty).ToString() == cs)
+                    else if ((drdt["kho"] != DBNull.Value ? drdt["kho"] : string.Empty).ToString() == khoGB)
                     {
                         if (((drdt["doituong"] == DBNull.Value ? 0 : drdt["doituong"]).ToString() == "1" || (drdt["doituong"] == DBNull.Value ? 0 : drdt["doituong"]).ToString() == "2") && (drdt["bhyt_thanh"] == DBNull.Value ? 0 : drdt["bhyt_thanh"]).ToString() == "1")
                         {
@@ -391,15 +391,15 @@ namespace HosFees.DataAccess.Adapters
                     }
                     // Appends a receipt number the first time this visit meets it. The test matches a whole
                     // comma-delimited number, so "12" is not taken as present once "123" has been listed.
-                    string a = "";
-                    a = drdt["sobl"].ToString();
-                    if (!("," + MaBenhNhanBienLai).Contains("," + a + ","))
+                    string sobl = "";
+                    sobl = drdt["sobl"].ToString();
+                    if (!("," + soblmabn).Contains("," + sobl + ","))
                     {
-                        MaBenhNhanBienLai = MaBenhNhanBienLai + drdt["sobl"] + ",";
+                        soblmabn = soblmabn + drdt["sobl"] + ",";
                         // Stores the visit's receipt list with its trailing comma removed, for
                         // example "1001,1002". A list of two or more receipts is what makes the
                         // value contain a comma, which the pruning step below relies on.
-                        Chinh.Rows[irow - 1]["sobl"] = MaBenhNhanBienLai.Remove(MaBenhNhanBienLai.Length - 1, 1);
+                        Chinh.Rows[irow - 1]["sobl"] = soblmabn.Remove(soblmabn.Length - 1, 1);
                     }
 
                 }
@@ -436,11 +436,11 @@ namespace HosFees.DataAccess.Adapters
 
                 // The receipt key is mabn + makb + sobl, joined by "|", and it is checked as a
                 // whole comma-delimited key just like the visit key.
-                MaXoa = drdt["mabn"].ToString() + "|" + drdt["makb"].ToString() + "|" + drdt["sobl"].ToString();
+                keysobl = drdt["mabn"].ToString() + "|" + drdt["makb"].ToString() + "|" + drdt["sobl"].ToString();
                 // This is the first line of a new receipt. It builds a detail row with the same
                 // header, payment and group rules as the visit row, but it does not copy ngayvv or
                 // ngayrv.
-                if (!("," + MaKhoa1).Contains("," + MaXoa + ","))
+                if (!("," + soblmabnsobl).Contains("," + keysobl + ","))
                 {
                     DataRow thu = Temp.NewRow();
                     thu["mabn"] = drdt["mabn"];
@@ -535,7 +535,7 @@ namespace HosFees.DataAccess.Adapters
                             thu["vtth"] = (Convert.ToDouble(drdt["thanhtien"] == DBNull.Value ? 0 : drdt["thanhtien"]) - Convert.ToDouble(drdt["miengiam"] == DBNull.Value ? 0 : drdt["miengiam"]));
                         }
                     }
-                    else if ((drdt["kho"] != DBNull.Value ? drdt["kho"] : string.Empty).ToString() == cs)
+                    else if ((drdt["kho"] != DBNull.Value ? drdt["kho"] : string.Empty).ToString() == khoGB)
                     {
                         if (((drdt["doituong"] == DBNull.Value ? 0 : drdt["doituong"]).ToString() == "1" || (drdt["doituong"] == DBNull.Value ? 0 : drdt["doituong"]).ToString() == "2") && (drdt["bhyt_thanh"] == DBNull.Value ? 0 : drdt["bhyt_thanh"]).ToString() == "1")
                         {
@@ -581,7 +581,7 @@ namespace HosFees.DataAccess.Adapters
                     }
 
                     Temp.Rows.Add(thu);
-                    MaKhoa1 = MaKhoa1 + MaXoa + ",";
+                    soblmabnsobl = soblmabnsobl + keysobl + ",";
                     itemp = itemp + 1;
                 }
                 else
@@ -642,7 +642,7 @@ namespace HosFees.DataAccess.Adapters
                             Temp.Rows[itemp - 1]["vtth"] = (Convert.ToDouble(drdt["thanhtien"] == DBNull.Value ? 0 : drdt["thanhtien"]) - Convert.ToDouble(drdt["miengiam"] == DBNull.Value ? 0 : drdt["miengiam"]) + Convert.ToDouble(Temp.Rows[itemp - 1]["vtth"] == DBNull.Value ? 0 : Temp.Rows[itemp - 1]["vtth"]));
                         }
                     }
-                    else if ((drdt["kho"] != DBNull.Value ? drdt["kho"] : string.Empty).ToString() == cs)
+                    else if ((drdt["kho"] != DBNull.Value ? drdt["kho"] : string.Empty).ToString() == khoGB)
                     {
                         if (((drdt["doituong"] == DBNull.Value ? 0 : drdt["doituong"]).ToString() == "1" || (drdt["doituong"] == DBNull.Value ? 0 : drdt["doituong"]).ToString() == "2") && (drdt["bhyt_thanh"] == DBNull.Value ? 0 : drdt["bhyt_thanh"]).ToString() == "1")
                         {

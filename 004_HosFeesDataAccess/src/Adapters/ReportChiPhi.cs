@@ -25,7 +25,7 @@ namespace HosFees.DataAccess.Adapters
         private string[] fterMaBN = new string[2];
         private string[] fterMaID = new string[2];
         private string fterMaDT = "";
-        private string fterOder = "";
+        private string fterOrder = "";
         private string fterKhoNotIn = "";
         private string[] fterDoiTuong = new string[2];
         private string fterBHYT_Thanh = "";
@@ -297,7 +297,7 @@ namespace HosFees.DataAccess.Adapters
 
             //order
 
-            fterOder = "";
+            fterOrder = "";
             // Reset before callform is checked, so an unmatched callform adds no extra columns, no
             // debt join and no ordering.
             fterSELECT[0] = "";
@@ -307,11 +307,11 @@ namespace HosFees.DataAccess.Adapters
 
             if (callform == "RptChiPhiCLS" || callform == "RptChiPhiCLSTheoPhong")
             {
-                fterOder = " order by maloai ";
+                fterOrder = " order by maloai ";
             }
             else if (callform == "RptChiPhiCLSChiTiet")
             {
-                fterOder = " order by macls ";
+                fterOrder = " order by macls ";
             }
             else if (callform == "RptChiPhiCLSChiTietTheoBN" || callform == "RptChiPhiCLSChiTietTheoBNTheoPhong"
                 || callform == "RptChiPhiCLSChiTietTheoBNTheoPhongTheoDoiTuong")
@@ -328,10 +328,10 @@ namespace HosFees.DataAccess.Adapters
                 // This join and the cd columns in fterSELECT[1] refer to service aliases. These
                 // callforms all clear sSQLTHHUOC further down, so only service branches use them.
                 fterSELECT[2] = "      left join current.dmbenhnhan bn on cd.mabn = bn.mabn  ";
-                fterOder = " order by chitiet.ngayct  ";
+                fterOrder = " order by chitiet.ngayct  ";
                 if (callform == "RptChiPhiCLSChiTietTheoBNTheoPhong" || callform == "RptChiPhiCLSChiTietTheoBNTheoPhongTheoDoiTuong")
                 {
-                    fterOder = " order by chitiet.mathe  ";
+                    fterOrder = " order by chitiet.mathe  ";
                 }
             }
             else if (callform == "RptChiPhiCLSChiTietTheoBNCPhi" || callform == "RptChiPhiCLSChiTietTheoBNTheoDoiTuong")
@@ -345,7 +345,7 @@ namespace HosFees.DataAccess.Adapters
         "         , case when cd.bhyt = 0 then '' else 'X' end as bhyt  ";
 
                 fterSELECT[2] = "      left join current.dmbenhnhan bn on cd.mabn = bn.mabn  ";
-                fterOder = " order by chitiet.ngayct  ";
+                fterOrder = " order by chitiet.ngayct  ";
             }
             else if (callform == "RptChiPhiCLSChiTietTheoBNFormChiTietTheoBN" || callform == "RptChiPhiCLSChiTietTheoBNFormChiTietTheoBNTestTongHop")
             {
@@ -365,7 +365,7 @@ namespace HosFees.DataAccess.Adapters
                     fterSELECT[2] = "      left join current.dmbenhnhan bn on bn.mabn = dk.mabn  ";
                 }
 
-                fterOder = " order by chitiet.mabn, chitiet.makb, chitiet.sobl ";
+                fterOrder = " order by chitiet.mabn, chitiet.makb, chitiet.sobl ";
                 // Debt is matched by makb for outpatient rows and by maba for inpatient rows,
                 // using the makb value carried in chitiet. Deleted debt rows are excluded.
                 fterCongNo = "  left join current.congno cn on (chitiet.mabn = cn.mabn and ((cn.makb = chitiet.makb and chitiet.noitru = 0) or (cn.maba = chitiet.makb and chitiet.noitru = 1)) and cn.xoa = 0)  ";
@@ -751,7 +751,7 @@ namespace HosFees.DataAccess.Adapters
         "               and tc2.namkt = :namkt" +
         "               and tc2.ptthu <> 100" +
         "             group by tc2.mabn, tc2.makb" +
-        "             ) phantram on chitiet.mabn = phantram.mabn and chitiet.makb = phantram.makb  " + fterCongNo + " " + fterMaDT + " " + fterOder;
+        "             ) phantram on chitiet.mabn = phantram.mabn and chitiet.makb = phantram.makb  " + fterCongNo + " " + fterMaDT + " " + fterOrder;
 
             // These detail forms use cd-based columns and joins in fterSELECT, so the medicine
             // branch is removed.

@@ -133,11 +133,11 @@ namespace HosFees.DataAccess.Entities
                         // are candidates; the rows are edited on a copy, so the source table keeps
                         // its original chenhlech.
                         _dtCLS.DefaultView.RowFilter = " soctvpcl <> '' AND dtbhyt IN (1,2) AND bhyt = 1 AND chenhlech > 0 ";
-                        DataTable ds = _dtCLS.DefaultView.ToTable().Copy();
+                        DataTable dtChenhLech = _dtCLS.DefaultView.ToTable().Copy();
                         _dtCLS.DefaultView.RowFilter = "";
-                        if (ds != null && ds.Rows.Count > 0)
+                        if (dtChenhLech != null && dtChenhLech.Rows.Count > 0)
                         {
-                            foreach (DataRow item in ds.Rows)
+                            foreach (DataRow item in dtChenhLech.Rows)
                             {
                                 // A row whose soctvpcl equals its own soctvp followed by "_" is
                                 // moved back into the unpaid table with its difference zeroed, so
@@ -983,11 +983,11 @@ namespace HosFees.DataAccess.Entities
                     // whose difference was paid out against it. They are added with the difference
                     // set to zero.
                     _dtCLS.DefaultView.RowFilter = " soctvpcl like '*_" + soctvp + "' AND dtbhyt IN (1,2) AND bhyt = 1 AND chenhlech > 0 ";
-                    DataTable ds = _dtCLS.DefaultView.ToTable().Copy();
+                    DataTable dtChenhLech = _dtCLS.DefaultView.ToTable().Copy();
                     _dtCLS.DefaultView.RowFilter = "";
-                    if (ds != null && ds.Rows.Count > 0)
+                    if (dtChenhLech != null && dtChenhLech.Rows.Count > 0)
                     {
-                        foreach (DataRow item in ds.Rows)
+                        foreach (DataRow item in dtChenhLech.Rows)
                         {
                             item["chenhlech"] = Convert.ToDecimal(0);
                             myDt.ImportRow(item);

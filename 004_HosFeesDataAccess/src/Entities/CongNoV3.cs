@@ -146,14 +146,14 @@ namespace HosFees.DataAccess.Entities
         public decimal ToDecimal(object o)
         {
             decimal _decimal = 0;
-            string SS = o?.ToString();
-            if (SS == null)
+            string text = o?.ToString();
+            if (text == null)
             {
-                SS = "";
+                text = "";
             }
-            if (SS != "")
+            if (text != "")
             {
-                // The original object is converted, not SS. This lets numeric cell types convert
+                // The original object is converted, not text. This lets numeric cell types convert
                 // directly without passing through text.
                 _decimal = Convert.ToDecimal(o);
             }
