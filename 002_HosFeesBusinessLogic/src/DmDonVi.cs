@@ -10,9 +10,7 @@ namespace HosFees.BusinessLogic
         protected HosFees.DataAccess.Entities.DmDonVi objDmDonVi = new HosFees.DataAccess.Entities.DmDonVi();
         public System.Data.DataTable GetDonVi(string filter)
         {
-            // The filter string is passed upcast to object, so it goes to the adapter's object
-            // overload unchanged.
-            return objDmDonViAdapter.GetDonVi((object)filter);
+            return objDmDonViAdapter.GetDonVi(filter);
         }
         public HosFees.DataAccess.Entities.DmDonVi dmdonvi
         {

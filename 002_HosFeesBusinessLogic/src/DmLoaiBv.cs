@@ -10,7 +10,7 @@ namespace HosFees.BusinessLogic
 
         public System.Data.DataTable GetLoaiBv(object filter)
         {
-            return objChuCaiAdapter.GetLoaiBv((object)filter);
+            return objChuCaiAdapter.GetLoaiBv(filter);
         }
     }
 }

@@ -10,9 +10,7 @@ namespace HosFees.BusinessLogic
         protected HosFees.DataAccess.Entities.DmPhong objDmPhong = new HosFees.DataAccess.Entities.DmPhong();
         public System.Data.DataTable GetPhong(string filter)
         {
-            // The filter is upcast to object so the adapter's object overload receives it
-            // unchanged.
-            return objDmPhongAdapter.GetPhong((object)filter);
+            return objDmPhongAdapter.GetPhong(filter);
         }
         public HosFees.DataAccess.Entities.DmPhong dmphong
         {

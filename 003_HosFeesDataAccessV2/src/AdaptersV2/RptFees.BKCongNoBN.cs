@@ -19,7 +19,7 @@ namespace HosFees.DataAccessV2.AdaptersV2
         /// </summary>
         public DataTable BKTongHopDVV2(IEntity entity)
         {
-            rptFees = (DataAccessV2.RptFees)(object)entity;
+            rptFees = (DataAccessV2.RptFees)entity;
             dt = new DataTable();
             // Every grouping below reads dt, so the fee rows must be fetched and passed through
             // CPhiDataTable before any output table is built.
@@ -275,7 +275,7 @@ namespace HosFees.DataAccessV2.AdaptersV2
         /// </summary>
         public DataSet BKCongNoBN(IEntity entity)
         {
-            rptFees = (DataAccessV2.RptFees)(object)entity;
+            rptFees = (DataAccessV2.RptFees)entity;
             DataSet dsBC = new DataSet();
             dsBC = GetCPhiCongNoBN(rptFees);
             DataTable dtTmp = null;

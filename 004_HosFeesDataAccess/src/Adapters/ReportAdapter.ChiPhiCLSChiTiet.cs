@@ -92,10 +92,10 @@ namespace HosFees.DataAccess.Adapters
                     //thu phi
                     if ((dr["doituong"] == DBNull.Value ? 0 : dr["doituong"]).ToString() == "0")
                     {
-                        dr1["slthuphi"] = Convert.ToDouble(Convert.ToDouble(dr["soluong"] == DBNull.Value ? 0 : dr["soluong"]));
+                        dr1["slthuphi"] = Convert.ToDouble(dr["soluong"] == DBNull.Value ? 0 : dr["soluong"]);
                         // The fee amount is the line total minus the discount. A DBNull in either
                         // column counts as 0.
-                        dr1["thuphi"] = Convert.ToDouble(Convert.ToDouble(dr["thanhtien"] == DBNull.Value ? 0 : dr["thanhtien"]) - Convert.ToDouble(dr["miengiam"] == DBNull.Value ? 0 : dr["miengiam"]));
+                        dr1["thuphi"] = Convert.ToDouble(dr["thanhtien"] == DBNull.Value ? 0 : dr["thanhtien"]) - Convert.ToDouble(dr["miengiam"] == DBNull.Value ? 0 : dr["miengiam"]);
                         //Bh Y te
                         dr1["slbhyt"] = Convert.ToDouble(0);
                         dr1["bhyt"] = Convert.ToDouble(0);
@@ -122,7 +122,7 @@ namespace HosFees.DataAccess.Adapters
                         // counted, with no percent applied. A DBNull bhyt_thanh is treated as "0".
                         if ((dr["bhyt_thanh"] == DBNull.Value ? 0 : dr["bhyt_thanh"]).ToString() == "0")
                         {
-                            dr1["bhyt"] = Convert.ToDouble(Convert.ToDouble(dr["thanhtien"] == DBNull.Value ? 0 : dr["thanhtien"]) - Convert.ToDouble(dr["miengiam"] == DBNull.Value ? 0 : dr["miengiam"]));
+                            dr1["bhyt"] = Convert.ToDouble(dr["thanhtien"] == DBNull.Value ? 0 : dr["thanhtien"]) - Convert.ToDouble(dr["miengiam"] == DBNull.Value ? 0 : dr["miengiam"]);
                         }
                         else
                         {
@@ -137,7 +137,7 @@ namespace HosFees.DataAccess.Adapters
                                 }
                                 else
                                 {
-                                    dr1["bhyt"] = Convert.ToDouble(Convert.ToDouble(dr["thanhtien"] == DBNull.Value ? 0 : dr["thanhtien"]) - Convert.ToDouble(dr["miengiam"] == DBNull.Value ? 0 : dr["miengiam"]));
+                                    dr1["bhyt"] = Convert.ToDouble(dr["thanhtien"] == DBNull.Value ? 0 : dr["thanhtien"]) - Convert.ToDouble(dr["miengiam"] == DBNull.Value ? 0 : dr["miengiam"]);
                                 }
                             }
                             else
@@ -157,7 +157,7 @@ namespace HosFees.DataAccess.Adapters
                         // the same rule by skipping zero amounts.
                         if (Convert.ToDouble(dr1["bhyt"] == DBNull.Value ? 0 : dr1["bhyt"]) != 0)
                         {
-                            dr1["slbhyt"] = Convert.ToDouble(Convert.ToDouble(dr["soluong"] == DBNull.Value ? 0 : dr["soluong"]));
+                            dr1["slbhyt"] = Convert.ToDouble(dr["soluong"] == DBNull.Value ? 0 : dr["soluong"]);
                         }
                         else { dr1["slbhyt"] = Convert.ToDouble(0); }
                         dr1["sltreem"] = Convert.ToDouble(0);
@@ -178,7 +178,7 @@ namespace HosFees.DataAccess.Adapters
                         dr1["bhyt"] = Convert.ToDouble(0);
                         if ((dr["bhyt_thanh"] == DBNull.Value ? 0 : dr["bhyt_thanh"]).ToString() == "0")
                         {
-                            dr1["treem"] = Convert.ToDouble(Convert.ToDouble(dr["thanhtien"] == DBNull.Value ? 0 : dr["thanhtien"]) - Convert.ToDouble(dr["miengiam"] == DBNull.Value ? 0 : dr["miengiam"]));
+                            dr1["treem"] = Convert.ToDouble(dr["thanhtien"] == DBNull.Value ? 0 : dr["thanhtien"]) - Convert.ToDouble(dr["miengiam"] == DBNull.Value ? 0 : dr["miengiam"]);
                         }
                         else
                         {
@@ -193,7 +193,7 @@ namespace HosFees.DataAccess.Adapters
                                 }
                                 else
                                 {
-                                    dr1["treem"] = Convert.ToDouble(Convert.ToDouble(dr["thanhtien"] == DBNull.Value ? 0 : dr["thanhtien"]) - Convert.ToDouble(dr["miengiam"] == DBNull.Value ? 0 : dr["miengiam"]));
+                                    dr1["treem"] = Convert.ToDouble(dr["thanhtien"] == DBNull.Value ? 0 : dr["thanhtien"]) - Convert.ToDouble(dr["miengiam"] == DBNull.Value ? 0 : dr["miengiam"]);
                                 }
                             }
                             else
@@ -203,7 +203,7 @@ namespace HosFees.DataAccess.Adapters
                         }
                         if (Convert.ToDouble(dr1["treem"] == DBNull.Value ? 0 : dr1["treem"]) != 0)
                         {
-                            dr1["sltreem"] = Convert.ToDouble(Convert.ToDouble(dr["soluong"] == DBNull.Value ? 0 : dr["soluong"]));
+                            dr1["sltreem"] = Convert.ToDouble(dr["soluong"] == DBNull.Value ? 0 : dr["soluong"]);
                         }
                         else { dr1["sltreem"] = Convert.ToDouble(0); }
                         dr1["slksk"] = Convert.ToDouble(0);
@@ -222,8 +222,8 @@ namespace HosFees.DataAccess.Adapters
                         dr1["bhyt"] = Convert.ToDouble(0);
                         dr1["sltreem"] = Convert.ToDouble(0);
                         dr1["treem"] = Convert.ToDouble(0);
-                        dr1["slksk"] = Convert.ToDouble(Convert.ToDouble(dr["soluong"] == DBNull.Value ? 0 : dr["soluong"]));
-                        dr1["ksk"] = Convert.ToDouble(Convert.ToDouble(dr["thanhtien"] == DBNull.Value ? 0 : dr["thanhtien"]) - Convert.ToDouble(dr["miengiam"] == DBNull.Value ? 0 : dr["miengiam"]));
+                        dr1["slksk"] = Convert.ToDouble(dr["soluong"] == DBNull.Value ? 0 : dr["soluong"]);
+                        dr1["ksk"] = Convert.ToDouble(dr["thanhtien"] == DBNull.Value ? 0 : dr["thanhtien"]) - Convert.ToDouble(dr["miengiam"] == DBNull.Value ? 0 : dr["miengiam"]);
                         dr1["slkhac"] = Convert.ToDouble(0);
                         dr1["khac"] = Convert.ToDouble(0);
                         dr1["sltong"] = Convert.ToDouble(dr1["slthuphi"]) + Convert.ToDouble(dr1["slbhyt"]) + Convert.ToDouble(dr1["sltreem"]) + Convert.ToDouble(dr1["slksk"]) + Convert.ToDouble(dr1["slkhac"]);
@@ -240,8 +240,8 @@ namespace HosFees.DataAccess.Adapters
                         dr1["treem"] = Convert.ToDouble(0);
                         dr1["slksk"] = Convert.ToDouble(0);
                         dr1["ksk"] = Convert.ToDouble(0);
-                        dr1["slkhac"] = Convert.ToDouble(Convert.ToDouble(dr["soluong"] == DBNull.Value ? 0 : dr["soluong"]));
-                        dr1["khac"] = Convert.ToDouble(Convert.ToDouble(dr["thanhtien"] == DBNull.Value ? 0 : dr["thanhtien"]) - Convert.ToDouble(dr["miengiam"] == DBNull.Value ? 0 : dr["miengiam"]));
+                        dr1["slkhac"] = Convert.ToDouble(dr["soluong"] == DBNull.Value ? 0 : dr["soluong"]);
+                        dr1["khac"] = Convert.ToDouble(dr["thanhtien"] == DBNull.Value ? 0 : dr["thanhtien"]) - Convert.ToDouble(dr["miengiam"] == DBNull.Value ? 0 : dr["miengiam"]);
                         dr1["sltong"] = Convert.ToDouble(dr1["slthuphi"]) + Convert.ToDouble(dr1["slbhyt"]) + Convert.ToDouble(dr1["sltreem"]) + Convert.ToDouble(dr1["slksk"]) + Convert.ToDouble(dr1["slkhac"]);
                         dr1["tong"] = Convert.ToDouble(dr1["thuphi"]) + Convert.ToDouble(dr1["bhyt"]) + Convert.ToDouble(dr1["treem"]) + Convert.ToDouble(dr1["ksk"]) + Convert.ToDouble(dr1["khac"]);
                     }
@@ -258,7 +258,7 @@ namespace HosFees.DataAccess.Adapters
                     if ((dr["doituong"] == DBNull.Value ? 0 : dr["doituong"]).ToString() == "0")
                     {
                         dtKetQua.Rows[sodong - 1]["slthuphi"] = Convert.ToDouble(dtKetQua.Rows[sodong - 1]["slthuphi"] == DBNull.Value ? 0 : dtKetQua.Rows[sodong - 1]["slthuphi"]) + Convert.ToDouble(dr["soluong"] == DBNull.Value ? 0 : dr["soluong"]);
-                        dtKetQua.Rows[sodong - 1]["thuphi"] = Convert.ToDouble(dtKetQua.Rows[sodong - 1]["thuphi"] == DBNull.Value ? 0 : dtKetQua.Rows[sodong - 1]["thuphi"]) + Convert.ToDouble(Convert.ToDouble(dr["thanhtien"] == DBNull.Value ? 0 : dr["thanhtien"]) - Convert.ToDouble(dr["miengiam"] == DBNull.Value ? 0 : dr["miengiam"]));
+                        dtKetQua.Rows[sodong - 1]["thuphi"] = Convert.ToDouble(dtKetQua.Rows[sodong - 1]["thuphi"] == DBNull.Value ? 0 : dtKetQua.Rows[sodong - 1]["thuphi"]) + (Convert.ToDouble(dr["thanhtien"] == DBNull.Value ? 0 : dr["thanhtien"]) - Convert.ToDouble(dr["miengiam"] == DBNull.Value ? 0 : dr["miengiam"]));
                     }
                     //bao hiem y te
                     else if ((dr["doituong"] == DBNull.Value ? 0 : dr["doituong"]).ToString() == "1")
@@ -266,7 +266,7 @@ namespace HosFees.DataAccess.Adapters
                         Double bhytt = 0;
                         if ((dr["bhyt_thanh"] == DBNull.Value ? 0 : dr["bhyt_thanh"]).ToString() == "0")
                         {
-                            bhytt = Convert.ToDouble(Convert.ToDouble(dr["thanhtien"] == DBNull.Value ? 0 : dr["thanhtien"]) - Convert.ToDouble(dr["miengiam"] == DBNull.Value ? 0 : dr["miengiam"]));
+                            bhytt = Convert.ToDouble(dr["thanhtien"] == DBNull.Value ? 0 : dr["thanhtien"]) - Convert.ToDouble(dr["miengiam"] == DBNull.Value ? 0 : dr["miengiam"]);
                         }
                         else
                         {
@@ -278,7 +278,7 @@ namespace HosFees.DataAccess.Adapters
                                 }
                                 else
                                 {
-                                    bhytt = Convert.ToDouble(Convert.ToDouble(dr["thanhtien"] == DBNull.Value ? 0 : dr["thanhtien"]) - Convert.ToDouble(dr["miengiam"] == DBNull.Value ? 0 : dr["miengiam"]));
+                                    bhytt = Convert.ToDouble(dr["thanhtien"] == DBNull.Value ? 0 : dr["thanhtien"]) - Convert.ToDouble(dr["miengiam"] == DBNull.Value ? 0 : dr["miengiam"]);
                                 }
                             }
                             else
@@ -303,7 +303,7 @@ namespace HosFees.DataAccess.Adapters
                         Double treemm = 0;
                         if ((dr["bhyt_thanh"] == DBNull.Value ? 0 : dr["bhyt_thanh"]).ToString() == "0")
                         {
-                            treemm = Convert.ToDouble(Convert.ToDouble(dr["thanhtien"] == DBNull.Value ? 0 : dr["thanhtien"]) - Convert.ToDouble(dr["miengiam"] == DBNull.Value ? 0 : dr["miengiam"]));
+                            treemm = Convert.ToDouble(dr["thanhtien"] == DBNull.Value ? 0 : dr["thanhtien"]) - Convert.ToDouble(dr["miengiam"] == DBNull.Value ? 0 : dr["miengiam"]);
                         }
                         else
                         {
@@ -315,7 +315,7 @@ namespace HosFees.DataAccess.Adapters
                                 }
                                 else
                                 {
-                                    treemm = Convert.ToDouble(Convert.ToDouble(dr["thanhtien"] == DBNull.Value ? 0 : dr["thanhtien"]) - Convert.ToDouble(dr["miengiam"] == DBNull.Value ? 0 : dr["miengiam"]));
+                                    treemm = Convert.ToDouble(dr["thanhtien"] == DBNull.Value ? 0 : dr["thanhtien"]) - Convert.ToDouble(dr["miengiam"] == DBNull.Value ? 0 : dr["miengiam"]);
                                 }
                             }
                             else
@@ -333,13 +333,13 @@ namespace HosFees.DataAccess.Adapters
                     else if ((dr["doituong"] == DBNull.Value ? 0 : dr["doituong"]).ToString() == "4")
                     {
                         dtKetQua.Rows[sodong - 1]["slksk"] = Convert.ToDouble(dtKetQua.Rows[sodong - 1]["slksk"] == DBNull.Value ? 0 : dtKetQua.Rows[sodong - 1]["slksk"]) + Convert.ToDouble(dr["soluong"] == DBNull.Value ? 0 : dr["soluong"]);
-                        dtKetQua.Rows[sodong - 1]["ksk"] = Convert.ToDouble(dtKetQua.Rows[sodong - 1]["ksk"] == DBNull.Value ? 0 : dtKetQua.Rows[sodong - 1]["ksk"]) + Convert.ToDouble(Convert.ToDouble(dr["thanhtien"] == DBNull.Value ? 0 : dr["thanhtien"]) - Convert.ToDouble(dr["miengiam"] == DBNull.Value ? 0 : dr["miengiam"]));
+                        dtKetQua.Rows[sodong - 1]["ksk"] = Convert.ToDouble(dtKetQua.Rows[sodong - 1]["ksk"] == DBNull.Value ? 0 : dtKetQua.Rows[sodong - 1]["ksk"]) + (Convert.ToDouble(dr["thanhtien"] == DBNull.Value ? 0 : dr["thanhtien"]) - Convert.ToDouble(dr["miengiam"] == DBNull.Value ? 0 : dr["miengiam"]));
                     }
                     //doi tuong khac
                     else
                     {
                         dtKetQua.Rows[sodong - 1]["slkhac"] = Convert.ToDouble(dtKetQua.Rows[sodong - 1]["slkhac"] == DBNull.Value ? 0 : dtKetQua.Rows[sodong - 1]["slkhac"]) + Convert.ToDouble(dr["soluong"] == DBNull.Value ? 0 : dr["soluong"]);
-                        dtKetQua.Rows[sodong - 1]["khac"] = Convert.ToDouble(dtKetQua.Rows[sodong - 1]["khac"] == DBNull.Value ? 0 : dtKetQua.Rows[sodong - 1]["khac"]) + Convert.ToDouble(Convert.ToDouble(dr["thanhtien"] == DBNull.Value ? 0 : dr["thanhtien"]) - Convert.ToDouble(dr["miengiam"] == DBNull.Value ? 0 : dr["miengiam"]));
+                        dtKetQua.Rows[sodong - 1]["khac"] = Convert.ToDouble(dtKetQua.Rows[sodong - 1]["khac"] == DBNull.Value ? 0 : dtKetQua.Rows[sodong - 1]["khac"]) + (Convert.ToDouble(dr["thanhtien"] == DBNull.Value ? 0 : dr["thanhtien"]) - Convert.ToDouble(dr["miengiam"] == DBNull.Value ? 0 : dr["miengiam"]));
                     }
                     // The totals are rebuilt from the category columns after every merge. They are
                     // not incremented, so they always equal the sum of the five categories.
@@ -404,8 +404,8 @@ namespace HosFees.DataAccess.Adapters
                     //thu phi
                     if ((dr["doituong"] == DBNull.Value ? 0 : dr["doituong"]).ToString() == "0")
                     {
-                        dr1["slthuphi"] = Convert.ToDouble(Convert.ToDouble(dr["soluong"] == DBNull.Value ? 0 : dr["soluong"]));
-                        dr1["thuphi"] = Convert.ToDouble(Convert.ToDouble(dr["thanhtien"] == DBNull.Value ? 0 : dr["thanhtien"]) - Convert.ToDouble(dr["miengiam"] == DBNull.Value ? 0 : dr["miengiam"]));
+                        dr1["slthuphi"] = Convert.ToDouble(dr["soluong"] == DBNull.Value ? 0 : dr["soluong"]);
+                        dr1["thuphi"] = Convert.ToDouble(dr["thanhtien"] == DBNull.Value ? 0 : dr["thanhtien"]) - Convert.ToDouble(dr["miengiam"] == DBNull.Value ? 0 : dr["miengiam"]);
                         //Bh Y te
                         dr1["slbhyt"] = Convert.ToDouble(0);
                         dr1["bhyt"] = Convert.ToDouble(0);
@@ -430,7 +430,7 @@ namespace HosFees.DataAccess.Adapters
 
                         if ((dr["bhyt_thanh"] == DBNull.Value ? 0 : dr["bhyt_thanh"]).ToString() == "0")
                         {
-                            dr1["bhyt"] = Convert.ToDouble(Convert.ToDouble(dr["thanhtien"] == DBNull.Value ? 0 : dr["thanhtien"]) - Convert.ToDouble(dr["miengiam"] == DBNull.Value ? 0 : dr["miengiam"]));
+                            dr1["bhyt"] = Convert.ToDouble(dr["thanhtien"] == DBNull.Value ? 0 : dr["thanhtien"]) - Convert.ToDouble(dr["miengiam"] == DBNull.Value ? 0 : dr["miengiam"]);
                         }
                         else
                         {
@@ -442,7 +442,7 @@ namespace HosFees.DataAccess.Adapters
                                 }
                                 else
                                 {
-                                    dr1["bhyt"] = Convert.ToDouble(Convert.ToDouble(dr["thanhtien"] == DBNull.Value ? 0 : dr["thanhtien"]) - Convert.ToDouble(dr["miengiam"] == DBNull.Value ? 0 : dr["miengiam"]));
+                                    dr1["bhyt"] = Convert.ToDouble(dr["thanhtien"] == DBNull.Value ? 0 : dr["thanhtien"]) - Convert.ToDouble(dr["miengiam"] == DBNull.Value ? 0 : dr["miengiam"]);
                                 }
                             }
                             else
@@ -453,7 +453,7 @@ namespace HosFees.DataAccess.Adapters
 
                         if (Convert.ToDouble(dr1["bhyt"] == DBNull.Value ? 0 : dr1["bhyt"]) != 0)
                         {
-                            dr1["slbhyt"] = Convert.ToDouble(Convert.ToDouble(dr["soluong"] == DBNull.Value ? 0 : dr["soluong"]));
+                            dr1["slbhyt"] = Convert.ToDouble(dr["soluong"] == DBNull.Value ? 0 : dr["soluong"]);
                         }
                         else { dr1["slbhyt"] = Convert.ToDouble(0); }
                         dr1["sltreem"] = Convert.ToDouble(0);
@@ -474,7 +474,7 @@ namespace HosFees.DataAccess.Adapters
                         dr1["bhyt"] = Convert.ToDouble(0);
                         if ((dr["bhyt_thanh"] == DBNull.Value ? 0 : dr["bhyt_thanh"]).ToString() == "0")
                         {
-                            dr1["treem"] = Convert.ToDouble(Convert.ToDouble(dr["thanhtien"] == DBNull.Value ? 0 : dr["thanhtien"]) - Convert.ToDouble(dr["miengiam"] == DBNull.Value ? 0 : dr["miengiam"]));
+                            dr1["treem"] = Convert.ToDouble(dr["thanhtien"] == DBNull.Value ? 0 : dr["thanhtien"]) - Convert.ToDouble(dr["miengiam"] == DBNull.Value ? 0 : dr["miengiam"]);
                         }
                         else
                         {
@@ -486,7 +486,7 @@ namespace HosFees.DataAccess.Adapters
                                 }
                                 else
                                 {
-                                    dr1["treem"] = Convert.ToDouble(Convert.ToDouble(dr["thanhtien"] == DBNull.Value ? 0 : dr["thanhtien"]) - Convert.ToDouble(dr["miengiam"] == DBNull.Value ? 0 : dr["miengiam"]));
+                                    dr1["treem"] = Convert.ToDouble(dr["thanhtien"] == DBNull.Value ? 0 : dr["thanhtien"]) - Convert.ToDouble(dr["miengiam"] == DBNull.Value ? 0 : dr["miengiam"]);
                                 }
                             }
                             else
@@ -496,7 +496,7 @@ namespace HosFees.DataAccess.Adapters
                         }
                         if (Convert.ToDouble(dr1["treem"] == DBNull.Value ? 0 : dr1["treem"]) != 0)
                         {
-                            dr1["sltreem"] = Convert.ToDouble(Convert.ToDouble(dr["soluong"] == DBNull.Value ? 0 : dr["soluong"]));
+                            dr1["sltreem"] = Convert.ToDouble(dr["soluong"] == DBNull.Value ? 0 : dr["soluong"]);
                         }
                         else { dr1["sltreem"] = Convert.ToDouble(0); }
                         dr1["slksk"] = Convert.ToDouble(0);
@@ -515,8 +515,8 @@ namespace HosFees.DataAccess.Adapters
                         dr1["bhyt"] = Convert.ToDouble(0);
                         dr1["sltreem"] = Convert.ToDouble(0);
                         dr1["treem"] = Convert.ToDouble(0);
-                        dr1["slksk"] = Convert.ToDouble(Convert.ToDouble(dr["soluong"] == DBNull.Value ? 0 : dr["soluong"]));
-                        dr1["ksk"] = Convert.ToDouble(Convert.ToDouble(dr["thanhtien"] == DBNull.Value ? 0 : dr["thanhtien"]) - Convert.ToDouble(dr["miengiam"] == DBNull.Value ? 0 : dr["miengiam"]));
+                        dr1["slksk"] = Convert.ToDouble(dr["soluong"] == DBNull.Value ? 0 : dr["soluong"]);
+                        dr1["ksk"] = Convert.ToDouble(dr["thanhtien"] == DBNull.Value ? 0 : dr["thanhtien"]) - Convert.ToDouble(dr["miengiam"] == DBNull.Value ? 0 : dr["miengiam"]);
                         dr1["slkhac"] = Convert.ToDouble(0);
                         dr1["khac"] = Convert.ToDouble(0);
                         dr1["sltong"] = Convert.ToDouble(dr1["slthuphi"]) + Convert.ToDouble(dr1["slbhyt"]) + Convert.ToDouble(dr1["sltreem"]) + Convert.ToDouble(dr1["slksk"]) + Convert.ToDouble(dr1["slkhac"]);
@@ -533,8 +533,8 @@ namespace HosFees.DataAccess.Adapters
                         dr1["treem"] = Convert.ToDouble(0);
                         dr1["slksk"] = Convert.ToDouble(0);
                         dr1["ksk"] = Convert.ToDouble(0);
-                        dr1["slkhac"] = Convert.ToDouble(Convert.ToDouble(dr["soluong"] == DBNull.Value ? 0 : dr["soluong"]));
-                        dr1["khac"] = Convert.ToDouble(Convert.ToDouble(dr["thanhtien"] == DBNull.Value ? 0 : dr["thanhtien"]) - Convert.ToDouble(dr["miengiam"] == DBNull.Value ? 0 : dr["miengiam"]));
+                        dr1["slkhac"] = Convert.ToDouble(dr["soluong"] == DBNull.Value ? 0 : dr["soluong"]);
+                        dr1["khac"] = Convert.ToDouble(dr["thanhtien"] == DBNull.Value ? 0 : dr["thanhtien"]) - Convert.ToDouble(dr["miengiam"] == DBNull.Value ? 0 : dr["miengiam"]);
                         dr1["sltong"] = Convert.ToDouble(dr1["slthuphi"]) + Convert.ToDouble(dr1["slbhyt"]) + Convert.ToDouble(dr1["sltreem"]) + Convert.ToDouble(dr1["slksk"]) + Convert.ToDouble(dr1["slkhac"]);
                         dr1["tong"] = Convert.ToDouble(dr1["thuphi"]) + Convert.ToDouble(dr1["bhyt"]) + Convert.ToDouble(dr1["treem"]) + Convert.ToDouble(dr1["ksk"]) + Convert.ToDouble(dr1["khac"]);
                     }
@@ -548,7 +548,7 @@ namespace HosFees.DataAccess.Adapters
                     if ((dr["doituong"] == DBNull.Value ? 0 : dr["doituong"]).ToString() == "0")
                     {
                         dtKetQua1Groupby.Rows[sodong1 - 1]["slthuphi"] = Convert.ToDouble(dtKetQua1Groupby.Rows[sodong1 - 1]["slthuphi"] == DBNull.Value ? 0 : dtKetQua1Groupby.Rows[sodong1 - 1]["slthuphi"]) + Convert.ToDouble(dr["soluong"] == DBNull.Value ? 0 : dr["soluong"]);
-                        dtKetQua1Groupby.Rows[sodong1 - 1]["thuphi"] = Convert.ToDouble(dtKetQua1Groupby.Rows[sodong1 - 1]["thuphi"] == DBNull.Value ? 0 : dtKetQua1Groupby.Rows[sodong1 - 1]["thuphi"]) + Convert.ToDouble(Convert.ToDouble(dr["thanhtien"] == DBNull.Value ? 0 : dr["thanhtien"]) - Convert.ToDouble(dr["miengiam"] == DBNull.Value ? 0 : dr["miengiam"]));
+                        dtKetQua1Groupby.Rows[sodong1 - 1]["thuphi"] = Convert.ToDouble(dtKetQua1Groupby.Rows[sodong1 - 1]["thuphi"] == DBNull.Value ? 0 : dtKetQua1Groupby.Rows[sodong1 - 1]["thuphi"]) + (Convert.ToDouble(dr["thanhtien"] == DBNull.Value ? 0 : dr["thanhtien"]) - Convert.ToDouble(dr["miengiam"] == DBNull.Value ? 0 : dr["miengiam"]));
                     }
                     //bao hiem y te
                     else if ((dr["doituong"] == DBNull.Value ? 0 : dr["doituong"]).ToString() == "1")
@@ -556,7 +556,7 @@ namespace HosFees.DataAccess.Adapters
                         Double bhytt = 0;
                         if ((dr["bhyt_thanh"] == DBNull.Value ? 0 : dr["bhyt_thanh"]).ToString() == "0")
                         {
-                            bhytt = Convert.ToDouble(Convert.ToDouble(dr["thanhtien"] == DBNull.Value ? 0 : dr["thanhtien"]) - Convert.ToDouble(dr["miengiam"] == DBNull.Value ? 0 : dr["miengiam"]));
+                            bhytt = Convert.ToDouble(dr["thanhtien"] == DBNull.Value ? 0 : dr["thanhtien"]) - Convert.ToDouble(dr["miengiam"] == DBNull.Value ? 0 : dr["miengiam"]);
                         }
                         else
                         {
@@ -568,7 +568,7 @@ namespace HosFees.DataAccess.Adapters
                                 }
                                 else
                                 {
-                                    bhytt = Convert.ToDouble(Convert.ToDouble(dr["thanhtien"] == DBNull.Value ? 0 : dr["thanhtien"]) - Convert.ToDouble(dr["miengiam"] == DBNull.Value ? 0 : dr["miengiam"]));
+                                    bhytt = Convert.ToDouble(dr["thanhtien"] == DBNull.Value ? 0 : dr["thanhtien"]) - Convert.ToDouble(dr["miengiam"] == DBNull.Value ? 0 : dr["miengiam"]);
                                 }
                             }
                             else
@@ -588,7 +588,7 @@ namespace HosFees.DataAccess.Adapters
                         Double treem = 0;
                         if ((dr["bhyt_thanh"] == DBNull.Value ? 0 : dr["bhyt_thanh"]).ToString() == "0")
                         {
-                            treem = Convert.ToDouble(Convert.ToDouble(dr["thanhtien"] == DBNull.Value ? 0 : dr["thanhtien"]) - Convert.ToDouble(dr["miengiam"] == DBNull.Value ? 0 : dr["miengiam"]));
+                            treem = Convert.ToDouble(dr["thanhtien"] == DBNull.Value ? 0 : dr["thanhtien"]) - Convert.ToDouble(dr["miengiam"] == DBNull.Value ? 0 : dr["miengiam"]);
                         }
                         else
                         {
@@ -600,7 +600,7 @@ namespace HosFees.DataAccess.Adapters
                                 }
                                 else
                                 {
-                                    treem = Convert.ToDouble(Convert.ToDouble(dr["thanhtien"] == DBNull.Value ? 0 : dr["thanhtien"]) - Convert.ToDouble(dr["miengiam"] == DBNull.Value ? 0 : dr["miengiam"]));
+                                    treem = Convert.ToDouble(dr["thanhtien"] == DBNull.Value ? 0 : dr["thanhtien"]) - Convert.ToDouble(dr["miengiam"] == DBNull.Value ? 0 : dr["miengiam"]);
                                 }
                             }
                             else
@@ -618,13 +618,13 @@ namespace HosFees.DataAccess.Adapters
                     else if ((dr["doituong"] == DBNull.Value ? 0 : dr["doituong"]).ToString() == "4")
                     {
                         dtKetQua1Groupby.Rows[sodong1 - 1]["slksk"] = Convert.ToDouble(dtKetQua1Groupby.Rows[sodong1 - 1]["slksk"] == DBNull.Value ? 0 : dtKetQua1Groupby.Rows[sodong1 - 1]["slksk"]) + Convert.ToDouble(dr["soluong"] == DBNull.Value ? 0 : dr["soluong"]);
-                        dtKetQua1Groupby.Rows[sodong1 - 1]["ksk"] = Convert.ToDouble(dtKetQua1Groupby.Rows[sodong1 - 1]["ksk"] == DBNull.Value ? 0 : dtKetQua1Groupby.Rows[sodong1 - 1]["ksk"]) + Convert.ToDouble(Convert.ToDouble(dr["thanhtien"] == DBNull.Value ? 0 : dr["thanhtien"]) - Convert.ToDouble(dr["miengiam"] == DBNull.Value ? 0 : dr["miengiam"]));
+                        dtKetQua1Groupby.Rows[sodong1 - 1]["ksk"] = Convert.ToDouble(dtKetQua1Groupby.Rows[sodong1 - 1]["ksk"] == DBNull.Value ? 0 : dtKetQua1Groupby.Rows[sodong1 - 1]["ksk"]) + (Convert.ToDouble(dr["thanhtien"] == DBNull.Value ? 0 : dr["thanhtien"]) - Convert.ToDouble(dr["miengiam"] == DBNull.Value ? 0 : dr["miengiam"]));
                     }
                     //doi tuong khac
                     else
                     {
                         dtKetQua1Groupby.Rows[sodong1 - 1]["slkhac"] = Convert.ToDouble(dtKetQua1Groupby.Rows[sodong1 - 1]["slkhac"] == DBNull.Value ? 0 : dtKetQua1Groupby.Rows[sodong1 - 1]["slkhac"]) + Convert.ToDouble(dr["soluong"] == DBNull.Value ? 0 : dr["soluong"]);
-                        dtKetQua1Groupby.Rows[sodong1 - 1]["khac"] = Convert.ToDouble(dtKetQua1Groupby.Rows[sodong1 - 1]["khac"] == DBNull.Value ? 0 : dtKetQua1Groupby.Rows[sodong1 - 1]["khac"]) + Convert.ToDouble(Convert.ToDouble(dr["thanhtien"] == DBNull.Value ? 0 : dr["thanhtien"]) - Convert.ToDouble(dr["miengiam"] == DBNull.Value ? 0 : dr["miengiam"]));
+                        dtKetQua1Groupby.Rows[sodong1 - 1]["khac"] = Convert.ToDouble(dtKetQua1Groupby.Rows[sodong1 - 1]["khac"] == DBNull.Value ? 0 : dtKetQua1Groupby.Rows[sodong1 - 1]["khac"]) + (Convert.ToDouble(dr["thanhtien"] == DBNull.Value ? 0 : dr["thanhtien"]) - Convert.ToDouble(dr["miengiam"] == DBNull.Value ? 0 : dr["miengiam"]));
                     }
                     dtKetQua1Groupby.Rows[sodong1 - 1]["sltong"] = Convert.ToDouble(dtKetQua1Groupby.Rows[sodong1 - 1]["slthuphi"]) + Convert.ToDouble(dtKetQua1Groupby.Rows[sodong1 - 1]["slbhyt"]) + Convert.ToDouble(dtKetQua1Groupby.Rows[sodong1 - 1]["sltreem"]) + Convert.ToDouble(dtKetQua1Groupby.Rows[sodong1 - 1]["slksk"]) + Convert.ToDouble(dtKetQua1Groupby.Rows[sodong1 - 1]["slkhac"]);
                     dtKetQua1Groupby.Rows[sodong1 - 1]["tong"] = Convert.ToDouble(dtKetQua1Groupby.Rows[sodong1 - 1]["thuphi"]) + Convert.ToDouble(dtKetQua1Groupby.Rows[sodong1 - 1]["bhyt"]) + Convert.ToDouble(dtKetQua1Groupby.Rows[sodong1 - 1]["treem"]) + Convert.ToDouble(dtKetQua1Groupby.Rows[sodong1 - 1]["ksk"]) + Convert.ToDouble(dtKetQua1Groupby.Rows[sodong1 - 1]["khac"]);

@@ -94,11 +94,11 @@ namespace HosFees.DataAccess.Adapters
                     if ((r["doituong"] == DBNull.Value ? 0 : r["doituong"]).ToString() == "0")
                     {
                         // chi phi thu phi
-                        dr["slthuphi"] = Convert.ToDouble(Convert.ToDouble(r["soluong"] == DBNull.Value ? 0 : r["soluong"]));
+                        dr["slthuphi"] = Convert.ToDouble(r["soluong"] == DBNull.Value ? 0 : r["soluong"]);
                         // Self-pay amount is the line total less its discount. Doituong codes 0,
                         // 1, 2 and 4 each fill their own pair of columns, and any other code or a
                         // null, read as 0 only for 0, goes to "khac".
-                        dr["thuphi"] = Convert.ToDouble(Convert.ToDouble(r["thanhtien"] == DBNull.Value ? 0 : r["thanhtien"]) - Convert.ToDouble(r["miengiam"] == DBNull.Value ? 0 : r["miengiam"]));
+                        dr["thuphi"] = Convert.ToDouble(r["thanhtien"] == DBNull.Value ? 0 : r["thanhtien"]) - Convert.ToDouble(r["miengiam"] == DBNull.Value ? 0 : r["miengiam"]);
                         // chi phi bat hiem chi tra
                         dr["slbhyt"] = Convert.ToDouble(0);
                         dr["bhyt"] = Convert.ToDouble(0);
@@ -119,7 +119,7 @@ namespace HosFees.DataAccess.Adapters
                         // neu bhyt chi tra dung tuyen thi lay gia tinh voi bhyt, nguoc lai thi bhyt chi tra 0%
                         if ((r["bhyt_thanh"] == DBNull.Value ? 0 : r["bhyt_thanh"]).ToString() == "0")
                         {
-                            dr["bhyt"] = Convert.ToDouble(Convert.ToDouble(r["thanhtien"] == DBNull.Value ? 0 : r["thanhtien"]) - Convert.ToDouble(r["miengiam"] == DBNull.Value ? 0 : r["miengiam"]));
+                            dr["bhyt"] = Convert.ToDouble(r["thanhtien"] == DBNull.Value ? 0 : r["thanhtien"]) - Convert.ToDouble(r["miengiam"] == DBNull.Value ? 0 : r["miengiam"]);
                         }
                         else
                         {
@@ -133,7 +133,7 @@ namespace HosFees.DataAccess.Adapters
                                 }
                                 else
                                 {
-                                    dr["bhyt"] = Convert.ToDouble(Convert.ToDouble(r["thanhtien"] == DBNull.Value ? 0 : r["thanhtien"]) - Convert.ToDouble(r["miengiam"] == DBNull.Value ? 0 : r["miengiam"]));
+                                    dr["bhyt"] = Convert.ToDouble(r["thanhtien"] == DBNull.Value ? 0 : r["thanhtien"]) - Convert.ToDouble(r["miengiam"] == DBNull.Value ? 0 : r["miengiam"]);
                                 }
                             }
                             else
@@ -152,7 +152,7 @@ namespace HosFees.DataAccess.Adapters
                         // the insurer pays nothing for add no quantity.
                         if (Convert.ToDouble(dr["bhyt"] == DBNull.Value ? 0 : dr["bhyt"]) != 0)
                         {
-                            dr["slbhyt"] = Convert.ToDouble(Convert.ToDouble(r["soluong"] == DBNull.Value ? 0 : r["soluong"]));
+                            dr["slbhyt"] = Convert.ToDouble(r["soluong"] == DBNull.Value ? 0 : r["soluong"]);
                         }
                         else
                         {
@@ -176,7 +176,7 @@ namespace HosFees.DataAccess.Adapters
                         // neu bhyt chi tra dung tuyen thi lay gia tinh voi bhyt, nguoc lai thi bhyt chi tra 0%
                         if ((r["bhyt_thanh"] == DBNull.Value ? 0 : r["bhyt_thanh"]).ToString() == "0")
                         {
-                            dr["treem"] = Convert.ToDouble(Convert.ToDouble(r["thanhtien"] == DBNull.Value ? 0 : r["thanhtien"]) - Convert.ToDouble(r["miengiam"] == DBNull.Value ? 0 : r["miengiam"]));
+                            dr["treem"] = Convert.ToDouble(r["thanhtien"] == DBNull.Value ? 0 : r["thanhtien"]) - Convert.ToDouble(r["miengiam"] == DBNull.Value ? 0 : r["miengiam"]);
                         }
                         else
                         {
@@ -188,7 +188,7 @@ namespace HosFees.DataAccess.Adapters
                                 }
                                 else
                                 {
-                                    dr["treem"] = Convert.ToDouble(Convert.ToDouble(r["thanhtien"] == DBNull.Value ? 0 : r["thanhtien"]) - Convert.ToDouble(r["miengiam"] == DBNull.Value ? 0 : r["miengiam"]));
+                                    dr["treem"] = Convert.ToDouble(r["thanhtien"] == DBNull.Value ? 0 : r["thanhtien"]) - Convert.ToDouble(r["miengiam"] == DBNull.Value ? 0 : r["miengiam"]);
                                 }
                             }
                             else
@@ -205,7 +205,7 @@ namespace HosFees.DataAccess.Adapters
                         // is nonzero.
                         if (Convert.ToDouble(dr["treem"] == DBNull.Value ? 0 : dr["treem"]) != 0)
                         {
-                            dr["sltreem"] = Convert.ToDouble(Convert.ToDouble(r["soluong"] == DBNull.Value ? 0 : r["soluong"]));
+                            dr["sltreem"] = Convert.ToDouble(r["soluong"] == DBNull.Value ? 0 : r["soluong"]);
                         }
                         else
                         {
@@ -228,8 +228,8 @@ namespace HosFees.DataAccess.Adapters
                         dr["sltreem"] = Convert.ToDouble(0);
                         dr["treem"] = Convert.ToDouble(0);
 
-                        dr["slksk"] = Convert.ToDouble(Convert.ToDouble(r["soluong"] == DBNull.Value ? 0 : r["soluong"]));
-                        dr["ksk"] = Convert.ToDouble(Convert.ToDouble(r["thanhtien"] == DBNull.Value ? 0 : r["thanhtien"]) - Convert.ToDouble(r["miengiam"] == DBNull.Value ? 0 : r["miengiam"]));
+                        dr["slksk"] = Convert.ToDouble(r["soluong"] == DBNull.Value ? 0 : r["soluong"]);
+                        dr["ksk"] = Convert.ToDouble(r["thanhtien"] == DBNull.Value ? 0 : r["thanhtien"]) - Convert.ToDouble(r["miengiam"] == DBNull.Value ? 0 : r["miengiam"]);
 
                         // nguon khac
                         dr["slkhac"] = Convert.ToDouble(0);
@@ -249,8 +249,8 @@ namespace HosFees.DataAccess.Adapters
                         dr["slksk"] = Convert.ToDouble(0);
                         dr["ksk"] = Convert.ToDouble(0);
                         // nguon khac
-                        dr["slkhac"] = Convert.ToDouble(Convert.ToDouble(r["soluong"] == DBNull.Value ? 0 : r["soluong"]));
-                        dr["khac"] = Convert.ToDouble(Convert.ToDouble(r["thanhtien"] == DBNull.Value ? 0 : r["thanhtien"]) - Convert.ToDouble(r["miengiam"] == DBNull.Value ? 0 : r["miengiam"]));
+                        dr["slkhac"] = Convert.ToDouble(r["soluong"] == DBNull.Value ? 0 : r["soluong"]);
+                        dr["khac"] = Convert.ToDouble(r["thanhtien"] == DBNull.Value ? 0 : r["thanhtien"]) - Convert.ToDouble(r["miengiam"] == DBNull.Value ? 0 : r["miengiam"]);
                     }
 
                     dtTongHop.Rows.Add(dr);

@@ -199,7 +199,7 @@ namespace HosFees.DataAccess.Entities
                     // gives 20,000,000; otherwise the cap t_trantt is used.
                     if (x["giabhyt"].toDecimal() > 0) gi_t_trantt = (x["giabhyt"].toDecimal() * 2).toRound(3, MidpointRounding.AwayFromZero);
                     else gi_t_trantt = (x["t_trantt"].toDecimal()).toRound(3, MidpointRounding.AwayFromZero);
-                    THANH_TIEN += x["soluong"].toDecimalForce0() * (decimal)gi_t_trantt;
+                    THANH_TIEN += x["soluong"].toDecimalForce0() * gi_t_trantt;
 
                     // Half the total is the insured base, capped at 18,000,000. For a 40,000,000
                     // total at 60: insurance 10,800,000, co-pay 7,200,000, patient pays
