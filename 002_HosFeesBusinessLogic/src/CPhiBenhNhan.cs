@@ -218,9 +218,7 @@ namespace HosFees.BusinessLogic
 
         public Hashtable RefeshBN(string mabn, string makb, string maba, int V_frm)
         {
-            Hashtable o = new Hashtable();
-            o = objCPhiBenhNhanAdapter.RefeshBN(mabn, makb, maba, V_frm);
-            return o;
+            return objCPhiBenhNhanAdapter.RefeshBN(mabn, makb, maba, V_frm);
         }
 
         #endregion RefeshBN

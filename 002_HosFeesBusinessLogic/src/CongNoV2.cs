@@ -34,8 +34,7 @@ namespace HosFees.BusinessLogic
 
         public void GetcongnoV2(CongNoV2Info entity)
         {
-            DataTable dt = new DataTable();
-            dt = objCongNoAdapterV2.GetcongnoV2(entity);
+            DataTable dt = objCongNoAdapterV2.GetcongnoV2(entity);
             if (dt.Rows.Count > 0)
             {
                 objCongNoV2.Nodk = Convert.ToInt32(dt.Rows[0]["nodk"] == DBNull.Value ? 0 : dt.Rows[0]["nodk"]);
@@ -90,8 +89,7 @@ namespace HosFees.BusinessLogic
         }
         public void GetcongnoTrongChungTu(CongNoV2Info entity)
         {
-            DataTable dt = new DataTable();
-            dt = objCongNoAdapterV2.GetCongNoTrongChungTu(entity);
+            DataTable dt = objCongNoAdapterV2.GetCongNoTrongChungTu(entity);
             if (dt.Rows.Count > 0)
             {
                 objCongNoV2.Tongtamung = Convert.ToInt32(dt.Rows[0]["tongtamung"] == DBNull.Value ? 0 : dt.Rows[0]["tongtamung"]) + objCongNoV2.Tungoaitru;

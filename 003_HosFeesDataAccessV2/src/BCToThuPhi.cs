@@ -78,8 +78,7 @@ namespace HosFees.DataAccessV2
         {
             get
             {
-                string result = ("Mã tổ thu phí [" + _TTPMaTo + "] ");
-                return result;
+                return "Mã tổ thu phí [" + _TTPMaTo + "] ";
             }
         }
         #endregion //Public properties

@@ -24,8 +24,7 @@ namespace HosFees.DataAccessV2
         {
             get
             {
-                string result = "BẢNG KÊ MẤT PHIẾU TẠM ỨNG";
-                return result;
+                return "BẢNG KÊ MẤT PHIẾU TẠM ỨNG";
             }
         }
         private string _MaBN = "";

@@ -585,7 +585,6 @@ namespace HosFees.DataAccessV2 {
                     // the database's current_timestamp, not the client clock.
                     sSqlNhatKy = sSqlNhatKy + "           ('" + SqlText(this.TaiKhoan) + "',current_timestamp,'" + SqlText(this.TenMay) + "','" + SqlText(this.TacVuNK) + "','4',";
                     sSqlNhatKy = sSqlNhatKy + "            '" + SqlText(this.NoiDungNK) + "', '') ";
-                    sSqlNhatKy = sSqlNhatKy ?? "";
                 }
                 return sSqlNhatKy;
             }

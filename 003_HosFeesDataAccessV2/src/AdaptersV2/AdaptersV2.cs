@@ -65,7 +65,6 @@ namespace HosFees.DataAccessV2.AdaptersV2
                 sql += "       AND COALESCE(bl.loai,0) = 5 ";
                 sql += "  ORDER BY quyen, khct, sobl ";
 
-                sql = sql ?? "";
                 dt = Postgres.GetDataTable(sql);
 
                 #endregion dmBenhNhan
@@ -95,7 +94,6 @@ namespace HosFees.DataAccessV2.AdaptersV2
                 sql += "       AND COALESCE(tc.loaibldv,0) = 5 ";
                 sql += "   GROUP BY hd.mahh, hh.tenhh, hh.dvt, hd.giaban, to_number('0'||COALESCE(hd.visa,''), '999') ";
 
-                sql = sql ?? "";
                 dtChild = Postgres.GetDataTable(sql);
 
                 #endregion ChiTietThuoc

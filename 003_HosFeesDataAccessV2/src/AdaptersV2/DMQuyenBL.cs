@@ -137,8 +137,7 @@ namespace HosFees.DataAccessV2.AdaptersV2
                 if(dt!=null && dt.Rows.Count > 0)
                 {
                     // The copy is taken before the row filter is set, so "tatca" keeps every row.
-                    DataTable dt_Full = new DataTable();
-                    dt_Full = dt.Copy();
+                    DataTable dt_Full = dt.Copy();
                     dt_Full.TableName = "tatca";
 
                     // "dangsd" keeps only active books (sudung = 0) that still have numbers left
@@ -146,8 +145,7 @@ namespace HosFees.DataAccessV2.AdaptersV2
                     string sFilter = " (soluongton > 0 AND sudung = 0) OR (sudung = 0 AND sohientai <> denso) ";
                     dt.DefaultView.RowFilter = sFilter;
 
-                    DataTable dt_sd = new DataTable();
-                    dt_sd = dt.DefaultView.ToTable().Copy();
+                    DataTable dt_sd = dt.DefaultView.ToTable().Copy();
                     dt_sd.TableName = "dangsd";
 
                     ds.Tables.Add(dt_Full);
@@ -180,7 +178,6 @@ namespace HosFees.DataAccessV2.AdaptersV2
             sql += "   AND     tc.khct = :kyhieu ";
             sql += "   AND     tc.xoa = 0 ";
             sql += " LIMIT 1 ";
-            sql = sql ?? "";
             cmd = new NpgsqlCommand(sql, conn);
             // Null book or symbol values are sent as empty strings, so they only match rows stored
             // with empty values.
@@ -221,7 +218,6 @@ namespace HosFees.DataAccessV2.AdaptersV2
             sql += " WHERE     bl.quyen = :quyen ";
             sql += "   AND     bl.kyhieu = :kyhieu ";
             sql += " LIMIT 1 ";
-            sql = sql ?? "";
             cmd = new NpgsqlCommand(sql, conn);
             // Null arguments are compared as empty strings.
             cmd.Parameters.Add(new NpgsqlParameter("quyen", NpgsqlTypes.NpgsqlDbType.Varchar)).Value = pQuyen ?? "";
@@ -562,7 +558,6 @@ namespace HosFees.DataAccessV2.AdaptersV2
             // Deleted thuchi rows count here as well, because there is no filter on xoa.
             sql += " WHERE     tc.quyen = :quyen ";
             sql += "   AND     tc.khct = :kyhieu ";
-            sql = sql ?? "";
 
             cmd = new NpgsqlCommand(sql, conn);
             cmd.Parameters.Add(new NpgsqlParameter("quyen", NpgsqlTypes.NpgsqlDbType.Varchar)).Value = dmQuyenBL.Quyen ?? "";

@@ -28,7 +28,6 @@ namespace HosFees.DataAccessV2.AdaptersV2
         {
             rptFees = (HosFees.DataAccessV2.RptFees)entity;
             string strSql = "";
-            strSql = "";
             strSql += " update    current.chidinhcls set soluong = 1  ";
             strSql += " where     mabn = '2013036528' and makb = '1312002053' and maba = '010074' ";
             strSql += "   and     soctvp = 'VP2..03684/12' and xoa = 0 and soluong = 0 ";
@@ -211,9 +210,6 @@ namespace HosFees.DataAccessV2.AdaptersV2
                 }
                 sql += " ORDER BY bnn.ngaydk ";
             }
-            // Guards the empty case where vForm is neither form, so FDW_SQL gets "" rather than
-            // null.
-            sql = sql ?? "";
 
             // All five parameters are always bound, even when the matching clause was not appended
             // to sql.
@@ -543,7 +539,6 @@ namespace HosFees.DataAccessV2.AdaptersV2
             rptFees = (HosFees.DataAccessV2.RptFees)entity;
 
             string strSql = "";
-            strSql = "";
             strSql += " SELECT    makb ";
             strSql += " FROM      current.thuchi ";
             // First checks with LIMIT 1 whether any row needs the change; the update runs only if

@@ -291,7 +291,6 @@ namespace HosFees.DataAccessV2.AdaptersV2
             {
                 sql += "  AND " + rptFees.rptCondition.CreateSQLTimeBC("tc.ngayct","tc.thangkt","tc.namkt");
             }
-            sql = sql ?? "";
             sql += " GROUP BY tc.makb, bn.holot, bn.ten, dk.tuoi, dk.dvttuoi, bn.gioitinh, dk.mathe, bn.diachi, ";
             sql += "          cd.madv, dv.tendv, dk.madt, dt.tendt, cd.chenhlech, cd.dongia, dt.bhyt, cd.bhyt ";
 

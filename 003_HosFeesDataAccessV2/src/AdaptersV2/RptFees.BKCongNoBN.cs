@@ -276,8 +276,7 @@ namespace HosFees.DataAccessV2.AdaptersV2
         public DataSet BKCongNoBN(IEntity entity)
         {
             rptFees = (DataAccessV2.RptFees)entity;
-            DataSet dsBC = new DataSet();
-            dsBC = GetCPhiCongNoBN(rptFees);
+            DataSet dsBC = GetCPhiCongNoBN(rptFees);
             DataTable dtTmp = null;
             // Rows with stent 2 are held apart. Their payable amount is computed by Stent2 and
             // added back by patient and admission further down.
@@ -404,8 +403,7 @@ namespace HosFees.DataAccessV2.AdaptersV2
             // The expression columns are turned into plain values by CopyDataTable before the
             // table goes back into the set.
             dsBC.Tables.Remove("rptcongno");
-            DataTable dtConvert = new DataTable();
-            dtConvert = CopyDataTable(dt);
+            DataTable dtConvert = CopyDataTable(dt);
             dtConvert.TableName = "rptcongno";
             dsBC.Tables.Add(dtConvert.Copy());
             // Links each patient row to its detail rows by soid. With createConstraints false, a

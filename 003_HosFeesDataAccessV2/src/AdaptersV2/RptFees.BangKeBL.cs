@@ -226,8 +226,6 @@ namespace HosFees.DataAccessV2.AdaptersV2
             // receipt number.
             sql += "  ORDER BY quyen, khct, sobl ";
 
-            sql = sql ?? "";
-
             cmd = new NpgsqlCommand(sql, conn);
 
             // Parameters that the SQL never references are still bound. Npgsql ignores the unused
@@ -444,8 +442,6 @@ namespace HosFees.DataAccessV2.AdaptersV2
             }
 
             sql += " GROUP BY tc.mabn, tc.makb, hoten ";
-
-            sql = sql ?? "";
 
             // The SQL is rewritten for the settlement month before it runs, so the table
             // references may point to a different source than current.

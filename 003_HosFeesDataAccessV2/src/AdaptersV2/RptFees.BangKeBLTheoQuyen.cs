@@ -234,7 +234,6 @@ namespace HosFees.DataAccessV2.AdaptersV2
             sql += " GROUP BY tc.makb, tc.mabn, bn.holot, bn.ten, bn.diachi, dk.tuoi, dk.dvttuoi, tc.lydo, ";
             sql += "          tc.ngayct, tc.sobl, tc.quyen, tc.khct, tc.thucthu ";
             sql += " ORDER BY tc.ngayct ";
-            sql = sql ?? "";
 
             string sql1 = "";
             sql1 += " SELECT  tc.makb, tc.mabn, hd.mahh, dm.tenhh, dm.dvt, hd.giaban, hd.theodon,  ";
@@ -258,7 +257,6 @@ namespace HosFees.DataAccessV2.AdaptersV2
             sql1 += OTH.Common.ClsExtensionMethods.toVFormat("   AND {0} "
                 , rptFees.rptCondition.LoginBC.timeBC.xCreateConditionLoaiBC("tc.ngayct", "tc.thangkt", "tc.namkt"));
             sql1 += " ORDER BY    tc.ngayct ";
-            sql1 = sql1 ?? "";
 
             cmd = new NpgsqlCommand(LibraryApp.ClsCurrentTable.FDW_SQL(sql, rptFees.rptCondition.ThangKT_FDW), conn);
             // Parameters that are not named in the built text are simply unused.
@@ -467,11 +465,10 @@ namespace HosFees.DataAccessV2.AdaptersV2
                     decimal tubl = Convert.ToDecimal(dtBaoCaoChiTiet.Rows[0]["sobl"]);
                     decimal denbl = Convert.ToDecimal(dtBaoCaoChiTiet.Rows[dtBaoCaoChiTiet.Rows.Count - 1]["sobl"]);
 
-                    DataTable dt = new DataTable();
                     // When the book is listed in dmquyenbl, its declared tuso/denso range replaces
                     // the observed one, so numbers that were never used still get blocks and show
                     // up in laixoa.
-                    dt = GetQuyenBLTuSoDenSo(rptFees.BienLai.QuyenBL, rptFees.BienLai.KHCT);
+                    DataTable dt = GetQuyenBLTuSoDenSo(rptFees.BienLai.QuyenBL, rptFees.BienLai.KHCT);
                     if (dt.IsRowCountGreater0())
                     {
                         tubl = Convert.ToDecimal(dt.Rows[0]["tuso"]);

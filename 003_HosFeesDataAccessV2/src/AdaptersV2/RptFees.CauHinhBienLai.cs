@@ -257,7 +257,6 @@ namespace HosFees.DataAccessV2.AdaptersV2
             // effect.
             sql += "   AND             tc.ngayct::date = :ngayct ";
             sql += "   AND             COALESCE(tc.psdabaocao,'0') = '0' ";
-            sql = sql ?? "";
 
             cmd = new NpgsqlCommand(sql, conn);
             cmd.Parameters.Add(new NpgsqlParameter("soct", NpgsqlDbType.Varchar)).Value = pSoCT;
@@ -287,7 +286,6 @@ namespace HosFees.DataAccessV2.AdaptersV2
             sql += "   AND             quyen.tuso::float8 <= :sobl ";
             sql += "   AND             quyen.denso::float8 >= :sobl ";
             sql += " LIMIT 1 ";
-            sql = sql ?? "";
 
             cmd = new NpgsqlCommand(sql, conn);
             cmd.Parameters.Add(new NpgsqlParameter("kyhieu", NpgsqlDbType.Varchar)).Value = pKyHieu;
@@ -324,7 +322,6 @@ namespace HosFees.DataAccessV2.AdaptersV2
                 sql += "   AND             COALESCE(tc.xoa,0) = 0 ";
             }
             sql += " LIMIT 1 ";
-            sql = sql ?? "";
 
             cmd = new NpgsqlCommand(sql, conn);
             cmd.Parameters.Add(new NpgsqlParameter("kyhieu", NpgsqlDbType.Varchar)).Value = pKyHieu;

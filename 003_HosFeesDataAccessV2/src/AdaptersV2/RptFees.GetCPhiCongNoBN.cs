@@ -997,7 +997,6 @@ namespace HosFees.DataAccessV2.AdaptersV2
 			if (rptFees.CongNoBN.vForm == CongNoBN.v_Form.NgoaiTru)
 			{
 				sql = NgoaiTru;
-				sql1 = sql1;
 			}
 			else if (rptFees.CongNoBN.vForm == CongNoBN.v_Form.BANgoaiTru)
 			{

@@ -232,10 +232,6 @@ namespace HosFees.DataAccessV2.AdaptersV2
             sqlTTNgoai += "          COALESCE(cn.tamung,0), COALESCE(cn.thu,0), COALESCE(cn.chi,0), COALESCE(cn.psno,0), COALESCE(cn.thatthu,0), ";
             sqlTTNgoai += "          cn.makb, dk.ngaydk, dk.madt, dt.tendt, dv.tendv, cn.mabn ";
 
-            // sqlTTNgoai has already been assigned a concatenation, so it is not null at this
-            // point.
-            sqlTTNgoai = sqlTTNgoai ?? "";
-
             string sqlTTNoi = "";
             sqlTTNoi += " SELECT  (bn.holot || ' ' || bn.ten) AS hoten,bn.diachi, ";
             sqlTTNoi += "         (CASE WHEN bn.gioitinh = 0 THEN date_part('year', bn.ngaysinh) END) AS namsinhnu, ";

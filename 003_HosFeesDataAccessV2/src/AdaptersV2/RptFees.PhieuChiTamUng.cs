@@ -393,8 +393,6 @@ namespace HosFees.DataAccessV2.AdaptersV2
                 sql += " AND   dt.bhyt IN (0,1,2) ";
             }
 
-            sql = sql ?? "";
-
             cmd = new Npgsql.NpgsqlCommand(LibraryApp.ClsCurrentTable.FDW_SQL(sql, rptFees.rptCondition.ThangKT_FDW), (Npgsql.NpgsqlConnection)conn);
 
             cmd.Parameters.Add(new Npgsql.NpgsqlParameter("ngaybd", NpgsqlDbType.Date)).Value = rptFees.rptCondition.NgayBD;
@@ -494,7 +492,6 @@ namespace HosFees.DataAccessV2.AdaptersV2
             sql += " HAVING \tcurrent.sumtext(tc.loai) like '%pc%'  ";
             sql += "   AND     current.sumtext(tc.loai) not like '%ttu%' ";
             sql += "   AND     current.sumtext(tc.loai) not like '%pt%' ";
-            sql = sql ?? "";
 
             cmd = new Npgsql.NpgsqlCommand(LibraryApp.ClsCurrentTable.FDW_SQL(sql, rptFees.rptCondition.ThangKT_FDW), (Npgsql.NpgsqlConnection)conn);
 

@@ -164,8 +164,7 @@ namespace HosFees.DataAccessV2.AdaptersV2
 			try
 			{
 				da.Fill(ds, "quyenhd");
-				DataTable dtable = new DataTable();
-				dtable = ds.Tables["quyenhd"];
+				DataTable dtable = ds.Tables["quyenhd"];
 				foreach (DataRow row in dtable.Rows)
 				{
 					string blxoa = "";
@@ -490,7 +489,6 @@ namespace HosFees.DataAccessV2.AdaptersV2
 
 			#endregion ~ sql
 
-			sql = sql ?? "";
 			cmd = new NpgsqlCommand(ClsCurrentTable.FDW_SQL(sql, rptFees.rptCondition.ThangKT_FDW), conn);
 
 			cmd.Parameters.Add(new NpgsqlParameter("ngaybd", NpgsqlDbType.Date)).Value = rptFees.rptCondition.NgayBD;
@@ -592,7 +590,6 @@ namespace HosFees.DataAccessV2.AdaptersV2
 
 			#endregion ~ sql
 
-			sql = sql ?? "";
 			cmd = new NpgsqlCommand(ClsCurrentTable.FDW_SQL(sql, rptFees.rptCondition.ThangKT_FDW), conn);
 
 			cmd.Parameters.Add(new NpgsqlParameter("ngaybd", NpgsqlDbType.Date)).Value = rptFees.rptCondition.NgayBD;

@@ -148,8 +148,7 @@ namespace HosFees.DataAccessV2.AdaptersV2
             dt = new DataTable();
             dt = GetCPhiBN(rptFees);
             CPhiDataTable(dt);
-            DataTable dtResult = new DataTable();
-            dtResult = dt.DefaultView.ToTable(true, "mabn", "makb", "hoten", "tuoi", "gtinh", "mathe", "tencls", "tenloaipt", "tendv");
+            DataTable dtResult = dt.DefaultView.ToTable(true, "mabn", "makb", "hoten", "tuoi", "gtinh", "mathe", "tencls", "tenloaipt", "tendv");
             dtResult.Columns.Add("tongthu", typeof(decimal));
             dtResult.Columns.Add("bhytthanh", typeof(decimal));
             dtResult.Columns.Add("soluong", typeof(decimal));

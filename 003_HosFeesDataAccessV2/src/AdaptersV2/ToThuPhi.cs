@@ -386,8 +386,7 @@ namespace HosFees.DataAccessV2.AdaptersV2
                 cmd.Parameters.AddWithValue("$3", pTenmay);
                 cmd.Parameters.AddWithValue("$4", pLoaixn);
                 cmd.Parameters.AddWithValue("$5", pMaloai);
-                object obResult = cmd.ExecuteScalar();
-                return obResult;
+                return cmd.ExecuteScalar();
             }
             catch (Exception ex)
             {

@@ -342,7 +342,6 @@ namespace HosFees.DataAccess.Adapters
 			cphibenhnhan = (Entities.CPhiBenhNhan)entity;
 			string sql = "";
 
-			sql = "";
 			sql += " SELECT    cn.mabn ";
 			sql += " FROM      current.congno as cn ";
 			sql += " WHERE     cn.mabn = :mabn ";

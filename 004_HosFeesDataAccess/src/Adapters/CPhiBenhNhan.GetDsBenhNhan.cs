@@ -67,7 +67,6 @@ namespace HosFees.DataAccess.Adapters
                 // column to one branch means adding it to the other.
                 if ((_khobhytbanle == 1 || _vpnhathuoc == 1) || cphibenhnhan.VPNhaThuoc)
                 {
-                    sUnion = sUnion ?? "";
                     sUnion += " UNION ALL ";
 
                     sUnion += " SELECT    ct.makh as mabn, ct.makh as makb, ct.makh as makb, '06' as madt, 'Thu phí' AS tendt, 1 AS ravien, 0 as bhyt, ";

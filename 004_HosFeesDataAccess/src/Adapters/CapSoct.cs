@@ -178,8 +178,7 @@ namespace HosFees.DataAccess.Adapters
                 command.Parameters.AddWithValue ("$3", pTenmay);
                 command.Parameters.AddWithValue ("$4", pLoaixn);
                 command.Parameters.AddWithValue ("$5", pMaloai);
-                object ob = command.ExecuteScalar ();
-                return ob;
+                return command.ExecuteScalar ();
             } catch (Exception e) {
                 throw e;
             }

@@ -186,7 +186,6 @@ namespace HosFees.DataAccess.Adapters
                 sql += " AND tc.xoa = 0" + sqlThangKT;
                 sql += " AND nv.taikhoan = tc.taikhoan ";
                 sql += " AND tc.loai IN ('pttd') ";
-                sql = sql ?? "";
 
                 cmd = new NpgsqlCommand(sql, conn);
                 cmd.Parameters.Add(new NpgsqlParameter("thangkt", NpgsqlDbType.Varchar)).Value = thangkt;
@@ -426,7 +425,6 @@ sqlThangKT +
                 sql += "       AND     tc.makb = :makb ";
                 sql += "       AND     tc.loai = 'pct' ";
                 sql += "       AND     tc.xoa = 0 ";
-                sql = sql ?? "";
                 cmd = new NpgsqlCommand(sql, conn);
                 cmd.Parameters.Add(new NpgsqlParameter("mabn", NpgsqlDbType.Varchar)).Value = mabn;
                 cmd.Parameters.Add(new NpgsqlParameter("makb", NpgsqlDbType.Varchar)).Value = makb;

@@ -43,20 +43,17 @@ namespace HosFees.DataAccess.Adapters
 
         public bool Insert(IEntity entity)
         {
-            bool result = false;            
-            return result;
+            return false;
         }
 
         public bool Update(IEntity entity)
         {
-            bool result = false;
-            return result;
+            return false;
         }
 
         public bool Delete(IEntity entity)
         {
-            bool result = false;            
-            return result;
+            return false;
         }
     }
 }

@@ -67,11 +67,10 @@ namespace HosFees.DataAccess.Adapters
             dt.Columns.Add("tongtien");
 
             //Xử lý bảng dữ liệu
-            DataTable dtbanDau = new DataTable();
             // This copy is taken after the zero-price filter and after tongtien is added. The
             // department summary sorts its own view of this copy, so that sort does not reorder dt
             // while dt is being read.
-            dtbanDau = dt.Copy();
+            DataTable dtbanDau = dt.Copy();
             dtbanDau.TableName = "rptBanDau";
 
             DataTable _table = new DataTable();

@@ -41,10 +41,9 @@ namespace HosFees.DataAccess.Adapters
             // only the filtered rows.
             dt = dt.DefaultView.ToTable();
             dt.Columns.Add("tongtien");
-            DataTable dtKetQua1 = new DataTable();
             // The copy is taken after filtering, so the department grouping sees the same rows as
             // the service grouping.
-            dtKetQua1 = dt.Copy();            
+            DataTable dtKetQua1 = dt.Copy();
             dtKetQua1.TableName = "rptBanDau";
             DataTable dtKetQua = new DataTable();
             dtKetQua.Columns.Add("maloai");

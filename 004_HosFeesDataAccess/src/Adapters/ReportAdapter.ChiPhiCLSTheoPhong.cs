@@ -46,8 +46,7 @@ namespace HosFees.DataAccess.Adapters
 
 
 
-            DataTable baodau = new DataTable();
-            baodau = dt.Copy();
+            DataTable baodau = dt.Copy();
 
             baodau.TableName = "rptBanDau";
 
@@ -372,10 +371,9 @@ namespace HosFees.DataAccess.Adapters
 
             
             // copy bang tong hop phi them thong tin don vi
-            DataTable tonghoptheokhoa = new DataTable();
             // Copy duplicates every row of the summary. The two new columns take their
             // DefaultValue, so every copied row gets this unit's code and name.
-            tonghoptheokhoa = dtTongHop.Copy();
+            DataTable tonghoptheokhoa = dtTongHop.Copy();
             DataColumn hmadv = new DataColumn("madv", typeof(string));
             hmadv.DefaultValue = madv;
             tonghoptheokhoa.Columns.Add(hmadv);

@@ -58,10 +58,9 @@ namespace HosFees.DataAccess.Adapters
             // is not filled in this method.
             dt.Columns.Add("tongtien");
 
-            DataTable dtrptBanDau = new DataTable();
             // Working copy for the per-department pass. It is sorted later and is not returned in
             // the DataSet.
-            dtrptBanDau = dt.Copy();
+            DataTable dtrptBanDau = dt.Copy();
             dtrptBanDau.TableName = "rptBanDau";
 
             DataTable dt2 = new DataTable();

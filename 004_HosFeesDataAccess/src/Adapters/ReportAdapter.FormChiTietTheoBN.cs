@@ -94,8 +94,7 @@ namespace HosFees.DataAccess.Adapters
             string sobl = "";
             // Per-receipt output. Clone copies the schema only, so both tables have identical
             // columns.
-            DataTable tbl1 = new DataTable();
-            tbl1 = tbl.Clone();
+            DataTable tbl1 = tbl.Clone();
             string soblmabn = "";
             string soblmabnsobl = "";
             string keysobl = "";
@@ -366,8 +365,7 @@ namespace HosFees.DataAccess.Adapters
                     // A receipt number not yet listed for this visit is appended, and sobl on the
                     // visit row becomes the comma-joined list with the trailing comma removed.
                     // Example: receipt 101, then a line on receipt 102, gives "101,102".
-                    string soblDong = "";
-                    soblDong = drv["sobl"].ToString();
+                    string soblDong = drv["sobl"].ToString();
                     if (!("," + soblmabn).Contains("," + soblDong + ","))
                     {
                         soblmabn = soblmabn + drv["sobl"] + ",";

@@ -109,10 +109,9 @@ namespace HosFees.DataAccess.Adapters
             // soblmabn holds the receipt numbers of the current visit, comma separated.
             // It is reset whenever a new visit row starts.
             string soblmabn = "";
-            DataTable Temp = new DataTable();
             // Temp has the same columns as Chinh and holds the per-receipt breakdown. soblmabnsobl and
             // itemp play the same roles for it that mabnkb and irow play for Chinh.
-            Temp = Chinh.Clone();
+            DataTable Temp = Chinh.Clone();
             string soblmabnsobl = "";
             string keysobl = "";
             int irow = 0;
@@ -391,8 +390,7 @@ namespace HosFees.DataAccess.Adapters
                     }
                     // Appends a receipt number the first time this visit meets it. The test matches a whole
                     // comma-delimited number, so "12" is not taken as present once "123" has been listed.
-                    string sobl = "";
-                    sobl = drdt["sobl"].ToString();
+                    string sobl = drdt["sobl"].ToString();
                     if (!("," + soblmabn).Contains("," + sobl + ","))
                     {
                         soblmabn = soblmabn + drdt["sobl"] + ",";
