@@ -159,6 +159,13 @@ namespace HosFees.Tests
             DataTable ct = bl.GetChungTu();
             Assert.Equal(new[] { "T1", "T2" }, Col(ct, "soct"));
             Assert.Equal("Nguyen Van An", ct.Rows[0]["nguoithu"]);
+
+            // A new free order is written in the caller's transaction, with its amounts.
+            bl.IN_CDTuDoIE.StatusForm = IN_CDTuDoIE.v_StatusForm.Them;
+            CanLamSang o = bl.IN_CDTuDoIE.IN_CLSIE;
+            o.Mabn = "BN1"; o.Makb = "KB1"; o.Macls = "C1"; o.Soluong = 2; o.Dongia = 15; o.Thanhtien = 30; o.Thangkt = "03";
+            InTrans(t => new HosFees.DataAccessV2.AdaptersV2.IN_CDTuDoAD().CapNhatCLS(bl.IN_CDTuDoIE, t));
+            Assert.Equal(30m, Scalar("SELECT thanhtien FROM current.chidinhcls WHERE mabn = 'BN1' AND macls = 'C1' AND soluong = 2 AND thangkt = '03'"));
         }
     }
 }

@@ -418,7 +418,7 @@ namespace HosFees.DataAccessV2.AdaptersV2
             cmd.Parameters.Add("mabn", NpgsqlDbType.Varchar).Value = IN_CDTuDo.IN_CLSIE.Mabn;
             cmd.Parameters.Add("makb", NpgsqlDbType.Varchar).Value = IN_CDTuDo.IN_CLSIE.Makb;
             // noitru and stt are always bound as 0 for new orders.
-            cmd.Parameters.Add("noitru", NpgsqlDbType.Varchar).Value = 0;
+            cmd.Parameters.Add("noitru", NpgsqlDbType.Numeric).Value = 0;
             cmd.Parameters.Add("madt", NpgsqlDbType.Varchar).Value = IN_CDTuDo.IN_CLSIE.Madt;
             cmd.Parameters.Add("madv", NpgsqlDbType.Varchar).Value = IN_CDTuDo.IN_CLSIE.Madv;
             cmd.Parameters.Add("maphong", NpgsqlDbType.Varchar).Value = IN_CDTuDo.IN_CLSIE.Maphong;
@@ -426,9 +426,31 @@ namespace HosFees.DataAccessV2.AdaptersV2
             cmd.Parameters.Add("manv", NpgsqlDbType.Varchar).Value = IN_CDTuDo.IN_CLSIE.Manv;
             cmd.Parameters.Add("soctvp", NpgsqlDbType.Varchar).Value = IN_CDTuDo.IN_CLSIE.Soctvp;
             cmd.Parameters.Add("loaixn", NpgsqlDbType.Varchar).Value = IN_CDTuDo.IN_CLSIE.Loaixn;
-            cmd.Parameters.Add("stt", NpgsqlDbType.Varchar).Value = 0;
+            cmd.Parameters.Add("stt", NpgsqlDbType.Numeric).Value = 0;
             cmd.Parameters.Add("macls", NpgsqlDbType.Varchar).Value = IN_CDTuDo.IN_CLSIE.Macls;
-            cmd.Parameters.Add("soluong", NpgsqlDbType.Varchar).Value = IN_CDTuDo.IN_CLSIE.Soluong;
+            cmd.Parameters.Add("soluong", NpgsqlDbType.Numeric).Value = IN_CDTuDo.IN_CLSIE.Soluong;
+            cmd.Parameters.Add("dongia", NpgsqlDbType.Numeric).Value = IN_CDTuDo.IN_CLSIE.Dongia;
+            cmd.Parameters.Add("giabh", NpgsqlDbType.Numeric).Value = IN_CDTuDo.IN_CLSIE.Giabh;
+            cmd.Parameters.Add("chenhlech", NpgsqlDbType.Numeric).Value = IN_CDTuDo.IN_CLSIE.Chenhlech;
+            cmd.Parameters.Add("miengiam", NpgsqlDbType.Numeric).Value = IN_CDTuDo.IN_CLSIE.Miengiam;
+            cmd.Parameters.Add("ptmiengiam", NpgsqlDbType.Numeric).Value = IN_CDTuDo.IN_CLSIE.Ptmiengiam;
+            cmd.Parameters.Add("thanhtien", NpgsqlDbType.Numeric).Value = IN_CDTuDo.IN_CLSIE.Thanhtien;
+            cmd.Parameters.Add("dath", NpgsqlDbType.Numeric).Value = IN_CDTuDo.IN_CLSIE.Dath;
+            cmd.Parameters.Add("dain", NpgsqlDbType.Numeric).Value = IN_CDTuDo.IN_CLSIE.Dain;
+            cmd.Parameters.Add("dathu", NpgsqlDbType.Numeric).Value = IN_CDTuDo.IN_CLSIE.Dathu;
+            cmd.Parameters.Add("taikhoan", NpgsqlDbType.Varchar).Value = IN_CDTuDo.IN_CLSIE.Taikhoan;
+            cmd.Parameters.Add("tenmay", NpgsqlDbType.Varchar).Value = IN_CDTuDo.IN_CLSIE.Tenmay;
+            cmd.Parameters.Add("xoa", NpgsqlDbType.Numeric).Value = IN_CDTuDo.IN_CLSIE.Xoa;
+            cmd.Parameters.Add("thangkt", NpgsqlDbType.Varchar).Value = IN_CDTuDo.IN_CLSIE.Thangkt;
+            cmd.Parameters.Add("namkt", NpgsqlDbType.Varchar).Value = IN_CDTuDo.IN_CLSIE.Namkt;
+            cmd.Parameters.Add("maicd", NpgsqlDbType.Varchar).Value = IN_CDTuDo.IN_CLSIE.Maicd;
+            cmd.Parameters.Add("kqcdoan", NpgsqlDbType.Varchar).Value = IN_CDTuDo.IN_CLSIE.Kqcdoan;
+            // The order entity carries no service flag and no foreign-currency amounts, so these
+            // are stored as NULL.
+            cmd.Parameters.Add("dichvu", NpgsqlDbType.Numeric).Value = DBNull.Value;
+            cmd.Parameters.Add("dongiausd", NpgsqlDbType.Numeric).Value = DBNull.Value;
+            cmd.Parameters.Add("thanhtienusd", NpgsqlDbType.Numeric).Value = DBNull.Value;
+            cmd.Parameters.Add("tygia", NpgsqlDbType.Numeric).Value = DBNull.Value;
             // The order row is written in the same caller-owned transaction as the receipt.
             cmd.Transaction = trans;
             try
