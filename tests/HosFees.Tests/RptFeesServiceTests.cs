@@ -187,6 +187,23 @@ namespace HosFees.Tests
             rpt.BienLai.NhaThuoc = BienLai.v_NhaThuoc.TatCa;
             rpt.BienLai.LoaiBL = BienLai.v_LoaiBL.PhieuThuNB;
             Assert.Empty(Db.Col(ad.GetCPhiBN(rpt), "soct"));
+
+            // Summary setting, group 0 chosen: an insured patient's ttd service line and uninsured drug line are shown under group 0, so both are kept,
+            // whether the period comes from the month fields or from the login block.
+            Db.Exec(@"INSERT INTO current.dmdoituong (madt, tendt, bhyt) VALUES ('BH','Bao hiem',1);
+                INSERT INTO current.chidinhcls (mabn, makb, macls, xoa, noitru, soctvp, loaixn, madt, madv, dongia, soluong, thanhtien, toacon, bhyt, manv)
+                  VALUES ('BN1','K1','C1',0,0,'TD1','ttd','BH','K01',5000,1,5000,0,1,'NV1');
+                INSERT INTO current.thuchi (soct, loai, mabn, makb, noitru, xoa, ngayct, thangkt, namkt, loaibldv, tachhd)
+                  VALUES ('TD1','ttd','BN1','K1',0,0,'2026-03-11','03','2026',0,'0');
+                INSERT INTO current.pshdxn (mabn, makh, soctvp, mahh, madt, madv, khochan, noitru, xoa, toacon, loaixn, soluong, giaban, thanhtien, bhyt)
+                  VALUES ('BN1','K1','TD1','T1','BH','K01','KHO1',0,0,0,'xbb',1,10000,10000,0)");
+            rpt.BienLai.LoaiBL = BienLai.v_LoaiBL.BienLai;
+            rpt.htThamSo["bctonghop"] = "1"; rpt.TongHopDV.DtBHYT = "(0)";
+            foreach (bool login in new[] { false, true })
+            {
+                if (login) rpt.rptCondition.SetLoginBC(new RptFeesReceiptTests.TimeControl { Time = RptFeesReceiptTests.Month("03") });
+                Assert.Equal(new[] { "C1", "VTTH" }, ad.GetCPhiBN(rpt).Rows.Cast<DataRow>().Where(r => (string)r["soct"] == "TD1" && (decimal)r["dtbhyt"] == 0).Select(r => (string)r["macls"]).OrderBy(m => m));
+            }
         }
     }
 }

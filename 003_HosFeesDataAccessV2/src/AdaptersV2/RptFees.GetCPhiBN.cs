@@ -169,12 +169,13 @@ namespace HosFees.DataAccessV2.AdaptersV2
                     if (rptFees.TongHopDV.DtBHYT != "")
                     {
                         // With the summary setting and a group filter of exactly "(0)", the filter
-                        // also admits insured-group rows flagged bhyt=0. Those rows are shown as
-                        // group 0 by the dtbhyt CASE above, so a plain dt.bhyt=0 filter would drop
-                        // them. Any other filter value goes through the integer list.
+                        // also admits every row the dtbhyt CASE above shows as group 0: uninsured
+                        // lines, ttd lines and empty-manv non-KB lines (dmcls is joined only
+                        // below, hence the subquery). A plain dt.bhyt=0 filter would drop them.
+                        // Any other filter value goes through the integer list.
                         if ((rptFees.htThamSo["bctonghop"]?.ToString() ?? "") == "1" && rptFees.TongHopDV.DtBHYT == "(0)")
                         {
-                            sVPSQL += $" AND     (dt.bhyt IN (0) OR (dt.bhyt IN (1,2) AND cd.bhyt = 0)) ";
+                            sVPSQL += $" AND     (dt.bhyt IN (0) OR (dt.bhyt IN (1,2) AND cd.bhyt = 0) OR cd.loaixn = 'ttd' OR (COALESCE(cd.manv,'') = '' AND cd.macls IN (SELECT macls FROM current.dmcls WHERE kho <> 'KB'))) ";
                         }
                         else
                         {
@@ -474,7 +475,16 @@ namespace HosFees.DataAccessV2.AdaptersV2
                     sClsSQL += $" INNER JOIN  current.dmdoituong AS dt    ON dt.bhyt <> 3 ";
                     if (rptFees.TongHopDV.DtBHYT != null && rptFees.TongHopDV.DtBHYT != "")
                     {
-                        sClsSQL += $" AND     dt.bhyt = ANY(:dtbhytlist) ";
+                        // As in the service part, summary "(0)" also admits the drug lines the dtbhyt CASE
+                        // above shows as group 0.
+                        if ((rptFees.htThamSo["bctonghop"]?.ToString() ?? "") == "1" && rptFees.TongHopDV.DtBHYT == "(0)")
+                        {
+                            sClsSQL += $" AND     (dt.bhyt IN (0) OR (dt.bhyt IN (1,2) AND hd.bhyt = 0) OR (hd.kyhieu = 'TVT' AND hd.loaitoa = 2)) ";
+                        }
+                        else
+                        {
+                            sClsSQL += $" AND     dt.bhyt = ANY(:dtbhytlist) ";
+                        }
                     }
                     // xbl lines with no object code fall back to '06' for the group join.
                     sClsSQL += $"             AND                            CASE WHEN hd.loaixn = 'xbl' THEN COALESCE(hd.madt,'06') = dt.madt ELSE hd.madt = dt.madt END";
@@ -1029,7 +1039,16 @@ namespace HosFees.DataAccessV2.AdaptersV2
                 sClsSQL += $" INNER JOIN  current.dmdoituong AS dt    ON dt.bhyt <> 3 ";
                 if (rptFees.TongHopDV.DtBHYT != null && rptFees.TongHopDV.DtBHYT != "")
                 {
-                    sClsSQL += $" AND     dt.bhyt = ANY(:dtbhytlist) ";
+                    // As in the service part, summary "(0)" also admits the drug lines the dtbhyt CASE
+                    // above shows as group 0.
+                    if ((rptFees.htThamSo["bctonghop"]?.ToString() ?? "") == "1" && rptFees.TongHopDV.DtBHYT == "(0)")
+                    {
+                        sClsSQL += $" AND     (dt.bhyt IN (0) OR (dt.bhyt IN (1,2) AND hd.bhyt = 0) OR (hd.kyhieu = 'TVT' AND hd.loaitoa = 2)) ";
+                    }
+                    else
+                    {
+                        sClsSQL += $" AND     dt.bhyt = ANY(:dtbhytlist) ";
+                    }
                 }
                 // xbl lines with no object code fall back to '06' for the group join.
                 sClsSQL += $"             AND                            CASE WHEN hd.loaixn = 'xbl' THEN COALESCE(hd.madt,'06') = dt.madt ELSE hd.madt = dt.madt END";
