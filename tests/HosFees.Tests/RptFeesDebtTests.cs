@@ -72,6 +72,9 @@ namespace HosFees.Tests
             DataSet all = CongNo(ad, rpt, CongNoBN.v_Form.TatCa).DataSet;
             Assert.Equal(new[] { "BN1", "BN2", "BN3" }, all.Tables["rptcongno"].Rows.Cast<DataRow>().Select(r => (string)r["mabn"]).OrderBy(s => s));
             Assert.Equal(400000m, RptFeesSeed.Row(all.Tables["rptcongno"], "BN2")["condu"]);
+            // Each visit's charges count once, as in its own form.
+            DataTable t = all.Tables["rptcongno"];
+            Assert.Equal((130000m, 30000m, 60000m), ((decimal)RptFeesSeed.Row(t, "BN1")["bntra"], (decimal)RptFeesSeed.Row(t, "BN1")["conno"], (decimal)RptFeesSeed.Row(t, "BN3")["conno"]));
             Assert.Equal(6, all.Tables["rptcongnochitiet"].Rows.Count);
         }
 

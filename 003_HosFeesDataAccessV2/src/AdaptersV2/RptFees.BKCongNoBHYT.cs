@@ -17,11 +17,12 @@ namespace HosFees.DataAccessV2.AdaptersV2
             rptFees = (DataAccessV2.RptFees)entity;
             DataSet ds2 = new DataSet();
             {
-                // The first pass takes both card kinds. When vForm is TatCa, a second pass with
-                // BH2 is merged into it.
+                // The first pass takes both card kinds, so it already holds the second card's
+                // amounts (and, for TatCa, every outpatient line again in a BH2 pass). A second
+                // pass with BH2 is merged in only after a first pass that took BH1 alone.
                 rptFees.CongNoBN.vTheBHYTThu2 = CongNoBN.v_TheBHYTThu2.CaHai;
                 ds2 = BKCongNoBN(rptFees);
-                if (rptFees.CongNoBN.vForm == CongNoBN.v_Form.TatCa)
+                if (rptFees.CongNoBN.vForm == CongNoBN.v_Form.TatCa && rptFees.CongNoBN.vTheBHYTThu2 == CongNoBN.v_TheBHYTThu2.BH1)
                 {
                     DataSet ds3 = new DataSet();
                     rptFees.CongNoBN.vTheBHYTThu2 = CongNoBN.v_TheBHYTThu2.BH2;
