@@ -155,6 +155,10 @@ namespace HosFees.Tests
             Assert.Equal(100000m, ghi["bntra"]);
             Assert.Equal(310000m, ghi["tongps"]);
             Assert.Equal(100000m, bl.GetGhiNoCoNoiTruTronVien(Ngay, "03", "2026", 30, 0).Rows.Cast<DataRow>().Single()["bntra"]);
+            // A visit under an outpatient record (maba starting with N) is not listed there.
+            Db.Exec("UPDATE current.psdangky SET maba = 'N26.001' WHERE makb = 'KB1'");
+            Assert.Empty(bl.GetGhiNoCoNoiTruTronVien(Ngay, "03", "2026", 30, 0).Rows);
+            Db.Exec("UPDATE current.psdangky SET maba = '' WHERE makb = 'KB1'");
             DataRow moi = bl.GetGhiNoCoNoiTruTronVienNew(Ngay, "03", "2026", 0, 0, 0, 0, 0).Rows.Cast<DataRow>().Single();
             Assert.Equal("KB1", moi["makb"]);
             Assert.Equal(1, bl.GetBenhNhanXemChiTietNo(Ngay, "03", "2026", "BN1", "KB1").Rows.Count);
@@ -183,6 +187,12 @@ namespace HosFees.Tests
             Assert.Equal("KB1", bl.GetNhatKyXoaNo(true).Rows.Cast<DataRow>().Single()["makb"]);
             Assert.Equal("KB9", bl.GetNhatKyXoaNoTheoThang("03", "2026", false).Rows.Cast<DataRow>().Single()["makb"]);
             Assert.Empty(bl.GetNhatKyXoaNoTheoThang("04", "2026", false).Rows);
+
+            // A deleted debt row beside the recorded one repeats no charge.
+            Debt("KB1", "2026-03-10 09:30", 0, 1, "2026-03-10 09:45");
+            chiTiet = bl.GetChiTietNo("BN1", "KB1");
+            Assert.Equal(2, chiTiet.Rows.Count);
+            Assert.Equal(200000m, chiTiet.Select("tencls = 'Thuốc'")[0]["thanhtien"]);
         }
 
         [Fact]
