@@ -64,7 +64,10 @@ namespace HosFees.Tests
             Assert.Empty(cap.GetCapSoct("12", "2026", "MAY1", "HD", "A").Rows);
             cap.Insert();
             Assert.Equal("MAY1.00001/12", cap.GenerateSoHD("12", "2026", "MAY1", "HD", "A"));
+            // The workstation's counters of another month and of another series do not move with it.
+            Db.Exec("INSERT INTO current.capsoct (thangkt, namkt, loaixn, tenmay, stt, maloai) VALUES ('11','2026','HD','MAY1',0,'A'), ('12','2026','HD','MAY1',0,'B')");
             cap.Update();
+            Assert.Equal(0L, Db.Scalar("SELECT sum(stt) FROM current.capsoct WHERE tenmay = 'MAY1' AND (thangkt = '11' OR maloai = 'B')"));
             Assert.Equal(1, cap.GetCapSoct("12", "2026", "MAY1", "HD", "A").Rows[0]["stt"]);
             using (Npgsql.NpgsqlTransaction tr = Db.Conn.BeginTransaction())
             {

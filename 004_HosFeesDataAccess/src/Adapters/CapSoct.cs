@@ -116,8 +116,7 @@ namespace HosFees.DataAccess.Adapters
             }
         }
         /// <summary>
-        /// Increments every row for this book and workstation regardless of month, year or series,
-        /// so if several periods exist for the same pair, all of them advance together.
+        /// Increments the one counter of this month, year, workstation, book and series.
         /// </summary>
         public void Update (IEntity entity)
         {
@@ -125,10 +124,14 @@ namespace HosFees.DataAccess.Adapters
             this.capsoct  = (Entities.CapSoct) entity;
             String sql      = " UPDATE current.capsoct "
                                 + " SET stt = stt+1 "
-                                + " WHERE loaixn = :loaixn AND tenmay = :tenmay ";
+                                + " WHERE loaixn = :loaixn AND tenmay = :tenmay "
+                                + "       AND thangkt = :thangkt AND namkt = :namkt AND maloai = :maloai ";
             cmd  = new NpgsqlCommand (sql, conn);
             cmd.Parameters.Add(new NpgsqlParameter("loaixn",NpgsqlTypes.NpgsqlDbType.Varchar)).Value = capsoct.Loaixn;
             cmd.Parameters.Add(new NpgsqlParameter("tenmay",NpgsqlTypes.NpgsqlDbType.Varchar)).Value = capsoct.Tenmay;
+            cmd.Parameters.Add(new NpgsqlParameter("thangkt",NpgsqlTypes.NpgsqlDbType.Varchar)).Value = capsoct.Thangkt;
+            cmd.Parameters.Add(new NpgsqlParameter("namkt",NpgsqlTypes.NpgsqlDbType.Varchar)).Value = capsoct.Namkt;
+            cmd.Parameters.Add(new NpgsqlParameter("maloai",NpgsqlTypes.NpgsqlDbType.Varchar)).Value = capsoct.Maloai;
             cmd.Transaction    = trans;
             try
             {
@@ -149,10 +152,14 @@ namespace HosFees.DataAccess.Adapters
             this.capsoct = (Entities.CapSoct)entity;
             String sql = " UPDATE current.capsoct "
                                 + " SET stt = stt+1 "
-                                + " WHERE loaixn = :loaixn AND tenmay = :tenmay ";
+                                + " WHERE loaixn = :loaixn AND tenmay = :tenmay "
+                                + "       AND thangkt = :thangkt AND namkt = :namkt AND maloai = :maloai ";
             cmd = new NpgsqlCommand(sql, conn);
             cmd.Parameters.Add(new NpgsqlParameter("loaixn", NpgsqlTypes.NpgsqlDbType.Varchar)).Value = capsoct.Loaixn;
             cmd.Parameters.Add(new NpgsqlParameter("tenmay", NpgsqlTypes.NpgsqlDbType.Varchar)).Value = capsoct.Tenmay;
+            cmd.Parameters.Add(new NpgsqlParameter("thangkt", NpgsqlTypes.NpgsqlDbType.Varchar)).Value = capsoct.Thangkt;
+            cmd.Parameters.Add(new NpgsqlParameter("namkt", NpgsqlTypes.NpgsqlDbType.Varchar)).Value = capsoct.Namkt;
+            cmd.Parameters.Add(new NpgsqlParameter("maloai", NpgsqlTypes.NpgsqlDbType.Varchar)).Value = capsoct.Maloai;
             cmd.Transaction = pTrans;
             try
             {
