@@ -285,6 +285,7 @@ namespace HosFees.DataAccess.Adapters
                 sql += "        AND dmls.kho = kho.kho";
                 sql += "        AND ls.noitru = 1";
                 sql += "        AND ls.xoa = 0";
+                sql += "        AND (ls.toacon = 0 OR (ls.toacon = 1 AND (ls.bhyt = 0 OR dt.bhyt = 0)))";
                 sql += "        AND ls.ngaykcb::date <= :ngaylv";
                 sql += "        AND dt.bhyt IN (" + dtbh + ")";
                 sql += "   GROUP BY kho.kho, kho.diengiai, COALESCE(dmls.ktcao,0), cls";
