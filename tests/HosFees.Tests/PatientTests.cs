@@ -56,6 +56,9 @@ namespace HosFees.Tests
             Assert.Equal(0m, Db.Scalar("SELECT dathu FROM current.psdangky WHERE makb = 'KB1'"));
             bl.UpdateTienCK("KB1", 5000, 12000);
             Assert.Equal(12000m, Db.Scalar("SELECT tienskb FROM current.psdangky WHERE makb = 'KB1' AND tienck = 5000"));
+            // A failed update leaves no transaction open on the shared connection.
+            Assert.ThrowsAny<Exception>(() => bl.UpdateTienCK(null, 5000, 12000));
+            Db.InTrans(t => { });
         }
 
         [Fact]
@@ -159,6 +162,11 @@ namespace HosFees.Tests
             DataTable ct = bl.ChiTietKetToan("BA1");
             Assert.Equal(187000m, ct.Select("tendv = 'Thuốc'").Single()["thanhtien"]);
             Assert.Equal(130000m, ct.Select("tendv = 'Xet nghiem'").Single()["thanhtien"]);
+
+            // An insured child-prescription test is left out of the price-difference settlement too.
+            Db.Exec(@"INSERT INTO current.chidinhcls (mabn, makb, maba, macls, madt, xoa, noitru, toacon, ngaykcb, bhyt, soluong, giabh, chenhlech, thanhtien)
+                VALUES ('BN1','KB3','BA1','C1','BH',0,1,1,'2026-03-04 09:00',1,1,40000,0,40000);");
+            Assert.Equal(100000m, Kho(bl.KetToanChenhLechGiaThuoc("BN1", "BA1", "0", Ngay), "xn")["psbhyt"]);
         }
 
         [Fact]

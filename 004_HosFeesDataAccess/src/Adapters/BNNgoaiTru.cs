@@ -368,7 +368,7 @@ namespace HosFees.DataAccess.Adapters
                 cmd.ExecuteNonQuery();
                 trans.Commit();
             }
-            catch (NpgsqlException ex)
+            catch (Exception ex)
             {
                 trans.Rollback();
                 throw ex;
