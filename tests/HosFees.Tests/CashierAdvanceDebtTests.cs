@@ -39,6 +39,9 @@ namespace HosFees.Tests
             Assert.Equal(500000m, Db.Scalar("SELECT tamung FROM current.congno WHERE mabn = 'BN1' AND makb = 'KB1'"));
             Assert.Equal(-500000m, c.GetNoCK());
             Assert.Equal(42, Db.Scalar("SELECT stt FROM current.capsoct WHERE tenmay = 'MAY1' AND thangkt = ''"));
+            // The running advance balance and its detail row of the month.
+            Db.InTrans(t => new HosFees.DataAccess.Adapters.CPhiBenhNhan().CapNhatCongNoTU(e, t));
+            Assert.Equal(500000m, Db.Scalar("SELECT cuoiky FROM current.congnotu JOIN current.pscongnotu USING (mabn, makb) WHERE mabn = 'BN1' AND makb = 'KB1' AND namthang = @p0", Convert.ToDecimal(Nam + Thang)));
 
             Advance(E.TamUng.TUForm.TamUng, E.TamUng.StatusTUForm.Chinh, 300000, c);
             c.LuuTUChinh();

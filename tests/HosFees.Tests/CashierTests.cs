@@ -21,7 +21,7 @@ namespace HosFees.Tests
         {
             Db.Exec(@"TRUNCATE current.system, current.dmdoituong, current.dmbenhnhan, current.psdangky, current.khambenh,
                       current.chidinhcls, current.dmcls, current.dmkhocls, current.pshdxn, current.dmthuoc, current.dmkhocp,
-                      current.chungtu, current.thuchi, current.congno, current.capsoct, current.dmdonvi, current.nhatky, current.dmnhanvien;
+                      current.chungtu, current.thuchi, current.congno, current.congnotu, current.pscongnotu, current.capsoct, current.dmdonvi, current.nhatky, current.dmnhanvien;
                 INSERT INTO current.system (tents, giatri) VALUES ('hdthudichvu','0'), ('hdthudichvutp','0'), ('phantramlydothu','0');
                 INSERT INTO current.dmdoituong (madt, tendt, bhyt) VALUES ('BH','Bao hiem',1), ('TP','Thu phi',0);
                 INSERT INTO current.dmdonvi VALUES ('K01','Khoa kham',1,0);

@@ -209,6 +209,7 @@ namespace HosFees.DataAccess.Adapters
             // This uses the same makb rule as CapNhatTUThuChi, so both tables key the patient the
             // same way.
             cmd.Parameters.Add(new NpgsqlParameter("makb", NpgsqlDbType.Varchar)).Value = cphibenhnhan.V_frm == 0 ? cphibenhnhan.Makb : cphibenhnhan.Maba;
+            cmd.Parameters.Add(new NpgsqlParameter("maba", NpgsqlDbType.Varchar)).Value = cphibenhnhan.Maba;
             cmd.Parameters.Add(new NpgsqlParameter("madt", NpgsqlDbType.Varchar)).Value = cphibenhnhan.ChungTuV2.MaDT;
             cmd.Parameters.Add(new NpgsqlParameter("noitru", NpgsqlDbType.Numeric)).Value = cphibenhnhan.V_frm == 1 ? 1 : 0;
             cmd.Parameters.Add(new NpgsqlParameter("madv", NpgsqlDbType.Varchar)).Value = cphibenhnhan.ChungTuV2.MaDV;
@@ -247,6 +248,10 @@ namespace HosFees.DataAccess.Adapters
             cmd.Parameters.Add(new NpgsqlParameter("ptthu_bh2", NpgsqlDbType.Numeric)).Value = cphibenhnhan.ChungTuV2.Ptthu_BH2;
             cmd.Parameters.Add(new NpgsqlParameter("psvanchuyen_bh2", NpgsqlDbType.Numeric)).Value = cphibenhnhan.ChungTuV2.PSVanChuyen_BH2;
             cmd.Parameters.Add(new NpgsqlParameter("solanin", NpgsqlDbType.Numeric)).Value = cphibenhnhan.ChungTuV2.SoLanIn;
+            // The amount is an advance or a refund by the form the receipt is saved from.
+            cmd.Parameters.Add(new NpgsqlParameter("tamung", NpgsqlDbType.Numeric)).Value = cphibenhnhan.TamUng.vForm == HosFees.DataAccess.Entities.TamUng.TUForm.TamUng ? cphibenhnhan.ChungTuV2.ThucThu : 0;
+            cmd.Parameters.Add(new NpgsqlParameter("hoanung", NpgsqlDbType.Numeric)).Value = cphibenhnhan.TamUng.vForm == HosFees.DataAccess.Entities.TamUng.TUForm.HoanUng ? cphibenhnhan.ChungTuV2.ThucThu : 0;
+            cmd.Parameters.Add(new NpgsqlParameter("namthang", NpgsqlDbType.Numeric)).Value = Convert.ToDecimal(cphibenhnhan.ChungTuV2.NamKT + cphibenhnhan.ChungTuV2.ThangKT);
             cmd.Transaction = trans;
 
             try
