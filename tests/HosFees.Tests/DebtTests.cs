@@ -229,6 +229,8 @@ namespace HosFees.Tests
             Db.Exec("UPDATE current.benhnhanno SET thangkt = '01' WHERE makb = 'KD'");
             BenhNhanNo bl = new BenhNhanNo();
             Assert.Equal("KA", bl.GetThuNo(new DateTime(2026, 1, 15), "01", "2026").Rows.Cast<DataRow>().Single()["makb"]);
+            // 31 March already booked to April: March's open debt is listed.
+            Assert.Equal("KC", bl.GetThuNo(new DateTime(2026, 3, 31), "04", "2026").Rows.Cast<DataRow>().Single()["makb"]);
             bl.Update("KD", "PT9", Ngay, "pt");
             Assert.Equal(0m, Db.Scalar("SELECT dathu FROM current.benhnhanno WHERE makb = 'KD'"));
         }

@@ -79,10 +79,9 @@ namespace HosFees.DataAccess.Adapters
 
             da = new NpgsqlDataAdapter();
 
-            // The day comes from ngaylv but the month and year come from thangkt and namkt. If
-            // that day does not exist in that month (day 31 with thangkt "02"), this throws
-            // ArgumentOutOfRangeException. Non-numeric thangkt or namkt throws FormatException.
-            DateTime ngayCK = new DateTime(Convert.ToInt16(namkt), Convert.ToInt16(thangkt), ngaylv.Day, 0, 0, 0);
+            // The first day of the accounting month thangkt/namkt. Non-numeric thangkt or namkt
+            // throws FormatException.
+            DateTime ngayCK = new DateTime(Convert.ToInt16(namkt), Convert.ToInt16(thangkt), 1, 0, 0, 0);
             // For thangkt "01", this step goes back into the previous year. thangTruoc becomes
             // "12" and namTruoc becomes namkt - 1.
             DateTime lastMonth = ngayCK.AddMonths(-1);
