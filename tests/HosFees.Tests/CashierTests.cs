@@ -125,13 +125,13 @@ namespace HosFees.Tests
             Assert.Equal(0m, Db.Scalar("SELECT dathu FROM current.psdangky WHERE makb = 'KB1'"));
         }
 
-        static E.CPhiBenhNhan Compute(CPhiBenhNhan c)
+        static E.CPhiBenhNhan Compute(CPhiBenhNhan c, bool unpaidOnly = false)
         {
             E.CPhiBenhNhan e = c.cpbenhnhan;
             c.loadThuoc();
             c.loadCanLamSang();
             e.ThuocV2.CalThuoc(e.ThuocV2.dtThuoc);
-            e.CanLamSangV2.CalCLS(e.CanLamSangV2.dtCLS);
+            e.CanLamSangV2.CalCLS(unpaidOnly ? e.CanLamSangV2.dtCLSChuaThu : e.CanLamSangV2.dtCLS);
             c.CalFees(-1, 0);
             return e;
         }
@@ -145,6 +145,11 @@ namespace HosFees.Tests
             Assert.Equal(0m, e.Calptthu);
             Assert.Equal(0m, e.Benhnhantra);
             Assert.Equal(40000m, e.Bhyttra);
+            // Fees of the unpaid lines: an insured service already paid on an earlier receipt counts toward the threshold.
+            Db.Exec("INSERT INTO current.chidinhcls (mabn, makb, maba, macls, madt, noitru, xoa, dathu, bhyt, dichvu, toacon, ngaykcb, thangkt, namkt, soluong, dongia, giabh, chenhlech, thanhtien, manv, soctvp, soctvphd, soctvpcl, loaixn) " +
+                "SELECT mabn, makb, maba, macls, madt, noitru, xoa, 1, bhyt, dichvu, toacon, ngaykcb, thangkt, namkt, 2, 40000, 40000, 0, 80000, manv, 'CT0', '', '', 'pt' FROM current.chidinhcls WHERE macls = 'C1'");
+            Assert.Equal(20m, Compute(Open("pt"), true).Calptthu);
+            Db.Exec("DELETE FROM current.chidinhcls WHERE soctvp = 'CT0'");
 
             // High-tech C1 (30000 insured) under a 20000 cap: insurer pays the cap, patient the rest; drug 10000 at 20%.
             Db.Exec("UPDATE current.psdangky SET tienthu = 0, tienthu_ktc = 20000; UPDATE current.chidinhcls SET ktcao = 1 WHERE macls = 'C1'");
@@ -182,7 +187,11 @@ namespace HosFees.Tests
             Db.Exec("UPDATE current.psdangky SET ptthu = 5, tienthu_ktc = 0; UPDATE current.chidinhcls SET ktcao = 0, giabh = 12330, dongia = 12330, chenhlech = 0, thanhtien = 12330 WHERE macls = 'C1'");
             Assert.Equal(1116m, Compute(Open("pt")).Benhnhantra);
             Db.Exec("INSERT INTO current.system (tents, giatri) VALUES ('tienbntra_lamtron','1')");
-            Assert.Equal(1117m, Compute(Open("pt")).Benhnhantra);
+            e = Compute(Open("pt"));
+            Assert.Equal(1117m, e.Benhnhantra);
+            // Recomputed over an empty list, no unpaid insured total is left over.
+            e.CanLamSangV2.CalCLS(null);
+            Assert.Equal(0m, e.CanLamSangV2.TotalCLSBHChuaThu_BH1);
         }
 
         [Fact]

@@ -928,6 +928,8 @@ namespace HosFees.DataAccess.Entities
                 _TotalCLSUSDDaThu = 0;
                 _TotalCLSBH = 0;
                 _TotalCLSBHChuaThu = 0;
+                _TotalCLSBHChuaThu_BH1 = 0;
+                _TotalCLSBHChuaThu_BH2 = 0;
                 _TotalCLSBHDaThu = 0;
                 _TotalThemCLS = 0;
                 _TotalThemCLSChuaThu = 0;
@@ -958,7 +960,7 @@ namespace HosFees.DataAccess.Entities
         {
             if (dtCLSDaThu.IsRowCountGreater0())
             {
-                return dtCLSDaThu.Compute("SUM(thanhtienbh)", " dtbhyt IN (1,2) AND bhyt = 1 AND soctvp <> '' AND soctvp <> soctvphd AND soctvp='' ").toDecimalForce0();
+                return dtCLSDaThu.Compute("SUM(thanhtienbh)", " dtbhyt IN (1,2) AND bhyt = 1 AND soctvp <> '' AND soctvp <> soctvphd ").toDecimalForce0();
             }
             else return 0;
         }
