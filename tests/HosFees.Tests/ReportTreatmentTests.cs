@@ -47,6 +47,10 @@ namespace HosFees.Tests
             DataSet that = report.RptThatThu(BD, KT, "03", "2026", 4, 0);
             Assert.Equal(60000m, Sum(that.Tables["thatthu"], "thatthu"));
             Assert.Equal("KB1,N1", Col(that.Tables["colapphieuthu"], "maba"));
+
+            // The service-type visit's difference counts once per visit: 20000 + 2 x 5000.
+            Db.Exec("UPDATE current.chidinhcls SET soluong = 2, thanhtien = 30000 WHERE mabn = 'BN2' AND macls = 'CK'");
+            Assert.Equal(30000m, report.RptChiTietCongKham(BD, KT, "03", "2026", 0).Rows[0]["thanhtien"]);
         }
 
         [Fact]

@@ -398,9 +398,8 @@ namespace HosFees.DataAccess.Adapters
         /// This totals examination fees (dm.kho = 'KB') by service code. A pDaThuTienCK of 0 limits
         /// it to charges already paid (dathu = 1), and any other value counts paid and unpaid
         /// alike. A charge counts only when both its ngaykcb and its registration's ngaydk fall
-        /// inside the inclusive range. The amount is thanhtien for dichvu 0 and chenhlech
-        /// otherwise. For example, 3 visits at chenhlech 20000 add 60000 only if chenhlech is
-        /// already a line total.
+        /// inside the inclusive range. The amount is thanhtien for dichvu 0 and soluong times
+        /// chenhlech otherwise. For example, 3 visits at chenhlech 20000 add 60000.
         /// </summary>
         public DataTable RptChiTietCongKham(DateTime ngaybd, DateTime ngaykt, string thangkt, string namkt, int pDaThuTienCK)
         {
@@ -415,7 +414,7 @@ namespace HosFees.DataAccess.Adapters
                 strSQL = " AND ls.dathu  = 1 ";
             }
 
-            string strlsql = " SELECT DISTINCT ls.macls as mack, dm.tencls as tenck  , SUM (ls.soluong) as soluot, SUM (CASE WHEN ls.dichvu = 0 THEN ls.thanhtien ELSE ls.chenhlech END) as thanhtien " +
+            string strlsql = " SELECT DISTINCT ls.macls as mack, dm.tencls as tenck  , SUM (ls.soluong) as soluot, SUM (CASE WHEN ls.dichvu = 0 THEN ls.thanhtien ELSE ls.soluong*ls.chenhlech END) as thanhtien " +
                              " FROM current.chidinhcls ls, current.dmcls dm, current.psdangky dk " +
                              " WHERE ls.macls = dm.macls " +
                              "   AND dm.kho = 'KB' " +
