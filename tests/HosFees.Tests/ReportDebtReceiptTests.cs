@@ -101,6 +101,11 @@ namespace HosFees.Tests
             Assert.Equal(new object[] { 400000m, 300000m, 700000m, 70000m }, new[] { ra["thuoc"], ra["cls"], ra["psno"], ra["conno"] });
             DataRow nn = report.RptTronVienNoNoiTru(new DateTime(2026, 3, 20), "03", "2026", 80).Tables["rpttronvien"].Rows.Cast<DataRow>().Single();
             Assert.Equal(new object[] { "N1", 700000m, 70000m }, new[] { nn["maba"], nn["psno"], nn["conno"] });
+
+            // A second-card (toacon 2) service with no ttcon row still adds its self-paid 20000 to the patient's share.
+            Db.Exec(@"INSERT INTO current.chidinhcls (mabn, makb, maba, macls, madt, dongia, giabh, soluong, chenhlech, thanhtien, bhyt, dichvu, dathu, xoa, noitru, toacon, macon, ngaykcb, thangkt, namkt)
+                VALUES ('BN3','KB3','N1','C1','BH',120000,100000,1,20000,120000,1,0,0,0,1,2,'NX','2026-03-15','03','2026')");
+            Assert.Equal(720000m, report.RptRaVien(BD, KT, "03", "2026", 100m).Tables[0].Rows.Cast<DataRow>().Single()["psno"]);
         }
 
         [Fact]

@@ -36,8 +36,8 @@ namespace HosFees.DataAccess.Adapters
             // of the insured total, minus ptthu percent of the exempt part, plus the self-paid
             // amounts. Otherwise psno is only the self-paid amounts. Example: thuocbh 1,000,000,
             // clsbh 500,000, ptthu 20, exempt 300,000, self-paid 200,000 gives 300,000 - 60,000 +
-            // 200,000 = 440,000. ptthu comes from a LEFT JOIN, so if no ttcon row matches, the
-            // first branch yields null.
+            // 200,000 = 440,000. ptthu comes from a LEFT JOIN; with no matching ttcon row it is 0,
+            // so psno is the self-paid amounts.
             sSql += "     CASE WHEN (SUM(COALESCE(cphi.thuocbh, 0)) + SUM(COALESCE(cphi.clsbh, 0))) > COALESCE(cphi.tienthu, 0)";
             sSql += "     THEN 0.01 * cphi.ptthu * (SUM(COALESCE(cphi.thuocbh, 0)) + SUM(COALESCE(cphi.clsbh, 0)))";
             sSql += "             - 0.01 * cphi.ptthu * (COALESCE(sum(cphi.thuocbh_mienct), 0) + COALESCE(sum(cphi.clsbh_mienct), 0))";
@@ -54,7 +54,7 @@ namespace HosFees.DataAccess.Adapters
             // sets the other's to zero. The outer SUM then adds them into one row per admission.
             sSql += "     (";
             sSql += "       SELECT";
-            sSql += "         nt.maba, nt.mabn, (bn.holot || ' ' || bn.ten) as hoten, nt.tienthu, con.ptthu,";
+            sSql += "         nt.maba, nt.mabn, (bn.holot || ' ' || bn.ten) as hoten, nt.tienthu, COALESCE(con.ptthu, 0) AS ptthu,";
             // Dates are turned into dd/mm/yyyy text here. From this point they group and sort as
             // strings, not as dates.
             sSql += "         nt.madv, bn.diachi, to_char(nt.ngayvv, 'dd/mm/yyyy') as ngayvv, to_char(nt.ngayrv, 'dd/mm/yyyy') as ngayrv,";
@@ -102,7 +102,7 @@ namespace HosFees.DataAccess.Adapters
             sSql += "         nt.ngayvv, nt.ngayrv, nt.madv, bn.diachi, con.ptthu, con.mienchitra";
             sSql += "       UNION ALL";
             sSql += "       SELECT";
-            sSql += "         nt.maba, nt.mabn, (bn.holot || ' ' || bn.ten) as hoten, nt.tienthu, con.ptthu,";
+            sSql += "         nt.maba, nt.mabn, (bn.holot || ' ' || bn.ten) as hoten, nt.tienthu, COALESCE(con.ptthu, 0) AS ptthu,";
             sSql += "         nt.madv, bn.diachi, to_char(nt.ngayvv, 'dd/mm/yyyy') as ngayvv, to_char(nt.ngayrv, 'dd/mm/yyyy') as ngayrv, ";
             sSql += "         (0) as thuoc, ";
             sSql += "         (0) as thuocbh, ";
