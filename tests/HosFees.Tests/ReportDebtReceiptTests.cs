@@ -170,6 +170,9 @@ namespace HosFees.Tests
             Assert.Equal("0000005", Col(report.RptBangKeBLTheoThuTuDoThuNo("tn1", BD, KT, 0, 0, "03", "2026", 0).Tables["thuchi"], "sobl"));
             Assert.Equal("0000001", Col(report.RptBangKeBLTheoThuTuDoThuNo("tn1", BD, KT, 1, 0, "03", "2026", 0).Tables["thuchi"], "sobl"));
             Assert.Equal("0000001,0000005", Col(report.RptBangKeBLTheoThuTuDoThuNo("", BD, KT, 2, 0, "03", "2026", 0).Tables["thuchi"], "sobl"));
+            // For inpatients the walk-in form likewise lists the walk-in receipt only, not the settlement TT3.
+            Db.Exec("UPDATE current.thuchi SET noitru = 1 WHERE soct = 'TD6'");
+            Assert.Equal("0000005", Col(report.RptBangKeBLTheoThuTuDoThuNo("tn1", BD, KT, 0, 1, "03", "2026", 0).Tables["thuchi"], "sobl"));
             // Book filters take strings: anything else is refused by the cast.
             Assert.Throws<InvalidCastException>(() => report.GetQuyenBLTuSoDenSo(1, "AA"));
         }

@@ -396,7 +396,7 @@ namespace HosFees.DataAccess.Adapters
                 "    AND tc.thangkt = :thangkt " +
                 "    AND tc.namkt = :namkt " +
                 "    AND tc.noitru = 1 "+
-                "    AND tc.loai IN ('pt','ttu','pttd') " + sLoaiBienLai;
+                "    AND tc.loai IN ('pt','ttu','pttd') " + slocloai + sLoaiBienLai;
             
             string sql = "";
             // iNoiTru 0 uses sqlNoiTru and 1 uses sqlNgoaiTru. Any other value unions both with
