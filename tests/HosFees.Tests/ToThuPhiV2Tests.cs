@@ -85,7 +85,8 @@ namespace HosFees.Tests
         public void SecondReportAdvancesTheCounterAndLeavesClaimedLines()
         {
             Db.Exec(@"INSERT INTO current.psdmtothuphi VALUES ('T2', 100, 'To 2', 0);
-                INSERT INTO current.thuchi (soct, mabn, makb, loai, thucthu, xoa, psmato, psdabaocao) VALUES ('PT1','BN1','KB1','pt',5,0,'T2','R1')");
+                INSERT INTO current.thuchi (soct, mabn, makb, loai, thucthu, xoa, psmato, psdabaocao) VALUES ('PT1','BN1','KB1','pt',5,0,'T2','R1');
+                INSERT INTO current.capsoct (stt, loaixn, tenmay, thangkt, namkt, maloai) VALUES (7,'ttp','T2','03','2026','ttp')");
             HosFees.BusinessLogicV2.ToThuPhi bl = new HosFees.BusinessLogicV2.ToThuPhi();
             Assert.Equal(100m, bl.GetQuyDauKy("T2"));
             Assert.Equal(0m, bl.GetQuyDauKy("XX"));
@@ -93,7 +94,9 @@ namespace HosFees.Tests
             bc.TTPMaTo = "T2"; bc.TTPThangKT = "04"; bc.TTPNamKT = "2026";
             bc.TTPSoCT = "R2"; bl.ThemBCToThuPhi();
             bc.TTPSoCT = "R3"; bc.arrSoCT = "'PT1BN1KB1'"; bl.ThemBCToThuPhi();
-            Assert.Equal(2, Db.Scalar("SELECT stt FROM current.capsoct WHERE tenmay = 'T2'"));
+            // Only this month's counter moves; March's stays where it was.
+            Assert.Equal(2, Db.Scalar("SELECT stt FROM current.capsoct WHERE tenmay = 'T2' AND thangkt = '04'"));
+            Assert.Equal(7, Db.Scalar("SELECT stt FROM current.capsoct WHERE tenmay = 'T2' AND thangkt = '03'"));
             Assert.Equal("R1", Db.Scalar("SELECT psdabaocao FROM current.thuchi"));
             Assert.Equal(2L, Db.Scalar("SELECT count(*) FROM current.pstothuphi WHERE ttpmato = 'T2' AND ttpxoa = 0"));
         }

@@ -523,11 +523,10 @@ namespace HosFees.DataAccessV2.AdaptersV2
             }
             else
             {
-                // This UPDATE filters only on loaixn and tenmay, unlike the SELECT above, which
-                // also matched month, year and maloai.
                 sql += " UPDATE current.capsoct ";
                 sql += " SET stt = stt+1 ";
                 sql += " WHERE loaixn = 'ttp' AND tenmay = :pTTPmato ";
+                sql += "   AND thangkt = :pTTPthangkt AND namkt = :pTTPnamkt AND maloai = 'ttp' ";
             }
 
             //Khoi tao command
