@@ -152,6 +152,14 @@ namespace HosFees.Tests
             Exec("TRUNCATE current.benhnhanno; INSERT INTO current.benhnhanno (mabn, makb, soctvp, xoa, dathu, ngayct) VALUES ('BN5', NULL, 'CT7', 0, 1, '2026-03-10')");
             rpt.BienLai.LoadLoaiThu = BienLai.v_LoadLoaiThu.KhongCoThuTuDoThuNo;
             Assert.Equal(new[] { "0000001", "0000003", "0000004" }, Col(ad.BangKeBL(rpt).Tables["thuchi"], "sobl"));
+
+            // A second book: its first block keeps its own range, whatever the previous book ended at.
+            Exec(@"INSERT INTO current.dmquyenbl (kyhieu, quyen, loai, tuso, denso) VALUES ('AA','Q2',0,'0000001','0000050');
+                INSERT INTO current.thuchi (sobl, quyen, khct, soct, loai, xoa, loaibldv, thucthu, ngayct, thangkt, namkt)
+                  VALUES ('0000002','Q2','AA','CT9','pt',0,0,10000,'2026-03-07','03','2026')");
+            DataTable books = ad.QuyenHDChiTiet(rpt).Tables["quyenhd"];
+            Assert.Equal(new[] { "0000001", "0000002" }, Col(books, "min"));
+            Assert.Equal(new[] { "4", "1" }, Col(books, "dung"));
         }
 
         [Fact]

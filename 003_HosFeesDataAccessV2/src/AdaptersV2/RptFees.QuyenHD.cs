@@ -356,12 +356,11 @@ namespace HosFees.DataAccessV2.AdaptersV2
 				int dem = 0;
 				foreach (DataRow row in dtable.Rows)
 				{
-					// From the second row on, a block whose lowest number is not one past the
+					// From a book's second row on, a block whose lowest number is not one past the
 					// previous row's highest is widened back to close the gap. The missing numbers
 					// count as used and voided. Example: previous max 50, this min 53 gives min
-					// 0000051, with dung and xoa each increased by 2. This assumes the previous
-					// row is in the same book, because the comparison ignores book boundaries.
-					if (dem != 0 && dem != dtable.Rows.Count)
+					// 0000051, with dung and xoa each increased by 2.
+					if (dem != 0 && dem != dtable.Rows.Count && row["khct"] + "" == dtable.Rows[dem - 1]["khct"] + "" && row["quyen"] + "" == dtable.Rows[dem - 1]["quyen"] + "")
 					{
 						double min1 = Convert.ToDouble(row["min"] + "");
 						double max1 = Convert.ToDouble(dtable.Rows[dem - 1]["max"] + "");
