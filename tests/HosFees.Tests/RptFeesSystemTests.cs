@@ -63,6 +63,8 @@ namespace HosFees.Tests
             Assert.Equal("CT2", xoa["soct"]);
             Assert.Equal("Nguyen Van An", xoa["taikhoanxoa"]);
 
+            // The list follows the chosen accounting month, not the working month.
+            rpt.rptCondition.ThangLV = "12";
             DataRow ct = ad.MoKhoaCT(rpt).Rows.Cast<DataRow>().Single();
             Assert.Equal(false, ct["dain"]);
             ad.SetMoKhoaCT(rpt, ct);

@@ -448,10 +448,8 @@ namespace HosFees.DataAccessV2.AdaptersV2
             cmd = new NpgsqlCommand(LibraryApp.ClsCurrentTable.FDW_SQL(sql, rptFees.rptCondition.ThangKT_FDW), this.conn);
             cmd.Parameters.Add(new NpgsqlParameter("ngaybd",NpgsqlDbType.Date)).Value = this.rptFees.rptCondition.NgayBD;
             cmd.Parameters.Add(new NpgsqlParameter("ngaykt",NpgsqlDbType.Date)).Value = this.rptFees.rptCondition.NgayKT;
-            // The single-month filter here binds ThangLV and NamLV, not ThangKT and NamKT as the
-            // other reports do.
-            cmd.Parameters.Add(new NpgsqlParameter("thangkt",NpgsqlDbType.Varchar)).Value = this.rptFees.rptCondition.ThangLV;
-            cmd.Parameters.Add(new NpgsqlParameter("namkt",NpgsqlDbType.Varchar)).Value = this.rptFees.rptCondition.NamLV;
+            cmd.Parameters.Add(new NpgsqlParameter("thangkt",NpgsqlDbType.Varchar)).Value = this.rptFees.rptCondition.ThangKT;
+            cmd.Parameters.Add(new NpgsqlParameter("namkt",NpgsqlDbType.Varchar)).Value = this.rptFees.rptCondition.NamKT;
             AddParamsThangKT(cmd);
             this.da = new NpgsqlDataAdapter();
             this.da.SelectCommand = cmd;
