@@ -48,9 +48,14 @@ namespace HosFees.Tests
             Assert.Equal(60000m, Sum(that.Tables["thatthu"], "thatthu"));
             Assert.Equal("KB1,N1", Col(that.Tables["colapphieuthu"], "maba"));
 
-            // The service-type visit's difference counts once per visit: 20000 + 2 x 5000.
+            // The service-type visit's difference counts once per unit: 20000 + 2 x 5000; the
+            // insured visit's share is 20% of 2 x 10000 plus 2 x 5000.
             Db.Exec("UPDATE current.chidinhcls SET soluong = 2, thanhtien = 30000 WHERE mabn = 'BN2' AND macls = 'CK'");
             Assert.Equal(30000m, report.RptChiTietCongKham(BD, KT, "03", "2026", 0).Rows[0]["thanhtien"]);
+            Assert.Equal(14000m, report.RptNgoaiTruTongHop(BD, KT, "03", "2026", "K01").Tables[0].Select("maloai = 'KB'")[0]["bhyt"]);
+            Assert.Equal(884000m, Money(report.RptTongHop(BD, KT, "03", "2026", "").Tables[0]));
+            Assert.Equal(10000m, report.RptCongKhamThuPhi(BD, KT, "03", "2026", "", "").Rows[0]["bhyt"]);
+            Assert.Equal(10000m, report.RptTienCK(BD, KT, "03", "2026").Rows[0]["bhyt"]);
         }
 
         [Fact]

@@ -45,6 +45,10 @@ namespace HosFees.Tests
             Assert.Equal(new object[] { 30000m, 5000m, 0m, 0m }, new[] { ck["thuphi"], ck["bhyt"], ck["treem"], ck["ksk"] });
             DataRow bkCk = ad.BangKeTienCK(rpt).Rows.Cast<DataRow>().Single();
             Assert.Equal(new object[] { "CK1", 2m, 35000m }, new[] { bkCk["mack"], bkCk["soluot"], bkCk["thanhtien"] });
+            // The insured difference counts once per unit.
+            Exec("UPDATE current.chidinhcls SET soluong = 2 WHERE mabn = 'BN2'");
+            Assert.Equal(10000m, ad.TienCK(rpt).Rows[0]["bhyt"]);
+            Assert.Equal(40000m, ad.BangKeTienCK(rpt).Rows[0]["thanhtien"]);
 
             DataRow hoanUng = ad.BangKeHoanUngNotPhieuThu(rpt).Rows.Cast<DataRow>().Single();
             Assert.Equal(new object[] { "BN4", 200000m, 200000m }, new[] { hoanUng["mabn"], hoanUng["hoanung"], hoanUng["tamung"] });
@@ -119,8 +123,9 @@ namespace HosFees.Tests
             rpt.ThuChi.LoaiThuChi = ThuChi.v_LoaiThuChi.PhieuChi;
             rpt.BienLai.MaNV = "thungan";
             DataTable chi = ad.BangKePhieuChiLaGi(rpt).Tables["thuchi"];
-            DataRow[] bn4 = chi.Select("mabn = 'BN4'", "soct");
-            Assert.Equal(new[] { 200000m, 0m }, bn4.Select(r => (decimal)r["tongtamung"]).ToArray());
+            // Which slip of the visit comes first is not fixed (ORDER BY mabn, makb): one holds the total.
+            DataRow[] bn4 = chi.Select("mabn = 'BN4'");
+            Assert.Equal(new[] { 200000m, 0m }, bn4.Select(r => (decimal)r["tongtamung"]).OrderByDescending(v => v).ToArray());
             Assert.DoesNotContain("PC3X", Col(chi, "soct"));
         }
 

@@ -302,7 +302,7 @@ namespace HosFees.DataAccessV2.AdaptersV2
         /// <summary>
         /// Totals the collected examination fees (kho 'KB') that are not yet on a receipt (soctvp
         /// empty), split by patient category. Categories 0 and 4 sum thanhtien; categories 1 and 2
-        /// sum chenhlech. COALESCE turns a category with no rows into 0 instead of NULL.
+        /// sum soluong times chenhlech. COALESCE turns a category with no rows into 0 instead of NULL.
         /// </summary>
         public DataTable TienCK(IEntity entity)
         {
@@ -312,8 +312,8 @@ namespace HosFees.DataAccessV2.AdaptersV2
             List<Npgsql.NpgsqlParameter> lstThangKT = new List<Npgsql.NpgsqlParameter>();
 
             sql += " SELECT    COALESCE(SUM(CASE WHEN dt.bhyt = 0 THEN ls.thanhtien END),0) as thuphi, ";
-            sql += "           COALESCE(SUM(CASE WHEN dt.bhyt = 1 THEN ls.chenhlech END),0) as bhyt, ";
-            sql += "           COALESCE(SUM(CASE WHEN dt.bhyt = 2 THEN ls.chenhlech END),0) as treem, ";
+            sql += "           COALESCE(SUM(CASE WHEN dt.bhyt = 1 THEN ls.soluong*ls.chenhlech END),0) as bhyt, ";
+            sql += "           COALESCE(SUM(CASE WHEN dt.bhyt = 2 THEN ls.soluong*ls.chenhlech END),0) as treem, ";
             sql += "           COALESCE(SUM(CASE WHEN dt.bhyt = 4 THEN ls.thanhtien END),0) as ksk ";
             sql += " FROM      current.chidinhcls ls, current.dmcls dm, current.dmdoituong dt, current.psdangky dk ";
             sql += " WHERE     ls.macls = dm.macls ";

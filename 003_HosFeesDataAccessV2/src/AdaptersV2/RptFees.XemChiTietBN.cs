@@ -487,7 +487,7 @@ namespace HosFees.DataAccessV2.AdaptersV2
         }
         /// <summary>
         /// Sums visits and amounts per specialty for clinic charges (kho 'KB'). Service-type orders
-        /// (dichvu not 0) count only the difference chenhlech, not the full thanhtien.
+        /// (dichvu not 0) count only the difference, soluong times chenhlech, not the full thanhtien.
         /// </summary>
         public DataTable BangKeTienCK(IEntity entity)
         {
@@ -498,7 +498,7 @@ namespace HosFees.DataAccessV2.AdaptersV2
             sql = "";
             sql += " SELECT DISTINCT   ls.macls as mack, dm.tencls as tenck, ";
             sql += "                   SUM (ls.soluong) as soluot, ";
-            sql += "                   SUM (CASE WHEN ls.dichvu = 0 THEN ls.thanhtien ELSE ls.chenhlech END) as thanhtien ";
+            sql += "                   SUM (CASE WHEN ls.dichvu = 0 THEN ls.thanhtien ELSE ls.soluong*ls.chenhlech END) as thanhtien ";
             sql += " FROM      current.chidinhcls AS ls, current.dmcls AS dm, current.psdangky AS dk ";
             sql += " WHERE     ls.macls = dm.macls ";
             sql += "   AND     dm.kho = 'KB' ";

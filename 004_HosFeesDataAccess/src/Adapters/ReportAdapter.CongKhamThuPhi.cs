@@ -39,14 +39,14 @@ namespace HosFees.DataAccess.Adapters
             
             // Aggregates with no GROUP BY, so exactly one row always comes back. COALESCE turns an
             // empty sum into 0, while COUNT is already 0. For bhyt 1 and 2 only rows with
-            // chenhlech > 0 count, and chenhlech is summed; for bhyt 0 and 4 thanhtien is summed.
+            // chenhlech > 0 count, and soluong times chenhlech is summed; for bhyt 0 and 4 thanhtien is summed.
             // Any other bhyt value is left out.
             string s = " SELECT COUNT(CASE WHEN dt.bhyt = 0 THEN ls.macls END) as slthuphi, "
                         + @"        COALESCE(SUM(CASE WHEN dt.bhyt = 0 THEN ls.thanhtien END),0) as thuphi,    
                                     COUNT(CASE WHEN (dt.bhyt = 1 AND ls.chenhlech > 0) THEN ls.macls END) as slbhyt,    
-                                    COALESCE(SUM(CASE WHEN (dt.bhyt = 1 AND ls.chenhlech > 0) THEN  ls.chenhlech END),0) as bhyt,    
+                                    COALESCE(SUM(CASE WHEN (dt.bhyt = 1 AND ls.chenhlech > 0) THEN  ls.soluong*ls.chenhlech END),0) as bhyt,    
                                     COUNT(CASE WHEN (dt.bhyt = 2 AND ls.chenhlech > 0) THEN ls.macls END) as sltreem,    
-                                    COALESCE(SUM(CASE WHEN (dt.bhyt = 2 AND ls.chenhlech > 0) THEN  ls.chenhlech END),0) as treem,    
+                                    COALESCE(SUM(CASE WHEN (dt.bhyt = 2 AND ls.chenhlech > 0) THEN  ls.soluong*ls.chenhlech END),0) as treem,    
                                     COUNT(CASE WHEN dt.bhyt = 4 THEN ls.macls END) as slksk,    
                                     COALESCE(SUM(CASE WHEN dt.bhyt = 4 THEN ls.thanhtien END),0) as ksk  
                               FROM current.chidinhcls ls, current.dmdoituong dt, current.dmcls dmls, current.psdangky dk  

@@ -57,10 +57,10 @@ SELECT 2 as stt,  dmls.maloai, loai.tenloai, loai.kho,
 		  COUNT(CASE WHEN dt.bhyt = 0  THEN ls.macls END) as slthuphi,
           COALESCE(SUM(CASE WHEN dt.bhyt = 0 THEN ls.thanhtien  END),0) as thuphi,
           COUNT(CASE WHEN dt.bhyt = 1 THEN ls.macls END) as slbhyt,
-          COALESCE(SUM(CASE WHEN dt.bhyt = 1 THEN (ls.giabh*ls.soluong*tc.ptthu*0.01 + ls.chenhlech)*(CASE WHEN dmls.bhyt = 1 THEN 1 ELSE 0 END) + (CASE WHEN dmls.bhyt = 1 THEN 0 ELSE 1 END)*ls.thanhtien 
+          COALESCE(SUM(CASE WHEN dt.bhyt = 1 THEN (ls.giabh*ls.soluong*tc.ptthu*0.01 + ls.soluong*ls.chenhlech)*(CASE WHEN dmls.bhyt = 1 THEN 1 ELSE 0 END) + (CASE WHEN dmls.bhyt = 1 THEN 0 ELSE 1 END)*ls.thanhtien 
 					END),0) as bhyt,
           COUNT(CASE WHEN dt.bhyt = 2 THEN ls.macls END) as sltreem,
-          COALESCE(SUM(CASE WHEN dt.bhyt = 2 THEN (ls.giabh*ls.soluong*tc.ptthu*0.01 + ls.chenhlech)*(CASE WHEN dmls.bhyt = 1 THEN 1 ELSE 0 END) + (CASE WHEN dmls.bhyt = 1 THEN 0 ELSE 1 END)*ls.thanhtien 
+          COALESCE(SUM(CASE WHEN dt.bhyt = 2 THEN (ls.giabh*ls.soluong*tc.ptthu*0.01 + ls.soluong*ls.chenhlech)*(CASE WHEN dmls.bhyt = 1 THEN 1 ELSE 0 END) + (CASE WHEN dmls.bhyt = 1 THEN 0 ELSE 1 END)*ls.thanhtien 
 					END),0) as treem,
           COUNT(CASE WHEN dt.bhyt = 4  THEN ls.macls END) as slksk,
           COALESCE(SUM(CASE WHEN dt.bhyt = 4 THEN ls.thanhtien 
@@ -123,10 +123,10 @@ SELECT 2 as stt,  dmls.maloai, loai.tenloai, loai.kho,
 		  COUNT(CASE WHEN dt.bhyt = 0  THEN ls.macls END) as slthuphi,
           COALESCE(SUM(CASE WHEN dt.bhyt = 0 THEN ls.thanhtien  END),0) as thuphi,
           COUNT(CASE WHEN dt.bhyt = 1 THEN ls.macls END) as slbhyt,
-          COALESCE(SUM(CASE WHEN dt.bhyt = 1 THEN (ls.giabh*ls.soluong*tc.ptthu*0.01 + ls.chenhlech)*(CASE WHEN dmls.bhyt = 1 THEN 1 ELSE 0 END) + (CASE WHEN dmls.bhyt = 1 THEN 0 ELSE 1 END)*ls.thanhtien 
+          COALESCE(SUM(CASE WHEN dt.bhyt = 1 THEN (ls.giabh*ls.soluong*tc.ptthu*0.01 + ls.soluong*ls.chenhlech)*(CASE WHEN dmls.bhyt = 1 THEN 1 ELSE 0 END) + (CASE WHEN dmls.bhyt = 1 THEN 0 ELSE 1 END)*ls.thanhtien 
 					END),0) as bhyt,
           COUNT(CASE WHEN dt.bhyt = 2 THEN ls.macls END) as sltreem,
-          COALESCE(SUM(CASE WHEN dt.bhyt = 2 THEN (ls.giabh*ls.soluong*tc.ptthu*0.01 + ls.chenhlech)*(CASE WHEN dmls.bhyt = 1 THEN 1 ELSE 0 END) + (CASE WHEN dmls.bhyt = 1 THEN 0 ELSE 1 END)*ls.thanhtien 
+          COALESCE(SUM(CASE WHEN dt.bhyt = 2 THEN (ls.giabh*ls.soluong*tc.ptthu*0.01 + ls.soluong*ls.chenhlech)*(CASE WHEN dmls.bhyt = 1 THEN 1 ELSE 0 END) + (CASE WHEN dmls.bhyt = 1 THEN 0 ELSE 1 END)*ls.thanhtien 
 					END),0) as treem,
           COUNT(CASE WHEN dt.bhyt = 4  THEN ls.macls END) as slksk,
           COALESCE(SUM(CASE WHEN dt.bhyt = 4 THEN ls.thanhtien 

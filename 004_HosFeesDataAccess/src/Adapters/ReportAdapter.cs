@@ -20,7 +20,7 @@ namespace HosFees.DataAccess.Adapters
         /// <summary>
         /// Totals paid clinic service charges (dm.kho = 'KB') for one date range and accounting
         /// period, one column per patient category. Categories 0 and 4 add ls.thanhtien, while 1
-        /// and 2 add ls.chenhlech. The query has no GROUP BY, so it always returns exactly one row,
+        /// and 2 add ls.soluong times ls.chenhlech. The query has no GROUP BY, so it always returns exactly one row,
         /// and COALESCE turns a category with no rows into 0 instead of NULL.
         /// </summary>
         public DataTable RptTienCK(DateTime ngaybd, DateTime ngaykt, String thangkt, String namkt)
@@ -44,8 +44,8 @@ namespace HosFees.DataAccess.Adapters
             // whose registration is in the same thangkt/namkt.
             String sql = "" +
             "  SELECT COALESCE(SUM(CASE WHEN dt.bhyt = 0 THEN ls.thanhtien END),0) as thuphi,\r\n" +
-            "       COALESCE(SUM(CASE WHEN dt.bhyt = 1 THEN ls.chenhlech END),0) as bhyt,\r\n" +
-            "       COALESCE(SUM(CASE WHEN dt.bhyt = 2 THEN ls.chenhlech END),0) as treem,\r\n" +
+            "       COALESCE(SUM(CASE WHEN dt.bhyt = 1 THEN ls.soluong*ls.chenhlech END),0) as bhyt,\r\n" +
+            "       COALESCE(SUM(CASE WHEN dt.bhyt = 2 THEN ls.soluong*ls.chenhlech END),0) as treem,\r\n" +
             "       COALESCE(SUM(CASE WHEN dt.bhyt = 4 THEN ls.thanhtien END),0) as ksk\r\n" +
             "       FROM current.chidinhcls ls, current.dmcls dm, current.dmdoituong dt, current.psdangky dk\r\n" +
             "       WHERE ls.macls = dm.macls\r\n" +
